@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace YAPYAPExpanded
+{
+    internal sealed class PortalRimMesh
+    {
+        internal Vector3[] Vertices;
+        internal Color[] Colors;
+        internal Vector2[] Uv;
+        internal int[] Triangles;
+    }
+
+    // Builds the coloured rim drawn around a portal opening.
+    internal static class PortalRimGeometry
+    {
+        private static bool Finite(float x) => !(float.IsNaN(x) || float.IsInfinity(x));
+
+        internal static float Setting(float value, float fallback, float min, float max)
+        {
+            if (!Finite(value)) return fallback;
+            // Non-finite input takes the fallback, then the result is clamped to min..max.
+            return Math.Max(min, Math.Min(max, value));
+        }
+
+        internal static float Opacity(float time, float opacity, bool pulse, float period, int side)
+        {
+            opacity = Setting(opacity, .9f, 0, 1);
+            period = Setting(period, 3.5f, .5f, 12);
+            if (!pulse || !Finite(time)) return opacity;
+            // Sides differ by a quarter period in phase, so the two faces never peak together.
+            double w = time * 2 * Math.PI / period + side * Math.PI * .5;
+            // Pulse swings opacity between 88% and 100% of the setting.
+            return opacity * (.94f + .06f * (float)Math.Sin(w));
+        }
+
+        /// <summary>
+        /// Adds one quad for the segment from a to b, widened by thickness, then rotated by angle
+        /// around the ring.
+        /// </summary>
+        private static void Stadium(float angle, float ax, float ay, float bx, float by,
+            float thickness, Color tint, ref ring a)
+        {
+            float dx = bx - ax;
+            float dy = by - ay;
+            float len = (float)Math.Sqrt(dx * dx + dy * dy);
+            // A zero-length segment has no direction for a normal and adds nothing.
+            if (len < 1E-06f) return;
+            float nx = -dy / len * thickness * .5f;
+            float ny = dx / len * thickness * .5f;
+            float ca = (float)Math.Cos(angle);
+            float sa = (float)Math.Sin(angle);
+            // The segment's centre line sits at this distance from the centre, growing with width;
+            // width 1 gives 1.105 × radius.
+            float orbit = a.radius * (.97f + .135f * a.width);
+            int v0 = a.points.Count;
+            P(ax + nx, ay + ny, ref a);
+            P(bx + nx, by + ny, ref a);
+            P(bx - nx, by - ny, ref a);
+            P(ax - nx, ay - ny, ref a);
+            a.triangles.Add(v0); a.triangles.Add(v0 + 1); a.triangles.Add(v0 + 2);
+            a.triangles.Add(v0); a.triangles.Add(v0 + 2); a.triangles.Add(v0 + 3);
+
+            void P(float x, float y, ref ring r)
+            {
+                // Local coordinates scale with radius × width before the orbit offset is added.
+                x *= r.radius * r.width;
+                y *= r.radius * r.width;
+                r.points.Add(new Vector3(ca * (orbit + y) - sa * x, sa * (orbit + y) + ca * x,
+                    .025f * r.radius));
+                r.colors.Add(tint);
+                r.uv.Add(new Vector2(.5f, .5f));
+            }
+        }
+
+        private struct ring
+        {
+            public float radius, width;
+            public List<Vector3> points;
+            public List<Color> colors;
+            public List<Vector2> uv;
+            public List<int> triangles;
+        }
+    }
+}
