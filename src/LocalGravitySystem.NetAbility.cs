@@ -342,7 +342,7 @@ internal sealed partial class LocalGravitySystem
                 pawn = body.GetComponentInParent<Pawn>() ?? pawn;
                 npc = body.GetComponentInParent<NpcBehaviour>() ?? npc;
                 NetworkPuppetProp prop = collider.GetComponentInParent<NetworkPuppetProp>() ?? body.GetComponentInParent<NetworkPuppetProp>();
-                if (prop != null && (prop.IsShopItem || prop.CurrentState.state != PropState.Active)) continue;
+                if (prop != null && (prop.IsShopItem || prop.CurrentState.state != PropState.HoldingFree)) continue;
                 if (pawn != null && (pawn.IsDead || pawn.IsExtracted || pawn.IsPolymorphed)) continue;
                 if (npc != null && (npc.IsKilled || npc.IsPolymorphed)) continue;
                 present.Add(body);

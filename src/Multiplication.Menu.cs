@@ -32,7 +32,7 @@ internal static class MultiplyTargets
         bool physics = identity.GetComponentsInChildren<Rigidbody>(true).Any(b => b.GetComponentInParent<NetworkIdentity>() == identity);
         if (MultiplyTargetRules.PhysicalProp(prop != null, destroy != null, valuable != null, physics)
             && MultiplyTargetRules.Available(false, destroy != null && (bool)typeof(NetworkPhysicsPropDestroy).GetField("isDestroyed", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.GetValue(destroy)!,
-                prop != null && prop.IsShopItem, prop != null && prop.CurrentState.state != PickupState.Free, true)) return true;
+                prop != null && prop.IsShopItem, prop != null && prop.CurrentState.state != PropState.HoldingFree, true)) return true;
         reason = $"name={identity.name} asset={identity.assetId} pickupProp={prop != null} state={(prop == null ? "none" : prop.CurrentState.state.ToString())} shop={(prop != null && prop.IsShopItem)} destructible={destroy != null} valuable={valuable != null} body={physics} destroyed={destroy != null && (bool)typeof(NetworkPhysicsPropDestroy).GetField("isDestroyed", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.GetValue(destroy)!}";
         return false;
     }

@@ -754,7 +754,7 @@ namespace YAPYAPExpanded
                  (npc != null && (npc.IsKilled || npc.IsPolymorphed))))
                 return false;
             YAPYAP.NetworkPuppetProp prop = body.GetComponentInParent<YAPYAP.NetworkPuppetProp>();
-            return prop == null || (!prop.IsShopItem && prop.CurrentState.state == YAPYAP.PropState.Active);
+            return prop == null || (!prop.IsShopItem && prop.CurrentState.state == YAPYAP.PropState.HoldingFree);
         }
 
         /// <summary>

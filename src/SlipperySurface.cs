@@ -72,7 +72,7 @@ internal sealed class SlipperySurface : MonoBehaviour
                 {
                     var prop = body.GetComponentInParent<NetworkPuppetProp>();
                     // Shop items and props in any non-normal state keep their own material.
-                    if (prop != null && (prop.IsShopItem || prop.CurrentState.state != PropState.Normal)) continue;
+                    if (prop != null && (prop.IsShopItem || prop.CurrentState.state != PropState.HoldingFree)) continue;
                     colliders.Add(collider);
                     // The first material seen is the only one recorded, so repeated ticks never
                     // store the slippery material as an original.

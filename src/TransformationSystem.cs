@@ -246,7 +246,7 @@ internal sealed class TransformationSystem : MonoBehaviour
     {
         prop = id.GetComponent<NetworkPuppetProp>();
         body = hit.attachedRigidbody ?? PropBody(id.gameObject);
-        if (prop != null && (prop.IsShopItem || prop.CurrentState.state != PropState.Initial))
+        if (prop != null && (prop.IsShopItem || prop.CurrentState.state != PropState.HoldingFree))
             return false;
 
         return body != null && !body.isKinematic &&
