@@ -93,6 +93,22 @@ namespace YAPYAPExpanded
             return null;
         }
     }
+    internal static class ExtraRules
+    {
+        /// <summary>
+        /// On the ice disc: within radius of the centre across the ground, and from 0.5 below to 2
+        /// above it, where a body standing on the disc is.
+        /// </summary>
+        internal static bool InPuddle(Vector3 point,Vector3 center,float radius){var d=point-center;return d.x*d.x+d.z*d.z<=radius*radius&&d.y>=-.5f&&d.y<=2f;}
+    }
+    internal static class ExtraPhysics
+    {
+        /// <summary>
+        /// True when no solid collider, other than those of ignore and its children, touches the
+        /// sphere.
+        /// </summary>
+        internal static bool Clear(Vector3 position,float radius,GameObject ignore){foreach(var c in Physics.OverlapSphere(position,radius,~0,QueryTriggerInteraction.Ignore))if(ignore==null||!c.transform.IsChildOf(ignore.transform))return false;return true;}
+    }
     internal static class VanillaSpellExpansion
     {
         private static readonly System.Reflection.FieldInfo Children=HarmonyLib.AccessTools.Field(typeof(YAPYAP.VoiceSpell),"spells");

@@ -19,6 +19,17 @@ internal static class GameplayControllerInput
     internal static Gamepad MenuPad => NativePlayer(InputManager.Instance) is { } player
         ? player.devices.Select(device => device as Gamepad).FirstOrDefault(pad => pad != null && pad.added) ?? Gamepad.current
         : null;
+    /// <summary>
+    /// The game's own icon and name for a pad control path; the path itself stands in for a name
+    /// the game does not give.
+    /// </summary>
+    internal static MerchantButtonPrompt Prompt(string path)
+    {
+        var prompt = new MerchantButtonPrompt { Text = path };
+        if (InputManager.Instance is { } manager && manager.TryGetInputDisplay(new InputBinding { path = path }, null, out string text, out UnityEngine.Sprite icon))
+        { prompt.Icon = icon; if (!string.IsNullOrEmpty(text)) prompt.Text = text; }
+        return prompt;
+    }
 }
 
 internal sealed class GravityLandingWindow

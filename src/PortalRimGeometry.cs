@@ -36,6 +36,24 @@ namespace YAPYAPExpanded
         }
 
         /// <summary>
+        /// One Stadium quad per segment, each spanning its share of the turn. The band is 0.27
+        /// thick in width units, so its inner edge stays at 0.97 × radius and a wider rim grows
+        /// outward only. Side 1 is tinted a deeper violet than side 0.
+        /// </summary>
+        internal static PortalRimMesh Build(float radius, float width, int side, int segments)
+        {
+            var a = new ring { radius = radius, width = width, points = new List<Vector3>(), colors = new List<Color>(),
+                uv = new List<Vector2>(), triangles = new List<int>() };
+            var tint = side == 0 ? new Color(.72f, .42f, 1f, 1f) : new Color(.55f, .28f, .95f, 1f);
+            // Half a segment's chord at the band's centre line, in the local units Stadium scales.
+            float half = (.97f + .135f * width) * (float)Math.Tan(Math.PI / segments) / width;
+            for (int i = 0; i < segments; i++)
+                Stadium((float)(i * 2 * Math.PI / segments), -half, 0f, half, 0f, .27f, tint, ref a);
+            return new PortalRimMesh { Vertices = a.points.ToArray(), Colors = a.colors.ToArray(), Uv = a.uv.ToArray(),
+                Triangles = a.triangles.ToArray() };
+        }
+
+        /// <summary>
         /// Adds one quad for the segment from a to b, widened by thickness, then rotated by angle
         /// around the ring.
         /// </summary>

@@ -1708,7 +1708,7 @@ namespace YAPYAPExpanded
                     }
                     surface.enabled = false;
                 }
-                finally { PortalDiagnostics.End(started); }
+                finally { PortalDiagnostics.End(started, 0); }
             }
 
             // Registers the portal camera with the culling manager only while it renders.

@@ -50,6 +50,12 @@ namespace YAPYAPExpanded
         internal string Text;
     }
 
+    // ReleaseEvent.Kind values with a name; ReleaseNetwork.ReceiveEvent routes 4 to PortalSystem.
+    internal static class ReleaseKind
+    {
+        internal const int PortalPair = 4;
+    }
+
     // 0 Vacuum, 1 Rift, 2 IgnisRain, 3 FishRain, 4 SlipperyYuk, 5 Orbit
     internal enum ExtraId
     {

@@ -15,9 +15,22 @@ namespace YAPYAPExpanded
         Score,
         Lucky,
         Speed,
-        Roll,
-        LuckyResult,
+        MultiplyResult,
+        LuckyOutcome,
         Giant,
-        OrbitItem
+        OrbitItem,
+        LuckyQuarter
+    }
+
+    /// <summary>
+    /// Lucky Escape outcomes 1..5, in the order of the Outcome1..5Weight balance keys.
+    /// </summary>
+    internal enum LuckyOutcome
+    {
+        Cancel = 1,
+        Reflect,
+        Teleport,
+        Speed,
+        Wealth
     }
 }

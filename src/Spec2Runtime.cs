@@ -5,15 +5,15 @@ internal sealed class Spec2Runtime:MonoBehaviour
  internal static readonly Dictionary<ulong,ReleaseEvent> States=new();static readonly Dictionary<ulong,Spec2WorldEffect> Worlds=new();
  static readonly HashSet<uint> Spent=new(),Generated=new(),GiantConfigured=new();static readonly Dictionary<GameObject,double> Copies=new();static readonly System.Random Random=new();static uint scorer,nextZone=1;static int generatedDeathDepth,reflection;static bool quarterPropScore;
  static readonly System.Reflection.FieldInfo SelfFireDamage=typeof(FireSelfSpell).GetField("selfDamagePerTick",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Public);float next;internal static bool Ready;
- sealed class ScoreScope{internal uint Scorer;internal int Depth;internal bool Quarter;}
- sealed class PropAwardScope{internal ScoreScope Previous;internal PropAwardScope Parent;internal int Points;internal bool HasScore;}
+ internal sealed class ScoreScope{internal uint Scorer;internal int Depth;internal bool Quarter;}
+ internal sealed class PropAwardScope{internal ScoreScope Previous;internal PropAwardScope Parent;internal int Points;internal bool HasScore;}
  static PropAwardScope propAward;
  /// <summary>
  /// State keys pack the effect kind into the high 32 bits and the target net id into the low 32, so
  /// one target can hold several effect kinds at once; State() and Receive() must build keys the
  /// same way.
  /// </summary>
- static ulong Key(ReleaseEvent m)=>(ulong)(uint)m.A<<32|m.Target;
+ internal static ulong Key(ReleaseEvent m)=>(ulong)(uint)m.A<<32|m.Target;
  /// <summary>
  /// Returns default (Until 0) when the state is missing or expired, so callers can compare Until
  /// against the clock without a separate existence check.
@@ -43,7 +43,7 @@ internal sealed class Spec2Runtime:MonoBehaviour
   if(d.Id==SpellId.ScoreLuck){int face=Spec2Rules.RollFace(Random,"ScoreLuck",false);Publish(Actor(Spec2Effect.Score,pawn,NetworkTime.time+d.Duration,(int)(Balance.D("ScoreLuck","Factor"+face)*1000)));return true;}
   if(d.Id==SpellId.LuckyEscape){Publish(Actor(Spec2Effect.Lucky,pawn,NetworkTime.time+d.Duration));return true;}
   if(!SpellTargets.FirstHit(spell,d.Range,out var hit))return Refuse(d,"no visible target within range");
-  if(d.Id==SpellId.Freeze){var target=hit.collider.GetComponentInParent<Pawn>()?.gameObject??hit.collider.GetComponentInParent<NpcBehaviour>()?.gameObject;if(target==null||target.GetComponent<Pawn>()?.IsDead==true||target.GetComponent<NpcBehaviour>()?.IsKilled==true)return false;FreezeState.ApplyTo(target,10f,true);return true;}
+  if(d.Id==SpellId.FrostBind){var target=hit.collider.GetComponentInParent<Pawn>()?.gameObject??hit.collider.GetComponentInParent<NpcBehaviour>()?.gameObject;if(target==null||target.GetComponent<Pawn>()?.IsDead==true||target.GetComponent<NpcBehaviour>()?.IsKilled==true)return false;FreezeState.ApplyTo(target,10f,true);return true;}
   if(d.Id==SpellId.Multiply)return Multiply(spell,hit.collider);
   if(d.Id==SpellId.IceRink&&!SpellTargets.IceSurface(hit,true))return Refuse(d,"aim at a stable upward-facing surface");
   if(d.Id==SpellId.Iceberg&&!SpellTargets.IceSurface(hit,false))return Refuse(d,"aim at stable world geometry");
@@ -146,7 +146,7 @@ internal sealed class Spec2Runtime:MonoBehaviour
     foreach(var p in points)
     {
      // Route our surviving items/wands through their registry; all other objects keep the original native prefab path.
-     var kind=id.assetId==1497712210u?WandKind.Cannon:id.assetId==1497715276u?WandKind.Representative:WandKind.Base;
+     var kind=id.assetId==1497712210u?WandKind.Frost:id.assetId==1497715276u?WandKind.Reality:WandKind.Chaos;
      var obj=ownedWand?NetworkWandRegistry.SpawnServerAt(kind,p,id.transform.rotation,false):GameManager.SpawnNetworkPrefab(prefab,p,id.transform.rotation,id.transform.localScale,npcSource!=null);if(obj==null)throw new InvalidOperationException("Native copy spawn returned null.");spawned.Add(obj);if(ownedWand)obj.transform.localScale=id.transform.localScale;
      // A native NPC holder creates its own child; the wrapper and child are one generated outcome for completion/reward/series.
      if(obj.GetComponent<UsEnemySpawner>() is {} holder){var nested=holder.SpawnUsEnemies(1);if(nested!=null)foreach(var extra in nested)if(extra!=null)spawned.Add(extra);if(nested==null||nested.Count!=1||nested[0]==null)throw new InvalidOperationException("Native NPC holder did not create one NPC.");MarkGenerated(obj);obj=nested[0];}
@@ -197,13 +197,13 @@ internal sealed class Spec2Runtime:MonoBehaviour
  /// Objects spawned while a generated object is dying also count as generated, so drops from copies
  /// cannot become permanent loot.
  /// </summary>
- static void SpawnedDuringDeath(GameObject __result){if(NetworkServer.active&&generatedDeathDepth>0&&__result!=null)MarkGenerated(__result);}
+ internal static void SpawnedDuringDeath(GameObject __result){if(NetworkServer.active&&generatedDeathDepth>0&&__result!=null)MarkGenerated(__result);}
  /// <summary>
  /// Generated copies cannot be sold; returning false skips the original method and reports failure.
  /// </summary>
- static bool Sell(Interactable __1,ref bool __result){var id=__1?.GetComponentInParent<NetworkIdentity>();if(id!=null&&Generated.Contains(id.netId)){__result=false;return false;}return true;}
- static void SaveGenerated(string __0,NetworkPuppetProp __1){if(NetworkServer.active&&__1!=null&&Service.Get<SaveManager>(out var save)){save.SetInt(__0+".YE_SPEC2_GENERATED",Generated.Contains(__1.netId)?1:0);save.SetInt(__0+".YE_SPEC2_SPENT",SourceUsed(__1.netIdentity)?1:0);}}
- static void RestoreGenerated(string __0,NetworkPuppetProp __1){if(!NetworkServer.active||__1==null||!Service.Get<SaveManager>(out var save))return;if(save.TryGetInt(__0+".YE_SPEC2_SPENT",out int spent)&&spent==1)MarkSpent(__1.netIdentity);if(save.TryGetInt(__0+".YE_SPEC2_GENERATED",out int generated)&&generated==1)MarkGenerated(__1.gameObject);}
+ internal static bool Sell(Interactable __1,ref bool __result){var id=__1?.GetComponentInParent<NetworkIdentity>();if(id!=null&&Generated.Contains(id.netId)){__result=false;return false;}return true;}
+ internal static void SaveGenerated(string __0,NetworkPuppetProp __1){if(NetworkServer.active&&__1!=null&&Service.Get<SaveManager>(out var save)){save.SetInt(__0+".YE_SPEC2_GENERATED",Generated.Contains(__1.netId)?1:0);save.SetInt(__0+".YE_SPEC2_SPENT",SourceUsed(__1.netIdentity)?1:0);}}
+ internal static void RestoreGenerated(string __0,NetworkPuppetProp __1){if(!NetworkServer.active||__1==null||!Service.Get<SaveManager>(out var save))return;if(save.TryGetInt(__0+".YE_SPEC2_SPENT",out int spent)&&spent==1)MarkSpent(__1.netIdentity);if(save.TryGetInt(__0+".YE_SPEC2_GENERATED",out int generated)&&generated==1)MarkGenerated(__1.gameObject);}
  static uint PropScorer(Component prop,NetworkIdentity source)
  {
   if(source!=null&&source.GetComponent<Pawn>()!=null)return source.netId;
@@ -213,33 +213,33 @@ internal sealed class Spec2Runtime:MonoBehaviour
  /// Each scope saves the previous scoring context so nested destructions restore it in EndScore,
  /// even when an exception occurs.
  /// </summary>
- static void PropScore(NetworkPhysicsPropDestroy __instance,NetworkIdentity __2,out ScoreScope __state){__state=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore};scorer=PropScorer(__instance,__2);quarterPropScore=Generated.Contains(__instance.netId);if(quarterPropScore)generatedDeathDepth++;}
- static void NpcScore(NpcBehaviour __instance,NetworkIdentity __1,out ScoreScope __state){__state=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore};scorer=__1?.netId??0;quarterPropScore=false;if(Generated.Contains(__instance.netId))generatedDeathDepth++;}
- static Exception EndScore(ScoreScope __state,Exception __exception){scorer=__state.Scorer;generatedDeathDepth=__state.Depth;quarterPropScore=__state.Quarter;return __exception;}
+ internal static void PropScore(NetworkPhysicsPropDestroy __instance,NetworkIdentity __2,out ScoreScope __state){__state=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore};scorer=PropScorer(__instance,__2);quarterPropScore=Generated.Contains(__instance.netId);if(quarterPropScore)generatedDeathDepth++;}
+ internal static void NpcScore(NpcBehaviour __instance,NetworkIdentity __1,out ScoreScope __state){__state=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore};scorer=__1?.netId??0;quarterPropScore=false;if(Generated.Contains(__instance.netId))generatedDeathDepth++;}
+ internal static Exception EndScore(ScoreScope __state,Exception __exception){scorer=__state.Scorer;generatedDeathDepth=__state.Depth;quarterPropScore=__state.Quarter;return __exception;}
  static double ScoreFactor=>State(Spec2Effect.Score,scorer).B/1000.0;
  /// <summary>
  /// Quest rewards are left unscaled. The luck factor applies only when a scorer with an active
  /// Score effect is known, then copy rewards adjust the result.
  /// </summary>
- static void Score(ref int addScore){if(NetworkServer.active&&addScore>0&&!QuestRewardScope.Active){if(scorer!=0&&ScoreFactor>0)addScore=Spec2Rules.ScaleScore(addScore,ScoreFactor);addScore=CopyRewards.Award(addScore,quarterPropScore,false);}}
- static void Popup(ref int __0){if(!NetworkServer.active)return;ref var add=ref __0;if(!QuestRewardScope.Active){if(scorer!=0&&ScoreFactor>0)add=Spec2Rules.ScaleScore(add,ScoreFactor);add=CopyRewards.Award(add,quarterPropScore,false);}}
- static void TriggerScore(PropDestroyTriggerEvent __instance,out PropAwardScope __state){__state=new(){Parent=propAward,Previous=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore}};if(!NetworkServer.active)return;
+ internal static void Score(ref int addScore){if(NetworkServer.active&&addScore>0&&!QuestRewardScope.Active){if(scorer!=0&&ScoreFactor>0)addScore=Spec2Rules.ScaleScore(addScore,ScoreFactor);addScore=CopyRewards.Award(addScore,quarterPropScore,false);}}
+ internal static void Popup(ref int __0){if(!NetworkServer.active)return;ref var add=ref __0;if(!QuestRewardScope.Active){if(scorer!=0&&ScoreFactor>0)add=Spec2Rules.ScaleScore(add,ScoreFactor);add=CopyRewards.Award(add,quarterPropScore,false);}}
+ internal static void TriggerScore(PropDestroyTriggerEvent __instance,out PropAwardScope __state){__state=new(){Parent=propAward,Previous=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore}};if(!NetworkServer.active)return;
   // The depth is raised only at the outermost generated trigger so nested triggers do not count it
   // twice.
   propAward=__state;scorer=PropScorer(__instance,Identity(scorer));quarterPropScore|=Generated.Contains(__instance.netId);if(quarterPropScore&&generatedDeathDepth==0)generatedDeathDepth++;}
  /// <summary>
  /// Points are summed in long and clamped to int.MaxValue, so large awards cannot wrap to negative.
  /// </summary>
- static void Awarded(int addScore){if(NetworkServer.active&&propAward!=null){propAward.Points=(int)Math.Min(int.MaxValue,(long)propAward.Points+Math.Max(0,addScore));propAward.HasScore=true;}}
- static Exception EndTriggerScore(PropDestroyTriggerEvent __instance,PropAwardScope __state,Exception __exception)
+ internal static void Awarded(int addScore){if(NetworkServer.active&&propAward!=null){propAward.Points=(int)Math.Min(int.MaxValue,(long)propAward.Points+Math.Max(0,addScore));propAward.HasScore=true;}}
+ internal static Exception EndTriggerScore(PropDestroyTriggerEvent __instance,PropAwardScope __state,Exception __exception)
  {propAward=__state.Parent;scorer=__state.Previous.Scorer;generatedDeathDepth=__state.Previous.Depth;quarterPropScore=__state.Previous.Quarter;
   // A popup event is sent only for a trigger that finished without error and actually awarded
   // points.
   if(__exception==null&&NetworkServer.active&&__state.HasScore&&__state.Points>0)ReleaseNetwork.Send(new(){Kind=9,A=__state.Points,Position=__instance.transform.position});return __exception;}
- static bool NativePropPopup()=>!Ready||!BalanceSync.GameplayReady;
- static void Speed(Pawn pawn,ref float __result){if(pawn!=null&&State(Spec2Effect.Speed,pawn.netId).Until>NetworkTime.time)__result*=1+Balance.F("LuckyEscape","SpeedBonus");}
- static bool FrozenForce(BaseControllerComponent __instance)=>!Frozen((AccessTools.Property(typeof(BaseControllerComponent),"State").GetValue(__instance) as ControllerState)?.Pawn);
- static bool LuckyHit(PawnHurtbox __instance,object[] __args,ref bool __result)
+ internal static bool NativePropPopup()=>!Ready||!BalanceSync.GameplayReady;
+ internal static void Speed(Pawn pawn,ref float __result){if(pawn!=null&&State(Spec2Effect.Speed,pawn.netId).Until>NetworkTime.time)__result*=1+Balance.F("LuckyEscape","SpeedBonus");}
+ internal static bool FrozenForce(BaseControllerComponent __instance)=>!Frozen((AccessTools.Property(typeof(BaseControllerComponent),"State").GetValue(__instance) as ControllerState)?.Pawn);
+ internal static bool LuckyHit(PawnHurtbox __instance,object[] __args,ref bool __result)
  {
   // reflection>0 stops reflected damage from rolling Lucky Escape on the attacker again.
   if(!NetworkServer.active||reflection>0||!(__args[0] is int amount)||amount<=0||__instance.IsInvulnerable||__instance.IsProtected||!(bool)AccessTools.Property(typeof(PawnHurtbox),"AllowDamage").GetValue(__instance))return true;
@@ -277,28 +277,28 @@ internal sealed class Spec2Runtime:MonoBehaviour
   if(target==null||amount<=0)return;var pawn=target.GetComponent<Pawn>();if(pawn!=null){pawn.Hurtbox?.OnHit(amount,0,direction,null,false,false,false,source?.netId??0);return;}
   target.GetComponent<NpcBehaviour>()?.OnHit(amount,direction,false,source);
  }
- static void FireOrigin(HitboxBase __instance,Spell __1){bool fire=IsFire(__1);var tag=__instance.GetComponent<Spec2FireTag>();if(fire&&tag==null)tag=__instance.gameObject.AddComponent<Spec2FireTag>();if(tag!=null){tag.Enabled=fire;tag.Source=fire?__1.CasterIdentity:null;}}
+ internal static void FireOrigin(HitboxBase __instance,Spell __1){bool fire=IsFire(__1);var tag=__instance.GetComponent<Spec2FireTag>();if(fire&&tag==null)tag=__instance.gameObject.AddComponent<Spec2FireTag>();if(tag!=null){tag.Enabled=fire;tag.Source=fire?__1.CasterIdentity:null;}}
  static Spell fireTickSource;
- static void FireTickBegin(Spell __instance,out Spell __state){__state=fireTickSource;fireTickSource=IsFire(__instance)?__instance:null;}
- static Exception FireTickEnd(Spell __state,Exception __exception){fireTickSource=__state;return __exception;}
- static void FirePayloadSpawn(GameObject __0){if(NetworkServer.active&&fireTickSource!=null&&__0!=null)foreach(var hitbox in __0.GetComponentsInChildren<HitboxBase>(true)){var tag=hitbox.GetComponent<Spec2FireTag>()??hitbox.gameObject.AddComponent<Spec2FireTag>();tag.Enabled=true;tag.Source=fireTickSource.CasterIdentity;}}
+ internal static void FireTickBegin(Spell __instance,out Spell __state){__state=fireTickSource;fireTickSource=IsFire(__instance)?__instance:null;}
+ internal static Exception FireTickEnd(Spell __state,Exception __exception){fireTickSource=__state;return __exception;}
+ internal static void FirePayloadSpawn(GameObject __0){if(NetworkServer.active&&fireTickSource!=null&&__0!=null)foreach(var hitbox in __0.GetComponentsInChildren<HitboxBase>(true)){var tag=hitbox.GetComponent<Spec2FireTag>()??hitbox.gameObject.AddComponent<Spec2FireTag>();tag.Enabled=true;tag.Source=fireTickSource.CasterIdentity;}}
  /// <summary>
  /// Self-fire thaws the caster only when the spell actually deals self damage.
  /// </summary>
- static void FireSelfHit(FireSelfSpell __instance){if(NetworkServer.active&&(int)SelfFireDamage.GetValue(__instance)>0&&IsFire(__instance))ThawByFire(__instance.CasterIdentity,__instance.CasterIdentity);}
+ internal static void FireSelfHit(FireSelfSpell __instance){if(NetworkServer.active&&(int)SelfFireDamage.GetValue(__instance)>0&&IsFire(__instance))ThawByFire(__instance.CasterIdentity,__instance.CasterIdentity);}
  internal static bool IsFire(Spell spell)
  {
   if(spell?.GetComponentInParent<NetworkPuppetWandProp>() is {} prop)return ExtraCatalog.DetectSchool(prop.name,prop.GetComponentsInChildren<Spell>(true).Select(s=>s.GetType().Name))=="Fire";
   return false;
  }
- static void FirePawn(HitboxBase __instance,PawnHurtbox __0){var tag=__instance.GetComponent<Spec2FireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.GetComponent<Pawn>()?.netIdentity,tag.Source??__instance.owner);}
- static void FireNpc(HitboxBase __instance,NpcBehaviour __0){var tag=__instance.GetComponent<Spec2FireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.netIdentity,tag.Source??(__instance as HitboxBase)?.owner);}
- static void FireLava(LavaStream __instance,Collider __0)
+ internal static void FirePawn(HitboxBase __instance,PawnHurtbox __0){var tag=__instance.GetComponent<Spec2FireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.GetComponent<Pawn>()?.netIdentity,tag.Source??__instance.owner);}
+ internal static void FireNpc(HitboxBase __instance,NpcBehaviour __0){var tag=__instance.GetComponent<Spec2FireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.netIdentity,tag.Source??(__instance as HitboxBase)?.owner);}
+ internal static void FireLava(LavaStream __instance,Collider __0)
  {
   if(!NetworkServer.active||__0==null)return;var id=__0.GetComponentInParent<NetworkIdentity>();if(id==null||id.GetComponent<FreezeState>()?.IsFrozen!=true)return;
   var valid=AccessTools.Method(__instance.GetType(),"ValidHitTarget");if(valid!=null&&(bool)valid.Invoke(__instance,new object[]{__0}))ThawByFire(id,__instance.Networkcaster);
  }
- static void FireProjectile(BaseProjectile __instance,Collider __0){if(NetworkServer.active&&__0!=null&&IsFire(AccessTools.Field(typeof(BaseProjectile),"OwnerSpell").GetValue(__instance) as Spell))ThawByFire(__0.GetComponentInParent<NetworkIdentity>(),AccessTools.Field(typeof(BaseProjectile),"Caster").GetValue(__instance) as NetworkIdentity);}
+ internal static void FireProjectile(BaseProjectile __instance,Collider __0){if(NetworkServer.active&&__0!=null&&IsFire(AccessTools.Field(typeof(BaseProjectile),"OwnerSpell").GetValue(__instance) as Spell))ThawByFire(__0.GetComponentInParent<NetworkIdentity>(),AccessTools.Field(typeof(BaseProjectile),"Caster").GetValue(__instance) as NetworkIdentity);}
  internal static void ThawByFire(NetworkIdentity target,NetworkIdentity source)
  {
   if(!NetworkServer.active||target==null)return;var freeze=target.GetComponent<FreezeState>();if(freeze==null||!freeze.IsFrozen)return;freeze.Thaw();Damage(target,source,Balance.I("FrostBind","FireThawDamage"),Vector3.up);

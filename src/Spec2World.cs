@@ -62,7 +62,7 @@ namespace YAPYAPExpanded
             }
             else
             {
-                var mesh = MagicGeometry.Disk(data.Velocity.x);
+                var mesh = MagicGeometry.Disk(data.Velocity.x, 64);
                 shape = Spec2Vfx.MeshObject("IceSurface", transform, mesh, Spec2Vfx.Ice, new Color(.35f, .75f, 1f, .48f));
                 shape.AddComponent<Spec2MeshOwner>().Mesh = mesh;
                 shape.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
@@ -282,6 +282,13 @@ namespace YAPYAPExpanded
         /// aura registered under the same key stays in place.
         /// </summary>
         void OnDestroy() { if (Spec2Vfx.Auras.TryGetValue(Key, out var current) && current == this) Spec2Vfx.Auras.Remove(Key); }
+    }
+
+    // Destroys the procedural mesh it holds together with its object.
+    internal sealed class Spec2MeshOwner : MonoBehaviour
+    {
+        internal Mesh Mesh;
+        void OnDestroy() { if (Mesh != null) Destroy(Mesh); }
     }
 
     internal sealed class SpellDefinition

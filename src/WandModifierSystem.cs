@@ -83,7 +83,7 @@ internal sealed class WandModifierSystem : MonoBehaviour
         if (spells.Any(HasCooldown)) { traits.Add(WandTrait.Quick); traits.Add(WandTrait.Slow); }
         foreach (var trait in new[] { WandTrait.Powerful, WandTrait.LongRange, WandTrait.Lasting, WandTrait.Wide, WandTrait.Weak, WandTrait.ShortRange, WandTrait.Brief, WandTrait.Narrow })
             if (spells.Any(s => Compatible(s, trait))) traits.Add(trait);
-        if (ShopPrices.TryCustom(wand.netIdentity.assetId, out WandKind kind) && kind == WandKind.Common) traits.Add(WandTrait.Stable);
+        if (ShopPrices.TryCustom(wand.netIdentity.assetId, out WandKind kind) && kind == WandKind.Chaos) traits.Add(WandTrait.Stable);
         // Unstable changes spell strength, so it is offered only where some spell can take the
         // damage bonus.
         if (spells.Any(s => Compatible(s, WandTrait.Powerful))) traits.Add(WandTrait.Unstable);
@@ -94,7 +94,7 @@ internal sealed class WandModifierSystem : MonoBehaviour
         t = PropertyOf(t);
         return t switch
         {
-            WandTrait.Lasting => d.Duration > 0 && d.Id != SpellId.Anchor && d.Id != SpellId.Force,
+            WandTrait.Lasting => d.Duration > 0 && d.Id != SpellId.Anchor && d.Id != SpellId.FrostBind,
             WandTrait.LongRange => d.Range > 0 && d.Id != SpellId.ScoreLuck && d.Id != SpellId.LuckyEscape && d.Id != SpellId.ReverseGravity && d.Id != SpellId.Anchor,
             WandTrait.Powerful => d.Damage > 0,
             WandTrait.Wide => d.Radius > 0,
