@@ -1,0 +1,80 @@
+// Stand-in for the Unity engine (UnityEngine): textures holding their size and pixels; PNG size read by LoadImage.
+using System;
+
+namespace UnityEngine
+{
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+
+    public class Texture : Object
+    {
+        public virtual int width { get; set; }
+        public virtual int height { get; set; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; }
+        public int anisoLevel { get; set; } = 1;
+    }
+
+    public class Texture2D : Texture
+    {
+        Color[] m_Pixels;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            Reinitialize(width, height);
+            format = textureFormat;
+        }
+
+        public TextureFormat format { get; private set; }
+        public bool isReadable { get; private set; } = true;
+
+        internal void Reinitialize(int w, int h)
+        {
+            base.width = w;
+            base.height = h;
+            m_Pixels = new Color[w * h];
+        }
+
+        public override int width { get => base.width; set => throw new NotSupportedException("Texture2D width is read-only."); }
+        public override int height { get => base.height; set => throw new NotSupportedException("Texture2D height is read-only."); }
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color;
+        }
+        public Color GetPixel(int x, int y) => m_Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public void SetPixels(Color[] colors)
+        {
+            if (colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels: array size does not match the texture.");
+            m_Pixels = (Color[])colors.Clone();
+        }
+        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+            if (makeNoLongerReadable) isReadable = false;
+        }
+    }
+
+    public static class ImageConversion
+    {
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            byte[] signature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+            if (tex is null || data is null || data.Length < 24) return false;
+            for (int i = 0; i < 8; i++) if (data[i] != signature[i]) return false;
+            if (data[12] != 'I' || data[13] != 'H' || data[14] != 'D' || data[15] != 'R') return false;
+            int w = data[16] << 24 | data[17] << 16 | data[18] << 8 | data[19];
+            int h = data[20] << 24 | data[21] << 16 | data[22] << 8 | data[23];
+            if (w <= 0 || h <= 0) return false;
+            tex.Reinitialize(w, h);
+            if (markNonReadable) tex.Apply(false, true);
+            return true;
+        }
+    }
+}

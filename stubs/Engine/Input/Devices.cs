@@ -1,0 +1,182 @@
+// Stand-in for the Unity Input System (UnityEngine.InputSystem): keyboard, gamepad and mouse devices whose state the start or a test sets.
+using System;
+using System.Collections.Generic;
+using UnityEngine.InputSystem.Controls;
+
+namespace UnityEngine.InputSystem
+{
+    public enum Key
+    {
+        None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
+        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, Escape, LeftArrow, RightArrow, UpArrow, DownArrow,
+        Backspace, PageDown, PageUp, Home, End, Insert, Delete,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
+    }
+
+    public class Keyboard : InputDevice
+    {
+        readonly KeyControl[] m_Keys;
+
+        public Keyboard()
+        {
+            name = layout = "Keyboard";
+            Key[] keys = (Key[])Enum.GetValues(typeof(Key));
+            m_Keys = new KeyControl[keys.Length];
+            foreach (Key k in keys)
+            {
+                if (k == Key.None) continue;
+                string n = k.ToString();
+                m_Keys[(int)k] = AddChild(char.ToLowerInvariant(n[0]) + n.Substring(1), new KeyControl { keyCode = k });
+            }
+        }
+
+        public static Keyboard current { get; internal set; }
+
+        public KeyControl this[Key key] => m_Keys[(int)key];
+        public KeyControl spaceKey => this[Key.Space];
+        public KeyControl enterKey => this[Key.Enter];
+        public KeyControl tabKey => this[Key.Tab];
+        public KeyControl escapeKey => this[Key.Escape];
+        public KeyControl leftShiftKey => this[Key.LeftShift];
+        public KeyControl rightShiftKey => this[Key.RightShift];
+        public KeyControl upArrowKey => this[Key.UpArrow];
+        public KeyControl downArrowKey => this[Key.DownArrow];
+        public KeyControl leftArrowKey => this[Key.LeftArrow];
+        public KeyControl rightArrowKey => this[Key.RightArrow];
+
+        public void SetKey(Key key, bool pressed) => this[key].SetValue(pressed ? 1f : 0f);
+    }
+
+    public class Gamepad : InputDevice
+    {
+        static readonly List<Gamepad> s_All = new List<Gamepad>();
+
+        public Gamepad()
+        {
+            name = layout = "Gamepad";
+            buttonSouth = AddChild("buttonSouth", new ButtonControl());
+            buttonEast = AddChild("buttonEast", new ButtonControl());
+            buttonWest = AddChild("buttonWest", new ButtonControl());
+            buttonNorth = AddChild("buttonNorth", new ButtonControl());
+            dpad = AddChild("dpad", new DpadControl());
+            leftStick = AddChild("leftStick", new StickControl());
+            rightStick = AddChild("rightStick", new StickControl());
+            leftStickButton = AddChild("leftStickPress", new ButtonControl());
+            rightStickButton = AddChild("rightStickPress", new ButtonControl());
+            leftShoulder = AddChild("leftShoulder", new ButtonControl());
+            rightShoulder = AddChild("rightShoulder", new ButtonControl());
+            leftTrigger = AddChild("leftTrigger", new ButtonControl());
+            rightTrigger = AddChild("rightTrigger", new ButtonControl());
+            startButton = AddChild("start", new ButtonControl());
+            selectButton = AddChild("select", new ButtonControl());
+        }
+
+        public static Gamepad current { get; private set; }
+        public static IReadOnlyList<Gamepad> all => s_All;
+
+        public ButtonControl buttonSouth { get; }
+        public ButtonControl buttonEast { get; }
+        public ButtonControl buttonWest { get; }
+        public ButtonControl buttonNorth { get; }
+        public DpadControl dpad { get; }
+        public StickControl leftStick { get; }
+        public StickControl rightStick { get; }
+        public ButtonControl leftStickButton { get; }
+        public ButtonControl rightStickButton { get; }
+        public ButtonControl leftShoulder { get; }
+        public ButtonControl rightShoulder { get; }
+        public ButtonControl leftTrigger { get; }
+        public ButtonControl rightTrigger { get; }
+        public ButtonControl startButton { get; }
+        public ButtonControl selectButton { get; }
+
+        public static Gamepad Add(string layout = "Gamepad")
+        {
+            var pad = new Gamepad { layout = layout, added = true };
+            s_All.Add(pad);
+            current = pad;
+            return pad;
+        }
+
+        public static void Remove(Gamepad pad)
+        {
+            pad.added = false;
+            s_All.Remove(pad);
+            if (current == pad) current = s_All.Count > 0 ? s_All[s_All.Count - 1] : null;
+        }
+
+        public void MakeCurrent() => current = this;
+
+        internal static void Clear()
+        {
+            s_All.Clear();
+            current = null;
+        }
+    }
+
+    public class Mouse : InputDevice
+    {
+        Vector2 m_PendingDelta;
+
+        public Mouse()
+        {
+            name = layout = "Mouse";
+            position = AddChild("position", new Vector2Control());
+            delta = AddChild("delta", new Vector2Control());
+            scroll = AddChild("scroll", new Vector2Control());
+            leftButton = AddChild("leftButton", new ButtonControl());
+            rightButton = AddChild("rightButton", new ButtonControl());
+            middleButton = AddChild("middleButton", new ButtonControl());
+        }
+
+        public static Mouse current { get; internal set; }
+
+        public Vector2Control position { get; }
+        public Vector2Control delta { get; }
+        public Vector2Control scroll { get; }
+        public ButtonControl leftButton { get; }
+        public ButtonControl rightButton { get; }
+        public ButtonControl middleButton { get; }
+
+        public void Move(Vector2 by)
+        {
+            position.SetValue(position.ReadValue() + by);
+            m_PendingDelta += by;
+        }
+
+        internal void BeginFrame()
+        {
+            delta.SetValue(m_PendingDelta);
+            m_PendingDelta = Vector2.zero;
+        }
+    }
+
+    static class StandInDevices
+    {
+        static StandInDevices() => Reset();
+
+        internal static void BeginFrame()
+        {
+            Mouse.current?.BeginFrame();
+            Visit(Keyboard.current);
+            Visit(Mouse.current);
+            foreach (Gamepad pad in Gamepad.all) Visit(pad);
+        }
+
+        static void Visit(InputControl control)
+        {
+            if (control is null) return;
+            if (control is ButtonControl b) b.BeginFrame();
+            foreach (InputControl child in control.children) Visit(child);
+        }
+
+        internal static void Reset()
+        {
+            Keyboard.current = new Keyboard { added = true };
+            Mouse.current = new Mouse { added = true };
+            Gamepad.Clear();
+        }
+    }
+}

@@ -1,0 +1,133 @@
+// Stand-in for the Unity engine (UnityEngine): rigid bodies with forces, gravity and a plain integration step.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+
+    [Flags]
+    public enum RigidbodyConstraints
+    {
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32,
+        FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+    }
+
+    public class Rigidbody : Component
+    {
+        internal static readonly List<Rigidbody> s_All = new List<Rigidbody>();
+
+        Vector3 m_Velocity, m_AngularVelocity, m_Force, m_Torque;
+        float m_Mass = 1f;
+        bool m_Sleeping;
+
+        public Rigidbody() { s_All.Add(this); }
+
+        public Vector3 linearVelocity { get => m_Velocity; set { m_Velocity = value; m_Sleeping = false; } }
+        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
+        public Vector3 angularVelocity { get => m_AngularVelocity; set { m_AngularVelocity = value; m_Sleeping = false; } }
+        public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
+        public bool isKinematic { get; set; }
+        public bool useGravity { get; set; } = true;
+        public bool detectCollisions { get; set; } = true;
+        public float linearDamping { get; set; }
+        public float drag { get => linearDamping; set => linearDamping = value; }
+        public float angularDamping { get; set; } = 0.05f;
+        public float angularDrag { get => angularDamping; set => angularDamping = value; }
+        public RigidbodyConstraints constraints { get; set; }
+        public bool freezeRotation
+        {
+            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
+            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
+        }
+        public RigidbodyInterpolation interpolation { get; set; }
+        public Vector3 centerOfMass { get; set; }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+
+        public void MovePosition(Vector3 position) => transform.position = position;
+        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
+        public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = Vector3.zero; }
+        public void WakeUp() { m_Sleeping = false; }
+        public bool IsSleeping() => m_Sleeping;
+
+        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
+        public void AddForce(Vector3 force, ForceMode mode)
+        {
+            if (isKinematic) return;
+            m_Sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force: m_Force += force; break;
+                case ForceMode.Acceleration: m_Force += force * m_Mass; break;
+                case ForceMode.Impulse: m_Velocity += force / m_Mass; break;
+                case ForceMode.VelocityChange: m_Velocity += force; break;
+            }
+        }
+        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
+        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
+
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        {
+            if (isKinematic) return;
+            m_Sleeping = false;
+            switch (mode)
+            {
+                case ForceMode.Force: m_Torque += torque; break;
+                case ForceMode.Acceleration: m_Torque += torque * m_Mass; break;
+                case ForceMode.Impulse: m_AngularVelocity += torque / m_Mass; break;
+                case ForceMode.VelocityChange: m_AngularVelocity += torque; break;
+            }
+        }
+
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
+        }
+
+        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
+        {
+            Vector3 center = worldCenterOfMass;
+            Vector3 from = explosionPosition - Vector3.up * upwardsModifier;
+            Vector3 d = center - from;
+            float dist = (center - explosionPosition).magnitude;
+            if (explosionRadius > 0f && dist > explosionRadius) return;
+            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
+            AddForce((d.sqrMagnitude > 0f ? d.normalized : Vector3.up) * explosionForce * falloff, mode);
+        }
+
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
+
+        internal void Integrate(float dt)
+        {
+            if (m_Destroyed || m_GameObject is null || !m_GameObject.activeInHierarchy) return;
+            if (isKinematic || m_Sleeping) { m_Force = m_Torque = Vector3.zero; return; }
+            Vector3 accel = m_Force / m_Mass + (useGravity ? Physics.gravity : Vector3.zero);
+            m_Velocity += accel * dt;
+            m_Velocity *= 1f / (1f + linearDamping * dt);
+            m_AngularVelocity += m_Torque / m_Mass * dt;
+            m_AngularVelocity *= 1f / (1f + angularDamping * dt);
+            m_Force = m_Torque = Vector3.zero;
+            RigidbodyConstraints c = constraints;
+            if ((c & RigidbodyConstraints.FreezePositionX) != 0) m_Velocity.x = 0f;
+            if ((c & RigidbodyConstraints.FreezePositionY) != 0) m_Velocity.y = 0f;
+            if ((c & RigidbodyConstraints.FreezePositionZ) != 0) m_Velocity.z = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationX) != 0) m_AngularVelocity.x = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationY) != 0) m_AngularVelocity.y = 0f;
+            if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) m_AngularVelocity.z = 0f;
+            Transform t = transform;
+            t.position += m_Velocity * dt;
+            float w = m_AngularVelocity.magnitude;
+            if (w > 0f) t.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, m_AngularVelocity / w) * t.rotation;
+        }
+
+        internal override void DestroyNow()
+        {
+            base.DestroyNow();
+            s_All.Remove(this);
+        }
+    }
+}
