@@ -233,11 +233,13 @@ namespace UnityEngine
         {
             if (m_Destroyed) return;
             bool wasActive = activeInHierarchy;
+            Transform t = transform;
             m_ActiveSelf = false;
             if (wasActive) StandInEngine.Refresh(this);
-            foreach (Transform child in transform.m_Children.ToArray()) child.m_GameObject.DestroyNow();
-            for (int i = m_Components.Count - 1; i >= 0; i--) m_Components[i].DestroyNow();
-            transform.m_Parent?.m_Children.Remove(transform);
+            foreach (Transform child in t.m_Children.ToArray()) child.m_GameObject.DestroyNow();
+            for (int i = m_Components.Count - 1; i > 0; i--) m_Components[i].DestroyNow();
+            t.m_Parent?.m_Children.Remove(t);
+            t.m_Destroyed = true;
             m_Destroyed = true;
         }
     }
