@@ -1,0 +1,52 @@
+// Replacement for Mirror: the network identity of a spawned object.
+using System;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Mirror
+{
+    public class NetworkIdentity : MonoBehaviour
+    {
+        [SerializeField] private uint _assetId;
+
+        public uint assetId { get => _assetId; internal set => _assetId = value; }
+        [field: NonSerialized] public uint netId { get; internal set; }
+        [field: NonSerialized] public bool isServer { get; internal set; }
+        [field: NonSerialized] public bool isLocalPlayer { get; internal set; }
+        [field: NonSerialized] public bool isOwned { get; internal set; }
+        [field: NonSerialized] public NetworkConnectionToClient connectionToClient { get; internal set; }
+
+        [NonSerialized] internal LocalClient world;
+        [NonSerialized] internal NetworkBehaviour[] NetworkBehaviours = new NetworkBehaviour[0];
+
+        private void Awake() => InitializeNetworkBehaviours();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal void InitializeNetworkBehaviours()
+        {
+            NetworkBehaviours = GetComponentsInChildren<NetworkBehaviour>(true);
+            foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.netIdentity = this;
+        }
+
+        internal void StartServer()
+        {
+            foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnStartServer();
+        }
+
+        internal void StartClient()
+        {
+            foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnStartClient();
+        }
+
+        private void OnDestroy()
+        {
+            if (netId == 0) return;
+            if (isServer && NetworkServer.spawned.TryGetValue(netId, out NetworkIdentity known) && known == this)
+            {
+                NetworkServer.spawned.Remove(netId);
+                NetworkClient.home.spawned.Remove(netId);
+            }
+            if (world != null && world.spawned.TryGetValue(netId, out known) && known == this) world.spawned.Remove(netId);
+        }
+    }
+}
