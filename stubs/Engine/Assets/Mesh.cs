@@ -82,6 +82,8 @@ namespace UnityEngine
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
         public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(m_Vertices); }
         public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(m_Normals); }
+        public void GetTangents(List<Vector4> result) { result.Clear(); result.AddRange(m_Tangents); }
+        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(m_Colors); }
         public void GetUVs(int channel, List<Vector2> result)
         {
             result.Clear();
