@@ -10,6 +10,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
+    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+
     public sealed class Mesh : Object
     {
         Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
@@ -79,6 +81,7 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
+        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
         public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(m_Vertices); }
         public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(m_Normals); }

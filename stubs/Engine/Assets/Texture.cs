@@ -9,8 +9,8 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; set; }
+        public int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
@@ -33,25 +33,37 @@ namespace UnityEngine
 
         internal void Reinitialize(int w, int h)
         {
-            base.width = w;
-            base.height = h;
+            width = w;
+            height = h;
             m_Pixels = new Color[w * h];
         }
 
-        public override int width { get => base.width; set => throw new NotSupportedException("Texture2D width is read-only."); }
-        public override int height { get => base.height; set => throw new NotSupportedException("Texture2D height is read-only."); }
+        void Readable()
+        {
+            if (!isReadable) throw new UnityException("Texture '" + name + "' is not readable.");
+        }
 
         public void SetPixel(int x, int y, Color color)
         {
+            Readable();
             if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color;
         }
-        public Color GetPixel(int x, int y) => m_Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        public Color GetPixel(int x, int y)
+        {
+            Readable();
+            return m_Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
+        }
         public void SetPixels(Color[] colors)
         {
+            Readable();
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels: array size does not match the texture.");
             m_Pixels = (Color[])colors.Clone();
         }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
+        public Color[] GetPixels()
+        {
+            Readable();
+            return (Color[])m_Pixels.Clone();
+        }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
