@@ -29,6 +29,7 @@ namespace UnityEngine.AI
         public bool hasPath { get; private set; }
         public Vector3 destination { get; set; }
         public Vector3 velocity { get; set; }
+        public float speed { get; set; } = 3.5f;
         public int areaMask { get; set; } = -1;
         public int agentTypeID { get; set; }
 

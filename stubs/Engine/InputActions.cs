@@ -50,7 +50,7 @@ namespace UnityEngine.InputSystem
         {
             get
             {
-                IEnumerable<InputDevice> devices = Gamepad.all.Cast<InputDevice>().Append(Keyboard.current).Append(Mouse.current).Where(d => d != null && d.added);
+                IEnumerable<InputDevice> devices = Gamepad.all.Cast<InputDevice>().Append(Keyboard.current).Append(Mouse.current).Where(d => d != null);
                 foreach (InputBinding binding in bindings)
                     foreach (InputDevice device in devices)
                         if (InputControlPath.TryFindControl(device, binding.effectivePath) is InputControl control) yield return control;

@@ -63,6 +63,13 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) => values[id] = value;
         public Texture GetTexture(string name) => values.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
 
+        public void CopyPropertiesFromMaterial(Material source)
+        {
+            foreach (KeyValuePair<int, object> pair in source.values) values[pair.Key] = pair.Value;
+            keywords.Clear();
+            keywords.UnionWith(source.keywords);
+        }
+
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
@@ -91,6 +98,9 @@ namespace UnityEngine
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
 
         public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = value == null ? new Material[0] : (Material[])value.Clone(); }
@@ -196,6 +206,10 @@ namespace UnityEngine
     public sealed class TrailRenderer : Renderer
     {
         public float time { get; set; } = 5f;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
         public float minVertexDistance { get; set; } = .1f;
         public void Clear() { }
     }
@@ -211,7 +225,8 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
             new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
@@ -239,7 +254,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum CompareFunction { LessEqual }
-    public enum BlendMode { One, SrcAlpha }
+    public enum BlendMode { One, SrcAlpha, OneMinusSrcAlpha }
 }

@@ -15,7 +15,7 @@ namespace TMPro
     public static class TMP_Settings
     {
         private static TMP_FontAsset font;
-        public static TMP_FontAsset defaultFontAsset => font ??= new TMP_FontAsset { name = "Default SDF" };
+        public static TMP_FontAsset defaultFontAsset => font != null ? font : font = new TMP_FontAsset { name = "Default SDF" };
     }
 
     public abstract class TMP_Text : Graphic
@@ -30,6 +30,8 @@ namespace TMPro
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; }
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
+
+        public Vector2 GetPreferredValues(string value) => GetPreferredValues(value, float.PositiveInfinity, float.PositiveInfinity);
 
         // A rough measure: half the font size per character of the longest line, 1.2 font sizes per line.
         public Vector2 GetPreferredValues(string value, float width, float height)

@@ -23,7 +23,7 @@ namespace UnityEngine
                 if (value == RenderMode.ScreenSpaceOverlay && transform is RectTransform r)
                 {
                     r.sizeDelta = new Vector2(Screen.width, Screen.height);
-                    r.position = new Vector3(Screen.width * .5f, Screen.height * .5f, 0f);
+                    r.anchoredPosition = new Vector2(Screen.width * .5f, Screen.height * .5f);
                 }
             }
         }
@@ -79,7 +79,7 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         private static Material defaultMaterial;
-        public static Material defaultGraphicMaterial => defaultMaterial ??= new Material(Shader.Find("UI/Default"));
+        public static Material defaultGraphicMaterial => defaultMaterial != null ? defaultMaterial : defaultMaterial = new Material(Shader.Find("UI/Default"));
 
         // A graphic lives on a RectTransform; one on a plain transform gets it replaced.
         protected Graphic()
