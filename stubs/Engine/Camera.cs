@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine): cameras with their projection math, frustum tests, render textures.
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox, SolidColor, Depth, Nothing }
+    public enum CameraClearFlags { Skybox, SolidColor, Depth }
 
     public sealed class Camera : Behaviour
     {
@@ -118,6 +118,8 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
+        private bool created;
+
         public static RenderTexture active { get; set; }
 
         public RenderTexture(int width, int height, int depth)
@@ -129,10 +131,8 @@ namespace UnityEngine
 
         public int depth { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => created;
         public bool Create() => created = true;
         public void Release() => created = false;
-        private bool created;
     }
 
     public static class GL

@@ -15,7 +15,7 @@ namespace Unity.Cinemachine
 
     public static class CinemachineCore
     {
-        public enum Stage { Body, Aim, Noise, Finalize }
+        public enum Stage { Body, Finalize }
         public static readonly UnityEvent<CinemachineBrain> CameraUpdatedEvent = new UnityEvent<CinemachineBrain>();
     }
 

@@ -9,7 +9,7 @@ using UnityEngine.InputSystem.LowLevel;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+    public enum InputActionPhase { Waiting, Canceled }
 
     public struct InputBinding
     {
@@ -57,6 +57,8 @@ namespace UnityEngine.InputSystem
             }
         }
 
+        internal InputControl PressedControl => controls.OfType<ButtonControl>().FirstOrDefault(b => b.isPressed);
+
         public InputControl activeControl => enabled ? controls.FirstOrDefault(c => c is ButtonControl b ? b.isPressed : c is InputControl<Vector2> v && v.ReadValue() != Vector2.zero) : null;
 
         public TValue ReadValue<TValue>() where TValue : struct
@@ -67,7 +69,7 @@ namespace UnityEngine.InputSystem
             return default;
         }
 
-        public bool IsPressed() => enabled && controls.OfType<ButtonControl>().Any(b => b.isPressed);
+        public bool IsPressed() => enabled && PressedControl != null;
         public bool WasPressedThisFrame() => enabled && controls.OfType<ButtonControl>().Any(b => b.wasPressedThisFrame);
     }
 
@@ -77,11 +79,27 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public List<InputAction> actions { get; } = new List<InputAction>();
         public event Action<InputAction.CallbackContext> actionTriggered;
+
+        public void Enable() { foreach (InputAction action in actions) action.Enable(); }
+
+        // Disabling an action whose button is still held cancels it.
+        public void Disable()
+        {
+            foreach (InputAction action in actions)
+            {
+                if (action.enabled && action.PressedControl is InputControl held)
+                    actionTriggered?.Invoke(new InputAction.CallbackContext { action = action, control = held, phase = InputActionPhase.Canceled });
+                action.Disable();
+            }
+        }
     }
 
     public sealed class InputActionAsset : ScriptableObject
     {
         public List<InputActionMap> actionMaps { get; } = new List<InputActionMap>();
+
+        public void Enable() { foreach (InputActionMap map in actionMaps) map.Enable(); }
+        public void Disable() { foreach (InputActionMap map in actionMaps) map.Disable(); }
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -98,7 +116,20 @@ namespace UnityEngine.InputSystem
         private static readonly List<PlayerInput> enabledPlayers = new List<PlayerInput>();
         public static IReadOnlyList<PlayerInput> all => enabledPlayers;
 
-        public InputActionAsset actions { get; set; }
+        private InputActionAsset asset;
+
+        // An active player keeps its actions enabled.
+        public InputActionAsset actions
+        {
+            get => asset;
+            set
+            {
+                if (inputIsActive && asset != null) asset.Disable();
+                asset = value;
+                if (inputIsActive && asset != null) asset.Enable();
+            }
+        }
+
         public string currentControlScheme { get; set; }
         public List<InputDevice> devices { get; } = new List<InputDevice>();
         public bool inputIsActive { get; private set; }
@@ -134,8 +165,19 @@ namespace UnityEngine.InputSystem
             return null;
         }
 
-        private void OnEnable() { enabledPlayers.Add(this); inputIsActive = true; }
-        private void OnDisable() { enabledPlayers.Remove(this); inputIsActive = false; }
+        private void OnEnable()
+        {
+            enabledPlayers.Add(this);
+            inputIsActive = true;
+            if (asset != null) asset.Enable();
+        }
+
+        private void OnDisable()
+        {
+            enabledPlayers.Remove(this);
+            inputIsActive = false;
+            if (asset != null) asset.Disable();
+        }
     }
 }
 

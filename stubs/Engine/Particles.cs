@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace UnityEngine
 {
     public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemScalingMode { Local, Hierarchy }
     public enum ParticleSystemCullingMode { Automatic, Pause }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemRenderMode { Billboard, Mesh }

@@ -127,7 +127,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.Universal
 {
-    public enum CameraRenderType { Base, Overlay }
+    public enum CameraRenderType { Base }
     public enum VolumeFrameworkUpdateMode { EveryFrame, ViaScripting, UsePipelineSettings }
 
     public class ScriptableRenderPass { }

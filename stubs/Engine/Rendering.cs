@@ -243,7 +243,7 @@ namespace UnityEngine
         public static int height = 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {

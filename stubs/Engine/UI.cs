@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     public sealed class Canvas : Behaviour
     {
@@ -94,7 +94,7 @@ namespace UnityEngine.UI
     public sealed class Image : Graphic
     {
         public enum Type { Simple, Sliced, Filled }
-        public enum FillMethod { Horizontal, Vertical }
+        public enum FillMethod { Horizontal }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; }
