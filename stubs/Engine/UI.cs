@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera }
 
     public sealed class Canvas : Behaviour
     {
@@ -23,7 +23,7 @@ namespace UnityEngine
                 if (value == RenderMode.ScreenSpaceOverlay && transform is RectTransform r)
                 {
                     r.sizeDelta = new Vector2(Screen.width, Screen.height);
-                    r.position = new Vector3(Screen.width * .5f, Screen.height * .5f, 0f);
+                    r.anchoredPosition = new Vector2(Screen.width * .5f, Screen.height * .5f);
                 }
             }
         }
@@ -79,7 +79,7 @@ namespace UnityEngine.UI
     public abstract class Graphic : UIBehaviour
     {
         private static Material defaultMaterial;
-        public static Material defaultGraphicMaterial => defaultMaterial ??= new Material(Shader.Find("UI/Default"));
+        public static Material defaultGraphicMaterial => defaultMaterial != null ? defaultMaterial : defaultMaterial = new Material(Shader.Find("UI/Default"));
 
         // A graphic lives on a RectTransform; one on a plain transform gets it replaced.
         protected Graphic()
@@ -94,7 +94,7 @@ namespace UnityEngine.UI
     public sealed class Image : Graphic
     {
         public enum Type { Simple, Sliced, Filled }
-        public enum FillMethod { Horizontal, Vertical }
+        public enum FillMethod { Horizontal }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public FillMethod fillMethod { get; set; }
