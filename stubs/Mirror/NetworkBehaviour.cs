@@ -29,6 +29,8 @@ namespace Mirror
         {
             if (netIdentity == null) Debug.LogWarning(name + " starts on a client without a NetworkIdentity.");
         }
+
+        public virtual void OnStartLocalPlayer() { }
     }
 
     public class NetworkTransformBase : NetworkBehaviour

@@ -74,6 +74,7 @@ namespace Mirror
             else if (GetPrefab(message.assetId, out GameObject prefab)) obj = UnityEngine.Object.Instantiate(prefab, message.position, message.rotation);
             NetworkIdentity identity = obj != null ? obj.GetComponent<NetworkIdentity>() : null;
             if (identity == null) { Debug.LogWarning("Client could not spawn asset " + message.assetId + " (net id " + message.netId + ")."); return; }
+            if (!obj.activeSelf) obj.SetActive(true);
             obj.transform.SetPositionAndRotation(message.position, message.rotation);
             obj.transform.localScale = message.scale;
             identity.netId = message.netId;
@@ -98,6 +99,7 @@ namespace Mirror
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Shutdown()
         {
+            current.Drop();
             if (current.remote)
                 foreach (NetworkIdentity identity in current.spawned.Values)
                     if (identity != null) UnityEngine.Object.Destroy(identity.gameObject);

@@ -36,6 +36,8 @@ namespace Mirror
         internal void StartClient()
         {
             foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnStartClient();
+            if (isLocalPlayer)
+                foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnStartLocalPlayer();
         }
 
         private void OnDestroy()
