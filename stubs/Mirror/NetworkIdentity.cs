@@ -17,27 +17,26 @@ namespace Mirror
         [field: NonSerialized] public NetworkConnectionToClient connectionToClient { get; internal set; }
 
         [NonSerialized] internal LocalClient world;
-        [NonSerialized] internal NetworkBehaviour[] NetworkBehaviours = new NetworkBehaviour[0];
 
         private void Awake() => InitializeNetworkBehaviours();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal void InitializeNetworkBehaviours()
         {
-            NetworkBehaviours = GetComponentsInChildren<NetworkBehaviour>(true);
-            foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.netIdentity = this;
+            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>(true)) behaviour.netIdentity = this;
         }
 
         internal void StartServer()
         {
-            foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnStartServer();
+            foreach (NetworkBehaviour behaviour in GetComponentsInChildren<NetworkBehaviour>(true)) behaviour.OnStartServer();
         }
 
         internal void StartClient()
         {
-            foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnStartClient();
+            NetworkBehaviour[] behaviours = GetComponentsInChildren<NetworkBehaviour>(true);
+            foreach (NetworkBehaviour behaviour in behaviours) behaviour.OnStartClient();
             if (isLocalPlayer)
-                foreach (NetworkBehaviour behaviour in NetworkBehaviours) behaviour.OnStartLocalPlayer();
+                foreach (NetworkBehaviour behaviour in behaviours) behaviour.OnStartLocalPlayer();
         }
 
         private void OnDestroy()

@@ -71,7 +71,7 @@ namespace Mirror
             LocalClient host = NetworkClient.home;
             if (host.active)
             {
-                    identity.isOwned = ownerConnection != null && ownerConnection == host.ServerConnection;
+                identity.isOwned = ownerConnection != null && ownerConnection == host.ServerConnection;
                 identity.isLocalPlayer = identity.isOwned && ownerConnection.identity == identity;
                 host.spawned[identity.netId] = identity;
             }
