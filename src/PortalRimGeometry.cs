@@ -45,8 +45,9 @@ namespace YAPYAPExpanded
             var a = new ring { radius = radius, width = width, points = new List<Vector3>(), colors = new List<Color>(),
                 uv = new List<Vector2>(), triangles = new List<int>() };
             var tint = side == 0 ? new Color(.72f, .42f, 1f, 1f) : new Color(.55f, .28f, .95f, 1f);
-            // Half a segment's chord at the band's centre line, in the local units Stadium scales.
-            float half = (.97f + .135f * width) * (float)Math.Tan(Math.PI / segments) / width;
+            // Half a segment's length, in the local units Stadium scales, so that neighbouring quads
+            // meet at the band's outer edge and overlap a little inside it.
+            float half = (.97f + .27f * width) * (float)Math.Tan(Math.PI / segments) / width;
             for (int i = 0; i < segments; i++)
                 Stadium((float)(i * 2 * Math.PI / segments), -half, 0f, half, 0f, .27f, tint, ref a);
             return new PortalRimMesh { Vertices = a.points.ToArray(), Colors = a.colors.ToArray(), Uv = a.uv.ToArray(),
