@@ -119,9 +119,49 @@ namespace UnityEngine
             if ((c & RigidbodyConstraints.FreezeRotationY) != 0) m_AngularVelocity.y = 0f;
             if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) m_AngularVelocity.z = 0f;
             Transform t = transform;
-            t.position += m_Velocity * dt;
+            t.position += detectCollisions ? Sweep(m_Velocity * dt) : m_Velocity * dt;
             float w = m_AngularVelocity.magnitude;
             if (w > 0f) t.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, m_AngularVelocity / w) * t.rotation;
+        }
+
+        Vector3 Sweep(Vector3 move)
+        {
+            const float skin = 0.001f;
+            float length = move.magnitude;
+            if (length < 1e-7f) return move;
+            var own = new List<Collider>();
+            foreach (Collider c in GetComponentsInChildren<Collider>())
+                if (c.Answers && !c.isTrigger && c.attachedRigidbody == this) own.Add(c);
+            if (own.Count == 0) return move;
+            Bounds b = own[0].bounds;
+            foreach (Collider c in own) b.Encapsulate(c.bounds);
+            Vector3 dir = move / length, e = b.extents;
+            float reach = Mathf.Abs(dir.x) * e.x + Mathf.Abs(dir.y) * e.y + Mathf.Abs(dir.z) * e.z;
+            var origins = new List<(Vector3 point, float lead)> { (b.center, reach) };
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 corner = b.center + Vector3.Scale(e * 0.98f, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
+                float ahead = Vector3.Dot(corner - b.center, dir);
+                if (ahead > 0f) origins.Add((corner, reach - ahead));
+            }
+            float allowed = length;
+            Vector3 normal = Vector3.zero;
+            foreach (Collider other in Collider.s_All.ToArray())
+            {
+                if (!other.Answers || other.isTrigger || own.Contains(other) || other.attachedRigidbody == this) continue;
+                if (own.Exists(c => Physics.GetIgnoreCollision(c, other))) continue;
+                Shape shape = other.WorldShape();
+                foreach ((Vector3 point, float lead) in origins)
+                    if (shape.Raycast(point, dir, out float d, out Vector3 n) && d - lead < allowed)
+                    {
+                        allowed = Mathf.Max(0f, d - lead - skin);
+                        normal = n;
+                    }
+            }
+            if (allowed >= length) return move;
+            float into = Vector3.Dot(m_Velocity, normal);
+            if (into < 0f) m_Velocity -= normal * into;
+            return dir * allowed;
         }
 
         internal override void DestroyNow()
