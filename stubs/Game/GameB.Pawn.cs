@@ -23,25 +23,28 @@ namespace YAPYAP
         public Vector3 AimDirection => Blackboard.AimDirection;
         public Vector3 LookOrigin => transform.position + transform.up * eyeHeight;
 
-        public Rigidbody Rigidbody { get; private set; }
-        public PawnInventory Inventory { get; private set; }
-        public PawnHurtbox Hurtbox { get; private set; }
-        public PawnPropInteractions PropInteractions { get; private set; }
-        public PawnGrabInteractions GrabInteractions { get; private set; }
-        public PawnVoice Voice { get; private set; }
-        public InputProvider InputProvider { get; private set; }
-        public PawnControllerStateMachine ControllerStateMachine { get; private set; }
+        private Rigidbody body;
+        private PawnInventory inventory;
+        private PawnHurtbox hurtbox;
+        private PawnPropInteractions propInteractions;
+        private PawnGrabInteractions grabInteractions;
+        private PawnVoice voice;
+        private InputProvider inputProvider;
+        private PawnControllerStateMachine controllerStateMachine;
 
-        private void Awake()
+        public Rigidbody Rigidbody => Part(ref body);
+        public PawnInventory Inventory => Part(ref inventory);
+        public PawnHurtbox Hurtbox => Part(ref hurtbox);
+        public PawnPropInteractions PropInteractions => Part(ref propInteractions);
+        public PawnGrabInteractions GrabInteractions => Part(ref grabInteractions);
+        public PawnVoice Voice => Part(ref voice);
+        public InputProvider InputProvider => Part(ref inputProvider);
+        public PawnControllerStateMachine ControllerStateMachine => Part(ref controllerStateMachine);
+
+        private T Part<T>(ref T part) where T : Component
         {
-            Rigidbody = GetComponent<Rigidbody>();
-            Inventory = GetComponent<PawnInventory>();
-            Hurtbox = GetComponent<PawnHurtbox>();
-            PropInteractions = GetComponent<PawnPropInteractions>();
-            GrabInteractions = GetComponent<PawnGrabInteractions>();
-            Voice = GetComponent<PawnVoice>();
-            InputProvider = GetComponent<InputProvider>();
-            ControllerStateMachine = GetComponent<PawnControllerStateMachine>();
+            if (part == null) part = GetComponent<T>();
+            return part;
         }
 
         public override void OnStartLocalPlayer() { LocalInstance = this; }
@@ -94,18 +97,14 @@ namespace YAPYAP
     {
         public ControllerStateMoveJump MoveJumpState { get; } = new ControllerStateMoveJump();
         public ControllerGroundingComponent GroundingComponent => MoveJumpState.GroundingComponent;
-        private Pawn pawn;
 
-        private void Awake()
-        {
-            pawn = GetComponent<Pawn>();
-            MoveJumpState.Initialize(pawn);
-        }
+        private void Start() { MoveJumpState.Initialize(GetComponent<Pawn>()); }
 
         private void FixedUpdate()
         {
+            if (MoveJumpState.Pawn == null) return;
             MoveJumpState.FixedUpdateState();
-            pawn.Blackboard.IsGrounded = GroundingComponent.IsGrounded;
+            MoveJumpState.Pawn.Blackboard.IsGrounded = GroundingComponent.IsGrounded;
         }
 
         public CapsuleCollider GetActiveCapsuleCollider() => GetComponent<CapsuleCollider>();
@@ -135,13 +134,13 @@ namespace YAPYAP
 
         public bool IsFirstPerson { get; private set; }
 
-        private void Awake()
+        private void Start()
         {
             pawn = GetComponent<Pawn>();
             RefreshViewModeState();
         }
 
-        public void RefreshViewModeState() { IsFirstPerson = firstPerson && !pawn.IsPolymorphed; }
+        public void RefreshViewModeState() { IsFirstPerson = firstPerson && (pawn == null || !pawn.IsPolymorphed); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateTargets(Quaternion lookRotation)
@@ -152,7 +151,7 @@ namespace YAPYAP
 
         private void LateUpdate()
         {
-            if (!pawn.isLocalPlayer) return;
+            if (pawn == null || !pawn.isLocalPlayer) return;
             Vector3 aim = pawn.Blackboard.AimDirection;
             if (aim != Vector3.zero) UpdateTargets(Quaternion.LookRotation(aim));
             if (cameraFollowTarget != null && camTransform != null)

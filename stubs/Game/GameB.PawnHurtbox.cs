@@ -18,21 +18,20 @@ namespace YAPYAP
         public int Network_health { get => _health; set => _health = value; }
         public bool IsInvulnerable { get; set; }
         public bool IsProtected { get; set; }
-        private bool AllowDamage => pawn != null && !pawn.IsDead && !pawn.IsExtracted;
+        private Pawn Owner => pawn != null ? pawn : pawn = GetComponent<Pawn>();
+        private bool AllowDamage => Owner != null && !Owner.IsDead && !Owner.IsExtracted;
 
-        private string MaxHealthKey => "PLAYER." + pawn.PlayerId + ".MAXHP";
+        private string MaxHealthKey => "PLAYER." + Owner.PlayerId + ".MAXHP";
 
-        private void Awake()
-        {
-            pawn = GetComponent<Pawn>();
-            _health = _maxHealth;
-        }
+        private void Awake() { _health = _maxHealth; }
+
+        private void Start() { pawn = Owner; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool OnHit(int damage, float knockback, Vector3 direction, StatusSO status, bool ignoreInvulnerable, bool ignoreProtection, bool silent, uint attackerNetId)
         {
             if (damage <= 0 || !AllowDamage || IsInvulnerable && !ignoreInvulnerable || IsProtected && !ignoreProtection) return false;
-            if (knockback > 0f && pawn.Rigidbody != null) pawn.Rigidbody.AddForce(direction.normalized * knockback, ForceMode.VelocityChange);
+            if (knockback > 0f && Owner.Rigidbody != null) Owner.Rigidbody.AddForce(direction.normalized * knockback, ForceMode.VelocityChange);
             SvSetHealth(_health - damage);
             return true;
         }
@@ -41,15 +40,15 @@ namespace YAPYAP
         public void SvSetHealth(int health)
         {
             Network_health = Mathf.Clamp(health, 0, _maxHealth);
-            if (_health <= 0 && !pawn.IsDead) SvDoKill();
+            if (_health <= 0 && !Owner.IsDead) SvDoKill();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SvDoKill()
         {
             Network_health = 0;
-            pawn.IsDead = true;
-            if (pawn.Inventory != null) pawn.Inventory.SvDropAllItemsFromInventory();
+            Owner.IsDead = true;
+            if (Owner.Inventory != null) Owner.Inventory.SvDropAllItemsFromInventory();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -62,13 +61,13 @@ namespace YAPYAP
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SvPersistMaxHp()
         {
-            if (!string.IsNullOrEmpty(pawn.PlayerId) && Service.Get(out SaveManager save)) save.SetInt(MaxHealthKey, _maxHealth);
+            if (!string.IsNullOrEmpty(Owner.PlayerId) && Service.Get(out SaveManager save)) save.SetInt(MaxHealthKey, _maxHealth);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool ServerTryRestorePermanentStats()
         {
-            if (string.IsNullOrEmpty(pawn.PlayerId) || !Service.Get(out SaveManager save) || !save.TryGetInt(MaxHealthKey, out int max) || max <= 0) return false;
+            if (string.IsNullOrEmpty(Owner.PlayerId) || !Service.Get(out SaveManager save) || !save.TryGetInt(MaxHealthKey, out int max) || max <= 0) return false;
             Network_maxHealth = max;
             Network_health = max;
             return true;
@@ -79,9 +78,9 @@ namespace YAPYAP
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnCollision(Collision collision)
         {
-            if (!isServer || collision.contactCount == 0 || pawn.Rigidbody == null) return;
+            if (!isServer || collision.contactCount == 0 || Owner.Rigidbody == null) return;
             Vector3 normal = collision.GetContact(0).normal;
-            float speed = Mathf.Abs(Vector3.Dot(pawn.Rigidbody.linearVelocity, normal));
+            float speed = Mathf.Abs(Vector3.Dot(Owner.Rigidbody.linearVelocity, normal));
             if (speed >= collisionDamageSpeed) ApplyCollisionHit(Mathf.RoundToInt(speed - collisionDamageSpeed) + 1, speed, normal);
         }
 

@@ -17,9 +17,9 @@ namespace YAPYAP
         public int CurrentMainHandSlot => currentMainHandSlot;
         public int NetworkCurrentMainHandSlot { get => currentMainHandSlot; set => currentMainHandSlot = value; }
 
-        private void Awake() { pawn = GetComponent<Pawn>(); }
+        private Pawn Owner => pawn != null ? pawn : pawn = GetComponent<Pawn>();
 
-        private string SaveKey => "PLAYER." + pawn.PlayerId + ".INVENTORY";
+        private string SaveKey => "PLAYER." + Owner.PlayerId + ".INVENTORY";
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnStartServer()
@@ -103,10 +103,10 @@ namespace YAPYAP
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void UserCode_CmdSwapSlotWithRightHand__Int32(int slot)
         {
-            if (slot < 0 || slot >= SlotCount || slot >= Items.Count || pawn.PropInteractions == null) return;
-            NetworkPuppetProp held = pawn.PropInteractions.NetworkCurrentRightHandNetworkProp;
+            if (slot < 0 || slot >= SlotCount || slot >= Items.Count || Owner.PropInteractions == null) return;
+            NetworkPuppetProp held = Owner.PropInteractions.NetworkCurrentRightHandNetworkProp;
             NetworkPuppetProp stored = ServerRemoveFromSlot(slot);
-            pawn.PropInteractions.NetworkCurrentRightHandNetworkProp = stored;
+            Owner.PropInteractions.NetworkCurrentRightHandNetworkProp = stored;
             if (held != null) ServerAddItemToSlot(held, slot);
         }
 
@@ -161,14 +161,14 @@ namespace YAPYAP
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ServerPersistInventory()
         {
-            if (pawn == null || string.IsNullOrEmpty(pawn.PlayerId) || !Service.Get(out SaveManager save)) return;
+            if (Owner == null || string.IsNullOrEmpty(Owner.PlayerId) || !Service.Get(out SaveManager save)) return;
             ServerSerializeToKvp(save, SaveKey);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool ServerRestoreInventory()
         {
-            return pawn != null && !string.IsNullOrEmpty(pawn.PlayerId) && Service.Get(out SaveManager save) && ServerTryRestoreFromKvp(save, SaveKey);
+            return Owner != null && !string.IsNullOrEmpty(Owner.PlayerId) && Service.Get(out SaveManager save) && ServerTryRestoreFromKvp(save, SaveKey);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

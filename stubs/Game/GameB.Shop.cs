@@ -21,7 +21,7 @@ namespace YAPYAP
 
             public Pool[] propPool = new Pool[0];
 
-            public NetworkPuppetProp Pick(float roll)
+            internal NetworkPuppetProp Pick(float roll)
             {
                 float total = 0f;
                 foreach (Pool pool in propPool) if (pool != null && pool.prop != null && pool.weight > 0f) total += pool.weight;
@@ -49,7 +49,9 @@ namespace YAPYAP
         public int CurrentRestockPrice => restockPrice + restockPriceIncrease * restocksBought;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void Awake()
+        private void Awake() { EnsureListingIds(); }
+
+        private void EnsureListingIds()
         {
             while (ListingObjectNetIds.Count < allListings.Length) ListingObjectNetIds.Add(0);
         }
@@ -64,6 +66,7 @@ namespace YAPYAP
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Restock()
         {
+            EnsureListingIds();
             for (int i = 0; i < allListings.Length; i++)
             {
                 if (ListingObjectNetIds[i] != 0 && NetworkServer.spawned.TryGetValue(ListingObjectNetIds[i], out NetworkIdentity old)) NetworkServer.Destroy(old.gameObject);
@@ -98,6 +101,7 @@ namespace YAPYAP
         public bool TryRestoreShop(SaveManager save)
         {
             if (!save.TryGetString(ActiveListingsKey, out string active) || string.IsNullOrEmpty(active)) return false;
+            EnsureListingIds();
             foreach (string record in active.Split(','))
             {
                 string[] fields = record.Split(':');

@@ -80,7 +80,7 @@ namespace YAPYAP
             }
         }
 
-        protected virtual void Awake() { currentCharges = spellData.charges; }
+        protected virtual void Awake() { if (spellData != null) currentCharges = spellData.charges; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize(NetworkIdentity caster) { NetworkCasterIdentity = caster; }
