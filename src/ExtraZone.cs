@@ -124,7 +124,7 @@ namespace YAPYAPExpanded
             if(TemporaryFish>=Balance.I("Physics","MaximumTemporaryFish"))return;
             float angle=Random.Range(0f,2f*Mathf.PI),distance=definition.Radius*Mathf.Sqrt(Random.value);
             float fishScale=Balance.F("FishRain","FishScale"),giantScale=Balance.F("FishRain","GiantScale");
-            Vector3 ground=center+normal*FishRadius+new Vector3(Mathf.Cos(angle),0f,Mathf.Sin(angle))*distance,position;
+            Vector3 ground=center+normal*FishRadius+new Vector3(Mathf.Cos(angle),0f,Mathf.Sin(angle))*distance,position=default;
             bool giant=Random.value<Balance.F("FishRain","GiantChance")&&Spec2Runtime.GiantCount<Balance.I("FishRain","MaximumGiants")&&Spawnable(ground,FishRadius*giantScale,out position);
             if(!giant&&!Spawnable(ground,FishRadius*fishScale,out position))return;
             var prefab=prefabs[Random.Range(0,prefabs.Length)];
