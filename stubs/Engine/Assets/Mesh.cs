@@ -10,7 +10,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles }
 
     public sealed class Mesh : Object
     {

@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
 
@@ -48,21 +48,11 @@ namespace UnityEngine
             Readable();
             if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color;
         }
-        public Color GetPixel(int x, int y)
-        {
-            Readable();
-            return m_Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        }
         public void SetPixels(Color[] colors)
         {
             Readable();
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels: array size does not match the texture.");
             m_Pixels = (Color[])colors.Clone();
-        }
-        public Color[] GetPixels()
-        {
-            Readable();
-            return (Color[])m_Pixels.Clone();
         }
         public void Apply() => Apply(true, false);
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);

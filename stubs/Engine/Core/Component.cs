@@ -86,14 +86,10 @@ namespace UnityEngine
     {
         internal bool m_Awoken, m_EnableCalled, m_Started;
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => StandInEngine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => StandInEngine.StopCoroutine(this, routine, null);
         public void StopCoroutine(IEnumerator routine) => StandInEngine.StopCoroutine(this, null, routine);
         public void StopAllCoroutines() => StandInEngine.StopCoroutine(this, null, null);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }

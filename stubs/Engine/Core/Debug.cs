@@ -7,13 +7,10 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static event Action<string, string, LogType> logMessageReceived;
-
         static void Write(LogType type, object message)
         {
             string text = message?.ToString() ?? "Null";
             (type == LogType.Log ? Console.Out : Console.Error).WriteLine((type == LogType.Log ? "" : "[" + type + "] ") + text);
-            logMessageReceived?.Invoke(text, "", type);
         }
 
         public static void Log(object message) => Write(LogType.Log, message);
@@ -24,10 +21,5 @@ namespace UnityEngine
         public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f) { }
     }
 }

@@ -25,7 +25,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public Scene scene => transform.root.gameObject.m_Scene;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
@@ -66,12 +65,6 @@ namespace UnityEngine
         {
             foreach (Component c in m_Components)
                 if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && c.GetType().Name == type) return c;
             return null;
         }
         public bool TryGetComponent<T>(out T component)
@@ -198,21 +191,6 @@ namespace UnityEngine
                 else if (go.name == name) return go;
             }
             return null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (Object o in Live(typeof(GameObject), false))
-                if (((GameObject)o).tag == tag) return (GameObject)o;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (Object o in Live(typeof(GameObject), false))
-                if (((GameObject)o).tag == tag) list.Add((GameObject)o);
-            return list.ToArray();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)

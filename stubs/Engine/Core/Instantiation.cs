@@ -49,7 +49,7 @@ namespace UnityEngine
 
         static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag, isStatic = source.isStatic };
+            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag };
             go.m_ActiveSelf = source.m_ActiveSelf;
             Transform st = source.transform;
             Transform t = st.GetType() == typeof(Transform) ? go.transform : Transform.Replace(go, st.GetType());

@@ -104,20 +104,12 @@ namespace UnityEngine
             FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include).Cast<T>().ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Live(type, false).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) =>
-            Live(type, findObjectsInactive == FindObjectsInactive.Include).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
             (T)Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirstObjectByType<T>(findObjectsInactive);
         public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object =>
-            FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-            FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
         internal static IEnumerable<Object> Live(Type type, bool includeInactive)
         {

@@ -16,13 +16,9 @@ namespace UnityEngine
         public static float fixedTime => m_FixedTime;
         public static double fixedTimeAsDouble => m_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float realtimeSinceStartup => s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount => s_FrameCount;
         public static bool inFixedTimeStep { get; internal set; }
-        public static float timeSinceLevelLoad => m_Time;
 
         internal static void BeginFrame(float dt)
         {
@@ -30,7 +26,7 @@ namespace UnityEngine
             s_UnscaledDeltaTime = dt;
             s_UnscaledTime += dt;
             s_Realtime += dt;
-            m_DeltaTime = dt * timeScale;
+            m_DeltaTime = dt;
             m_Time += m_DeltaTime;
         }
 
@@ -39,7 +35,6 @@ namespace UnityEngine
             m_Time = m_DeltaTime = m_FixedTime = s_UnscaledTime = s_UnscaledDeltaTime = s_Realtime = 0f;
             s_FrameCount = 0;
             fixedDeltaTime = 0.02f;
-            timeScale = 1f;
             inFixedTimeStep = false;
         }
     }

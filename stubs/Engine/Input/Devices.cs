@@ -35,12 +35,7 @@ namespace UnityEngine.InputSystem
         public static Keyboard current { get; internal set; }
 
         public KeyControl this[Key key] => m_Keys[(int)key];
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
-        public KeyControl tabKey => this[Key.Tab];
-        public KeyControl escapeKey => this[Key.Escape];
-        public KeyControl leftShiftKey => this[Key.LeftShift];
-        public KeyControl rightShiftKey => this[Key.RightShift];
         public KeyControl upArrowKey => this[Key.UpArrow];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl leftArrowKey => this[Key.LeftArrow];
@@ -58,18 +53,18 @@ namespace UnityEngine.InputSystem
             name = layout = "Gamepad";
             buttonSouth = AddChild("buttonSouth", new ButtonControl());
             buttonEast = AddChild("buttonEast", new ButtonControl());
-            buttonWest = AddChild("buttonWest", new ButtonControl());
-            buttonNorth = AddChild("buttonNorth", new ButtonControl());
+            AddChild("buttonWest", new ButtonControl());
+            AddChild("buttonNorth", new ButtonControl());
             dpad = AddChild("dpad", new DpadControl());
             leftStick = AddChild("leftStick", new StickControl());
-            rightStick = AddChild("rightStick", new StickControl());
+            AddChild("rightStick", new StickControl());
             leftStickButton = AddChild("leftStickPress", new ButtonControl());
             rightStickButton = AddChild("rightStickPress", new ButtonControl());
-            leftShoulder = AddChild("leftShoulder", new ButtonControl());
-            rightShoulder = AddChild("rightShoulder", new ButtonControl());
-            leftTrigger = AddChild("leftTrigger", new ButtonControl());
-            rightTrigger = AddChild("rightTrigger", new ButtonControl());
-            startButton = AddChild("start", new ButtonControl());
+            AddChild("leftShoulder", new ButtonControl());
+            AddChild("rightShoulder", new ButtonControl());
+            AddChild("leftTrigger", new ButtonControl());
+            AddChild("rightTrigger", new ButtonControl());
+            AddChild("start", new ButtonControl());
             selectButton = AddChild("select", new ButtonControl());
         }
 
@@ -78,18 +73,10 @@ namespace UnityEngine.InputSystem
 
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
-        public ButtonControl buttonWest { get; }
-        public ButtonControl buttonNorth { get; }
         public DpadControl dpad { get; }
         public StickControl leftStick { get; }
-        public StickControl rightStick { get; }
         public ButtonControl leftStickButton { get; }
         public ButtonControl rightStickButton { get; }
-        public ButtonControl leftShoulder { get; }
-        public ButtonControl rightShoulder { get; }
-        public ButtonControl leftTrigger { get; }
-        public ButtonControl rightTrigger { get; }
-        public ButtonControl startButton { get; }
         public ButtonControl selectButton { get; }
 
         public static Gamepad Add(string layout = "Gamepad")
@@ -125,20 +112,16 @@ namespace UnityEngine.InputSystem
             name = layout = "Mouse";
             position = AddChild("position", new Vector2Control());
             delta = AddChild("delta", new Vector2Control());
-            scroll = AddChild("scroll", new Vector2Control());
             leftButton = AddChild("leftButton", new ButtonControl());
-            rightButton = AddChild("rightButton", new ButtonControl());
-            middleButton = AddChild("middleButton", new ButtonControl());
+            AddChild("rightButton", new ButtonControl());
+            AddChild("middleButton", new ButtonControl());
         }
 
         public static Mouse current { get; internal set; }
 
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
-        public Vector2Control scroll { get; }
         public ButtonControl leftButton { get; }
-        public ButtonControl rightButton { get; }
-        public ButtonControl middleButton { get; }
 
         public void Move(Vector2 by)
         {

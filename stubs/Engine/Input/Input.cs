@@ -13,7 +13,7 @@ namespace UnityEngine
         UpArrow, DownArrow, RightArrow, LeftArrow, Insert, Home, End, PageUp, PageDown, Delete,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
         RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
-        Mouse0, Mouse1, Mouse2
+        Mouse0
     }
 
     public static class Input
@@ -29,8 +29,6 @@ namespace UnityEngine
             switch (key)
             {
                 case KeyCode.Mouse0: return Mouse.current?.leftButton;
-                case KeyCode.Mouse1: return Mouse.current?.rightButton;
-                case KeyCode.Mouse2: return Mouse.current?.middleButton;
                 case KeyCode.None: return null;
             }
             string n = key.ToString();

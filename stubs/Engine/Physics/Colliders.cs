@@ -53,7 +53,6 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPoint(Vector3 position) => WorldShape().Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {

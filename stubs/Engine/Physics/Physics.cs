@@ -35,7 +35,6 @@ namespace UnityEngine
         static readonly HashSet<(Collider, Collider)> s_Ignored = new HashSet<(Collider, Collider)>();
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         internal static void Reset()
         {
@@ -43,7 +42,6 @@ namespace UnityEngine
             Collider.s_All.Clear();
             Rigidbody.s_All.Clear();
             gravity = new Vector3(0f, -9.81f, 0f);
-            queriesHitTriggers = true;
         }
 
         public static void IgnoreCollision(Collider collider1, Collider collider2) => IgnoreCollision(collider1, collider2, true);
@@ -64,7 +62,7 @@ namespace UnityEngine
 
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             foreach (Collider c in Collider.s_All.ToArray())
                 if (c.Answers && (layerMask & (1 << c.m_GameObject.layer)) != 0 && (triggers || !c.isTrigger))
                     yield return c;
@@ -122,9 +120,6 @@ namespace UnityEngine
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
 
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Candidates(layerMask, queryTriggerInteraction).Where(c => c.WorldShape().DistanceToSegment(point0, point1) <= radius).ToArray();
 
@@ -140,14 +135,6 @@ namespace UnityEngine
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Fill(OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction), results);
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            Transform t = collider.transform;
-            Vector3 local = t.InverseTransformPoint(Quaternion.Inverse(rotation) * (point - position) + t.position);
-            Vector3 onShape = collider.ClosestPoint(t.TransformPoint(local));
-            return rotation * (onShape - t.position) + position;
-        }
 
         internal static bool RayBox(Vector3 o, Vector3 d, Vector3 min, Vector3 max, out float distance, out Vector3 normal)
         {

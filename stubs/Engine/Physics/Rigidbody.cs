@@ -30,11 +30,8 @@ namespace UnityEngine
         public float mass { get => m_Mass; set => m_Mass = Mathf.Max(1e-7f, value); }
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
         public float linearDamping { get; set; }
         public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
         public RigidbodyConstraints constraints { get; set; }
         public bool freezeRotation
         {
@@ -42,8 +39,7 @@ namespace UnityEngine
             set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
         }
         public RigidbodyInterpolation interpolation { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public Vector3 worldCenterOfMass => transform.position;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
@@ -51,7 +47,6 @@ namespace UnityEngine
         public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
         public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = Vector3.zero; }
         public void WakeUp() { m_Sleeping = false; }
-        public bool IsSleeping() => m_Sleeping;
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
@@ -66,8 +61,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: m_Velocity += force; break;
             }
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
 
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
@@ -99,8 +92,6 @@ namespace UnityEngine
             AddForce((d.sqrMagnitude > 0f ? d.normalized : Vector3.up) * explosionForce * falloff, mode);
         }
 
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
-
         internal void Integrate(float dt)
         {
             if (m_Destroyed || m_GameObject is null || !m_GameObject.activeInHierarchy) return;
@@ -109,7 +100,7 @@ namespace UnityEngine
             m_Velocity += accel * dt;
             m_Velocity *= 1f / (1f + linearDamping * dt);
             m_AngularVelocity += m_Torque / m_Mass * dt;
-            m_AngularVelocity *= 1f / (1f + angularDamping * dt);
+            m_AngularVelocity *= 1f / (1f + 0.05f * dt);
             m_Force = m_Torque = Vector3.zero;
             RigidbodyConstraints c = constraints;
             if ((c & RigidbodyConstraints.FreezePositionX) != 0) m_Velocity.x = 0f;
@@ -119,7 +110,7 @@ namespace UnityEngine
             if ((c & RigidbodyConstraints.FreezeRotationY) != 0) m_AngularVelocity.y = 0f;
             if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) m_AngularVelocity.z = 0f;
             Transform t = transform;
-            t.position += detectCollisions ? Sweep(m_Velocity * dt) : m_Velocity * dt;
+            t.position += Sweep(m_Velocity * dt);
             float w = m_AngularVelocity.magnitude;
             if (w > 0f) t.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, m_AngularVelocity / w) * t.rotation;
         }

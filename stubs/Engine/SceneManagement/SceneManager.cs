@@ -10,15 +10,7 @@ namespace UnityEngine.SceneManagement
 
         public int handle { get; internal set; }
         public string name { get; internal set; }
-        public bool isLoaded => handle != 0;
         public bool IsValid() => handle != 0;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            int h = handle;
-            return Object.Live(typeof(GameObject), true).Cast<GameObject>()
-                .Where(go => go.transform.m_Parent is null && go.m_Scene.handle == h).ToArray();
-        }
 
         public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
         public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
@@ -31,6 +23,5 @@ namespace UnityEngine.SceneManagement
         static Scene s_Active = new Scene { handle = 1, name = "SampleScene" };
 
         public static Scene GetActiveScene() => s_Active;
-        public static int sceneCount => 1;
     }
 }
