@@ -18,7 +18,7 @@ namespace UnityEngine
         Vector4[] m_Tangents = new Vector4[0];
         Vector2[] m_UV = new Vector2[0];
         Color[] m_Colors = new Color[0];
-        readonly List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
+        List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
 
         public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
@@ -112,6 +112,13 @@ namespace UnityEngine
                 }
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
+        }
+
+        internal override Object CloneShallow()
+        {
+            var copy = (Mesh)base.CloneShallow();
+            copy.m_SubMeshes = m_SubMeshes.Select(t => (int[])t.Clone()).ToList();
+            return copy;
         }
 
         public void MarkDynamic() { }

@@ -54,9 +54,14 @@ namespace UnityEngine
             if (colors.Length != m_Pixels.Length) throw new ArgumentException("SetPixels: array size does not match the texture.");
             m_Pixels = (Color[])colors.Clone();
         }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        internal override Object CloneShallow()
+        {
+            var copy = (Texture2D)base.CloneShallow();
+            copy.m_Pixels = (Color[])m_Pixels.Clone();
+            return copy;
+        }
+
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
         }

@@ -19,6 +19,7 @@ namespace UnityEngine
                 Object copy = original.CloneShallow();
                 copy.TakeNewIdentity();
                 copy.name = original.name + "(Clone)";
+                if (copy is ScriptableObject so) StandInEngine.Awake(so);
                 return copy;
             }
 

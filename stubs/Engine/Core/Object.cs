@@ -93,7 +93,7 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
             Instantiation.Clone(original, null, false, position, rotation);
 
-        internal Object CloneShallow() => (Object)MemberwiseClone();
+        internal virtual Object CloneShallow() => (Object)MemberwiseClone();
         internal void TakeNewIdentity()
         {
             m_InstanceID = ++s_NextId;

@@ -32,7 +32,7 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public static Keyboard current { get; internal set; }
+        public static Keyboard current { get; internal set; } = new Keyboard { added = true };
 
         public KeyControl this[Key key] => m_Keys[(int)key];
         public KeyControl enterKey => this[Key.Enter];
@@ -117,7 +117,7 @@ namespace UnityEngine.InputSystem
             AddChild("middleButton", new ButtonControl());
         }
 
-        public static Mouse current { get; internal set; }
+        public static Mouse current { get; internal set; } = new Mouse { added = true };
 
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
@@ -138,8 +138,6 @@ namespace UnityEngine.InputSystem
 
     static class StandInDevices
     {
-        static StandInDevices() => Reset();
-
         internal static void BeginFrame()
         {
             Mouse.current?.BeginFrame();
