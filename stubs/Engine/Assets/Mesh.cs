@@ -10,6 +10,8 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine
 {
+    public enum MeshTopology { Triangles }
+
     public sealed class Mesh : Object
     {
         Vector3[] m_Vertices = new Vector3[0], m_Normals = new Vector3[0];
@@ -79,9 +81,12 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
+        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
         public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
         public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(m_Vertices); }
         public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(m_Normals); }
+        public void GetTangents(List<Vector4> result) { result.Clear(); result.AddRange(m_Tangents); }
+        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(m_Colors); }
         public void GetUVs(int channel, List<Vector2> result)
         {
             result.Clear();

@@ -25,7 +25,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public Scene scene => transform.root.gameObject.m_Scene;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
@@ -66,12 +65,6 @@ namespace UnityEngine
         {
             foreach (Component c in m_Components)
                 if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && c.GetType().Name == type) return c;
             return null;
         }
         public bool TryGetComponent<T>(out T component)
@@ -200,21 +193,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (Object o in Live(typeof(GameObject), false))
-                if (((GameObject)o).tag == tag) return (GameObject)o;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (Object o in Live(typeof(GameObject), false))
-                if (((GameObject)o).tag == tag) list.Add((GameObject)o);
-            return list.ToArray();
-        }
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -233,11 +211,13 @@ namespace UnityEngine
         {
             if (m_Destroyed) return;
             bool wasActive = activeInHierarchy;
+            Transform t = transform;
             m_ActiveSelf = false;
             if (wasActive) StandInEngine.Refresh(this);
-            foreach (Transform child in transform.m_Children.ToArray()) child.m_GameObject.DestroyNow();
-            for (int i = m_Components.Count - 1; i >= 0; i--) m_Components[i].DestroyNow();
-            transform.m_Parent?.m_Children.Remove(transform);
+            foreach (Transform child in t.m_Children.ToArray()) child.m_GameObject.DestroyNow();
+            for (int i = m_Components.Count - 1; i > 0; i--) m_Components[i].DestroyNow();
+            t.m_Parent?.m_Children.Remove(t);
+            t.m_Destroyed = true;
             m_Destroyed = true;
         }
     }
