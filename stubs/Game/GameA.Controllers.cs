@@ -55,7 +55,7 @@ namespace YAPYAP
 
     public class ControllerGroundingComponent : BaseControllerComponent
     {
-        public float groundCheckDistance = 1.1f;
+        public float groundCheckDistance = 2f;
         private Ray _groundRay;
         private RaycastHit _groundHit;
         private bool _didLastRayHit;
@@ -100,7 +100,7 @@ namespace YAPYAP
 
     public class ControllerRideHeightComponent : BaseControllerComponent
     {
-        public float rideHeight = 1f;
+        public float rideHeight = 1.5f;
         public float springStrength = 50f;
         public float springDamper = 5f;
 
