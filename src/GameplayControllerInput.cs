@@ -26,7 +26,7 @@ internal static class GameplayControllerInput
     internal static MerchantButtonPrompt Prompt(string path)
     {
         var prompt = new MerchantButtonPrompt { Text = path };
-        if (InputManager.Instance is { } manager && manager.TryGetInputDisplay(new InputBinding { path = path }, null, out string text, out UnityEngine.Sprite icon))
+        if (InputManager.Instance is { } manager && manager.TryGetInputDisplay(new InputBinding(path), null, out string text, out UnityEngine.Sprite icon))
         { prompt.Icon = icon; if (!string.IsNullOrEmpty(text)) prompt.Text = text; }
         return prompt;
     }

@@ -56,6 +56,12 @@ namespace YAPYAPExpanded
         internal const int PortalPair = 4;
     }
 
+    // ReleaseRequest.Action values with a name; ReleaseNetwork routes 21 to PortalSystem.RequestPass.
+    internal static class ReleaseAction
+    {
+        internal const int PortalPass = 21;
+    }
+
     // 0 Vacuum, 1 Rift, 2 IgnisRain, 3 FishRain, 4 SlipperyYuk, 5 Orbit
     internal enum ExtraId
     {
