@@ -31,12 +31,13 @@ namespace UnityEngine
         {
             get
             {
-                Transform t = transform;
-                for (; t.m_Parent is not null; t = t.m_Parent)
+                for (Transform t = transform; t is not null; t = t.m_Parent)
                     if (!t.m_GameObject.m_ActiveSelf || t.m_GameObject.m_Destroyed) return false;
-                return t.m_GameObject.m_ActiveSelf && !t.m_GameObject.m_Destroyed && t.m_GameObject.m_Scene.handle != 0;
+                return true;
             }
         }
+
+        internal bool InScene => transform.root.m_GameObject.m_Scene.handle != 0;
 
         public void SetActive(bool value)
         {
@@ -210,10 +211,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
-            bool wasActive = activeInHierarchy;
             Transform t = transform;
             m_ActiveSelf = false;
-            if (wasActive) StandInEngine.Refresh(this);
+            StandInEngine.Refresh(this);
             foreach (Transform child in t.m_Children.ToArray()) child.m_GameObject.DestroyNow();
             for (int i = m_Components.Count - 1; i > 0; i--) m_Components[i].DestroyNow();
             t.m_Parent?.m_Children.Remove(t);

@@ -44,7 +44,7 @@ namespace UnityEngine
             }
             if (position is not null) t.SetPositionAndRotation(position.Value, rotation.Value);
             root.m_ActiveSelf = active;
-            if (root.activeInHierarchy) StandInEngine.Refresh(root);
+            StandInEngine.Refresh(root);
             return map[original];
         }
 

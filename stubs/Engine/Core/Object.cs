@@ -118,7 +118,7 @@ namespace UnityEngine
                 if (o.m_Destroyed || !type.IsInstanceOfType(o)) continue;
                 GameObject go = o as GameObject ?? (o as Component)?.m_GameObject;
                 if (o is Component && go is null) continue;
-                if (go is not null && !includeInactive && !go.activeInHierarchy) continue;
+                if (go is not null && !includeInactive && !(go.activeInHierarchy && go.InScene)) continue;
                 yield return o;
             }
         }

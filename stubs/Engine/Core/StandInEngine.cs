@@ -98,13 +98,13 @@ namespace UnityEngine
         internal static void Refresh(MonoBehaviour mb)
         {
             if (mb.m_Destroyed || mb.m_GameObject is null) return;
-            bool active = mb.m_GameObject.activeInHierarchy;
+            bool active = mb.m_GameObject.activeInHierarchy && mb.m_GameObject.InScene;
             if (active && !mb.m_Awoken)
             {
                 mb.m_Awoken = true;
                 Send(mb, Msg.Awake);
                 if (mb.m_Destroyed) return;
-                active = mb.m_GameObject.activeInHierarchy;
+                active = mb.m_GameObject.activeInHierarchy && mb.m_GameObject.InScene;
             }
             bool want = active && mb.m_Enabled;
             if (want && !mb.m_EnableCalled)

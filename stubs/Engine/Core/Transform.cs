@@ -140,7 +140,6 @@ namespace UnityEngine
                 if (ReferenceEquals(t, this)) { Debug.LogError("SetParent: a transform can't be parented to its own child."); return; }
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
-            bool wasActive = m_GameObject.activeInHierarchy;
             m_Parent?.m_Children.Remove(this);
             m_Parent = p;
             p?.m_Children.Add(this);
@@ -155,7 +154,7 @@ namespace UnityEngine
                     localScale = new Vector3(ps.x != 0f ? scale.x / ps.x : scale.x, ps.y != 0f ? scale.y / ps.y : scale.y, ps.z != 0f ? scale.z / ps.z : scale.z);
                 }
             }
-            if (wasActive != m_GameObject.activeInHierarchy) StandInEngine.Refresh(m_GameObject);
+            StandInEngine.Refresh(m_GameObject);
         }
 
         public Transform Find(string n)

@@ -30,7 +30,7 @@ namespace UnityEngine
         public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial(); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => m_GameObject?.GetComponentInParent<Rigidbody>(true);
 
-        internal bool Answers => enabled && !m_Destroyed && m_GameObject is not null && m_GameObject.activeInHierarchy && HasShape;
+        internal bool Answers => enabled && !m_Destroyed && m_GameObject is not null && m_GameObject.activeInHierarchy && m_GameObject.InScene && HasShape;
         internal virtual bool HasShape => true;
 
         internal Shape WorldShape()

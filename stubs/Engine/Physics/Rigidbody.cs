@@ -94,7 +94,7 @@ namespace UnityEngine
 
         internal void Integrate(float dt)
         {
-            if (m_Destroyed || m_GameObject is null || !m_GameObject.activeInHierarchy) return;
+            if (m_Destroyed || m_GameObject is null || !m_GameObject.activeInHierarchy || !m_GameObject.InScene) return;
             if (isKinematic || m_Sleeping) { m_Force = m_Torque = Vector3.zero; return; }
             Vector3 accel = m_Force / m_Mass + (useGravity ? Physics.gravity : Vector3.zero);
             m_Velocity += accel * dt;
