@@ -198,6 +198,8 @@ namespace UnityEngine
         {
             var go = new GameObject(type.ToString());
             Mesh mesh = Mesh.Primitive(type);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
