@@ -93,7 +93,7 @@ namespace YAPYAP
         protected void UserCode_CmdMoveItemInInventory__UInt32__Int32(uint propNetId, int slot)
         {
             if (slot < 0 || slot >= SlotCount || slot >= Items.Count) return;
-            int from = Items.FindIndex(item => !item.IsEmpty && item.PropInstance.netId == propNetId);
+            int from = Items.FindIndex(item => !item.IsEmpty && item.PropInstance.GetComponent<NetworkIdentity>().netId == propNetId);
             if (from < 0) return;
             InventoryItem moved = Items[from];
             Items[from] = Items[slot];
@@ -124,7 +124,7 @@ namespace YAPYAP
             {
                 NetworkPuppetProp prop = i < Items.Count ? Items[i].PropInstance : null;
                 string slotKey = key + "." + i;
-                save.SetString(slotKey, prop != null ? PropPersistence.FormatAssetId(prop.netIdentity.assetId) : "");
+                save.SetString(slotKey, prop != null ? PropPersistence.FormatAssetId(prop.GetComponent<NetworkIdentity>().assetId) : "");
                 if (prop != null) PropPersistence.TrySerializeCustomPropData(slotKey, prop);
             }
             save.SetInt(key + ".MAINHAND", Mathf.Clamp(currentMainHandSlot, 0, SlotCount - 1));

@@ -90,9 +90,9 @@ namespace YAPYAP
         private void SpawnListing(int index, NetworkPuppetProp prefab)
         {
             Transform point = allListings[index].point;
-            GameObject spawned = Instantiate(prefab.gameObject, point.position, point.rotation);
-            NetworkServer.Spawn(spawned);
-            NetworkPuppetProp prop = spawned.GetComponent<NetworkPuppetProp>();
+            NetworkIdentity spawned = YapNetworkManager.SpawnNetworkPrefab(prefab.GetComponent<NetworkIdentity>(), point.position, point.rotation, prefab.transform.localScale, false);
+            NetworkPuppetProp prop = spawned != null ? spawned.GetComponent<NetworkPuppetProp>() : null;
+            if (prop == null) return;
             SetUpItemPurchasable(prop, true);
             ListingObjectNetIds[index] = prop.netId;
         }
@@ -108,7 +108,7 @@ namespace YAPYAP
                 if (fields.Length != 3 || fields[2] != "0" || !int.TryParse(fields[0], out int index) || index < 0 || index >= allListings.Length) continue;
                 if (!PropPersistence.TryParseAssetId(fields[1], out uint assetId)) continue;
                 foreach (Section.Pool pool in wandSection.propPool)
-                    if (pool != null && pool.prop != null && pool.prop.netIdentity.assetId == assetId) { SpawnListing(index, pool.prop); break; }
+                    if (pool != null && pool.prop != null && pool.prop.GetComponent<NetworkIdentity>().assetId == assetId) { SpawnListing(index, pool.prop); break; }
             }
             return true;
         }

@@ -15,6 +15,7 @@ namespace YAPYAP
             if (prefab == null) return null;
             GameObject spawned = Instantiate(prefab.gameObject, position, rotation);
             spawned.transform.localScale = scale;
+            spawned.SetActive(true);
             NetworkServer.Spawn(spawned);
             if (track) SpawnedObjectTracker.RegisterObject(spawned);
             return spawned.GetComponent<NetworkIdentity>();
@@ -58,7 +59,8 @@ namespace YAPYAP
         {
             if (entity.prefab == null) return null;
             GameObject spawned = Instantiate(entity.prefab, transform.position, transform.rotation);
-            NetworkServer.Spawn(spawned);
+            spawned.SetActive(true);
+            if (spawned.GetComponent<NetworkIdentity>() != null) NetworkServer.Spawn(spawned);
             return spawned;
         }
     }
