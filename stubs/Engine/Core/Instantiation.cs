@@ -19,6 +19,7 @@ namespace UnityEngine
                 Object copy = original.CloneShallow();
                 copy.TakeNewIdentity();
                 copy.name = original.name + "(Clone)";
+                if (copy is ScriptableObject so) StandInEngine.Awake(so);
                 return copy;
             }
 
@@ -43,7 +44,7 @@ namespace UnityEngine
             }
             if (position is not null) t.SetPositionAndRotation(position.Value, rotation.Value);
             root.m_ActiveSelf = active;
-            if (root.activeInHierarchy) StandInEngine.Refresh(root);
+            StandInEngine.Refresh(root);
             return map[original];
         }
 
