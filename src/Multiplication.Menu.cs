@@ -29,7 +29,7 @@ internal static class MultiplyTargets
         var prop = Owned<NetworkPuppetProp>(identity);
         var destroy = Owned<NetworkPhysicsPropDestroy>(identity);
         var valuable = Owned<ValuableObject>(identity);
-        bool physics = identity.GetComponentsInChildren<Rigidbody>(true).Any(b => b.GetComponentInParent<NetworkIdentity>() == identity);
+        NetworkIdentity self = identity; bool physics = identity.GetComponentsInChildren<Rigidbody>(true).Any(b => b.GetComponentInParent<NetworkIdentity>() == self);
         if (MultiplyTargetRules.PhysicalProp(prop != null, destroy != null, valuable != null, physics)
             && MultiplyTargetRules.Available(false, destroy != null && (bool)typeof(NetworkPhysicsPropDestroy).GetField("isDestroyed", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public)!.GetValue(destroy)!,
                 prop != null && prop.IsShopItem, prop != null && prop.CurrentState.state != PropState.HoldingFree, true)) return true;
