@@ -77,7 +77,9 @@ namespace YAPYAP
             if (itemData != null) DisplayName = Translate(itemData.localisationKey);
         }
 
-        private void NotifyItemDataChanged() { OnLanguageChanged(null); }
+        public event System.Action<NetworkPuppetProp> ItemDataChanged;
+
+        private void NotifyItemDataChanged() { ItemDataChanged?.Invoke(this); }
 
         private void SetState(PropState state, uint interactorNetId) { currentState = new NetworkPropState(state, interactorNetId); }
 
