@@ -1,6 +1,7 @@
 // Stand-in for the game (YAPYAP): the service registry and the save manager, which keeps its slots in memory.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace YAPYAP
@@ -49,12 +50,14 @@ namespace YAPYAP
 
         private bool IsSlotValid() => currentSlot >= 0;
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void LoadSlot(int slot)
         {
             currentSlot = slot;
             current = written.TryGetValue(slot, out Slot saved) ? saved.Copy() : new Slot();
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void DeleteSlot(int slot)
         {
             written.Remove(slot);

@@ -51,11 +51,6 @@ namespace YAPYAP
         public int CurrentCharges => currentCharges;
         public bool IsCasting => isCasting;
 
-        public NetworkIdentity NetworkCasterIdentity
-        {
-            get => casterIdentity;
-            set { NetworkIdentity old = casterIdentity; casterIdentity = value; if (old != value) OnCasterIdentityChanged(old, value); }
-        }
         public int NetworkcurrentCharges
         {
             get => currentCharges;
@@ -83,7 +78,12 @@ namespace YAPYAP
         protected virtual void Awake() { if (spellData != null) currentCharges = spellData.charges; }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Initialize(NetworkIdentity caster) { NetworkCasterIdentity = caster; }
+        public void Initialize(NetworkIdentity caster)
+        {
+            NetworkIdentity old = casterIdentity;
+            casterIdentity = caster;
+            if (old != caster) OnCasterIdentityChanged(old, caster);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetWandHeld(bool held)
@@ -220,7 +220,7 @@ namespace YAPYAP
         private float lastExitAttemptTime;
         private Pawn cachedCasterPawn;
         private NetworkIdentity controlledTarget;
-        private uint scoutCasterId;
+        private uint scoutTargetId;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void OnSpellActivate()
@@ -245,15 +245,15 @@ namespace YAPYAP
             RpcOnScoutBegin(cachedCasterPawn != null ? cachedCasterPawn.netId : 0u, target.netId, 0u);
         }
 
-        private void RpcOnScoutBegin(uint casterId, uint targetId, uint hostId)
+        private void RpcOnScoutBegin(uint casterId, uint targetId, uint previousTargetId)
         {
-            scoutCasterId = casterId;
+            scoutTargetId = targetId;
         }
 
         private void CancelMindControl(NetworkIdentity target)
         {
             if (controlledTarget == target) controlledTarget = null;
-            scoutCasterId = 0;
+            scoutTargetId = 0;
         }
 
         private void LateUpdate()
