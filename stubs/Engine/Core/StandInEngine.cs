@@ -17,38 +17,32 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> s_PendingStart = new List<MonoBehaviour>();
         static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float due)> s_PendingDestroy = new List<(Object, float)>();
-        static bool s_InFrame;
 
         public static void PlayFrame(float deltaTime = 1f / 60f)
         {
-            s_InFrame = true;
-            try
+            FlushDestroy();
+            Time.BeginFrame(deltaTime);
+            InputSystem.StandInDevices.BeginFrame();
+            RunStarts();
+            while (Time.fixedTime + Time.fixedDeltaTime <= Time.m_Time + 1e-6f)
             {
-                FlushDestroy();
-                Time.BeginFrame(deltaTime);
-                InputSystem.StandInDevices.BeginFrame();
-                RunStarts();
-                while (Time.fixedTime + Time.fixedDeltaTime <= Time.m_Time + 1e-6f)
+                Time.m_FixedTime += Time.fixedDeltaTime;
+                Time.inFixedTimeStep = true;
+                try
                 {
-                    Time.m_FixedTime += Time.fixedDeltaTime;
-                    Time.inFixedTimeStep = true;
-                    try
-                    {
-                        Broadcast(Msg.FixedUpdate);
-                        RunCoroutines(c => c.m_Wait is WaitForFixedUpdate);
-                        Physics.Step(Time.fixedDeltaTime);
-                    }
-                    finally { Time.inFixedTimeStep = false; }
+                    Broadcast(Msg.FixedUpdate);
+                    RunCoroutines(c => c.m_Wait is WaitForFixedUpdate);
+                    Physics.Step(Time.fixedDeltaTime);
                 }
-                RunStarts();
-                Broadcast(Msg.Update);
-                RunCoroutines(c => c.m_Wait is not WaitForEndOfFrame && c.m_Wait is not WaitForFixedUpdate && c.m_WaitFrame < Time.frameCount && Ready(c));
-                Broadcast(Msg.LateUpdate);
-                Broadcast(Msg.OnGUI);
-                RunCoroutines(c => c.m_Wait is WaitForEndOfFrame);
-                FlushDestroy();
+                finally { Time.inFixedTimeStep = false; }
             }
-            finally { s_InFrame = false; }
+            RunStarts();
+            Broadcast(Msg.Update);
+            RunCoroutines(c => c.m_Wait is not WaitForEndOfFrame && c.m_Wait is not WaitForFixedUpdate && c.m_WaitFrame < Time.frameCount && Ready(c));
+            Broadcast(Msg.LateUpdate);
+            Broadcast(Msg.OnGUI);
+            RunCoroutines(c => c.m_Wait is WaitForEndOfFrame);
+            FlushDestroy();
         }
 
         public static void Play(float seconds, float deltaTime = 1f / 60f)
