@@ -36,8 +36,6 @@ namespace UnityEngine
 
         public int GetInstanceID() => m_InstanceID;
 
-        internal bool IsAlive => !m_Destroyed;
-
         public static bool operator ==(Object x, Object y)
         {
             if (x is null && y is null) return true;

@@ -154,8 +154,6 @@ namespace UnityEngine
             m_A = a; m_B = b; m_Radius = radius;
         }
 
-        public bool IsBox => m_Box;
-
         public Bounds Bounds
         {
             get
@@ -202,8 +200,6 @@ namespace UnityEngine
             float dist = d.magnitude;
             return dist <= m_Radius ? p : s + d / dist * m_Radius;
         }
-
-        public bool Contains(Vector3 p) => (Closest(p) - p).sqrMagnitude < 1e-10f;
 
         public float DistanceToSegment(Vector3 a, Vector3 b)
         {
