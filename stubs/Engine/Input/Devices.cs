@@ -87,15 +87,6 @@ namespace UnityEngine.InputSystem
             return pad;
         }
 
-        public static void Remove(Gamepad pad)
-        {
-            pad.added = false;
-            s_All.Remove(pad);
-            if (current == pad) current = s_All.Count > 0 ? s_All[s_All.Count - 1] : null;
-        }
-
-        public void MakeCurrent() => current = this;
-
         internal static void Clear()
         {
             s_All.Clear();
