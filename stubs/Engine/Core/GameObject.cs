@@ -25,19 +25,19 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
         public Scene scene => transform.root.gameObject.m_Scene;
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
         {
             get
             {
-                Transform t = transform;
-                for (; t.m_Parent is not null; t = t.m_Parent)
+                for (Transform t = transform; t is not null; t = t.m_Parent)
                     if (!t.m_GameObject.m_ActiveSelf || t.m_GameObject.m_Destroyed) return false;
-                return t.m_GameObject.m_ActiveSelf && !t.m_GameObject.m_Destroyed && t.m_GameObject.m_Scene.handle != 0;
+                return true;
             }
         }
+
+        internal bool InScene => transform.root.m_GameObject.m_Scene.handle != 0;
 
         public void SetActive(bool value)
         {
@@ -66,12 +66,6 @@ namespace UnityEngine
         {
             foreach (Component c in m_Components)
                 if (!c.m_Destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
-        }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && c.GetType().Name == type) return c;
             return null;
         }
         public bool TryGetComponent<T>(out T component)
@@ -200,25 +194,12 @@ namespace UnityEngine
             return null;
         }
 
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (Object o in Live(typeof(GameObject), false))
-                if (((GameObject)o).tag == tag) return (GameObject)o;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (Object o in Live(typeof(GameObject), false))
-                if (((GameObject)o).tag == tag) list.Add((GameObject)o);
-            return list.ToArray();
-        }
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
             Mesh mesh = Mesh.Primitive(type);
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>();
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
@@ -232,10 +213,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (m_Destroyed) return;
-            bool wasActive = activeInHierarchy;
             Transform t = transform;
             m_ActiveSelf = false;
-            if (wasActive) StandInEngine.Refresh(this);
+            StandInEngine.Refresh(this);
             foreach (Transform child in t.m_Children.ToArray()) child.m_GameObject.DestroyNow();
             for (int i = m_Components.Count - 1; i > 0; i--) m_Components[i].DestroyNow();
             t.m_Parent?.m_Children.Remove(t);

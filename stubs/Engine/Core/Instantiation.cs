@@ -19,6 +19,7 @@ namespace UnityEngine
                 Object copy = original.CloneShallow();
                 copy.TakeNewIdentity();
                 copy.name = original.name + "(Clone)";
+                if (copy is ScriptableObject so) StandInEngine.Awake(so);
                 return copy;
             }
 
@@ -43,13 +44,13 @@ namespace UnityEngine
             }
             if (position is not null) t.SetPositionAndRotation(position.Value, rotation.Value);
             root.m_ActiveSelf = active;
-            if (root.activeInHierarchy) StandInEngine.Refresh(root);
+            StandInEngine.Refresh(root);
             return map[original];
         }
 
         static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag, isStatic = source.isStatic };
+            var go = new GameObject(source.name) { layer = source.layer, tag = source.tag };
             go.m_ActiveSelf = source.m_ActiveSelf;
             Transform st = source.transform;
             Transform t = st.GetType() == typeof(Transform) ? go.transform : Transform.Replace(go, st.GetType());

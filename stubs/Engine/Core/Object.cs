@@ -6,13 +6,9 @@ using System.Linq;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum FindObjectsInactive { Exclude, Include }
 
     public class Object
@@ -39,8 +35,6 @@ namespace UnityEngine
         }
 
         public int GetInstanceID() => m_InstanceID;
-
-        internal bool IsAlive => !m_Destroyed;
 
         public static bool operator ==(Object x, Object y)
         {
@@ -93,7 +87,7 @@ namespace UnityEngine
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
             Instantiation.Clone(original, null, false, position, rotation);
 
-        internal Object CloneShallow() => (Object)MemberwiseClone();
+        internal virtual Object CloneShallow() => (Object)MemberwiseClone();
         internal void TakeNewIdentity()
         {
             m_InstanceID = ++s_NextId;
@@ -104,20 +98,12 @@ namespace UnityEngine
             FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include).Cast<T>().ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => Live(type, false).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) =>
-            Live(type, findObjectsInactive == FindObjectsInactive.Include).ToArray();
         public static T FindFirstObjectByType<T>() where T : Object => (T)Live(typeof(T), false).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
             (T)Live(typeof(T), findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => FindFirstObjectByType<T>(findObjectsInactive);
         public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object =>
-            FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
-            FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.None);
 
         internal static IEnumerable<Object> Live(Type type, bool includeInactive)
         {
@@ -126,7 +112,7 @@ namespace UnityEngine
                 if (o.m_Destroyed || !type.IsInstanceOfType(o)) continue;
                 GameObject go = o as GameObject ?? (o as Component)?.m_GameObject;
                 if (o is Component && go is null) continue;
-                if (go is not null && !includeInactive && !go.activeInHierarchy) continue;
+                if (go is not null && !includeInactive && !(go.activeInHierarchy && go.InScene)) continue;
                 yield return o;
             }
         }

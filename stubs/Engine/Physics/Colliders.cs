@@ -30,7 +30,7 @@ namespace UnityEngine
         public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial(); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => m_GameObject?.GetComponentInParent<Rigidbody>(true);
 
-        internal bool Answers => enabled && !m_Destroyed && m_GameObject is not null && m_GameObject.activeInHierarchy && HasShape;
+        internal bool Answers => enabled && !m_Destroyed && m_GameObject is not null && m_GameObject.activeInHierarchy && m_GameObject.InScene && HasShape;
         internal virtual bool HasShape => true;
 
         internal Shape WorldShape()
@@ -53,7 +53,6 @@ namespace UnityEngine
         }
 
         public Vector3 ClosestPoint(Vector3 position) => WorldShape().Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -155,8 +154,6 @@ namespace UnityEngine
             m_A = a; m_B = b; m_Radius = radius;
         }
 
-        public bool IsBox => m_Box;
-
         public Bounds Bounds
         {
             get
@@ -203,8 +200,6 @@ namespace UnityEngine
             float dist = d.magnitude;
             return dist <= m_Radius ? p : s + d / dist * m_Radius;
         }
-
-        public bool Contains(Vector3 p) => (Closest(p) - p).sqrMagnitude < 1e-10f;
 
         public float DistanceToSegment(Vector3 a, Vector3 b)
         {
