@@ -1,0 +1,76 @@
+using System.IO;
+using System.Linq;
+using Mirror;
+using OccaSoftware.Buto.Runtime;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
+using Xunit;
+using YAPYAP;
+
+namespace YAPYAPExpanded.Tests;
+
+public class WorldTests : PluginTest
+{
+    /// <summary>Settings as a player would edit them: lines appended to the config file, then the game restarted.</summary>
+    void Configure(string text)
+    {
+        File.AppendAllText(ConfigPath, "\n" + text + "\n");
+        Restart();
+    }
+
+    static T Spawn<T>(string name, Vector3 position, params System.Type[] parts) where T : Component
+    {
+        var go = new GameObject(name, new[] { typeof(NetworkIdentity) }.Concat(parts).ToArray());
+        go.transform.position = position;
+        NetworkServer.Spawn(go);
+        return go.GetComponent<T>();
+    }
+
+    static float FogDensity(Camera camera)
+    {
+        var stack = new VolumeStack();
+        VolumeManager.instance.Update(stack, camera.transform, camera.GetComponent<UniversalAdditionalCameraData>().volumeLayerMask);
+        return stack.GetComponent<ButoVolumetricFog>()?.fogDensity.value ?? 0f;
+    }
+
+    [Fact]
+    public void HostPicksAWeightedNightThatDoesNotRepeatShowsItsBannerAndEndsItWithTheRound()
+    {
+        Configure("[NightEvents]\nChance = 1\nFogWeight = 1\nUnstableMagicWeight = 0\nHeavyGravityWeight = 1\nFishApocalypseWeight = 0\nHuntWeight = 0");
+        Spawn<DungeonManager>("Dungeon", Vector3.zero, typeof(DungeonManager));
+        var camera = new GameObject("Camera", typeof(Camera), typeof(UniversalAdditionalCameraData)) { tag = "MainCamera" }.GetComponent<Camera>();
+        var renderer = new ScriptableRenderer();
+        renderer.rendererFeatures.Add(ScriptableObject.CreateInstance<ButoRenderFeature>());
+        camera.GetComponent<UniversalAdditionalCameraData>().scriptableRenderer = renderer;
+        var crate = Spawn<Rigidbody>("Crate", new Vector3(10f, 50f, 10f), typeof(Rigidbody), typeof(BoxCollider), typeof(NetworkPuppetProp));
+        var game = GameManager.Instance;
+
+        var nights = new System.Collections.Generic.List<int>();
+        for (int round = 0; round < 2; round++)
+        {
+            game.SvStartRound();
+            Frames(1f);
+            int night = NightModifierSystem.Active;
+            nights.Add(night);
+            var banner = Object.FindObjectsByType<TextMeshProUGUI>(FindObjectsSortMode.None).Single(t => t.name == "NightModifierText");
+            Assert.True(banner.isActiveAndEnabled);
+            Assert.Equal(night == 1 ? "Ночь тумана" : "Ночь тяжёлой гравитации", banner.text);
+            if (night == 1) Assert.Equal(9f, FogDensity(camera), 3);
+            else
+            {
+                Assert.Equal(1.5f, crate.mass, 3);
+                Assert.Equal(-9.81f * 1.5f, crate.linearVelocity.y, 0);
+            }
+            StandInEngine.Play(9.5f, .25f);
+            Assert.False(banner.isActiveAndEnabled);
+            game.SvEndRound();
+            Frames(.1f);
+            Assert.Equal(0, NightModifierSystem.Active);
+            Assert.Equal(0f, FogDensity(camera));
+            Assert.Equal(1f, crate.mass);
+        }
+        Assert.Equal(new[] { 1, 3 }, nights.OrderBy(n => n));
+    }
+}
