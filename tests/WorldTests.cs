@@ -73,4 +73,45 @@ public class WorldTests : PluginTest
         }
         Assert.Equal(new[] { 1, 3 }, nights.OrderBy(n => n));
     }
+
+    [Fact]
+    public void FishNightDropsWorthlessFishAndHuntNightSpeedsUpNpcsAndPaysUntilTheRoundEnds()
+    {
+        Configure("[NightEvents]\nChance = 1\nFogWeight = 0\nUnstableMagicWeight = 0\nHeavyGravityWeight = 0\nFishApocalypseWeight = 1\nHuntWeight = 1\nFishInterval = 2");
+        Spawn<DungeonManager>("Dungeon", Vector3.zero, typeof(DungeonManager));
+        var fish = new GameObject("Fish", typeof(NetworkIdentity), typeof(Rigidbody), typeof(SphereCollider), typeof(ValuableObject), typeof(NetworkPhysicsPropDestroy));
+        fish.SetActive(false);
+        fish.GetComponent<ValuableObject>().SetValue(15);
+        var spell = NetworkManager.singleton.spawnPrefabs.Select(p => p.GetComponent<FishifySpell>()).Single(s => s != null);
+        typeof(FishifySpell).GetField("fishPrefabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(spell, new[] { fish.GetComponent<NetworkIdentity>() });
+        var npc = Spawn<NpcBehaviour>("Npc", new Vector3(5f, 1f, 5f), typeof(NpcBehaviour));
+        var game = GameManager.Instance;
+
+        for (int round = 0; round < 2; round++)
+        {
+            int gold = game.Gold;
+            game.SvStartRound();
+            StandInEngine.Play(2.5f, .1f);
+            var fishes = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Where(v => v.gameObject.activeSelf).ToArray();
+            if (NightModifierSystem.Active == 4)
+            {
+                Assert.Equal(2f, npc.BaseWalkSpeed);
+                Assert.NotEmpty(fishes);
+                Assert.All(fishes, f => Assert.True(f.Value == 0 && !f.GetComponent<NetworkPhysicsPropDestroy>().CountTowardsTasks));
+            }
+            else
+            {
+                Assert.Equal(5, NightModifierSystem.Active);
+                Assert.Empty(fishes);
+                Assert.Equal(new Vector2(2.4f, 4.8f), new Vector2(npc.BaseWalkSpeed, npc.BaseRunSpeed));
+                game.ModifyRoundScore(game.RoundMaxScore);
+            }
+            bool hunt = NightModifierSystem.Active == 5;
+            game.SvEndRound();
+            StandInEngine.Play(.2f, .1f);
+            Assert.Equal(gold + (hunt ? 40 : 0), game.Gold);
+            Assert.Equal(new Vector2(2f, 4f), new Vector2(npc.BaseWalkSpeed, npc.BaseRunSpeed));
+            Assert.DoesNotContain(Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None), v => v.gameObject.activeSelf);
+        }
+    }
 }
