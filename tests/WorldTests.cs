@@ -114,4 +114,42 @@ public class WorldTests : PluginTest
             Assert.DoesNotContain(Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None), v => v.gameObject.activeSelf);
         }
     }
+
+    static NpcBehaviour NpcPrefab(string name, int tier)
+    {
+        var prefab = new GameObject(name, typeof(NetworkIdentity), typeof(NpcHurtbox), typeof(NpcBehaviour));
+        prefab.SetActive(false);
+        var npc = prefab.GetComponent<NpcBehaviour>();
+        npc.tier = tier;
+        return npc;
+    }
+
+    [Fact]
+    public void SpawnerFollowsTheNightInIntervalCapsTiersRarityAndNpcHealth()
+    {
+        Configure("[Spawning]\nInitialSpawnInterval = 6\nMinimumSpawnInterval = 1\nRareInitialWeight = 0.01\nRareWeightGrowthPerNight = 0");
+        var common = NpcPrefab("Ghoul", 1);
+        var rare = NpcPrefab("Golem", 3);
+        var locked = NpcPrefab("Titan", 4);
+        locked.spawnWeight = 100f;
+        var dungeon = new GameObject("Dungeon", typeof(NetworkIdentity), typeof(DungeonManager), typeof(DungeonNpcSpawner));
+        var spawner = dungeon.GetComponent<DungeonNpcSpawner>();
+        typeof(DungeonNpcSpawner).GetField("npcs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(spawner, new[] { common, rare, locked });
+        NetworkServer.Spawn(dungeon);
+        var game = GameManager.Instance;
+        for (int night = 1; night < 5; night++) { game.SvStartRound(); game.SvEndRound(); }
+
+        game.SvStartRound();
+        var config = DungeonManager.Instance.CurrentLevelConfig;
+        Assert.Equal((10, 3), (config.maxActiveNpcs, config.maxNpcTier));
+        Assert.Equal(2f, (float)typeof(DungeonNpcSpawner).GetField("spawnCheckInterval", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(spawner));
+        Assert.Equal((5, 5), (common.maxSpawnedAmount, rare.maxSpawnedAmount));
+        Random.InitState(1);
+        StandInEngine.Play(18.5f, .5f);
+        var spawned = NetworkServer.spawned.Values.Select(i => i.GetComponent<NpcBehaviour>()).Where(n => n != null && n.name != "Shopkeeper").ToArray();
+        Assert.Equal(5, spawned.Length);
+        Assert.All(spawned, n => Assert.Equal(("Ghoul(Clone)", 193), (n.name, n.GetComponent<NpcHurtbox>().Health)));
+        game.SvEndRound();
+        Assert.Equal((2, 2), (common.maxSpawnedAmount, rare.maxSpawnedAmount));
+    }
 }

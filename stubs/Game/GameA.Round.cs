@@ -73,6 +73,7 @@ namespace YAPYAP
         {
             RoundActive = true;
             RoundScore = 0;
+            TotalRoundsPlayed++;
             if (DungeonManager.Instance != null) DungeonManager.Instance.SvStartRound();
         }
 
@@ -81,7 +82,6 @@ namespace YAPYAP
         {
             RoundActive = false;
             RoundPlaying = false;
-            TotalRoundsPlayed++;
             if (DungeonNpcSpawner.Instance != null) DungeonNpcSpawner.Instance.Cleanup();
         }
 
@@ -272,6 +272,7 @@ namespace YAPYAP
         {
             Transform point = spawnPoints.Length > 0 ? spawnPoints[UnityEngine.Random.Range(0, spawnPoints.Length)] : transform;
             GameObject instance = Instantiate(prefab.gameObject, point.position, point.rotation);
+            instance.SetActive(true);
             NetworkServer.Spawn(instance);
             NpcBehaviour npc = instance.GetComponent<NpcBehaviour>();
             instanceToPrefab[npc] = prefab;
