@@ -152,4 +152,55 @@ public class WorldTests : PluginTest
         game.SvEndRound();
         Assert.Equal((2, 2), (common.maxSpawnedAmount, rare.maxSpawnedAmount));
     }
+
+    [Fact]
+    public void SaveSlotIsCaughtFromTheGamesLoadAndDeletingTheSaveDeletesItsWandFile()
+    {
+        Service.Get(out SaveManager save);
+        save.LoadSlot(7);
+        Frames(.1f);
+        Assert.Equal(7, WorldContext.CurrentSaveSlot);
+        Assert.Contains(Log, l => l.EndsWith("host session detected for slot_7; restore scheduled"));
+        string wands = Path.Combine(ConfigFolder, "YAPYAPExpanded_wands_slot_7.txt"), other = Path.Combine(ConfigFolder, "YAPYAPExpanded_wands_slot_8.txt");
+        File.WriteAllText(wands, "");
+        File.WriteAllText(other, "");
+        save.DeleteSlot(7);
+        Assert.False(File.Exists(wands));
+        Assert.True(File.Exists(other));
+    }
+
+    [Fact]
+    public void PortalCorrectionWarpsThePawnTogetherWithItsRagdollAndHeldProp()
+    {
+        var ragdoll = new GameObject("Ragdoll");
+        Rigidbody Part(string name, Vector3 at)
+        {
+            var body = new GameObject(name, typeof(Rigidbody)).GetComponent<Rigidbody>();
+            body.transform.SetParent(ragdoll.transform);
+            body.position = at;
+            return body;
+        }
+        var view = new GameObject("View");
+        view.transform.SetParent(Player.transform, false);
+        var puppet = new GameObject("Puppet", typeof(RootMotion.Dynamics.PuppetMaster)).GetComponent<RootMotion.Dynamics.PuppetMaster>();
+        puppet.transform.SetParent(view.transform, false);
+        puppet.muscles = new[] { new RootMotion.Dynamics.PuppetMaster.Muscle { rigidbody = Part("Hips", new Vector3(0f, 1f, 0f)) }, new RootMotion.Dynamics.PuppetMaster.Muscle { rigidbody = Part("Hand", new Vector3(.5f, 1.2f, 0f)) } };
+        puppet.targetRoot = new GameObject("Target").transform;
+        puppet.targetRoot.position = new Vector3(0f, 1f, 0f);
+        puppet.initiated = true;
+        view.AddComponent<PawnView>();
+        var crate = Spawn<NetworkPuppetProp>("Crate", new Vector3(.5f, 1.5f, .5f), typeof(Rigidbody), typeof(BoxCollider), typeof(NetworkPuppetProp));
+        Player.gameObject.AddComponent<PawnPropInteractions>().NetworkCurrentRightHandNetworkProp = crate;
+
+        NetworkServer.SendToAll(new ReleaseEvent { Kind = ReleaseKind.PortalPair, B = 3, Target = Player.netId, Position = new Vector3(20f, 1f, 0f), Rotation = Quaternion.Euler(0f, 90f, 0f) });
+        LocalNetwork.Flush();
+
+        static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, expected + " != " + actual);
+        Near(new Vector3(20f, 1f, 0f), Player.Rigidbody.position);
+        Near(new Vector3(20f, 1f, 0f), puppet.muscles[0].rigidbody.position);
+        Near(new Vector3(20f, 1.2f, -.5f), puppet.muscles[1].rigidbody.position);
+        Near(new Vector3(20f, 1f, 0f), puppet.targetRoot.position);
+        Near(new Vector3(20.5f, 1.5f, -.5f), crate.Rigidbody.position);
+        Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 90f, 0f), crate.Rigidbody.rotation) < .1f);
+    }
 }
