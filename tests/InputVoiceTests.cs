@@ -36,4 +36,56 @@ public class InputVoiceTests : PluginTest
         player.enabled = false;
         Assert.Contains(Log, l => l.Contains("[NativeInputAuditHeldCancel] action=Interact control=/Gamepad/buttonSouth stillHeld=true"));
     }
+
+    /// <summary>The game's voice manager with its recogniser and an English and a Russian translator whose Vosk grammar
+    /// holds the words the mod's incantations are made of.</summary>
+    static VoiceManager Voice()
+    {
+        var commands = new System.Collections.Generic.Dictionary<string, string[]> { ["FIREBALL"] = new[] { "FIRE", "BALL" } };
+        var words = "NIVA ALEA REA STASIS RINK BERG MULTI FORTIS CHANCE GRAVIS MUTO PORTA ANCHOR AERO VACUUM YUK FISH TELE ORBIT".Split(' ');
+        var russianWords = "НИВА АЛЕА РЕА СТАЗИС КАТОК БЕРГ МУЛЬТИ ФОРТИС ШАНС ГРАВИС МУТО ПОРТА ЯКОРЬ АЭРО ВАКУУМ ФУ ФИШ ТЕЛЕ ОРБИТ".Split(' ');
+        var voice = new GameObject("VoiceManager");
+        new GameObject("Vosk", typeof(VoskSpeechToText)).transform.SetParent(voice.transform);
+        var manager = voice.AddComponent<VoiceManager>();
+        manager.LoadLocalisationData(new[]
+        {
+            new Translator(TranslatorLanguage.English, null, commands, new[] { "FIRE", "BALL" }.Concat(words).ToArray()),
+            new Translator(TranslatorLanguage.Russian, null, new System.Collections.Generic.Dictionary<string, string[]> { ["FIREBALL"] = new[] { "ОГОНЬ", "ШАР" } }, new[] { "ОГОНЬ", "ШАР" }.Concat(russianWords).ToArray())
+        });
+        return manager;
+    }
+
+    [Fact]
+    public void IncantationsJoinTheGamesVocabularyAndTheRecognisersGrammar()
+    {
+        var voice = Voice();
+        Assert.True(voice.TryGetVoiceCommand("YAPYAPEXP_FROSTBIND", out string[] frost));
+        Assert.Equal(new[] { "NIVA", "STASIS" }, frost);
+        Assert.True(voice.TryGetVoiceCommand("YAPYAPEXP_EXTRA_ORBIT", out string[] orbit));
+        Assert.Equal(new[] { "TELE", "ORBIT" }, orbit);
+
+        voice.SetLanguage(TranslatorLanguage.Russian);
+        Assert.True(voice.TryGetVoiceCommand("YAPYAPEXP_PORTAL", out string[] portal));
+        Assert.Equal(new[] { "РЕА", "ПОРТА" }, portal);
+        var grammar = voice.GetComponentInChildren<VoskSpeechToText>().KeyPhrases;
+        Assert.Contains("РЕА ПОРТА", grammar);
+        Assert.Contains("ОГОНЬ", grammar);
+    }
+
+    [Fact]
+    public void NpcPuzzleAnswerIsAcceptedFromAPartialTranscriptOnceItHoldsTheWholeCommand()
+    {
+        Voice();
+        var voice = Player.gameObject.AddComponent<PawnVoice>();
+        var npc = new GameObject("UsEnemy", typeof(Mirror.NetworkIdentity), typeof(YAPYAP.Npc.UsEnemy.UsEnemyStateMachine)).GetComponent<YAPYAP.Npc.UsEnemy.UsEnemyStateMachine>();
+        typeof(YAPYAP.Npc.UsEnemy.UsEnemyStateMachine).GetField("selectedPuzzleCommandKey", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(npc, "FIREBALL");
+        Mirror.NetworkServer.Spawn(npc.gameObject);
+        npc.TargetStartVoiceListening(Player.connectionToClient);
+
+        voice.ReceivePartial("ball and fire");
+        Assert.False(npc.PuzzleSolved);
+        voice.ReceivePartial("ball and fire and a ball");
+        Assert.True(npc.PuzzleSolved);
+        Assert.Contains(Log, l => l.EndsWith("[NpcVoice] Complete native puzzle delivered from partial: FIREBALL"));
+    }
 }
