@@ -88,4 +88,26 @@ public class InputVoiceTests : PluginTest
         Assert.True(npc.PuzzleSolved);
         Assert.Contains(Log, l => l.EndsWith("[NpcVoice] Complete native puzzle delivered from partial: FIREBALL"));
     }
+
+    [Fact]
+    public void GrimoireGetsPagesForTheModsSpellsAndOpensAtTheHeldStaffsSection()
+    {
+        Voice();
+        var sample = new GameObject("Page", typeof(RectTransform), typeof(TMPro.TextMeshProUGUI));
+        sample.SetActive(false);
+        var native = ScriptableObject.CreateInstance<BookPageData>();
+        native.LeftPagePrefab = sample;
+        var book = new GameObject("Grimoire", typeof(Mirror.NetworkIdentity), typeof(GrimoireController)).GetComponent<GrimoireController>();
+        typeof(BookController).GetField("_pageData", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(book, new System.Collections.Generic.List<BookPageData> { native });
+        var staff = NetworkWandRegistry.SpawnServerAt(WandKind.Frost, Player.transform.position, Quaternion.identity, false);
+        Player.gameObject.AddComponent<PawnPropInteractions>().NetworkCurrentRightHandNetworkProp = staff.GetComponent<NetworkPuppetWandProp>();
+
+        book.Initialize(Player.netIdentity);
+        int section = book.CheckForWandPage();
+        Assert.Equal(1, section);
+        book.OpenPage(section);
+        var pages = book.GetComponentsInChildren<TMPro.TMP_Text>().Where(t => t.name == "ExpandedPageText").Select(t => t.text).ToArray();
+        Assert.Contains(pages, p => p.StartsWith("<b>Стазис</b>\n\nNIVA STASIS\n\n") && p.EndsWith("\n\nЗаряды: 1, один за 15 с"));
+        Assert.Contains(pages, p => p.StartsWith("<b>Каток</b>\n\nNIVA RINK\n\n"));
+    }
 }
