@@ -203,4 +203,37 @@ public class WorldTests : PluginTest
         Near(new Vector3(20.5f, 1.5f, -.5f), crate.Rigidbody.position);
         Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 90f, 0f), crate.Rigidbody.rotation) < .1f);
     }
+
+    [Fact]
+    public void GalaxyIsBuiltAroundTheRealityOrbAnchorHiddenByDistanceAndSpunOverTime()
+    {
+        // The Reality visual can't be loaded here (its files are pinned by hash); the galaxy needs only the anchor
+        // that visual carries, under a wand prop.
+        var wand = new GameObject("Wand_Reality", typeof(NetworkIdentity), typeof(NetworkPuppetWandProp));
+        var orb = new GameObject("UniverseTrailOrigin");
+        orb.transform.SetParent(wand.transform, false);
+        orb.transform.localPosition = new Vector3(0f, .425f, 0f);
+        orb.AddComponent<UniverseTrail>();
+        NetworkServer.Spawn(wand);
+        var camera = new GameObject("Camera", typeof(Camera)) { tag = "MainCamera" };
+        camera.transform.position = new Vector3(0f, 1f, 3f);
+        Frames(.1f);
+
+        var stars = orb.GetComponent<ParticleSystem>();
+        var before = new ParticleSystem.Particle[200];
+        Assert.Equal(160, stars.GetParticles(before));
+        Assert.True(orb.GetComponent<ParticleSystemRenderer>().enabled);
+        Assert.All(before.Take(160), p => Assert.InRange(p.position.magnitude, .085f, .17f));
+        Frames(1f);
+        var after = new ParticleSystem.Particle[160];
+        stars.GetParticles(after);
+        // The galaxy turns about the staff's axis, about 8 degrees a second.
+        static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
+        Assert.All(Enumerable.Range(0, 160), i => Assert.True(Mathf.Abs(before[i].position.y - after[i].position.y) < 1e-4f
+            && Mathf.Abs(Vector3.Angle(Flat(before[i].position), Flat(after[i].position)) - 8f) < 1f));
+
+        camera.transform.position = new Vector3(0f, 1f, 40f);
+        Frames(.1f);
+        Assert.False(orb.GetComponent<ParticleSystemRenderer>().enabled);
+    }
 }

@@ -91,6 +91,13 @@ namespace UnityEngine
                 });
         }
 
+        public int GetParticles(Particle[] values)
+        {
+            int count = Mathf.Min(values.Length, particles.Count);
+            particles.CopyTo(0, values, 0, count);
+            return count;
+        }
+
         public void SetParticles(Particle[] values, int size)
         {
             particles.Clear();
