@@ -47,7 +47,7 @@ public abstract class PluginTest : IDisposable
         StandInEngine.Reset();
         new Harmony("tests").UnpatchAll();
         // A restart is a new process: the plug-in's record of what it patched goes with the patches.
-        foreach (var owner in new[] { typeof(WorldContextPatcher), typeof(InventoryAppearance) })
+        foreach (var owner in new[] { typeof(WorldContextPatcher), typeof(InventoryPersistencePatcher) })
             ((HashSet<System.Reflection.MethodBase>)owner.GetField("Patched", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
     }
 
