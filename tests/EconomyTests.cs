@@ -1,0 +1,106 @@
+using System.Linq;
+using HarmonyLib;
+using Mirror;
+using UnityEngine;
+using Xunit;
+using Xunit.Abstractions;
+using YAPYAP;
+
+namespace YAPYAPExpanded.Tests;
+
+public class EconomyTests : PluginTest
+{
+    readonly ITestOutputHelper output;
+    public EconomyTests(ITestOutputHelper o) { output = o; }
+
+    [Fact]
+    public void ShopPricesItsWandsStocksStaffsAndRestoresThem()
+    {
+        var spark = Wand("Wand_Spark", 2001, 30);
+        Service.Get(out SaveManager save);
+        save.SetString("GAME.SHOP_ACTIVE", "0:" + PropPersistence.FormatAssetId(NetworkWandRegistry.FrostAssetId) + ":0,1:" + PropPersistence.FormatAssetId(2001) + ":0");
+        var shop = NewShop(2, spark);
+        var frost = Listing(shop, 0);
+        var sparkListing = Listing(shop, 1);
+        foreach (var l in Log) output.WriteLine(l);
+        Assert.Equal(NetworkWandRegistry.FrostAssetId, frost.netIdentity.assetId);
+        Assert.True(frost.IsShopItem);
+        Assert.Equal(160, frost.purchasePrice);
+        Assert.Equal(120, sparkListing.purchasePrice);
+        GameManager.Instance.ModifyGold(100);
+        Assert.True(shop.TryBuyRestock());
+        Assert.Equal(80, GameManager.Instance.Gold);
+        Assert.Equal(40, shop.CurrentRestockPrice);
+    }
+
+    [Fact]
+    public void BoughtStaffRollsATraitThatScalesItsSpellsIsSentSavedAndReforged()
+    {
+        Settings(System.Enum.GetNames(typeof(WandTrait)).Skip(1).Select(t => ("Traits", t + "Weight", (object)(t is "Wide" or "Narrow" ? 1d : 0d))).ToArray());
+        Service.Get(out SaveManager save);
+        save.LoadSlot(0);
+        save.SetString("GAME.SHOP_ACTIVE", "0:" + PropPersistence.FormatAssetId(NetworkWandRegistry.FrostAssetId) + ":0");
+        var shop = NewShop(1);
+        var staff = Listing(shop, 0);
+        var rink = staff.GetComponentsInChildren<Spell>(true).Select(CustomSpellSystem.Definition).First(d => d?.Id == SpellId.IceRink);
+        GameManager.Instance.ModifyGold(200);
+        shop.PurchaseItem(staff, Player.netIdentity);
+        Assert.Equal(40, GameManager.Instance.Gold);
+        var trait = WandModifierSystem.Records[staff.netId].Trait;
+        Assert.Equal(trait == WandTrait.Wide ? 4.95f : 4.05f, rink.Radius, 3);
+        WandModifierSystem.Records.Clear();
+        LocalNetwork.Flush();
+        Assert.Equal(trait, WandModifierSystem.Records[staff.netId].Trait);
+        Player.PlayerId = "p1";
+        staff.OnPickedUp(Player.netIdentity);
+        Player.Inventory.ServerTryAddItem(staff);
+        Player.Inventory.ServerPersistInventory();
+        Assert.True(save.TryGetInt("PLAYER.p1.INVENTORY.0.YE_TRAIT", out int saved) && saved == (int)trait);
+        Player.Inventory.ServerRemoveFromSlot(0);
+        Frames(0.2f);
+        NetworkClient.Send(new ReleaseRequest { Action = 5, Target = staff.netId, Expected = (int)trait, Merchant = Object.FindFirstObjectByType<YAPYAP.Npc.Shopkeeper.ShopkeeperStateMachine>().netId });
+        Frames(0.1f);
+        foreach (var l in Log) output.WriteLine(l);
+        Assert.Equal("upgrade.success", ReleaseNetwork.Status);
+        Assert.Equal(0, GameManager.Instance.Gold);
+        Assert.Equal(trait == WandTrait.Wide ? 4.05f : 4.95f, rink.Radius, 3);
+    }
+
+    void Settings(params (string section, string key, object value)[] values)
+    {
+        var config = Object.FindFirstObjectByType<Plugin>().Config;
+        foreach (var (section, key, value) in values) config[section, key].BoxedValue = value;
+        config.Save();
+        Restart();
+    }
+
+    internal static GameObject Wand(string name, uint assetId, int price)
+    {
+        var prefab = new GameObject(name, typeof(NetworkIdentity));
+        prefab.SetActive(false);
+        prefab.AddComponent<NetworkPuppetWandProp>().purchasePrice = price;
+        prefab.AddComponent<FishifySpell>();
+        AccessTools.Field(typeof(NetworkIdentity), "_assetId").SetValue(prefab.GetComponent<NetworkIdentity>(), assetId);
+        NetworkManager.singleton.spawnPrefabs.Add(prefab);
+        return prefab;
+    }
+
+    /// <summary>A shop as the scene holds it: listings and a wand pool, spawned on the server.</summary>
+    internal static Shop NewShop(int listings, params GameObject[] pool)
+    {
+        var go = new GameObject("Shop2");
+        go.SetActive(false);
+        go.AddComponent<NetworkIdentity>();
+        var shop = go.AddComponent<Shop>();
+        AccessTools.Field(typeof(Shop), "allListings").SetValue(shop, Enumerable.Range(0, listings)
+            .Select(i => new GameObject("Listing" + i, typeof(ShopListing)) { transform = { position = new Vector3(i, 1f, 3f) } }.GetComponent<ShopListing>()).ToArray());
+        ((Shop.Section)AccessTools.Field(typeof(Shop), "wandSection").GetValue(shop)).propPool =
+            pool.Select(p => new Shop.Section.Pool { prop = p.GetComponent<NetworkPuppetProp>(), weight = 1f }).ToArray();
+        go.SetActive(true);
+        NetworkServer.Spawn(go);
+        return shop;
+    }
+
+    internal static NetworkPuppetProp Listing(Shop shop, int index) =>
+        NetworkServer.spawned[shop.ListingObjectNetIds[index]].GetComponent<NetworkPuppetProp>();
+}
