@@ -66,6 +66,51 @@ public class EconomyTests : PluginTest
         Assert.Equal(trait == WandTrait.Wide ? 4.05f : 4.95f, rink.Radius, 3);
     }
 
+    [Fact]
+    public void SpawnersAndFrogsReplaceAnExpensiveWandAndKeepACheapOne()
+    {
+        Settings(("WandLoot", "AcceptanceAtPrice200", 0d));
+        var storm = Wand("Wand_Storm", 2002, 50);
+        var cheap = Wand("Wand_Ember", 2003, 10);
+        Assert.Equal(1002u, Spawned(new RandomEntitySpawner.SpawnEntity { prefab = storm, chance = 1f }));
+        Assert.Equal(2003u, Spawned(new RandomEntitySpawner.SpawnEntity { prefab = cheap, chance = 1f }));
+        var frog = new GameObject("Frog", typeof(NetworkIdentity), typeof(YAPYAP.Npc.Frog.FrogStateMachine)).GetComponent<YAPYAP.Npc.Frog.FrogStateMachine>();
+        var reward = new YAPYAP.Npc.Frog.FrogStateMachine.Reward { item = storm.GetComponent<NetworkIdentity>() };
+        AccessTools.Field(frog.GetType(), "rewards").SetValue(frog, new[] { reward });
+        frog.transform.position = new Vector3(-5f, 0f, 0f);
+        frog.DropRewardItem();
+        Assert.Contains(NetworkServer.spawned.Values, i => i.assetId == 1002 && i.transform.position == new Vector3(-5f, 0.5f, 0.5f));
+    }
+
+    /// <summary>A loot spawner with one entry starts on the server; the asset id of what it spawned.</summary>
+    static uint Spawned(RandomEntitySpawner.SpawnEntity entry)
+    {
+        var go = new GameObject("Spawner", typeof(NetworkIdentity));
+        go.SetActive(false);
+        var spawner = go.AddComponent<RandomEntitySpawner>();
+        AccessTools.Field(typeof(RandomEntitySpawner), "spawnEntities").SetValue(spawner, new[] { entry });
+        go.transform.position = new Vector3(5f, 0.5f, NetworkServer.spawned.Count);
+        go.SetActive(true);
+        NetworkServer.Spawn(go);
+        return NetworkServer.spawned.Values.Single(i => i.transform.position == go.transform.position && i.gameObject != go).assetId;
+    }
+
+    [Fact]
+    public void RoundScoreGrowsPerCompletedQuotaButQuestRewardsDoNot()
+    {
+        var popUp = new GameObject("PopUp").AddComponent<UIPopUp>();
+        new GameObject("UI").AddComponent<UIManager>().uiGame = new GameObject("Game").AddComponent<UIGame>();
+        UIManager.Instance.uiGame.uiPopUp = popUp;
+        var game = GameManager.Instance;
+        game.QuotaSessionsCompleted = 1;
+        game.ModifyRoundScore(100);
+        Assert.Equal(129, game.RoundScore);
+        new GameObject("Tasks").AddComponent<DungeonTasks>().ServerOnTaskCompleted(50);
+        Assert.Equal(179, game.RoundScore);
+        game.RpcOnScoreEvent(100, Vector3.zero);
+        Assert.Equal(129, AccessTools.Field(typeof(UIPopUp), "shownPoints").GetValue(popUp));
+    }
+
     void Settings(params (string section, string key, object value)[] values)
     {
         var config = Object.FindFirstObjectByType<Plugin>().Config;
