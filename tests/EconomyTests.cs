@@ -3,16 +3,12 @@ using HarmonyLib;
 using Mirror;
 using UnityEngine;
 using Xunit;
-using Xunit.Abstractions;
 using YAPYAP;
 
 namespace YAPYAPExpanded.Tests;
 
 public class EconomyTests : PluginTest
 {
-    readonly ITestOutputHelper output;
-    public EconomyTests(ITestOutputHelper o) { output = o; }
-
     [Fact]
     public void ShopPricesItsWandsStocksStaffsAndRestoresThem()
     {
@@ -21,12 +17,12 @@ public class EconomyTests : PluginTest
         save.SetString("GAME.SHOP_ACTIVE", "0:" + PropPersistence.FormatAssetId(NetworkWandRegistry.FrostAssetId) + ":0,1:" + PropPersistence.FormatAssetId(2001) + ":0");
         var shop = NewShop(2, spark);
         var frost = Listing(shop, 0);
-        var sparkListing = Listing(shop, 1);
-        foreach (var l in Log) output.WriteLine(l);
         Assert.Equal(NetworkWandRegistry.FrostAssetId, frost.netIdentity.assetId);
         Assert.True(frost.IsShopItem);
         Assert.Equal(160, frost.purchasePrice);
-        Assert.Equal(120, sparkListing.purchasePrice);
+        Assert.Equal(120, Listing(shop, 1).purchasePrice);
+        var pool = ((Shop.Section)AccessTools.Field(typeof(Shop), "wandSection").GetValue(shop)).propPool;
+        Assert.Equal(new[] { 2001u, NetworkWandRegistry.FrostAssetId, NetworkWandRegistry.ChaosAssetId }, pool.Select(p => p.prop.GetComponent<NetworkIdentity>().assetId));
         GameManager.Instance.ModifyGold(100);
         Assert.True(shop.TryBuyRestock());
         Assert.Equal(80, GameManager.Instance.Gold);
@@ -60,7 +56,6 @@ public class EconomyTests : PluginTest
         Frames(0.2f);
         NetworkClient.Send(new ReleaseRequest { Action = 5, Target = staff.netId, Expected = (int)trait, Merchant = Object.FindFirstObjectByType<YAPYAP.Npc.Shopkeeper.ShopkeeperStateMachine>().netId });
         Frames(0.1f);
-        foreach (var l in Log) output.WriteLine(l);
         Assert.Equal("upgrade.success", ReleaseNetwork.Status);
         Assert.Equal(0, GameManager.Instance.Gold);
         Assert.Equal(trait == WandTrait.Wide ? 4.05f : 4.95f, rink.Radius, 3);
@@ -111,6 +106,29 @@ public class EconomyTests : PluginTest
         Assert.Equal(129, AccessTools.Field(typeof(UIPopUp), "shownPoints").GetValue(popUp));
     }
 
+    [Fact]
+    public void TraitDrawsFollowTheirWeightsAndARerollNeverRepeats()
+    {
+        var pool = new[] { WandTrait.Light, WandTrait.Heavy, WandTrait.Quick };
+        var random = new System.Random(7);
+        var draws = Enumerable.Range(0, 6).Select(_ => WandModifierSystem.RollEligible(pool, WandTrait.None, random)).ToList();
+        Assert.All(pool, t => Assert.Equal(2, draws.Count(d => d == t)));
+        Assert.DoesNotContain(WandTrait.Heavy, Enumerable.Range(0, 6).Select(_ => WandModifierSystem.RollEligible(pool, WandTrait.Heavy, random)));
+        Assert.Equal(WandTrait.None, WandModifierSystem.RollEligible(new[] { WandTrait.Heavy }, WandTrait.Heavy, random));
+    }
+
+    [Fact]
+    public void LootAcceptanceFollowsThePricePointsAndTheFallbackItsWeightedChances()
+    {
+        Assert.Equal(0.8, LootRules.Chance(60), 6);
+        Assert.Equal(1d, LootRules.Chance(10));
+        Assert.Equal(0.025, LootRules.Chance(900), 6);
+        Assert.False(LootRules.Accept(80, 0.6));
+        Assert.True(LootRules.Accept(80, 0.59));
+        Assert.Equal(1, LootRules.PickFallback(new[] { 2d, 1d, 5d }, new[] { 0.5, 1d, 0d }, 0.6));
+        Assert.Equal(-1, LootRules.PickFallback(new[] { 1d }, new[] { 0d }, 0.5));
+    }
+
     void Settings(params (string section, string key, object value)[] values)
     {
         var config = Object.FindFirstObjectByType<Plugin>().Config;
@@ -119,7 +137,7 @@ public class EconomyTests : PluginTest
         Restart();
     }
 
-    internal static GameObject Wand(string name, uint assetId, int price)
+    static GameObject Wand(string name, uint assetId, int price)
     {
         var prefab = new GameObject(name, typeof(NetworkIdentity));
         prefab.SetActive(false);
@@ -131,7 +149,7 @@ public class EconomyTests : PluginTest
     }
 
     /// <summary>A shop as the scene holds it: listings and a wand pool, spawned on the server.</summary>
-    internal static Shop NewShop(int listings, params GameObject[] pool)
+    static Shop NewShop(int listings, params GameObject[] pool)
     {
         var go = new GameObject("Shop2");
         go.SetActive(false);
@@ -146,6 +164,6 @@ public class EconomyTests : PluginTest
         return shop;
     }
 
-    internal static NetworkPuppetProp Listing(Shop shop, int index) =>
+    static NetworkPuppetProp Listing(Shop shop, int index) =>
         NetworkServer.spawned[shop.ListingObjectNetIds[index]].GetComponent<NetworkPuppetProp>();
 }
