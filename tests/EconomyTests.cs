@@ -53,6 +53,8 @@ public class EconomyTests : PluginTest
         Player.Inventory.ServerPersistInventory();
         Assert.True(save.TryGetInt("PLAYER.p1.INVENTORY.0.YE_TRAIT", out int saved) && saved == (int)trait);
         Player.Inventory.ServerRemoveFromSlot(0);
+        Assert.True(Player.Inventory.ServerRestoreInventory());
+        Assert.Equal(trait, WandModifierSystem.Records[Player.Inventory.Items[0].PropInstance.netId].Trait);
         Frames(0.2f);
         NetworkClient.Send(new ReleaseRequest { Action = 5, Target = staff.netId, Expected = (int)trait, Merchant = Object.FindFirstObjectByType<YAPYAP.Npc.Shopkeeper.ShopkeeperStateMachine>().netId });
         Frames(0.1f);
