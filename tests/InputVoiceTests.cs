@@ -9,15 +9,22 @@ namespace YAPYAPExpanded.Tests;
 
 public class InputVoiceTests : PluginTest
 {
-    [Fact]
-    public void DualSenseHandoverIsDroppedBesideItsXInputTwinWhileHintsRefreshAndTheAuditLogs()
+    /// <summary>The game's input manager with its PlayerInput (an Interact action on the pad's south button), UI manager and event system.</summary>
+    static GameObject InputScene()
     {
         var asset = ScriptableObject.CreateInstance<InputActionAsset>();
         asset.actionMaps.Add(new InputActionMap("Player"));
         asset.actionMaps[0].actions.Add(new InputAction("Interact", "<Gamepad>/buttonSouth"));
         var manager = new GameObject("InputManager", typeof(PlayerInput), typeof(InputManager), typeof(UIManager), typeof(EventSystem));
+        manager.GetComponent<PlayerInput>().actions = asset;
+        return manager;
+    }
+
+    [Fact]
+    public void DualSenseHandoverIsDroppedBesideItsXInputTwinWhileHintsRefreshAndTheAuditLogs()
+    {
+        var manager = InputScene();
         var player = manager.GetComponent<PlayerInput>();
-        player.actions = asset;
         var xinput = Gamepad.Add("XInputControllerWindows");
         var dualSense = Gamepad.Add("DualSenseGamepadHID");
         void Press() { xinput.buttonSouth.Press(); dualSense.buttonSouth.Press(); Frames(.05f); xinput.buttonSouth.Release(); dualSense.buttonSouth.Release(); Frames(.05f); }
@@ -35,6 +42,20 @@ public class InputVoiceTests : PluginTest
         Frames(.05f);
         player.enabled = false;
         Assert.Contains(Log, l => l.Contains("[NativeInputAuditHeldCancel] action=Interact control=/Gamepad/buttonSouth stillHeld=true"));
+    }
+
+    [Fact]
+    public void DualSenseStillTakesOverWhenThePadsAreNotExactlyOneDualSenseAndOneXInput()
+    {
+        var player = InputScene().GetComponent<PlayerInput>();
+        var xinput = Gamepad.Add("XInputControllerWindows");
+        xinput.buttonSouth.Press();
+        Frames(.05f);
+        Gamepad.Add("DualSenseGamepadHID");
+        var second = Gamepad.Add("DualSenseGamepadHID");
+        second.buttonSouth.Press();
+        Frames(.05f);
+        Assert.Same(second, player.devices.Single());
     }
 
     /// <summary>The game's voice manager with its recogniser and an English and a Russian translator whose Vosk grammar

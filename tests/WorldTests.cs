@@ -115,6 +115,16 @@ public class WorldTests : PluginTest
         }
     }
 
+    [Fact]
+    public void NightRollIsOrdinaryPastTheChanceSkipsThePreviousTypeUnlessItAloneHasWeightAndIgnoresBadWeights()
+    {
+        Assert.Equal(0, NightSelection.Pick(.5, new double[] { 1, 1, 1, 1, 1 }, 0, .5, 0));
+        Assert.Equal(0, NightSelection.Pick(double.NaN, new double[] { 1, 1, 1, 1, 1 }, 0, 0, 0));
+        Assert.Equal(2, NightSelection.Pick(1, new double[] { 1, 1, 2, 0, 0 }, 3, 0, .6));
+        Assert.Equal(3, NightSelection.Pick(1, new double[] { 0, 0, 1, 0, 0 }, 3, 0, .9));
+        Assert.Equal(5, NightSelection.Pick(1, new[] { double.NaN, -1, double.PositiveInfinity, 0, 1 }, 0, 0, 0));
+    }
+
     static NpcBehaviour NpcPrefab(string name, int tier)
     {
         var prefab = new GameObject(name, typeof(NetworkIdentity), typeof(NpcHurtbox), typeof(NpcBehaviour));
@@ -132,9 +142,11 @@ public class WorldTests : PluginTest
         var rare = NpcPrefab("Golem", 3);
         var locked = NpcPrefab("Titan", 4);
         locked.spawnWeight = 100f;
+        var jester = NpcPrefab("Jester", 1);
+        jester.spawnWeight = 0f;
         var dungeon = new GameObject("Dungeon", typeof(NetworkIdentity), typeof(DungeonManager), typeof(DungeonNpcSpawner));
         var spawner = dungeon.GetComponent<DungeonNpcSpawner>();
-        typeof(DungeonNpcSpawner).GetField("npcs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(spawner, new[] { common, rare, locked });
+        typeof(DungeonNpcSpawner).GetField("npcs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(spawner, new[] { common, rare, locked, jester });
         NetworkServer.Spawn(dungeon);
         var game = GameManager.Instance;
         for (int night = 1; night < 5; night++) { game.SvStartRound(); game.SvEndRound(); }
@@ -143,24 +155,23 @@ public class WorldTests : PluginTest
         var config = DungeonManager.Instance.CurrentLevelConfig;
         Assert.Equal((10, 3), (config.maxActiveNpcs, config.maxNpcTier));
         Assert.Equal(2f, (float)typeof(DungeonNpcSpawner).GetField("spawnCheckInterval", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(spawner));
-        Assert.Equal((5, 5), (common.maxSpawnedAmount, rare.maxSpawnedAmount));
+        Assert.Equal((5, 5, 2), (common.maxSpawnedAmount, rare.maxSpawnedAmount, jester.maxSpawnedAmount));
         Random.InitState(1);
         StandInEngine.Play(18.5f, .5f);
         var spawned = NetworkServer.spawned.Values.Select(i => i.GetComponent<NpcBehaviour>()).Where(n => n != null && n.name != "Shopkeeper").ToArray();
         Assert.Equal(5, spawned.Length);
         Assert.All(spawned, n => Assert.Equal(("Ghoul(Clone)", 193), (n.name, n.GetComponent<NpcHurtbox>().Health)));
         game.SvEndRound();
-        Assert.Equal((2, 2), (common.maxSpawnedAmount, rare.maxSpawnedAmount));
+        Assert.Equal((2, 2, 2), (common.maxSpawnedAmount, rare.maxSpawnedAmount, jester.maxSpawnedAmount));
     }
 
     [Fact]
     public void SaveSlotIsCaughtFromTheGamesLoadAndDeletingTheSaveDeletesItsWandFile()
     {
         Service.Get(out SaveManager save);
+        save.LoadSlot(8);
         save.LoadSlot(7);
-        Frames(.1f);
-        Assert.Equal(7, WorldContext.CurrentSaveSlot);
-        Assert.Contains(Log, l => l.EndsWith("host session detected for slot_7; restore scheduled"));
+        Assert.Equal("slot_7", WorldContext.CurrentWorldKey);
         string wands = Path.Combine(ConfigFolder, "YAPYAPExpanded_wands_slot_7.txt"), other = Path.Combine(ConfigFolder, "YAPYAPExpanded_wands_slot_8.txt");
         File.WriteAllText(wands, "");
         File.WriteAllText(other, "");
