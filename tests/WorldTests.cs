@@ -44,12 +44,14 @@ public class WorldTests : PluginTest
         var renderer = new ScriptableRenderer();
         renderer.rendererFeatures.Add(ScriptableObject.CreateInstance<ButoRenderFeature>());
         camera.GetComponent<UniversalAdditionalCameraData>().scriptableRenderer = renderer;
-        var crate = Spawn<Rigidbody>("Crate", new Vector3(10f, 50f, 10f), typeof(Rigidbody), typeof(BoxCollider), typeof(NetworkPuppetProp));
+        var crate = Spawn<Rigidbody>("Crate", Vector3.zero, typeof(Rigidbody), typeof(BoxCollider), typeof(NetworkPuppetProp));
         var game = GameManager.Instance;
 
         var nights = new System.Collections.Generic.List<int>();
         for (int round = 0; round < 2; round++)
         {
+            crate.position = new Vector3(10f, 50f, 10f);
+            crate.linearVelocity = Vector3.zero;
             game.SvStartRound();
             Frames(1f);
             int night = NightModifierSystem.Active;
@@ -61,7 +63,8 @@ public class WorldTests : PluginTest
             else
             {
                 Assert.Equal(1.5f, crate.mass, 3);
-                Assert.Equal(-9.81f * 1.5f, crate.linearVelocity.y, 0);
+                // Half again the gravity, from the night's first scan (at most 0.5 s in) on.
+                Assert.InRange(-crate.linearVelocity.y, 9.81f * 1.25f, 9.81f * 1.5f + .01f);
             }
             StandInEngine.Play(9.5f, .25f);
             Assert.False(banner.isActiveAndEnabled);
@@ -137,7 +140,7 @@ public class WorldTests : PluginTest
     [Fact]
     public void SpawnerFollowsTheNightInIntervalCapsTiersRarityAndNpcHealth()
     {
-        Configure("[Spawning]\nInitialSpawnInterval = 6\nMinimumSpawnInterval = 1\nRareInitialWeight = 0.01\nRareWeightGrowthPerNight = 0");
+        Configure("[NightEvents]\nChance = 0\n[Spawning]\nInitialSpawnInterval = 6\nMinimumSpawnInterval = 1\nRareInitialWeight = 0.01\nRareWeightGrowthPerNight = 0");
         var common = NpcPrefab("Ghoul", 1);
         var rare = NpcPrefab("Golem", 3);
         var locked = NpcPrefab("Titan", 4);
