@@ -180,7 +180,7 @@ namespace YAPYAP
             isDestroyed = true;
             NetworkPuppetProp prop = GetComponentInParent<NetworkPuppetProp>();
             if (prop != null) prop.OnDestroyed();
-            if (countTowardsTasks) foreach (PropDestroyTriggerEvent trigger in GetComponents<PropDestroyTriggerEvent>()) trigger.TriggerEvent();
+            foreach (PropDestroyTriggerEvent trigger in GetComponents<PropDestroyTriggerEvent>()) trigger.TriggerEvent();
             NetworkIdentity identity = GetComponentInParent<NetworkIdentity>();
             NetworkServer.Destroy(identity != null ? identity.gameObject : gameObject);
         }
