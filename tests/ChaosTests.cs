@@ -8,12 +8,10 @@ namespace YAPYAPExpanded.Tests;
 
 public class ChaosTests : StaffTest
 {
-    static (string, object)[] Face(int face) => Enumerable.Range(1, 6).Select(i => ("Face" + i + "Weight", (object)(i == face ? 100 : 0))).ToArray();
-
     [Fact]
     public void MultiplyMakesUnsellableQuarterScoreCopiesOfASourceOnce()
     {
-        Configure("Multiply", Face(3).Append(("Charges", 3)).Append(("CastCooldownSeconds", 0)).ToArray());
+        Configure("Multiply", Only(3).Append(("Charges", 3)).Append(("CastCooldownSeconds", 0)).ToArray());
         var staff = Staff(WandKind.Chaos);
         var source = Crate(new Vector3(-3f, 0.5f, 5f));
         Frames(0.5f);
@@ -32,7 +30,7 @@ public class ChaosTests : StaffTest
     [Fact]
     public void MultiplyFaceOneDestroysTheSource()
     {
-        Configure("Multiply", Face(1));
+        Configure("Multiply", Only(1));
         var staff = Staff(WandKind.Chaos);
         var source = Crate(new Vector3(-3f, 0.5f, 5f));
         Frames(0.5f);
@@ -44,9 +42,28 @@ public class ChaosTests : StaffTest
     }
 
     [Fact]
+    public void MultiplyCopiesAnNpcWhoseCopiesScoreInFull()
+    {
+        Configure("Multiply", Only(2));
+        var staff = Staff(WandKind.Chaos);
+        var source = Npc(new Vector3(-3f, 1f, 5f)).GetComponent<NpcBehaviour>();
+        Frames(0.5f);
+        Cast(staff, "MULTIPLY", source.transform.position);
+        var copy = Object.FindObjectsByType<NpcBehaviour>(FindObjectsSortMode.None).Single(n => n.name.StartsWith("Goblin") && n != source);
+        Assert.Equal(Kill(source), Kill(copy));
+    }
+
+    int Kill(NpcBehaviour npc)
+    {
+        int before = GameManager.Instance.RoundScore;
+        npc.OnHit(100, Vector3.forward, false, Player.netIdentity);
+        return GameManager.Instance.RoundScore - before;
+    }
+
+    [Fact]
     public void ScoreLuckMultipliesTheCastersScoreForItsDuration()
     {
-        Configure("ScoreLuck", Face(2).Append(("Duration", 1)).ToArray());
+        Configure("ScoreLuck", Only(2).Append(("Duration", 1)).ToArray());
         var staff = Staff(WandKind.Chaos);
         Cast(staff, "SCORELUCK", Vector3.zero);
         int lucky = Break(Crate(new Vector3(-3f, 0.5f, 5f)));
@@ -57,12 +74,30 @@ public class ChaosTests : StaffTest
     [Fact]
     public void LuckyEscapeTakesOneHitWithItsOutcome()
     {
-        Configure("LuckyEscape", Enumerable.Range(1, 5).Select(i => ("Outcome" + i + "Weight", (object)(i == 1 ? 100 : 0))).ToArray());
+        Configure("LuckyEscape", Only(1, "Outcome", 5));
         var staff = Staff(WandKind.Chaos);
         Cast(staff, "LUCKYESCAPE", Vector3.zero);
         Assert.False(Player.Hurtbox.OnHit(30, 0f, Vector3.forward, null, false, false, false, 0));
         Assert.Equal((int)LuckyOutcome.Cancel, Spec2Runtime.State(Spec2Effect.LuckyOutcome, Player.netId).B);
         Assert.True(Player.Hurtbox.OnHit(30, 0f, Vector3.forward, null, false, false, false, 0));
         Assert.Equal(70, Player.Hurtbox.Health);
+    }
+
+    [Fact]
+    public void LuckyEscapeReflectsEscapesSpeedsOrFails()
+    {
+        foreach (var outcome in new[] { LuckyOutcome.Reflect, LuckyOutcome.Teleport, LuckyOutcome.Speed, LuckyOutcome.Wealth })
+        {
+            Configure("LuckyEscape", Only((int)outcome, "Outcome", 5));
+            var staff = Staff(WandKind.Chaos);
+            var attacker = Npc(new Vector3(-3f, 1f, 5f)).GetComponent<NpcHurtbox>();
+            Cast(staff, "LUCKYESCAPE", Vector3.zero);
+            var start = Player.transform.position;
+            bool hurt = Player.Hurtbox.OnHit(30, 0f, Vector3.forward, null, false, false, false, attacker.netId);
+            Assert.Equal(outcome >= LuckyOutcome.Speed, hurt);
+            Assert.Equal(outcome == LuckyOutcome.Reflect ? 70 : 100, attacker.Health);
+            Assert.Equal(outcome == LuckyOutcome.Teleport, Vector3.Distance(start, Player.transform.position) > 3f);
+            Assert.Equal(outcome == LuckyOutcome.Speed ? 1.15f : 1f, PlayerProgression.Speed(Player), 3);
+        }
     }
 }

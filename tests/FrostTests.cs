@@ -21,11 +21,17 @@ public abstract class StaffTest : PluginTest
         return (VoiceSpell)prop.Spell;
     }
 
-    protected void Cast(VoiceSpell staff, string spell, Vector3 at)
+    protected void Cast(VoiceSpell staff, string spell, Vector3 at) => Cast(staff, at, "YAPYAPEXP_" + spell);
+
+    protected void Cast(VoiceSpell wand, Vector3 at, string command = "FISHIFY")
     {
         Player.Blackboard.AimDirection = (at - Player.LookOrigin).normalized;
-        staff.OnVoiceCommand("YAPYAPEXP_" + spell);
+        wand.OnVoiceCommand(command);
     }
+
+    /// <summary>The weights that make a roll always pick the given face (or outcome).</summary>
+    protected static (string, object)[] Only(int face, string name = "Face", int count = 6) =>
+        Enumerable.Range(1, count).Select(i => (name + i + "Weight", (object)(i == face ? 100 : 0))).ToArray();
 
     /// <summary>Balance values are read from the config file when the game starts.</summary>
     protected void Configure(string section, params (string Key, object Value)[] values)
@@ -61,12 +67,18 @@ public abstract class StaffTest : PluginTest
         return GameManager.Instance.RoundScore - before;
     }
 
+    /// <summary>A monster from a network prefab, so that clients can spawn it too.</summary>
     protected static GameObject Npc(Vector3 at)
     {
-        var npc = new GameObject("Goblin", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(NavMeshAgent), typeof(NpcHurtbox), typeof(NpcBehaviour));
-        npc.transform.position = at;
-        NetworkServer.Spawn(npc);
-        return npc;
+        var prefab = NetworkManager.singleton.spawnPrefabs.Find(p => p.name == "Goblin");
+        if (prefab == null)
+        {
+            prefab = new GameObject("Goblin", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(NavMeshAgent), typeof(NpcHurtbox), typeof(NpcBehaviour));
+            prefab.SetActive(false);
+            typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), 1004u);
+            NetworkManager.singleton.spawnPrefabs.Add(prefab);
+        }
+        return GameManager.SpawnNetworkPrefab(prefab.GetComponent<NetworkIdentity>(), at, Quaternion.identity, true);
     }
 }
 
