@@ -32,6 +32,7 @@ public class EffectTests : StaffTest
         Frames(0.5f);
         Cast((VoiceSpell)wand.Spell, near.transform.position);
         Assert.True(near.IsKilled);
+        Frames(0.1f);
         Cast((VoiceSpell)wand.Spell, far.transform.position);
         Assert.False(far.IsKilled);
     }
