@@ -39,7 +39,6 @@ static class CfgFile
 
 public class BalanceTests : PluginTest
 {
-
     [Fact]
     public void EveryParameterIsBoundAndEditsSurviveARestartInRangeAndMigratedOnce()
     {
@@ -48,13 +47,15 @@ public class BalanceTests : PluginTest
             Assert.Equal(p.Default, double.Parse(file[(p.Section, p.Key)], System.Globalization.CultureInfo.InvariantCulture));
 
         CfgFile.Edit(ConfigPath, ("Portal", "Duration", "45"), ("UpgradeHealth", "HpPerLevel", "500"), ("Shop", "VanillaMinimumPrice", "300"),
-            ("Portal", "CastRange", "20"), ("Configuration", "RealityRangeMigration", "0"));
+            ("Portal", "CastRange", "20"), ("Configuration", "RealityRangeMigration", "0"), ("Portal", "ExitClearance", "NaN"), ("WandLoot", "AcceptanceAtPrice120", "0.9"),
+            ("Multiply", "Face1Weight", "0"), ("Multiply", "Face2Weight", "0"), ("Multiply", "Face3Weight", "0"), ("Multiply", "Face4Weight", "0"), ("Multiply", "Face5Weight", "0"), ("Multiply", "Face6Weight", "0"));
         Restart();
         file = CfgFile.Read(ConfigPath);
         Assert.Equal((45d, "45"), (Balance.D("Portal", "Duration"), file[("Portal", "Duration")]));
         Assert.Equal((100, "100"), (Balance.I("UpgradeHealth", "HpPerLevel"), file[("UpgradeHealth", "HpPerLevel")]));
         Assert.Equal((300, "300"), (Balance.I("Shop", "VanillaMaximumPrice"), file[("Shop", "VanillaMaximumPrice")]));
         Assert.Contains(Log, l => l.Contains("Adjusted incompatible balance setting: Shop/VanillaMaximumPrice"));
+        Assert.Equal((0.15, 0.6, 1d), (Balance.D("Portal", "ExitClearance"), Balance.D("WandLoot", "AcceptanceAtPrice120"), Balance.D("Multiply", "Face6Weight")));
         Assert.Equal((30d, "30", "1"), (Balance.D("Portal", "CastRange"), file[("Portal", "CastRange")], file[("Configuration", "RealityRangeMigration")]));
 
         CfgFile.Edit(ConfigPath, ("Portal", "CastRange", "20"));
@@ -85,8 +86,13 @@ public class BalanceTests : PluginTest
     }
 
     [Fact]
-    public void AClientThatNeverConfirmsIsDisconnectedAfterThirtySeconds()
+    public void ClientsThatDoNotConfirmTheHostBalanceAreDisconnected()
     {
+        LocalClient wrong = LocalNetwork.AddClient();
+        using (wrong.Use()) NetworkClient.Send(new BalanceAck { Digest = "another balance" });
+        LocalNetwork.Flush();
+        Assert.DoesNotContain(wrong.ServerConnection, NetworkServer.connections.Values);
+
         LocalClient client = LocalNetwork.AddClient();
         using (client.Use()) NetworkClient.RegisterHandler<BalanceSnapshot>(_ => { });
         Frames(29f);
@@ -94,6 +100,31 @@ public class BalanceTests : PluginTest
         Frames(1.5f);
         Assert.DoesNotContain(client.ServerConnection, NetworkServer.connections.Values);
         Assert.Contains(Log, l => l.Contains("did not confirm host balance within 30 seconds"));
+    }
+
+    [Fact]
+    public void AClientRefusesAHostSnapshotThatItsBuildWouldNotProduce()
+    {
+        double[] With(string id, double value) { double[] v = Balance.Snapshot(); v[Balance.Ordered.FindIndex(p => p.Id == id)] = value; return v; }
+        BalanceSnapshot Snapshot(double[] values, string schema = null, ItemPriceRecord[] items = null) =>
+            new() { Schema = schema ?? Balance.Schema, Values = values, Items = items ?? [], Digest = BalanceSync.Digest(values, items ?? []) };
+        LocalClient Send(params BalanceSnapshot[] snapshots)
+        {
+            LocalClient client = LocalNetwork.AddClient();
+            foreach (BalanceSnapshot snapshot in snapshots) client.ServerConnection.Send(snapshot);
+            LocalNetwork.Flush();
+            return client;
+        }
+        var refused = new[]
+        {
+            Send(Snapshot(Balance.Snapshot(), schema: "another build")), Send(Snapshot(Balance.Snapshot()) with { Digest = "tampered" }),
+            Send(Snapshot(With("Portal/Duration", 901))), Send(Snapshot(With("Shop/VanillaMaximumPrice", 10))),
+            Send(Snapshot(Balance.Snapshot(), items: [new() { Asset = 2, Purchase = 1 }, new() { Asset = 1, Purchase = 1 }])),
+            Send(Snapshot(Balance.Snapshot()), Snapshot(With("Portal/Duration", 45))),
+        };
+        foreach (LocalClient client in refused) Assert.DoesNotContain(client.ServerConnection, NetworkServer.connections.Values);
+        Assert.True(Balance.Remote);
+        Assert.Equal(30d, Balance.D("Portal", "Duration"));
     }
 
     [Fact]

@@ -25,6 +25,7 @@ public class NetworkTests : PluginTest
     public void RequestsReachTheHostEventsReachTheirReceiversAndPlayerStateGoesOutEvery075Seconds()
     {
         var (client, pawn) = Join();
+        ReleaseNetwork.Status = ""; // as in a freshly started game
         using (client.Use()) NetworkClient.Send(new ReleaseRequest { Action = 0 });
         LocalNetwork.Flush();
         Assert.Equal("error.merchant", ReleaseNetwork.Status);
