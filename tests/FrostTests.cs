@@ -119,9 +119,12 @@ public class FrostTests : StaffTest
     {
         var staff = Staff(WandKind.Frost);
         var npc = Npc(new Vector3(-3f, 1f, 6f));
+        var crate = Crate(new Vector3(-5f, 0.5f, 6f));
+        Frames(0.2f);
         Cast(staff, "ICEBERG", new Vector3(-4f, 0f, 6f));
         Assert.Equal(80, npc.GetComponent<NpcHurtbox>().Health);
         Assert.True(npc.GetComponent<Rigidbody>().linearVelocity.y > 5f);
+        Assert.True(crate.Rigidbody.linearVelocity.y > 5f);
         Frames(1f);
         var crystal = Object.FindObjectsByType<Spec2WorldEffect>(FindObjectsSortMode.None).Single().GetComponentInChildren<MeshCollider>();
         Assert.True(crystal.enabled);
