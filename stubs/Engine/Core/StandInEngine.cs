@@ -59,7 +59,7 @@ namespace UnityEngine
             s_PendingStart.Clear();
             s_Coroutines.Clear();
             s_PendingDestroy.Clear();
-            Time.Reset();
+            Time.Reset(keepClock: true);
             Physics.Reset();
             InputSystem.StandInDevices.Reset();
         }

@@ -30,10 +30,11 @@ namespace UnityEngine
             m_Time += m_DeltaTime;
         }
 
-        internal static void Reset()
+        // The clock of one process never goes back, so keepClock leaves it running across a reset of the scene.
+        internal static void Reset(bool keepClock = false)
         {
-            m_Time = m_DeltaTime = m_FixedTime = s_UnscaledTime = s_UnscaledDeltaTime = s_Realtime = 0f;
-            s_FrameCount = 0;
+            m_DeltaTime = s_UnscaledDeltaTime = 0f;
+            if (!keepClock) { m_Time = m_FixedTime = s_UnscaledTime = s_Realtime = 0f; s_FrameCount = 0; }
             fixedDeltaTime = 0.02f;
             inFixedTimeStep = false;
         }
