@@ -95,15 +95,16 @@ namespace YAPYAP
             if (Rigidbody != null) Rigidbody.isKinematic = false;
         }
 
+        // A stored item stays an active object (the plug-in hides its own visual and finds stored wands among the
+        // active objects); it is only gone from the world and no longer moved by physics.
         public virtual void OnEnteredInventory()
         {
             SetState(PropState.Gone, currentState.interactorNetId);
-            gameObject.SetActive(false);
+            if (Rigidbody != null) Rigidbody.isKinematic = true;
         }
 
         public virtual void OnExitedInventory()
         {
-            gameObject.SetActive(true);
             SetState(PropState.Held, currentState.interactorNetId);
         }
 

@@ -1,0 +1,39 @@
+using System.Linq;
+using Mirror;
+using UnityEngine;
+using Xunit;
+using YAPYAP;
+
+namespace YAPYAPExpanded.Tests;
+
+public class StaffTests : PluginTest
+{
+    [Fact]
+    public void ChaosAndFrostAreBuiltOnHostAndClientAndRealityIsRefused()
+    {
+        Frames(0.1f);
+        var chaos = NetworkWandRegistry.SpawnServerAt(WandKind.Chaos, new Vector3(1f, 1f, 0f), Quaternion.identity, false);
+        var frost = NetworkWandRegistry.SpawnServerAt(WandKind.Frost, new Vector3(2f, 1f, 0f), Quaternion.identity, false);
+        Assert.Null(NetworkWandRegistry.SpawnServerAt(WandKind.Reality, Vector3.zero, Quaternion.identity, false));
+        Assert.Contains(Log, l => l.Contains("Reality staff visual could not be loaded"));
+        var client = LocalNetwork.AddClient();
+        Frames(0.1f);
+        foreach (var host in new[] { chaos, frost })
+        {
+            uint netId = host.GetComponent<NetworkIdentity>().netId;
+            GameObject built;
+            using (client.Use()) built = NetworkClient.spawned[netId].gameObject;
+            Assert.NotSame(host, built);
+            foreach (var wand in new[] { host, built })
+            {
+                var kind = wand.GetComponent<CustomWandIdentity>().Kind;
+                Assert.NotNull(wand.transform.Find(kind + "_CustomVisual"));
+                var spells = (Spell[])HarmonyLib.AccessTools.Field(typeof(VoiceSpell), "spells").GetValue(wand.GetComponentInChildren<VoiceSpell>());
+                Assert.All(spells, s => Assert.Equal(kind, ((ExpandedStaffSpell)s).StaffKind));
+            }
+        }
+        System.IO.File.WriteAllLines("/tmp/staffs/log.txt", Log);
+        Assert.Equal(WandKind.Chaos, chaos.GetComponent<CustomWandIdentity>().Kind);
+        Assert.Equal(WandKind.Frost, frost.GetComponent<CustomWandIdentity>().Kind);
+    }
+}
