@@ -32,8 +32,26 @@ public class StaffTests : PluginTest
                 Assert.All(spells, s => Assert.Equal(kind, ((ExpandedStaffSpell)s).StaffKind));
             }
         }
-        System.IO.File.WriteAllLines("/tmp/staffs/log.txt", Log);
         Assert.Equal(WandKind.Chaos, chaos.GetComponent<CustomWandIdentity>().Kind);
         Assert.Equal(WandKind.Frost, frost.GetComponent<CustomWandIdentity>().Kind);
+    }
+
+    [Fact]
+    public void AStaffCarriesItsNameAndIconAndItsVisualHidesInTheInventoryAndShowsWhenDropped()
+    {
+        var frost = NetworkWandRegistry.SpawnServerAt(WandKind.Frost, new Vector3(1f, 1f, 0f), Quaternion.identity, false);
+        var prop = frost.GetComponent<NetworkPuppetProp>();
+        var english = new Translator(TranslatorLanguage.English, null, null, null);
+        new GameObject("Localisation").AddComponent<LocalisationManager>().SetTranslator(english);
+        Frames(0.05f);
+        Assert.Equal("Frost staff", english.Translate(prop.ItemData.localisationKey, prop));
+        Assert.Equal("Frost staff", prop.DisplayName);
+        Assert.Equal("Frost staff", prop.interactStr);
+        Assert.Equal("YAPYAPExpanded_FrostInventoryIcon", prop.ItemData.icon.name);
+        var visual = frost.transform.Find("Frost_CustomVisual").gameObject;
+        Player.Inventory.ServerTryAddItem(prop);
+        Assert.False(visual.activeSelf);
+        Player.Inventory.SvDropAllItemsFromInventory();
+        Assert.True(visual.activeSelf);
     }
 }

@@ -36,6 +36,21 @@ public class WandFileTests : PluginTest
         Assert.False(File.Exists(file));
     }
 
+    [Fact]
+    public void AStaffTheGameSavedInTheInventoryIsRestoredOnceNotTwice()
+    {
+        File.WriteAllText(Path.Combine(ConfigFolder, "YAPYAPExpanded_wands_slot_1.txt"), "I|Chaos|0\n");
+        HostStopsAndGameRestarts();
+        var save = Object.FindFirstObjectByType<SaveManager>();
+        save.LoadSlot(1);
+        save.SetString("PLAYER.host.INVENTORY.0", NetworkWandRegistry.ChaosAssetId.ToString());
+        Player.PlayerId = "host";
+        Assert.True(Player.Inventory.ServerRestoreInventory());
+        StandInEngine.Play(3.5f, 0.1f);
+        Assert.Single(NetworkServer.spawned.Values, i => i.assetId == NetworkWandRegistry.ChaosAssetId);
+        Assert.Equal(WandKind.Chaos, Player.Inventory.Items[0].PropInstance.GetComponent<CustomWandIdentity>().Kind);
+    }
+
     /// <summary>The host leaves (the plug-in sees its session end), then the game is closed and started again. A new
     /// process would forget which methods the plug-in patched; the tests' unpatching between runs needs the same.</summary>
     void HostStopsAndGameRestarts()
