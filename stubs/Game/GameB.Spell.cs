@@ -126,9 +126,21 @@ namespace YAPYAP
             rotation = pawn != null && pawn.Blackboard.AimDirection != Vector3.zero ? Quaternion.LookRotation(pawn.Blackboard.AimDirection) : transform.rotation;
         }
 
+        private const int PlayEffectRpc = 1;
+
         public void RpcPlayEffect(SpellEffectType effect, Vector3 position, Quaternion rotation)
         {
             UserCode_RpcPlayEffect__SpellEffectType__Vector3__Quaternion(effect, position, rotation);
+            NetworkWriter args = new NetworkWriter();
+            args.WriteInt((int)effect);
+            args.WriteVector3(position);
+            args.WriteQuaternion(rotation);
+            SendRpc(PlayEffectRpc, args);
+        }
+
+        protected override void InvokeRpc(int functionHash, NetworkReader args)
+        {
+            if (functionHash == PlayEffectRpc) UserCode_RpcPlayEffect__SpellEffectType__Vector3__Quaternion((SpellEffectType)args.ReadInt(), args.ReadVector3(), args.ReadQuaternion());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

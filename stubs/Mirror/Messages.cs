@@ -26,6 +26,14 @@ namespace Mirror
 
     internal struct ReadyMessage : NetworkMessage { }
 
+    internal struct RpcMessage : NetworkMessage
+    {
+        public uint netId;
+        public int componentIndex;
+        public int functionHash;
+        public byte[] payload;
+    }
+
     public static class Writer<T>
     {
         public static Action<NetworkWriter, T> write;
@@ -59,6 +67,7 @@ namespace Mirror
         }
         public void WriteVector3(Vector3 value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); }
         public void WriteQuaternion(Quaternion value) { writer.Write(value.x); writer.Write(value.y); writer.Write(value.z); writer.Write(value.w); }
+        internal void WriteBytes(byte[] value) { writer.Write(value.Length); writer.Write(value); }
     }
 
     public class NetworkReader
@@ -82,6 +91,13 @@ namespace Mirror
         }
         public Vector3 ReadVector3() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
         public Quaternion ReadQuaternion() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+        internal byte[] ReadBytes()
+        {
+            int length = reader.ReadInt32();
+            byte[] bytes = reader.ReadBytes(length);
+            if (bytes.Length != length) throw new EndOfStreamException();
+            return bytes;
+        }
     }
 
     internal static class MessagePacking
@@ -112,6 +128,8 @@ namespace Mirror
             Reader<ObjectDestroyMessage>.read = r => new ObjectDestroyMessage { netId = r.ReadUInt() };
             Writer<ReadyMessage>.write = (w, m) => { };
             Reader<ReadyMessage>.read = r => default;
+            Writer<RpcMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteInt(m.componentIndex); w.WriteInt(m.functionHash); w.WriteBytes(m.payload); };
+            Reader<RpcMessage>.read = r => new RpcMessage { netId = r.ReadUInt(), componentIndex = r.ReadInt(), functionHash = r.ReadInt(), payload = r.ReadBytes() };
         }
 
         private static int Hash(string text)

@@ -31,6 +31,24 @@ namespace Mirror
         }
 
         public virtual void OnStartLocalPlayer() { }
+
+        // A client RPC: the server sends it to every ready remote client, which runs it on its own copy of this behaviour
+        // (found by its index among the identity's behaviours); the host's own client shares the server's objects.
+        protected void SendRpc(int functionHash, NetworkWriter args)
+        {
+            if (!NetworkServer.active || netIdentity == null || netIdentity.netId == 0) return;
+            RpcMessage message = new RpcMessage
+            {
+                netId = netIdentity.netId,
+                componentIndex = System.Array.IndexOf(netIdentity.GetComponentsInChildren<NetworkBehaviour>(true), this),
+                functionHash = functionHash,
+                payload = args.ToArray()
+            };
+            foreach (NetworkConnectionToClient connection in NetworkServer.connections.Values)
+                if (connection.isReady && connection.client.remote) connection.Send(message);
+        }
+
+        protected internal virtual void InvokeRpc(int functionHash, NetworkReader args) { }
     }
 
     public class NetworkTransformBase : NetworkBehaviour

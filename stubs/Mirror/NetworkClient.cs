@@ -33,6 +33,7 @@ namespace Mirror
         {
             RegisterHandler<SpawnMessage>(message => OnSpawn(message));
             RegisterHandler<ObjectDestroyMessage>(OnObjectDestroy);
+            RegisterHandler<RpcMessage>(OnRpc);
         }
 
         public static void RegisterHandler<T>(Action<T> handler) where T : struct, NetworkMessage =>
@@ -85,6 +86,14 @@ namespace Mirror
             if (message.isLocalPlayer) current.connection.identity = identity;
             current.spawned[message.netId] = identity;
             identity.StartClient();
+        }
+
+        private static void OnRpc(RpcMessage message)
+        {
+            if (!current.spawned.TryGetValue(message.netId, out NetworkIdentity identity) || identity == null) return;
+            NetworkBehaviour[] behaviours = identity.GetComponentsInChildren<NetworkBehaviour>(true);
+            if (message.componentIndex >= 0 && message.componentIndex < behaviours.Length)
+                behaviours[message.componentIndex].InvokeRpc(message.functionHash, new NetworkReader(message.payload));
         }
 
         private static void OnObjectDestroy(ObjectDestroyMessage message)

@@ -115,9 +115,29 @@ namespace UnityEngine
             if (w > 0f) t.rotation = Quaternion.AngleAxis(w * dt * Mathf.Rad2Deg, m_AngularVelocity / w) * t.rotation;
         }
 
+        // A move that meets a collider keeps its part along the surface: only the part into the surface is removed,
+        // and the rest is swept again from where the body stopped.
         Vector3 Sweep(Vector3 move)
         {
+            Vector3 done = Vector3.zero;
+            for (int pass = 0; pass < 3 && move.sqrMagnitude >= 1e-14f; pass++)
+            {
+                Vector3 step = SweepOnce(move, done, out Vector3 normal);
+                done += step;
+                if (normal == Vector3.zero) break;
+                move -= step;
+                float into = Vector3.Dot(move, normal);
+                if (into < 0f) move -= normal * into;
+                into = Vector3.Dot(m_Velocity, normal);
+                if (into < 0f) m_Velocity -= normal * into;
+            }
+            return done;
+        }
+
+        Vector3 SweepOnce(Vector3 move, Vector3 offset, out Vector3 normal)
+        {
             const float skin = 0.001f;
+            normal = Vector3.zero;
             float length = move.magnitude;
             if (length < 1e-7f) return move;
             var own = new List<Collider>();
@@ -126,6 +146,7 @@ namespace UnityEngine
             if (own.Count == 0) return move;
             Bounds b = own[0].bounds;
             foreach (Collider c in own) b.Encapsulate(c.bounds);
+            b.center += offset;
             Vector3 dir = move / length, e = b.extents;
             float reach = Mathf.Abs(dir.x) * e.x + Mathf.Abs(dir.y) * e.y + Mathf.Abs(dir.z) * e.z;
             var origins = new List<(Vector3 point, float lead)> { (b.center, reach) };
@@ -136,7 +157,6 @@ namespace UnityEngine
                 if (ahead > 0f) origins.Add((corner, reach - ahead));
             }
             float allowed = length;
-            Vector3 normal = Vector3.zero;
             foreach (Collider other in Collider.s_All.ToArray())
             {
                 if (!other.Answers || other.isTrigger || own.Contains(other) || other.attachedRigidbody == this) continue;
@@ -149,9 +169,7 @@ namespace UnityEngine
                         normal = n;
                     }
             }
-            if (allowed >= length) return move;
-            float into = Vector3.Dot(m_Velocity, normal);
-            if (into < 0f) m_Velocity -= normal * into;
+            if (allowed >= length) { normal = Vector3.zero; return move; }
             return dir * allowed;
         }
 
