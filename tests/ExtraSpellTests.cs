@@ -30,6 +30,68 @@ public class ExtraSpellTests : PluginTest
         Assert.InRange(shown.VisualA.Activity, 0.5f, 1f);
     }
 
+    [Fact]
+    public void FishRainDropsWorthlessFishFromAboveTheAreaAtItsIntervalUntilTheirLifetimeEnds()
+    {
+        UnityEngine.Random.InitState(1);
+        var fish = Prefab("Fish_Cod", 1201, typeof(NetworkPuppetProp), typeof(Rigidbody), typeof(SphereCollider), typeof(ValuableObject), typeof(NetworkPhysicsPropDestroy));
+        fish.GetComponent<ValuableObject>().SetValue(25);
+        var fishWand = NetworkManager.singleton.spawnPrefabs.Find(p => p.name == "Wand_Fish");
+        HarmonyLib.AccessTools.Field(typeof(FishifySpell), "fishPrefabs").SetValue(fishWand.GetComponent<FishifySpell>(), new[] { fish.GetComponent<NetworkIdentity>() });
+        HarmonyLib.AccessTools.Field(typeof(VoiceSpell), "spells").SetValue(fishWand.GetComponent<VoiceSpell>(), new Spell[] { fishWand.GetComponent<FishifySpell>() });
+        var voice = HeldWand(fishWand);
+        Frames(0.2f);
+        Cast(voice, ExtraId.FishRain, new Vector3(4f, 0f, 0f));
+        Frames(0.05f);
+        var first = Fish().Single();
+        Assert.InRange(first.transform.position.y, 4f, 4.15f);
+        Assert.InRange(Vector3.Distance(new Vector3(first.transform.position.x, 0f, first.transform.position.z), new Vector3(4f, 0f, 0f)), 0f, 2.5f);
+        Assert.Equal(Vector3.one * 0.4f, first.transform.localScale);
+        Assert.InRange(first.GetComponent<Rigidbody>().linearVelocity.y, -2.5f, -1.5f);
+        Assert.Equal(0, first.GetComponent<ValuableObject>().Value);
+        Assert.False(first.GetComponent<NetworkPhysicsPropDestroy>().CountTowardsTasks);
+        StandInEngine.Play(1.75f, 0.05f);
+        Assert.Equal(5, Fish().Count());
+        StandInEngine.Play(4f, 0.1f);
+        Assert.Equal(10, Fish().Count());
+        StandInEngine.Play(10.5f, 0.1f);
+        Assert.Empty(Fish());
+    }
+
+    [Fact]
+    public void OrbitCirclesNearbyLightPropsAroundTheCasterAtItsRadiusHeightAndSpeed()
+    {
+        Player.SvTeleport(new Vector3(-10f, 1f, 0f), false, false);
+        var voice = HeldWand(Prefab("Wand_Telekinesis", 1301, typeof(NetworkPuppetWandProp), typeof(VoiceSpell)));
+        var box = Prefab("Box", 1302, typeof(NetworkPuppetProp), typeof(Rigidbody), typeof(BoxCollider));
+        box.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
+        var light = new[] { new Vector3(-8.5f, 0.15f, 0f), new Vector3(-10f, 0.15f, 1.5f), new Vector3(-11.5f, 0.15f, -0.5f) }.Select(p => Spawn(box, p)).ToArray();
+        var heavy = Spawn(box, new Vector3(-10f, 0.15f, -1.5f));
+        heavy.GetComponent<Rigidbody>().mass = 100f;
+        var far = Spawn(box, new Vector3(-10f, 0.15f, 6f));
+        Frames(0.2f);
+        Cast(voice, ExtraId.Orbit, Vector3.zero);
+        StandInEngine.Play(2.5f, 0.05f);
+        Vector3 origin = Player.transform.position + Vector3.up * 0.65f;
+        var angles = light.Select(b => Angle(b, origin)).ToArray();
+        foreach (var b in light)
+        {
+            Vector3 offset = b.transform.position - origin;
+            // Radius 2.2 m, spring 18 and damping 7 at 1.6 rad/s settle a little outside it: 2.2 / |1 - w^2 / (k + i c w)| = 2.45 m.
+            Assert.InRange(new Vector2(offset.x, offset.z).magnitude, 2.35f, 2.55f);
+            Assert.InRange(offset.y, -0.2f, 0.2f);
+        }
+        StandInEngine.Play(0.5f, 0.05f);
+        for (int i = 0; i < light.Length; i++)
+            Assert.InRange(Math.IEEERemainder(Angle(light[i], origin) - angles[i], 2 * Math.PI), 0.6, 1.0);
+        Assert.Equal(new Vector3(-10f, 0.15f, -1.5f), heavy.transform.position);
+        Assert.Equal(new Vector3(-10f, 0.15f, 6f), far.transform.position);
+    }
+
+    static double Angle(GameObject body, Vector3 around) => Math.Atan2(body.transform.position.z - around.z, body.transform.position.x - around.x);
+
+    static System.Collections.Generic.IEnumerable<GameObject> Fish() => NetworkServer.spawned.Values.Where(i => i.assetId == 1201).Select(i => i.gameObject);
+
     static GameObject Prefab(string name, uint assetId, params Type[] parts)
     {
         var prefab = new GameObject(name, typeof(NetworkIdentity));
