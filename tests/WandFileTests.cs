@@ -51,14 +51,11 @@ public class WandFileTests : PluginTest
         Assert.Equal(WandKind.Chaos, Player.Inventory.Items[0].PropInstance.GetComponent<CustomWandIdentity>().Kind);
     }
 
-    /// <summary>The host leaves (the plug-in sees its session end), then the game is closed and started again. A new
-    /// process would forget which methods the plug-in patched; the tests' unpatching between runs needs the same.</summary>
+    /// <summary>The host leaves (the plug-in sees its session end), then the game is closed and started again.</summary>
     void HostStopsAndGameRestarts()
     {
         LocalNetwork.Shutdown();
         Frames(0.05f);
-        foreach (var type in new[] { typeof(WorldContextPatcher), typeof(InventoryPersistencePatcher) })
-            ((System.Collections.Generic.HashSet<System.Reflection.MethodBase>)HarmonyLib.AccessTools.Field(type, "Patched").GetValue(null)).Clear();
         Restart();
     }
 }
