@@ -33,10 +33,11 @@ public class ExtraSpellTests : PluginTest
     [Fact]
     public void FishRainDropsWorthlessFishFromAboveTheAreaAtItsIntervalUntilTheirLifetimeEnds()
     {
-        UnityEngine.Random.InitState(1);
+        UnityEngine.Random.InitState(1); // the first drop is then not one of the 1.5% giants
         var fish = Prefab("Fish_Cod", 1201, typeof(NetworkPuppetProp), typeof(Rigidbody), typeof(SphereCollider), typeof(ValuableObject), typeof(NetworkPhysicsPropDestroy));
         fish.GetComponent<ValuableObject>().SetValue(25);
         var fishWand = NetworkManager.singleton.spawnPrefabs.Find(p => p.name == "Wand_Fish");
+        // The game's fish wand knows its fish and lists its spell in its voice spell.
         HarmonyLib.AccessTools.Field(typeof(FishifySpell), "fishPrefabs").SetValue(fishWand.GetComponent<FishifySpell>(), new[] { fish.GetComponent<NetworkIdentity>() });
         HarmonyLib.AccessTools.Field(typeof(VoiceSpell), "spells").SetValue(fishWand.GetComponent<VoiceSpell>(), new Spell[] { fishWand.GetComponent<FishifySpell>() });
         var voice = HeldWand(fishWand);
