@@ -1,0 +1,156 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Mirror;
+using Unity.Cinemachine;
+using UnityEngine;
+using UnityEngine.AI;
+using Xunit;
+using YAPYAP;
+using Object = UnityEngine.Object;
+
+namespace YAPYAPExpanded.Tests;
+
+public class PortalTests : PluginTest
+{
+    [Fact]
+    public void TwoCastsLinkAPairThatCarriesPropsNpcsAndThePredictedPlayerUntilItExpires()
+    {
+        Configure("Portal", "Duration", "4");
+        LocalClient client = LocalNetwork.AddClient();
+        Frames(0.2f);
+        CinemachineBrain eye = Rig(new Vector3(-2.6f, 1.6f, 0f), new Vector3(1f, -3f, 0f));
+        VoiceSpell staff = RealityStaff();
+        Box("Wall", new Vector3(5f, 3f, 0f), new Vector3(1f, 6f, 4f));
+        Cast(staff, new Vector3(-1f, -1f, 0f));
+        Cast(staff, Vector3.right);
+        PortalRimVisual[] ends = Object.FindObjectsByType<PortalRimVisual>(FindObjectsSortMode.None);
+        Assert.Equal(2, ends.Length);
+        Assert.All(ends, end => Assert.True(end.GetComponent<PortalSystem.PortalView>() != null && end.GetComponent<MeshRenderer>().enabled));
+        Assert.True(client.ServerConnection.isReady);
+        Vector3 exit = Vector3.left;
+
+        // A crate dropped on the floor end falls out of the wall end, moving out of it; it is sliced while in the opening.
+        GameObject crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        crate.transform.localScale = Vector3.one * 0.5f;
+        crate.transform.position = new Vector3(-2.6f, 0.8f, 0f);
+        Rigidbody body = crate.AddComponent<Rigidbody>();
+        bool sliced = false;
+        Assert.True(Until(() => (sliced |= crate.GetComponent<MeshRenderer>().forceRenderingOff) && crate.transform.position.x > 3f));
+        Assert.True(Vector3.Angle(body.linearVelocity, exit) < 10f);
+        Assert.Contains(Log, l => l.Contains("Portal view configured"));
+        Object.Destroy(crate);
+
+        // An NPC comes out on the other side off its navigation, which resumes once it has landed.
+        var npc = new GameObject("Npc", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(NavMeshAgent), typeof(NpcBehaviour));
+        npc.GetComponent<CapsuleCollider>().height = 1.2f;
+        npc.transform.position = new Vector3(-2.6f, 1.2f, 0f);
+        NetworkServer.Spawn(npc);
+        bool flew = false;
+        Assert.True(Until(() => (flew |= !npc.GetComponent<NavMeshAgent>().enabled) && npc.GetComponent<NavMeshAgent>().enabled && npc.transform.position.x > 3f));
+        Assert.True(flew);
+        NetworkServer.Destroy(npc);
+
+        // The remote client's player falls through the floor end on its own prediction; the host accepts the pass and
+        // moves its copy too. Its camera is carried through, and the roll it is left with eases out.
+        (Pawn mine, Pawn theirs) = RemotePlayer(client, new Vector3(-2.6f, 1f, 2.5f));
+        Frames(0.1f);
+        mine.transform.position = theirs.transform.position = new Vector3(-2.6f, 1f, 0f);
+        using (client.Use()) Assert.True(Until(() => mine.transform.position.x > 3f));
+        Camera camera = eye.OutputCamera;
+        Vector3 carriedUp = camera.transform.up;
+        LocalNetwork.Flush();
+        Assert.True(theirs.transform.position.x > 3f && mine.transform.position.x > 3f);
+        Assert.True(Vector3.Angle(camera.transform.forward, exit) < 20f);
+        CinemachineCamera view = CameraManager.Instance.cinemachineCam;
+        view.transform.rotation = Quaternion.LookRotation(view.transform.forward, Vector3.up);
+        eye.ManualUpdate();
+        Assert.True(Vector3.Angle(carriedUp, camera.transform.up) < 1f);
+        Frames(0.3f);
+        eye.ManualUpdate();
+        Assert.True(Vector3.Angle(view.transform.up, camera.transform.up) < 1f);
+
+        Assert.True(Until(() => PortalSystem.Count(Player.netId) == 0, 4f));
+        Assert.Empty(Object.FindObjectsByType<PortalRimVisual>(FindObjectsSortMode.None));
+    }
+
+    void Configure(string section, string key, string value)
+    {
+        string text = File.ReadAllText(ConfigPath);
+        File.WriteAllText(ConfigPath, Regex.Replace(text, @"(\[" + section + @"\][^\[]*?\n" + key + " = )[^\r\n]*", "${1}" + value));
+        Restart();
+    }
+
+    static bool Until(Func<bool> done, float seconds = 2f)
+    {
+
+        for (float t = 0f; t < seconds; t += 1f / 60f)
+        {
+            StandInEngine.PlayFrame();
+            if (done()) return true;
+        }
+        return false;
+    }
+
+    static GameObject Box(string name, Vector3 at, Vector3 size)
+    {
+        var box = new GameObject(name, typeof(BoxCollider));
+        box.GetComponent<BoxCollider>().size = size;
+        box.transform.position = at;
+        return box;
+    }
+
+    static void SetAssetId(GameObject prefab, uint id) =>
+        typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), id);
+
+    /// <summary>The staff as BuildStaff makes it, less its visual: a copy of the donor wand configured as a Reality staff,
+    /// spawned and picked up by the host's player.</summary>
+    VoiceSpell RealityStaff()
+    {
+        GameObject staff = Object.Instantiate(NetworkManager.singleton.spawnPrefabs[0]);
+        SetAssetId(staff, NetworkWandRegistry.RealityAssetId);
+        Assert.True(CustomSpellSystem.ConfigureWand(staff, WandKind.Reality));
+        staff.SetActive(true);
+        NetworkServer.Spawn(staff);
+        staff.GetComponent<NetworkPuppetWandProp>().OnPickedUp(Player.netIdentity);
+        return staff.GetComponent<VoiceSpell>();
+    }
+
+    void Cast(VoiceSpell staff, Vector3 aim)
+    {
+        Player.Blackboard.AimDirection = aim.normalized;
+        staff.OnVoiceCommand("YAPYAPEXP_PORTAL");
+        Frames(0.1f);
+    }
+
+    /// <summary>The main camera with its brain, a Cinemachine camera at the same pose, and the game's camera manager.</summary>
+    static CinemachineBrain Rig(Vector3 at, Vector3 look)
+    {
+        var eye = new GameObject("MainCamera", typeof(Camera), typeof(CinemachineBrain)) { tag = "MainCamera" };
+        var view = new GameObject("Vcam").AddComponent<CinemachineCamera>();
+        eye.transform.SetPositionAndRotation(at, Quaternion.LookRotation(look));
+        view.transform.SetPositionAndRotation(at, Quaternion.LookRotation(look));
+        new GameObject("CameraManager").AddComponent<CameraManager>().cinemachineCam = view;
+        return eye.GetComponent<CinemachineBrain>();
+    }
+
+    /// <summary>A second player joins on the client: the host's copy and the client's own (its local player). The two
+    /// copies share this process's physics, so they are kept from colliding with each other.</summary>
+    static (Pawn mine, Pawn theirs) RemotePlayer(LocalClient client, Vector3 at)
+    {
+        var prefab = new GameObject("RemotePlayer", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Pawn), typeof(PawnControllerStateMachine));
+        prefab.SetActive(false);
+        prefab.GetComponent<CapsuleCollider>().radius = 0.3f;
+        typeof(Pawn).GetField("eyeHeight", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<Pawn>(), 0.6f);
+        SetAssetId(prefab, 1099u);
+        NetworkManager.singleton.spawnPrefabs.Add(prefab);
+        GameObject server = Object.Instantiate(prefab, at, Quaternion.identity);
+        server.SetActive(true);
+        LocalNetwork.AddPlayer(client.ServerConnection, server);
+        LocalNetwork.Flush();
+        Physics.IgnoreCollision(Pawn.LocalInstance.GetComponent<Collider>(), server.GetComponent<Collider>());
+        return (Pawn.LocalInstance, server.GetComponent<Pawn>());
+    }
+}
