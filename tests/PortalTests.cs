@@ -20,7 +20,6 @@ public class PortalTests : PluginTest
     {
         Configure("Portal", "Duration", "4");
         LocalClient client = LocalNetwork.AddClient();
-        Frames(0.2f);
         CinemachineBrain eye = Rig(new Vector3(-2.6f, 1.6f, 0f), new Vector3(1f, -3f, 0f));
         VoiceSpell staff = RealityStaff();
         Box("Wall", new Vector3(5f, 3f, 0f), new Vector3(1f, 6f, 4f));
@@ -76,6 +75,68 @@ public class PortalTests : PluginTest
         Assert.Empty(Object.FindObjectsByType<PortalRimVisual>(FindObjectsSortMode.None));
     }
 
+    [Fact]
+    public void PlacementRefusesNoSurfaceAMovingOrTooSmallSurfaceAndASecondEndTooClose()
+    {
+        VoiceSpell staff = RealityStaff();
+        Spell portal = staff.GetComponentsInChildren<RealityStaffSpell>().Single(s => s.VoiceCommandKey == "YAPYAPEXP_PORTAL");
+        Box("Platform", new Vector3(0f, 2f, -4f), new Vector3(3f, 4f, 0.5f)).AddComponent<Rigidbody>().isKinematic = true;
+        Box("Post", new Vector3(-4f, 2.6f, 0f), new Vector3(0.5f, 1f, 1f));
+        Box("Wall", new Vector3(5f, 3f, 0f), new Vector3(1f, 6f, 4f));
+        foreach (Vector3 refused in new[] { Vector3.up, Vector3.back, Vector3.left })
+        {
+            Cast(staff, refused);
+            Assert.Equal(0, PortalSystem.Count(Player.netId));
+        }
+        Cast(staff, Vector3.right);
+        Cast(staff, new Vector3(1f, 0f, 0.2f));
+        Assert.Equal(1, PortalSystem.Count(Player.netId));
+        Assert.Equal(1, portal.CurrentCharges);
+        Cast(staff, new Vector3(-1f, -1f, 0f));
+        Assert.Equal(2, PortalSystem.Count(Player.netId));
+        Assert.Equal(0, portal.CurrentCharges);
+    }
+
+    [Fact]
+    public void ABodyPassesOnlyWhenItFitsThroughTheDiscAndLeavesWithItsPoseAndMotionTurned()
+    {
+        VoiceSpell staff = RealityStaff();
+        Box("Back", new Vector3(0f, 3f, -5f), new Vector3(8f, 6f, 1f));
+        Box("Side", new Vector3(5f, 3f, 0f), new Vector3(1f, 6f, 4f));
+        Cast(staff, Vector3.back);
+        Cast(staff, Vector3.right);
+        Rigidbody passing = Crate(new Vector3(0.3f, 1.2f, -3.6f), 0.4f, new Vector3(0f, 0f, -4f));
+        passing.angularVelocity = new Vector3(0f, 0f, 2f);
+        Assert.True(Until(() => passing.position.x > 3f));
+        Assert.True((passing.position - new Vector3(4.4f, 1.2f, -0.3f)).magnitude < 0.15f);
+        Assert.True((passing.linearVelocity - new Vector3(-4f, 0f, 0f)).magnitude < 0.5f);
+        Assert.True(Vector3.Angle(passing.transform.forward, Vector3.right) < 1f);
+        Assert.True((passing.angularVelocity - new Vector3(2f, 0f, 0f)).magnitude < 0.1f);
+        Object.Destroy(passing.gameObject);
+        Rigidbody wide = Crate(new Vector3(0f, 1.2f, -3f), 1.6f, new Vector3(0f, 0f, -4f));
+        Rigidbody beside = Crate(new Vector3(2.5f, 1f, -3.6f), 0.4f, new Vector3(0f, 0f, -4f));
+        Rigidbody kinematic = Crate(new Vector3(3.6f, 1f, 0f), 0.4f, Vector3.zero);
+        kinematic.isKinematic = true;
+        for (int i = 0; i < 30; i++)
+        {
+            kinematic.MovePosition(kinematic.position + new Vector3(0.04f, 0f, 0f));
+            StandInEngine.PlayFrame();
+        }
+        Assert.All(new[] { wide, beside }, body => Assert.True(body.position.z > -4.5f && body.position.x < 3f));
+        Assert.True(kinematic.position.x > 4.5f);
+    }
+
+    static Rigidbody Crate(Vector3 at, float size, Vector3 velocity)
+    {
+        GameObject crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        crate.transform.localScale = Vector3.one * size;
+        crate.transform.position = at;
+        Rigidbody body = crate.AddComponent<Rigidbody>();
+        body.useGravity = false;
+        body.linearVelocity = velocity;
+        return body;
+    }
+
     void Configure(string section, string key, string value)
     {
         string text = File.ReadAllText(ConfigPath);
@@ -115,6 +176,7 @@ public class PortalTests : PluginTest
         staff.SetActive(true);
         NetworkServer.Spawn(staff);
         staff.GetComponent<NetworkPuppetWandProp>().OnPickedUp(Player.netIdentity);
+        Frames(0.2f);
         return staff.GetComponent<VoiceSpell>();
     }
 
