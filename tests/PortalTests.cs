@@ -1,8 +1,6 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
 using Mirror;
 using Unity.Cinemachine;
 using UnityEngine;
@@ -18,7 +16,7 @@ public class PortalTests : PluginTest
     [Fact]
     public void TwoCastsLinkAPairThatCarriesPropsNpcsAndThePredictedPlayerUntilItExpires()
     {
-        Configure("Portal", "Duration", "4");
+        Configure("Portal", "Duration", 4.0);
         LocalClient client = LocalNetwork.AddClient();
         CinemachineBrain eye = Rig(new Vector3(-2.6f, 1.6f, 0f), new Vector3(1f, -3f, 0f));
         VoiceSpell staff = RealityStaff();
@@ -73,6 +71,7 @@ public class PortalTests : PluginTest
 
         Assert.True(Until(() => PortalSystem.Count(Player.netId) == 0, 4f));
         Assert.Empty(Object.FindObjectsByType<PortalRimVisual>(FindObjectsSortMode.None));
+        Assert.DoesNotContain(Log, l => l.Contains("ortal") && (l.StartsWith("[Warning") || l.StartsWith("[Error")));
     }
 
     [Fact]
@@ -126,6 +125,33 @@ public class PortalTests : PluginTest
         Assert.True(kinematic.position.x > 4.5f);
     }
 
+    [Fact]
+    public void EntryAttemptsAreReportedAndTelemetryIsLoggedOnceSwitchedOn()
+    {
+        Box("Wall", new Vector3(5f, 3f, 0f), new Vector3(1f, 6f, 4f));
+        VoiceSpell staff = RealityStaff();
+        Cast(staff, new Vector3(-1f, -1f, 0f));
+        Cast(staff, Vector3.right);
+        Crate(new Vector3(-2.6f, 0.8f, 0f), 0.5f, Vector3.zero).useGravity = true;
+        Frames(1f);
+        Assert.Contains(Log, l => l.Contains("[PortalAttempt] pair=" + Player.netId + " side=0") && l.Contains("body=Cube"));
+        Assert.Contains(Log, l => l.Contains("[PortalAttemptWall] name=Floor"));
+        Assert.DoesNotContain(Log, l => l.Contains("[PortalPass]"));
+
+        Configure("Diagnostics", "PortalTelemetry", true);
+        Rig(new Vector3(0f, 2.6f, 0f), Vector3.down);
+        Box("Wall", new Vector3(5f, 3f, 0f), new Vector3(1f, 6f, 4f));
+        staff = RealityStaff();
+        Cast(staff, Vector3.up);
+        Cast(staff, Vector3.down);
+        Cast(staff, Vector3.right);
+        Frames(10f);
+        Assert.Contains(Log, l => l.Contains("[PortalPlacementRejected] reason=no-hit"));
+        Assert.Contains(Log, l => l.Contains("[PortalEntryState] pair=" + Player.netId + " side=0"));
+        Assert.Contains(Log, l => l.Contains("[PortalPass] pair=" + Player.netId + " side=0 body=Player player=True"));
+        Assert.Contains(Log, l => l.Contains("[PortalPerformance] pairs=1"));
+    }
+
     static Rigidbody Crate(Vector3 at, float size, Vector3 velocity)
     {
         GameObject crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -137,10 +163,10 @@ public class PortalTests : PluginTest
         return body;
     }
 
-    void Configure(string section, string key, string value)
+    /// <summary>A setting changed in the running game (saved to its config file), then the game restarted.</summary>
+    void Configure(string section, string key, object value)
     {
-        string text = File.ReadAllText(ConfigPath);
-        File.WriteAllText(ConfigPath, Regex.Replace(text, @"(\[" + section + @"\][^\[]*?\n" + key + " = )[^\r\n]*", "${1}" + value));
+        Object.FindAnyObjectByType<Plugin>().Config[section, key].BoxedValue = value;
         Restart();
     }
 
@@ -187,14 +213,15 @@ public class PortalTests : PluginTest
         Frames(0.1f);
     }
 
-    /// <summary>The main camera with its brain, a Cinemachine camera at the same pose, and the game's camera manager.</summary>
+    /// <summary>The main camera with its brain, a Cinemachine camera at the same pose, and the game's camera and culling
+    /// managers.</summary>
     static CinemachineBrain Rig(Vector3 at, Vector3 look)
     {
         var eye = new GameObject("MainCamera", typeof(Camera), typeof(CinemachineBrain)) { tag = "MainCamera" };
         var view = new GameObject("Vcam").AddComponent<CinemachineCamera>();
         eye.transform.SetPositionAndRotation(at, Quaternion.LookRotation(look));
         view.transform.SetPositionAndRotation(at, Quaternion.LookRotation(look));
-        new GameObject("CameraManager").AddComponent<CameraManager>().cinemachineCam = view;
+        new GameObject("CameraManager", typeof(CullingManager)).AddComponent<CameraManager>().cinemachineCam = view;
         return eye.GetComponent<CinemachineBrain>();
     }
 
