@@ -26,19 +26,16 @@ public class PortalTests : PluginTest
         PortalRimVisual[] ends = Object.FindObjectsByType<PortalRimVisual>(FindObjectsSortMode.None);
         Assert.Equal(2, ends.Length);
         Assert.All(ends, end => Assert.True(end.GetComponent<PortalSystem.PortalView>() != null && end.GetComponent<MeshRenderer>().enabled));
-        Assert.True(client.ServerConnection.isReady);
+        Assert.True(client.ServerConnection.isReady); // the client took both ends without its handler failing
         Vector3 exit = Vector3.left;
 
         // A crate dropped on the floor end falls out of the wall end, moving out of it; it is sliced while in the opening.
-        GameObject crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
-        crate.transform.localScale = Vector3.one * 0.5f;
-        crate.transform.position = new Vector3(-2.6f, 0.8f, 0f);
-        Rigidbody body = crate.AddComponent<Rigidbody>();
+        Rigidbody crate = Crate(new Vector3(-2.6f, 0.8f, 0f), 0.5f);
         bool sliced = false;
-        Assert.True(Until(() => (sliced |= crate.GetComponent<MeshRenderer>().forceRenderingOff) && crate.transform.position.x > 3f));
-        Assert.True(Vector3.Angle(body.linearVelocity, exit) < 10f);
+        Assert.True(Until(() => (sliced |= crate.GetComponent<MeshRenderer>().forceRenderingOff) && crate.position.x > 3f));
+        Assert.True(Vector3.Angle(crate.linearVelocity, exit) < 10f);
         Assert.Contains(Log, l => l.Contains("Portal view configured"));
-        Object.Destroy(crate);
+        Object.Destroy(crate.gameObject);
 
         // An NPC comes out on the other side off its navigation, which resumes once it has landed.
         var npc = new GameObject("Npc", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(NavMeshAgent), typeof(NpcBehaviour));
@@ -50,8 +47,9 @@ public class PortalTests : PluginTest
         Assert.True(flew);
         NetworkServer.Destroy(npc);
 
-        // The remote client's player falls through the floor end on its own prediction; the host accepts the pass and
-        // moves its copy too. Its camera is carried through, and the roll it is left with eases out.
+        // The remote client's player falls through the floor end on its own prediction (frames played as the client);
+        // the host accepts the pass and moves its copy too. The camera is carried through, and the roll it is left with
+        // eases out once the game's look controller has set the Cinemachine camera upright again.
         (Pawn mine, Pawn theirs) = RemotePlayer(client, new Vector3(-2.6f, 1f, 2.5f));
         Frames(0.1f);
         mine.transform.position = theirs.transform.position = new Vector3(-2.6f, 1f, 0f);
@@ -114,7 +112,7 @@ public class PortalTests : PluginTest
         Object.Destroy(passing.gameObject);
         Rigidbody wide = Crate(new Vector3(0f, 1.2f, -3f), 1.6f, new Vector3(0f, 0f, -4f));
         Rigidbody beside = Crate(new Vector3(2.5f, 1f, -3.6f), 0.4f, new Vector3(0f, 0f, -4f));
-        Rigidbody kinematic = Crate(new Vector3(3.6f, 1f, 0f), 0.4f, Vector3.zero);
+        Rigidbody kinematic = Crate(new Vector3(3.6f, 1f, 0f), 0.4f);
         kinematic.isKinematic = true;
         for (int i = 0; i < 30; i++)
         {
@@ -132,7 +130,7 @@ public class PortalTests : PluginTest
         VoiceSpell staff = RealityStaff();
         Cast(staff, new Vector3(-1f, -1f, 0f));
         Cast(staff, Vector3.right);
-        Crate(new Vector3(-2.6f, 0.8f, 0f), 0.5f, Vector3.zero).useGravity = true;
+        Crate(new Vector3(-2.6f, 0.8f, 0f), 0.5f);
         Frames(1f);
         Assert.Contains(Log, l => l.Contains("[PortalAttempt] pair=" + Player.netId + " side=0") && l.Contains("body=Cube"));
         Assert.Contains(Log, l => l.Contains("[PortalAttemptWall] name=Floor"));
@@ -152,14 +150,15 @@ public class PortalTests : PluginTest
         Assert.Contains(Log, l => l.Contains("[PortalPerformance] pairs=1"));
     }
 
-    static Rigidbody Crate(Vector3 at, float size, Vector3 velocity)
+    /// <summary>A cube prop that falls, or with a push, flies straight without gravity.</summary>
+    static Rigidbody Crate(Vector3 at, float size, Vector3? push = null)
     {
         GameObject crate = GameObject.CreatePrimitive(PrimitiveType.Cube);
         crate.transform.localScale = Vector3.one * size;
         crate.transform.position = at;
         Rigidbody body = crate.AddComponent<Rigidbody>();
-        body.useGravity = false;
-        body.linearVelocity = velocity;
+        body.useGravity = push == null;
+        body.linearVelocity = push ?? Vector3.zero;
         return body;
     }
 
@@ -172,7 +171,6 @@ public class PortalTests : PluginTest
 
     static bool Until(Func<bool> done, float seconds = 2f)
     {
-
         for (float t = 0f; t < seconds; t += 1f / 60f)
         {
             StandInEngine.PlayFrame();
@@ -231,8 +229,6 @@ public class PortalTests : PluginTest
     {
         var prefab = new GameObject("RemotePlayer", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Pawn), typeof(PawnControllerStateMachine));
         prefab.SetActive(false);
-        prefab.GetComponent<CapsuleCollider>().radius = 0.3f;
-        typeof(Pawn).GetField("eyeHeight", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<Pawn>(), 0.6f);
         SetAssetId(prefab, 1099u);
         NetworkManager.singleton.spawnPrefabs.Add(prefab);
         GameObject server = Object.Instantiate(prefab, at, Quaternion.identity);
