@@ -36,7 +36,7 @@ public class InventoryTests : PluginTest
         Keyboard.current.SetKey(Key.Digit5, true);
         Frames(0.02f);
         Assert.Equal(4, Player.Inventory.CurrentMainHandSlot);
-        pad.leftStick.SetValue(new Vector2(0f, 1f));
+        pad.leftStick.SetValue(new Vector2(0f, -1f));
         Frames(1.5f);
         Assert.Equal(4.2f, new Vector3(Player.Rigidbody.linearVelocity.x, 0f, Player.Rigidbody.linearVelocity.z).magnitude, 2);
     }
