@@ -43,7 +43,8 @@ public abstract class PluginTest : IDisposable
 
     static void Stop()
     {
-        if (NetworkServer.active || NetworkClient.active) LocalNetwork.Shutdown();
+        // The plug-in sees the host stop in the frame after it, as it would in the game.
+        if (NetworkServer.active || NetworkClient.active) { LocalNetwork.Shutdown(); StandInEngine.PlayFrame(); }
         StandInEngine.Reset();
         new Harmony("tests").UnpatchAll();
         // A restart is a new process: the plug-in's record of what it patched goes with the patches.
