@@ -148,10 +148,6 @@ public class MerchantTests : PluginTest
     /// <summary>The game's part for a merchant visit: its input manager, a loaded save slot, the player known by id.</summary>
     void Ready()
     {
-        // The plug-in's statics outlive the previous test, stamped by the clock that the stand-in engine restarted.
-        AccessTools.Field(typeof(ModMenuInput), "releasedFrame").SetValue(null, -100);
-        foreach (var (type, name) in new[] { (typeof(PlayerProgression), "RuntimeStates"), (typeof(CharacterUpgrades), "LastRequest") })
-            ((System.Collections.IDictionary)AccessTools.Field(type, name).GetValue(null)).Clear();
         new GameObject("InputManager", typeof(PlayerInput), typeof(InputManager));
         Object.FindFirstObjectByType<SaveManager>().LoadSlot(0);
         Player.PlayerId = "p1";
