@@ -183,6 +183,19 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, mb); }
         }
 
+        internal static void SendCollisionEnter(GameObject go, Collision collision)
+        {
+            foreach (Component c in go.m_Components.ToArray())
+            {
+                if (c is not MonoBehaviour mb || !mb.isActiveAndEnabled) continue;
+                MethodInfo m = null;
+                for (Type t = mb.GetType(); t is not null && t != typeof(MonoBehaviour) && m is null; t = t.BaseType)
+                    m = t.GetMethod("OnCollisionEnter", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(Collision) }, null);
+                try { m?.Invoke(mb, new object[] { collision }); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e, mb); }
+            }
+        }
+
         internal static void Awake(ScriptableObject so)
         {
             foreach (string name in new[] { "Awake", "OnEnable" })

@@ -21,6 +21,7 @@ namespace UnityEngine
         Vector3 m_Velocity, m_AngularVelocity, m_Force, m_Torque;
         float m_Mass = 1f;
         bool m_Sleeping;
+        Collider m_Contact;
 
         public Rigidbody() { s_All.Add(this); }
 
@@ -136,7 +137,8 @@ namespace UnityEngine
                 if (ahead > 0f) origins.Add((corner, reach - ahead));
             }
             float allowed = length;
-            Vector3 normal = Vector3.zero;
+            Vector3 normal = Vector3.zero, contact = Vector3.zero;
+            Collider blocker = null;
             foreach (Collider other in Collider.s_All.ToArray())
             {
                 if (!other.Answers || other.isTrigger || own.Contains(other) || other.attachedRigidbody == this) continue;
@@ -147,9 +149,13 @@ namespace UnityEngine
                     {
                         allowed = Mathf.Max(0f, d - lead - skin);
                         normal = n;
+                        contact = point + dir * d;
+                        blocker = other;
                     }
             }
-            if (allowed >= length) return move;
+            if (allowed >= length) { m_Contact = null; return move; }
+            // A new contact is reported before it takes away the speed into the surface.
+            if (blocker != m_Contact) StandInEngine.SendCollisionEnter(m_GameObject, new Collision(m_Contact = blocker, new ContactPoint(contact, normal)));
             float into = Vector3.Dot(m_Velocity, normal);
             if (into < 0f) m_Velocity -= normal * into;
             return dir * allowed;
