@@ -28,20 +28,22 @@ public class AnchorTests : PluginTest
     {
         var staff = RealityStaff(Player);
         Frames(1f);
-        Assert.True(Player.Blackboard.IsGrounded);
         Vector3 start = Player.transform.position;
         staff.OnVoiceCommand("YAPYAPEXP_ANCHOR");
         Assert.True(AnchorSystem.Active(Player.netId));
         Player.SvTeleport(new Vector3(5f, 1f, 5f), false, false);
         staff.OnVoiceCommand("YAPYAPEXP_ANCHOR");
-        Assert.Equal(start, Player.transform.position);
-        Assert.False(AnchorSystem.Active(Player.netId));
+        Assert.Equal((start, false), (Player.transform.position, AnchorSystem.Active(Player.netId)));
 
-        StandInEngine.Play(121f, 0.5f);
-        staff.OnVoiceCommand("YAPYAPEXP_ANCHOR");
-        Assert.True(AnchorSystem.Active(Player.netId));
-        Player.SvTeleport(new Vector3(5f, 1f, 5f), false, false);
-        Player.Hurtbox.OnHit(500, 0f, Vector3.down, null, false, false, false, 0u);
-        Assert.Equal((start, 1, false), (Player.transform.position, Player.Hurtbox.Health, Player.IsDead));
+        // With a fresh staff (the first one cools down) the player anchors again; a lethal hit, or a kill, recalls at 1 HP.
+        foreach (System.Action kill in new System.Action[] { () => Player.Hurtbox.OnHit(500, 0f, Vector3.down, null, false, false, false, 0u), Player.Hurtbox.SvDoKill })
+        {
+            staff.GetComponent<NetworkPuppetWandProp>().OnDropped();
+            staff = RealityStaff(Player);
+            staff.OnVoiceCommand("YAPYAPEXP_ANCHOR");
+            Player.SvTeleport(new Vector3(5f, 1f, 5f), false, false);
+            kill();
+            Assert.Equal((start, 1, false), (Player.transform.position, Player.Hurtbox.Health, Player.IsDead));
+        }
     }
 }

@@ -43,8 +43,13 @@ public class GravityTests : PluginTest
         int health = Player.Hurtbox.Health;
         Assert.True(health < 100);
 
-        // The zone ends: all turn upright and fall back; the pawn's new fall is protected again.
+        // A cast from a fresh staff (the first one cools down) renews the zone for its full duration.
+        staff.GetComponent<NetworkPuppetWandProp>().OnDropped();
+        AnchorTests.RealityStaff(Player).OnVoiceCommand("YAPYAPEXP_REVERSEGRAVITY");
         Frames(9f);
+        Assert.True(LocalGravitySystem.IsInverted(Player));
+        // Then it ends: all turn upright and fall back; the pawn's new fall is protected again.
+        Frames(3f);
         Assert.False(LocalGravitySystem.IsInverted(Player));
         Assert.Equal((1f, 1f, health), (Mathf.Round(Player.transform.position.y), Mathf.Round(Player.transform.up.y), Player.Hurtbox.Health));
         Assert.Equal((1f, true), (Mathf.Round(npc.transform.up.y), npc.GetComponent<Rigidbody>().isKinematic));

@@ -142,6 +142,10 @@ namespace YAPYAP
             GameObject spawned = GameManager.SpawnNetworkPrefab(identity, caster.position, caster.rotation, false);
             activeSpawnedObject = spawned != null ? spawned.GetComponent<MimicProp>() : null;
             if (activeSpawnedObject != null) activeSpawnedObject.Initialize(this);
+            Pawn pawn = CasterIdentity != null ? CasterIdentity.GetComponent<Pawn>() : null;
+            if (pawn == null || activeSpawnedObject == null || activeSpawnedObject.CurrentProp == null) return;
+            pawn.IsPolymorphed = true;
+            pawn.PolymorphFollower = activeSpawnedObject.CurrentProp.transform;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -152,6 +156,8 @@ namespace YAPYAP
             activeSpawnedObject = null;
             base.OnSpellDeactivate();
             if (mimic == null) return;
+            Pawn pawn = CasterIdentity != null ? CasterIdentity.GetComponent<Pawn>() : null;
+            if (pawn != null && pawn.IsPolymorphed) { pawn.IsPolymorphed = false; pawn.PolymorphFollower = null; }
             mimic.Despawn();
             NetworkServer.Destroy(mimic.gameObject);
         }

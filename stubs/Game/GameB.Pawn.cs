@@ -51,6 +51,9 @@ namespace YAPYAP
 
         private void OnDestroy() { if (LocalInstance == this) LocalInstance = null; }
 
+        // A polymorphed pawn is carried along with what it has become.
+        private void FixedUpdate() { if (IsPolymorphed && PolymorphFollower != null) SvTeleport(PolymorphFollower.position, false, false); }
+
         public void SvTeleport(Vector3 position, bool keepVelocity, bool keepAngularVelocity)
         {
             transform.position = position;
