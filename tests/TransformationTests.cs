@@ -42,13 +42,13 @@ public class TransformationTests : PluginTest
     [Fact]
     public void RandomizeReplacesPropsAndNpcsAndTurnsPlayersIntoAPropOrAMonster()
     {
-        var monster = Prefab("Monster", 2001, typeof(Rigidbody), typeof(CapsuleCollider), typeof(NpcBehaviour), typeof(ControllableMonster));
+        var monster = Prefab("Monster", 7001, typeof(Rigidbody), typeof(CapsuleCollider), typeof(NpcBehaviour), typeof(ControllableMonster));
         monster.GetComponent<Rigidbody>().isKinematic = true;
         monster.GetComponent<NpcBehaviour>().stateMachine = monster.GetComponent<ControllableMonster>();
         var mimicData = ScriptableObject.CreateInstance<SpellData>();
-        mimicData.objectToSpawnPrefab = Prefab("Mimic", 2002, typeof(MimicProp));
-        SpellData.SetValue(Prefab("Wand_Mimic", 2003, typeof(NetworkPuppetWandProp), typeof(VoiceSpell), typeof(MimicSpell)).GetComponent<MimicSpell>(), mimicData);
-        SpellData.SetValue(Prefab("Wand_Scout", 2004, typeof(NetworkPuppetWandProp), typeof(VoiceSpell), typeof(ScoutSpell)).GetComponent<ScoutSpell>(), ScriptableObject.CreateInstance<SpellData>());
+        mimicData.objectToSpawnPrefab = Prefab("Mimic", 7002, typeof(MimicProp));
+        SpellData.SetValue(Prefab("Wand_Mimic", 7003, typeof(NetworkPuppetWandProp), typeof(VoiceSpell), typeof(MimicSpell)).GetComponent<MimicSpell>(), mimicData);
+        SpellData.SetValue(Prefab("Wand_Scout", 7004, typeof(NetworkPuppetWandProp), typeof(VoiceSpell), typeof(ScoutSpell)).GetComponent<ScoutSpell>(), ScriptableObject.CreateInstance<SpellData>());
         var other = new GameObject("Other", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(InputProvider),
             typeof(PawnInventory), typeof(PawnHurtbox), typeof(Pawn), typeof(PawnControllerStateMachine)).GetComponent<Pawn>();
         other.transform.position = new Vector3(0f, 1f, -4f);
