@@ -14,7 +14,8 @@ public class TransformationTests : PluginTest
 
     static readonly FieldInfo SpellData = typeof(Spell).GetField("spellData", BindingFlags.NonPublic | BindingFlags.Instance);
 
-    /// <summary>A network prefab as the game has it: an asset, active but outside the scene.</summary>
+    /// <summary>A network prefab as the game has it: an asset, active but outside the scene, so a plain copy of it is
+    /// active (the start's prefabs are inactive scene objects; Randomize copies its helper donor without activating it).</summary>
     GameObject Prefab(string name, uint assetId, params System.Type[] parts)
     {
         File.WriteAllText(Path.Combine(ConfigFolder, name), name);
@@ -52,7 +53,7 @@ public class TransformationTests : PluginTest
         var other = new GameObject("Other", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(InputProvider),
             typeof(PawnInventory), typeof(PawnHurtbox), typeof(Pawn), typeof(PawnControllerStateMachine)).GetComponent<Pawn>();
         other.transform.position = new Vector3(0f, 1f, -4f);
-        NetworkServer.Spawn(other.gameObject);
+        NetworkServer.Spawn(other.gameObject); // another player; a client in this process would copy every object into the same physics
         var npc = GameManager.SpawnNetworkPrefab(monster.GetComponent<NetworkIdentity>(), new Vector3(4f, 1f, 0f), Quaternion.identity, false).GetComponent<NpcBehaviour>();
         var crate = GameManager.SpawnNetworkPrefab(NetworkManager.singleton.spawnPrefabs.First(p => p.name == "Crate").GetComponent<NetworkIdentity>(), new Vector3(-4f, 0.5f, 0f), Quaternion.identity, false);
         Frames(1f);
