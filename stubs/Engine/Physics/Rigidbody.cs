@@ -21,6 +21,7 @@ namespace UnityEngine
         Vector3 m_Velocity, m_AngularVelocity, m_Force, m_Torque;
         float m_Mass = 1f;
         bool m_Sleeping;
+        Collider m_Contact;
 
         public Rigidbody() { s_All.Add(this); }
 
@@ -120,17 +121,20 @@ namespace UnityEngine
         Vector3 Sweep(Vector3 move)
         {
             Vector3 done = Vector3.zero;
+            bool touched = false;
             for (int pass = 0; pass < 3 && move.sqrMagnitude >= 1e-14f; pass++)
             {
                 Vector3 step = SweepOnce(move, done, out Vector3 normal);
                 done += step;
                 if (normal == Vector3.zero) break;
+                touched = true;
                 move -= step;
                 float into = Vector3.Dot(move, normal);
                 if (into < 0f) move -= normal * into;
                 into = Vector3.Dot(m_Velocity, normal);
                 if (into < 0f) m_Velocity -= normal * into;
             }
+            if (!touched) m_Contact = null;
             return done;
         }
 
@@ -157,6 +161,8 @@ namespace UnityEngine
                 if (ahead > 0f) origins.Add((corner, reach - ahead));
             }
             float allowed = length;
+            Vector3 contact = Vector3.zero;
+            Collider blocker = null;
             foreach (Collider other in Collider.s_All.ToArray())
             {
                 if (!other.Answers || other.isTrigger || own.Contains(other) || other.attachedRigidbody == this) continue;
@@ -167,9 +173,13 @@ namespace UnityEngine
                     {
                         allowed = Mathf.Max(0f, d - lead - skin);
                         normal = n;
+                        contact = point + dir * d;
+                        blocker = other;
                     }
             }
             if (allowed >= length) { normal = Vector3.zero; return move; }
+            // A new contact is reported before it takes away the speed into the surface.
+            if (blocker != m_Contact) StandInEngine.SendCollisionEnter(m_GameObject, new Collision(m_Contact = blocker, new ContactPoint(contact, normal)));
             return dir * allowed;
         }
 
