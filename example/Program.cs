@@ -54,7 +54,8 @@ public static class Start
         return player.GetComponent<Pawn>();
     }
 
-    static GameObject Prefab(string name, uint assetId, params System.Type[] parts)
+    /// <summary>A network prefab as the game's editor makes it: an inactive template with its asset id.</summary>
+    public static GameObject Prefab(string name, uint assetId, params System.Type[] parts)
     {
         var prefab = new GameObject(name, typeof(NetworkIdentity));
         prefab.SetActive(false);

@@ -9,24 +9,10 @@ namespace YAPYAPExpanded.Tests;
 
 public class AnchorTests : PluginTest
 {
-    /// <summary>A Reality staff as BuildStaff makes it (all but the visual), spawned and picked up by the holder.</summary>
-    internal static VoiceSpell RealityStaff(Pawn holder)
-    {
-        var wand = Object.Instantiate(NetworkManager.singleton.spawnPrefabs.First(p => p.name == "Wand_Fire"));
-        wand.SetActive(false);
-        typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(wand.GetComponent<NetworkIdentity>(), NetworkWandRegistry.RealityAssetId);
-        Assert.True(CustomSpellSystem.ConfigureWand(wand, WandKind.Reality));
-        wand.SetActive(true);
-        NetworkServer.Spawn(wand);
-        var prop = wand.GetComponent<NetworkPuppetWandProp>();
-        prop.OnPickedUp(holder.netIdentity);
-        return (VoiceSpell)prop.Spell;
-    }
-
     [Fact]
     public void AnchorSavesRecallsAndRescuesFromALethalHit()
     {
-        var staff = RealityStaff(Player);
+        var staff = RealityStaff();
         Frames(1f);
         Vector3 start = Player.transform.position;
         staff.OnVoiceCommand("YAPYAPEXP_ANCHOR");
@@ -39,7 +25,7 @@ public class AnchorTests : PluginTest
         foreach (System.Action kill in new System.Action[] { () => Player.Hurtbox.OnHit(500, 0f, Vector3.down, null, false, false, false, 0u), Player.Hurtbox.SvDoKill })
         {
             staff.GetComponent<NetworkPuppetWandProp>().OnDropped();
-            staff = RealityStaff(Player);
+            staff = RealityStaff();
             staff.OnVoiceCommand("YAPYAPEXP_ANCHOR");
             Player.SvTeleport(new Vector3(5f, 1f, 5f), false, false);
             kill();

@@ -3,6 +3,7 @@ using HarmonyLib;
 using Mirror;
 using UnityEngine;
 using Xunit;
+using YAPYAPExpanded.Example;
 using YAPYAP;
 
 namespace YAPYAPExpanded.Tests;
@@ -141,11 +142,8 @@ public class EconomyTests : PluginTest
 
     static GameObject Wand(string name, uint assetId, int price)
     {
-        var prefab = new GameObject(name, typeof(NetworkIdentity));
-        prefab.SetActive(false);
-        prefab.AddComponent<NetworkPuppetWandProp>().purchasePrice = price;
-        prefab.AddComponent<FishifySpell>();
-        AccessTools.Field(typeof(NetworkIdentity), "_assetId").SetValue(prefab.GetComponent<NetworkIdentity>(), assetId);
+        var prefab = Start.Prefab(name, assetId, typeof(NetworkPuppetWandProp), typeof(FishifySpell));
+        prefab.GetComponent<NetworkPuppetWandProp>().purchasePrice = price;
         NetworkManager.singleton.spawnPrefabs.Add(prefab);
         return prefab;
     }

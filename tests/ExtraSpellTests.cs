@@ -4,6 +4,7 @@ using System.Reflection;
 using Mirror;
 using UnityEngine;
 using Xunit;
+using YAPYAPExpanded.Example;
 using YAPYAP;
 
 namespace YAPYAPExpanded.Tests;
@@ -95,10 +96,7 @@ public class ExtraSpellTests : PluginTest
 
     static GameObject Prefab(string name, uint assetId, params Type[] parts)
     {
-        var prefab = new GameObject(name, typeof(NetworkIdentity));
-        prefab.SetActive(false);
-        foreach (var part in parts) prefab.AddComponent(part);
-        typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), assetId);
+        var prefab = Start.Prefab(name, assetId, parts);
         NetworkManager.singleton.spawnPrefabs.Add(prefab);
         return prefab;
     }

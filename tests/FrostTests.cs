@@ -5,6 +5,7 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
+using YAPYAPExpanded.Example;
 using YAPYAP;
 
 namespace YAPYAPExpanded.Tests;
@@ -73,9 +74,7 @@ public abstract class StaffTest : PluginTest
         var prefab = NetworkManager.singleton.spawnPrefabs.Find(p => p.name == "Goblin");
         if (prefab == null)
         {
-            prefab = new GameObject("Goblin", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(NavMeshAgent), typeof(NpcHurtbox), typeof(NpcBehaviour));
-            prefab.SetActive(false);
-            typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), 1004u);
+            prefab = Start.Prefab("Goblin", 1004, typeof(Rigidbody), typeof(CapsuleCollider), typeof(NavMeshAgent), typeof(NpcHurtbox), typeof(NpcBehaviour));
             NetworkManager.singleton.spawnPrefabs.Add(prefab);
         }
         return GameManager.SpawnNetworkPrefab(prefab.GetComponent<NetworkIdentity>(), at, Quaternion.identity, true);

@@ -10,7 +10,7 @@ public class GravityTests : PluginTest
     [Fact]
     public void ReverseGravityTurnsThePawnNpcsAndPropsInItsZoneUpsideDownUntilItEnds()
     {
-        var staff = AnchorTests.RealityStaff(Player);
+        var staff = RealityStaff();
         var ceiling = new GameObject("Ceiling", typeof(BoxCollider));
         ceiling.GetComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
         ceiling.transform.position = new Vector3(0f, 10.5f, 0f);
@@ -45,7 +45,7 @@ public class GravityTests : PluginTest
 
         // A cast from a fresh staff (the first one cools down) renews the zone for its full duration.
         staff.GetComponent<NetworkPuppetWandProp>().OnDropped();
-        AnchorTests.RealityStaff(Player).OnVoiceCommand("YAPYAPEXP_REVERSEGRAVITY");
+        RealityStaff().OnVoiceCommand("YAPYAPEXP_REVERSEGRAVITY");
         Frames(9f);
         Assert.True(LocalGravitySystem.IsInverted(Player));
         // Then it ends: all turn upright and fall back; the pawn's new fall is protected again.

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx.Logging;
 using HarmonyLib;
 using Mirror;
@@ -40,6 +42,25 @@ public abstract class PluginTest : IDisposable
     }
 
     protected static void Frames(float seconds) => StandInEngine.Play(seconds);
+
+    /// <summary>What the game's editor gives a prefab: its network asset id.</summary>
+    protected static void SetAssetId(GameObject prefab, uint id) =>
+        typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), id);
+
+    /// <summary>A Reality staff as BuildStaff makes it, less its visual (whose files are pinned by hash and missing): a copy
+    /// of the donor wand configured by ConfigureWand, spawned and picked up by the holder.</summary>
+    protected VoiceSpell RealityStaff(Pawn holder = null)
+    {
+        var staff = UnityEngine.Object.Instantiate(NetworkManager.singleton.spawnPrefabs.First(p => p.name == "Wand_Fire"));
+        SetAssetId(staff, NetworkWandRegistry.RealityAssetId);
+        Assert.True(CustomSpellSystem.ConfigureWand(staff, WandKind.Reality));
+        staff.SetActive(true);
+        NetworkServer.Spawn(staff);
+        var prop = staff.GetComponent<NetworkPuppetWandProp>();
+        prop.OnPickedUp((holder ?? Player).netIdentity);
+        Frames(0.2f);
+        return (VoiceSpell)prop.Spell;
+    }
 
     static void Stop()
     {

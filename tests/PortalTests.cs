@@ -187,23 +187,6 @@ public class PortalTests : PluginTest
         return box;
     }
 
-    static void SetAssetId(GameObject prefab, uint id) =>
-        typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), id);
-
-    /// <summary>The staff as BuildStaff makes it, less its visual: a copy of the donor wand configured as a Reality staff,
-    /// spawned and picked up by the host's player.</summary>
-    VoiceSpell RealityStaff()
-    {
-        GameObject staff = Object.Instantiate(NetworkManager.singleton.spawnPrefabs[0]);
-        SetAssetId(staff, NetworkWandRegistry.RealityAssetId);
-        Assert.True(CustomSpellSystem.ConfigureWand(staff, WandKind.Reality));
-        staff.SetActive(true);
-        NetworkServer.Spawn(staff);
-        staff.GetComponent<NetworkPuppetWandProp>().OnPickedUp(Player.netIdentity);
-        Frames(0.2f);
-        return staff.GetComponent<VoiceSpell>();
-    }
-
     void Cast(VoiceSpell staff, Vector3 aim)
     {
         Player.Blackboard.AimDirection = aim.normalized;

@@ -22,7 +22,7 @@ public class TransformationTests : PluginTest
         var prefab = AssetBundle.LoadFromFile(Path.Combine(ConfigFolder, name)).LoadAsset<GameObject>(name);
         prefab.AddComponent<NetworkIdentity>();
         foreach (var part in parts) prefab.AddComponent(part);
-        typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), assetId);
+        SetAssetId(prefab, assetId);
         NetworkManager.singleton.spawnPrefabs.Add(prefab);
         return prefab;
     }
@@ -31,7 +31,7 @@ public class TransformationTests : PluginTest
     void Randomize(Vector3 at, int seed = 0)
     {
         Player.Blackboard.AimDirection = at - Player.LookOrigin;
-        var staff = AnchorTests.RealityStaff(Player);
+        var staff = RealityStaff();
         Random.InitState(seed);
         staff.OnVoiceCommand("YAPYAPEXP_RANDOMIZE");
         staff.GetComponent<NetworkPuppetWandProp>().OnDropped();
