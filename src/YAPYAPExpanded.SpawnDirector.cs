@@ -25,10 +25,10 @@ internal static class SpawnDirector{private const BindingFlags Fields=BindingFla
  /// </summary>
  internal static int Night{get{DungeonManager dungeon=DungeonManager.Instance;if(dungeon!=null&&dungeon.NetworklevelOverride&&dungeon.NetworklevelOverrideValue>=0)return NightSpawnRules.NightNumber(dungeon.NetworklevelOverrideValue,false);GameManager game=GameManager.Instance;return game!=null?NightSpawnRules.NightNumber(game.TotalRoundsPlayed,game.RoundActive):1;}}
  /// <summary>
- /// Level is the round count plus 1, computed in long so it cannot overflow, and clamped to int.
- /// With no game instance the level is 1.
+ /// Level is the night that the rest of the director uses, so night 1 takes the level-1 health
+ /// multiplier. With no game instance the level is 1.
  /// </summary>
- internal static int Level{get{DungeonManager dungeon=DungeonManager.Instance;if(dungeon!=null&&dungeon.NetworklevelOverride&&dungeon.NetworklevelOverrideValue>=0)return dungeon.NetworklevelOverrideValue+1;GameManager game=GameManager.Instance;return game!=null?(int)Math.Min(int.MaxValue,Math.Max(0L,(long)game.TotalRoundsPlayed)+1L):1;}}
+ internal static int Level=>Night;
  private static FieldInfo Require(Type type,string name)=>type.GetField(name,Fields)??throw new MissingFieldException(type.FullName,name);
  private static void Hook(Harmony harmony,Type type,string name,string prefix=null,string postfix=null,string finalizer=null,string transpiler=null){MethodInfo target=type.GetMethod(name,BindingFlags.DeclaredOnly|Fields)??throw new MissingMethodException(type.FullName,name);harmony.Patch(target,ToHarmonyMethod(prefix),ToHarmonyMethod(postfix),ToHarmonyMethod(transpiler),ToHarmonyMethod(finalizer));}
  /// <summary>

@@ -137,6 +137,8 @@ public class WorldTests : PluginTest
         return npc;
     }
 
+    static NpcBehaviour[] Npcs() => NetworkServer.spawned.Values.Select(i => i.GetComponent<NpcBehaviour>()).Where(n => n != null && n.name != "Shopkeeper").ToArray();
+
     [Fact]
     public void SpawnerFollowsTheNightInIntervalCapsTiersRarityAndNpcHealth()
     {
@@ -152,7 +154,11 @@ public class WorldTests : PluginTest
         typeof(DungeonNpcSpawner).GetField("npcs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(spawner, new[] { common, rare, locked, jester });
         NetworkServer.Spawn(dungeon);
         var game = GameManager.Instance;
-        for (int night = 1; night < 5; night++) { game.SvStartRound(); game.SvEndRound(); }
+        game.SvStartRound();
+        StandInEngine.Play(10.5f, .5f);
+        Assert.Equal(new[] { 100 }, Npcs().Select(n => n.GetComponent<NpcHurtbox>().Health).Distinct());
+        game.SvEndRound();
+        for (int night = 2; night < 5; night++) { game.SvStartRound(); game.SvEndRound(); }
 
         game.SvStartRound();
         var config = DungeonManager.Instance.CurrentLevelConfig;
@@ -161,9 +167,9 @@ public class WorldTests : PluginTest
         Assert.Equal((5, 5, 2), (common.maxSpawnedAmount, rare.maxSpawnedAmount, jester.maxSpawnedAmount));
         Random.InitState(1);
         StandInEngine.Play(18.5f, .5f);
-        var spawned = NetworkServer.spawned.Values.Select(i => i.GetComponent<NpcBehaviour>()).Where(n => n != null && n.name != "Shopkeeper").ToArray();
+        var spawned = Npcs();
         Assert.Equal(5, spawned.Length);
-        Assert.All(spawned, n => Assert.Equal(("Ghoul(Clone)", 193), (n.name, n.GetComponent<NpcHurtbox>().Health)));
+        Assert.All(spawned, n => Assert.Equal(("Ghoul(Clone)", 175), (n.name, n.GetComponent<NpcHurtbox>().Health)));
         game.SvEndRound();
         Assert.Equal((2, 2, 2), (common.maxSpawnedAmount, rare.maxSpawnedAmount, jester.maxSpawnedAmount));
     }
