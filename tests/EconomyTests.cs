@@ -55,13 +55,14 @@ public class EconomyTests : PluginTest
         Assert.True(save.TryGetInt("PLAYER.p1.INVENTORY.0.YE_TRAIT", out int saved) && saved == (int)trait);
         Player.Inventory.ServerRemoveFromSlot(0);
         Assert.True(Player.Inventory.ServerRestoreInventory());
-        Assert.Equal(trait, WandModifierSystem.Records[Player.Inventory.Items[0].PropInstance.netId].Trait);
+        var restored = Player.Inventory.Items[0].PropInstance;
+        Assert.Equal(trait, WandModifierSystem.Records[restored.netId].Trait);
         Frames(0.2f);
-        NetworkClient.Send(new ReleaseRequest { Action = 5, Target = staff.netId, Expected = (int)trait, Merchant = Object.FindFirstObjectByType<YAPYAP.Npc.Shopkeeper.ShopkeeperStateMachine>().netId });
+        NetworkClient.Send(new ReleaseRequest { Action = 5, Target = restored.netId, Expected = (int)trait, Merchant = Object.FindFirstObjectByType<YAPYAP.Npc.Shopkeeper.ShopkeeperStateMachine>().netId });
         Frames(0.1f);
         Assert.Equal("upgrade.success", ReleaseNetwork.Status);
         Assert.Equal(0, GameManager.Instance.Gold);
-        Assert.Equal(trait == WandTrait.Wide ? 4.05f : 4.95f, rink.Radius, 3);
+        Assert.Equal(trait == WandTrait.Wide ? 4.05f : 4.95f, restored.GetComponentsInChildren<Spell>(true).Select(CustomSpellSystem.Definition).First(d => d?.Id == SpellId.IceRink).Radius, 3);
     }
 
     [Fact]

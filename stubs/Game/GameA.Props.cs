@@ -81,7 +81,7 @@ namespace YAPYAP
 
         private void NotifyItemDataChanged() { ItemDataChanged?.Invoke(this); }
 
-        private void SetState(PropState state, uint interactorNetId) { currentState = new NetworkPropState(state, interactorNetId); }
+        internal void SetState(PropState state, uint interactorNetId) { currentState = new NetworkPropState(state, interactorNetId); }
 
         public virtual void OnPickedUp(NetworkIdentity interactor)
         {

@@ -56,6 +56,8 @@ namespace YAPYAP
         {
             if (prop == null || slot < 0 || slot >= SlotCount || slot >= Items.Count || !Items[slot].IsEmpty) return false;
             Items[slot] = new InventoryItem(prop);
+            // However it got here (picked up, bought, restored from the save), a stored item is held by this pawn.
+            prop.SetState(PropState.Gone, netId);
             prop.OnEnteredInventory();
             return true;
         }
