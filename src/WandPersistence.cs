@@ -252,7 +252,8 @@ namespace YAPYAPExpanded
                     if (puppet != null && puppet.IsShopItem)
                         continue;
 
-                    // A wand found in an inventory slot is saved as an "I" row; anything else is
+                    // A wand found in an inventory slot is saved as an "I" row; one stored in
+                    // another player's inventory is left to the game's own save; anything else is
                     // saved with its world pose.
                     int actualPickupSlot = puppet != null
                         ? InventoryRestoreBridge.FindActualInventorySlot(puppet)
@@ -263,6 +264,10 @@ namespace YAPYAPExpanded
                             "I|" + liveKind + "|" +
                             actualPickupSlot.ToString(CultureInfo.InvariantCulture) +
                             WandModifierSystem.SaveTail(identity.netId));
+                    }
+                    else if (puppet != null && puppet.CurrentState.state == PropState.Gone)
+                    {
+                        continue;
                     }
                     else
                     {

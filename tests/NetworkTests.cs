@@ -9,18 +9,6 @@ namespace YAPYAPExpanded.Tests;
 
 public class NetworkTests : PluginTest
 {
-    /// <summary>A second player joins: its client confirms the host balance and gets a pawn on the host.</summary>
-    (LocalClient client, Pawn pawn) Join()
-    {
-        LocalClient client = LocalNetwork.AddClient();
-        using (client.Use()) Frames(0.1f);
-        var player = new GameObject("Player2", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(InputProvider),
-            typeof(PawnInventory), typeof(PawnHurtbox), typeof(Pawn), typeof(PawnControllerStateMachine));
-        player.transform.position = new Vector3(3f, 1f, 0f);
-        LocalNetwork.AddPlayer(client.ServerConnection, player);
-        return (client, player.GetComponent<Pawn>());
-    }
-
     [Fact]
     public void RequestsReachTheHostEventsReachTheirReceiversAndPlayerStateGoesOutEvery075Seconds()
     {

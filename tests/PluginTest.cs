@@ -43,6 +43,18 @@ public abstract class PluginTest : IDisposable
 
     protected static void Frames(float seconds) => StandInEngine.Play(seconds);
 
+    /// <summary>A second player joins: its client confirms the host balance and gets a pawn on the host.</summary>
+    protected static (LocalClient client, Pawn pawn) Join()
+    {
+        LocalClient client = LocalNetwork.AddClient();
+        using (client.Use()) Frames(0.1f);
+        var player = new GameObject("Player2", typeof(NetworkIdentity), typeof(Rigidbody), typeof(CapsuleCollider), typeof(InputProvider),
+            typeof(PawnInventory), typeof(PawnHurtbox), typeof(Pawn), typeof(PawnControllerStateMachine));
+        player.transform.position = new Vector3(3f, 1f, 0f);
+        LocalNetwork.AddPlayer(client.ServerConnection, player);
+        return (client, player.GetComponent<Pawn>());
+    }
+
     /// <summary>What the game's editor gives a prefab: its network asset id.</summary>
     protected static void SetAssetId(GameObject prefab, uint id) =>
         typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), id);

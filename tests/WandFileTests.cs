@@ -51,6 +51,30 @@ public class WandFileTests : PluginTest
         Assert.Equal(WandKind.Chaos, Player.Inventory.Items[0].PropInstance.GetComponent<CustomWandIdentity>().Kind);
     }
 
+    [Fact]
+    public void AStaffInAGuestsInventoryIsLeftToTheGamesSaveAndComesBackOnceWhenTheGuestRejoins()
+    {
+        // The guest joins before the slot loads: its client's frames share the plug-in's state and would end the session.
+        var guest = Join().pawn;
+        guest.PlayerId = "guest";
+        Object.FindFirstObjectByType<SaveManager>().LoadSlot(1);
+        StandInEngine.Play(3f, 0.1f);
+        var frost = NetworkWandRegistry.SpawnServerAt(WandKind.Frost, guest.transform.position, Quaternion.identity, false);
+        guest.Inventory.ServerTryAddItem(frost.GetComponent<NetworkPuppetProp>());
+        guest.Inventory.ServerPersistInventory();
+        Assert.True(Object.FindFirstObjectByType<SaveManager>().TryGetString("PLAYER.guest.INVENTORY.0", out string stored));
+
+        HostStopsAndGameRestarts();
+        guest = Join().pawn;
+        guest.PlayerId = "guest";
+        var save = Object.FindFirstObjectByType<SaveManager>();
+        save.LoadSlot(1);
+        save.SetString("PLAYER.guest.INVENTORY.0", stored); // the game's save file outlives the restart; the stand-in's does not
+        StandInEngine.Play(3.5f, 0.1f);
+        Assert.True(guest.Inventory.ServerRestoreInventory());
+        Assert.Single(NetworkServer.spawned.Values, i => i.assetId == NetworkWandRegistry.FrostAssetId);
+    }
+
     /// <summary>The host leaves (the plug-in sees its session end), then the game is closed and started again.</summary>
     void HostStopsAndGameRestarts()
     {
