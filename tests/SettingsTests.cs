@@ -16,7 +16,7 @@ public class SettingsTests : PluginTest
     {
         File.Delete(ConfigPath);
         string legacy = Path.Combine(ConfigFolder, "yapyap.yapyapexpanded.cfg");
-        File.WriteAllText(legacy, "## Settings file was created by plugin YAPYAP Expanded v0.9\n## Plugin GUID: yapyap.yapyapexpanded\n\n[Portal]\n\nDuration = 45\n");
+        File.WriteAllText(legacy, "## Settings file was created by the plug-in v0.9\n## Plugin GUID: yapyap.yapyapexpanded\n\n[Portal]\n\nDuration = 45\n");
         Restart(host: false);
         Assert.False(File.Exists(legacy));
         Assert.Contains("## Plugin GUID: com.yapyapexpanded.mod", File.ReadAllText(ConfigPath));

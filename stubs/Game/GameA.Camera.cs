@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the camera manager and the per-camera culling of managed objects.
+// Stand-in for the game: the camera manager and the per-camera culling of managed objects.
 using System.Collections.Generic;
 using Unity.Cinemachine;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the pawn's movement controller, its move/jump state and components.
+// Stand-in for the game: the pawn's movement controller, its move/jump state and components.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

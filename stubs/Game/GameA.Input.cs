@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the input manager and the pawn's input provider, localisation, and the grimoire book.
+// Stand-in for the game: the input manager and the pawn's input provider, localisation, and the grimoire book.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): NPCs, their hurtbox, navigation agent and state machines, and the frog's reward drop.
+// Stand-in for the game: NPCs, their hurtbox, navigation agent and state machines, and the frog's reward drop.
 using System;
 using System.Runtime.CompilerServices;
 using Mirror;

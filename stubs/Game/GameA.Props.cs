@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): interactables, puppet props and wands, destructible props, items and prop spawners.
+// Stand-in for the game: interactables, puppet props and wands, destructible props, items and prop spawners.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

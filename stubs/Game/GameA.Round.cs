@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the game manager (gold, round, score, spawning), the dungeon, its NPC spawner and tasks.
+// Stand-in for the game: the game manager (gold, round, score, spawning), the dungeon, its NPC spawner and tasks.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

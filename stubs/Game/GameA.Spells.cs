@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the spells in A..O and the payloads spells spawn (hitboxes, projectiles, lava streams).
+// Stand-in for the game: the spells in A..O and the payloads spells spawn (hitboxes, projectiles, lava streams).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mirror;

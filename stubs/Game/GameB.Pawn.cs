@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the player pawn and the parts it is built from.
+// Stand-in for the game: the player pawn and the parts it is built from.
 using System;
 using System.Runtime.CompilerServices;
 using Mirror;

@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the pawn's health, hits, death and saved maximum health.
+// Stand-in for the game: the pawn's health, hits, death and saved maximum health.
 using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;

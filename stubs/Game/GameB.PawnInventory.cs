@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the pawn's inventory slots, their commands and their save entries.
+// Stand-in for the game: the pawn's inventory slots, their commands and their save entries.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mirror;

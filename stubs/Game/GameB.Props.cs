@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): prop states, prop save data, valuables, destroy rewards and spawn bookkeeping.
+// Stand-in for the game: prop states, prop save data, valuables, destroy rewards and spawn bookkeeping.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Runtime.CompilerServices;

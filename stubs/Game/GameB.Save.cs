@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the service registry and the save manager, which keeps its slots in memory.
+// Stand-in for the game: the service registry and the save manager, which keeps its slots in memory.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

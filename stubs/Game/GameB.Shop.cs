@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the shop, its listings and the shopkeeper.
+// Stand-in for the game: the shop, its listings and the shopkeeper.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

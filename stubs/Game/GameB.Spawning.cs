@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): network prefab spawning, random entity spawners, NPC holders and NPC attack states.
+// Stand-in for the game: network prefab spawning, random entity spawners, NPC holders and NPC attack states.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): spells, their data and the voice spell that dispatches to them.
+// Stand-in for the game: spells, their data and the voice spell that dispatches to them.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Mirror;

@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP): the UI manager, score popups, the player's health bar and the inventory bar.
+// Stand-in for the game: the UI manager, score popups, the player's health bar and the inventory bar.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.EventSystems;

@@ -1,4 +1,4 @@
-// Stand-in for the game (YAPYAP) and the Vosk recogniser it bundles: translators, the voice manager and the NPC voice puzzle.
+// Stand-in for the game and the Vosk recogniser it bundles: translators, the voice manager and the NPC voice puzzle.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
