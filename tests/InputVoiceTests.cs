@@ -51,11 +51,11 @@ public class InputVoiceTests : PluginTest
         var xinput = Gamepad.Add("XInputControllerWindows");
         xinput.buttonSouth.Press();
         Frames(.05f);
-        Gamepad.Add("DualSenseGamepadHID");
-        var second = Gamepad.Add("DualSenseGamepadHID");
-        second.buttonSouth.Press();
+        Gamepad.Add(); // a third pad beside the pair, so the pads are not exactly one DualSense and one XInput
+        var dualSense = Gamepad.Add("DualSenseGamepadHID");
+        dualSense.buttonSouth.Press();
         Frames(.05f);
-        Assert.Same(second, player.devices.Single());
+        Assert.Same(dualSense, player.devices.Single());
     }
 
     /// <summary>The game's voice manager with its recogniser and an English and a Russian translator whose Vosk grammar
