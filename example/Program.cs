@@ -54,12 +54,15 @@ public static class Start
         return player.GetComponent<Pawn>();
     }
 
-    /// <summary>A network prefab as the game's editor makes it: an inactive template with its asset id.</summary>
+    /// <summary>A network prefab as the game's editor makes it: an inactive template with its asset id, its voice spell
+    /// listing the prefab's other spells.</summary>
     public static GameObject Prefab(string name, uint assetId, params System.Type[] parts)
     {
         var prefab = new GameObject(name, typeof(NetworkIdentity));
         prefab.SetActive(false);
         foreach (var part in parts) prefab.AddComponent(part);
+        if (prefab.GetComponent<VoiceSpell>() is { } voice)
+            typeof(VoiceSpell).GetField("spells", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(voice, System.Array.FindAll(prefab.GetComponents<Spell>(), s => s != voice));
         typeof(NetworkIdentity).GetField("_assetId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(prefab.GetComponent<NetworkIdentity>(), assetId);
         return prefab;
     }

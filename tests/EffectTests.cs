@@ -21,7 +21,6 @@ public class EffectTests : StaffTest
         Set(fish, "spellData", ScriptableObject.CreateInstance<SpellData>());
         fish.SpellData.voiceCommandKey = "FISHIFY"; fish.SpellData.charges = 2; fish.SpellData.chargePerCast = 1;
         Set(fish, "fishPrefabs", new[] { Crate(Vector3.zero).netIdentity });
-        Set(prefab.GetComponent<VoiceSpell>(), "spells", new Spell[] { fish });
         var wand = GameManager.SpawnNetworkPrefab(prefab.GetComponent<NetworkIdentity>(), Player.transform.position, Quaternion.identity, true).GetComponent<NetworkPuppetWandProp>();
         Service.Get(out SaveManager save);
         save.SetInt("WAND.YE_TRAIT", (int)WandTrait.LongRange);

@@ -38,9 +38,8 @@ public class ExtraSpellTests : PluginTest
         var fish = Prefab("Fish_Cod", 1201, typeof(NetworkPuppetProp), typeof(Rigidbody), typeof(SphereCollider), typeof(ValuableObject), typeof(NetworkPhysicsPropDestroy));
         fish.GetComponent<ValuableObject>().SetValue(25);
         var fishWand = NetworkManager.singleton.spawnPrefabs.Find(p => p.name == "Wand_Fish");
-        // The game's fish wand knows its fish and lists its spell in its voice spell.
+        // The game's fish wand knows its fish.
         HarmonyLib.AccessTools.Field(typeof(FishifySpell), "fishPrefabs").SetValue(fishWand.GetComponent<FishifySpell>(), new[] { fish.GetComponent<NetworkIdentity>() });
-        HarmonyLib.AccessTools.Field(typeof(VoiceSpell), "spells").SetValue(fishWand.GetComponent<VoiceSpell>(), new Spell[] { fishWand.GetComponent<FishifySpell>() });
         var voice = HeldWand(fishWand);
         Frames(0.2f);
         Cast(voice, ExtraId.FishRain, new Vector3(4f, 0f, 0f));
