@@ -66,7 +66,6 @@ namespace UnityEngine
         public ShapeModule shape { get; } = new ShapeModule();
         public CollisionModule collision { get; } = new CollisionModule();
         public bool isPlaying { get; private set; }
-        public int particleCount => particles.Count;
 
         public void Play() => isPlaying = true;
 

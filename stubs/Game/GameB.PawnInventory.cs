@@ -85,12 +85,6 @@ namespace YAPYAP
 
         public void CmdSelectSlotWithMainHand(int slot) { SelectSlotWithMainHand(slot); }
 
-        public void CmdMoveItemInInventory(uint propNetId, int slot) { UserCode_CmdMoveItemInInventory__UInt32__Int32(propNetId, slot); }
-
-        public void CmdSwapSlotWithRightHand(int slot) { UserCode_CmdSwapSlotWithRightHand__Int32(slot); }
-
-        public void CmdCycleSlot(bool forward) { UserCode_CmdCycleSlot__Boolean(forward); }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void UserCode_CmdMoveItemInInventory__UInt32__Int32(uint propNetId, int slot)
         {

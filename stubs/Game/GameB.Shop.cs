@@ -113,15 +113,6 @@ namespace YAPYAP
             return true;
         }
 
-        public void ServerPersistShop(SaveManager save)
-        {
-            List<string> records = new List<string>();
-            for (int i = 0; i < ListingObjectNetIds.Count; i++)
-                if (NetworkServer.spawned.TryGetValue(ListingObjectNetIds[i], out NetworkIdentity identity) && identity.GetComponent<NetworkPuppetProp>() is NetworkPuppetProp prop && prop.IsShopItem)
-                    records.Add(i + ":" + PropPersistence.FormatAssetId(identity.assetId) + ":0");
-            save.SetString(ActiveListingsKey, string.Join(",", records));
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SetUpItemPurchasable(NetworkPuppetProp prop, bool purchasable)
         {

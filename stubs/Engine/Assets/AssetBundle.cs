@@ -38,10 +38,5 @@ namespace UnityEngine
             go.m_Scene = default;
             return go;
         }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            m_Destroyed = true;
-        }
     }
 }

@@ -89,7 +89,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => StandInEngine.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => StandInEngine.StopCoroutine(this, routine, null);
         public void StopCoroutine(IEnumerator routine) => StandInEngine.StopCoroutine(this, null, routine);
-        public void StopAllCoroutines() => StandInEngine.StopCoroutine(this, null, null);
     }
 
     public class YieldInstruction { }

@@ -110,17 +110,6 @@ namespace UnityEngine
             return r;
         }
 
-        public float determinant
-        {
-            get
-            {
-                float a = m00, b = m01, c = m02, d = m03, e = m10, f = m11, g = m12, h = m13;
-                float i = m20, j = m21, k = m22, l = m23, m = m30, n = m31, o = m32, p = m33;
-                float kp = k * p - l * o, jp = j * p - l * n, jo = j * o - k * n, ip = i * p - l * m, io = i * o - k * m, iN = i * n - j * m;
-                return a * (f * kp - g * jp + h * jo) - b * (e * kp - g * ip + h * io) + c * (e * jp - f * ip + h * iN) - d * (e * jo - f * io + g * iN);
-            }
-        }
-
         public Vector3 MultiplyPoint(Vector3 p)
         {
             float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;

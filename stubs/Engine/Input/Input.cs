@@ -22,7 +22,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Control(key)?.isPressed == true;
         public static bool GetKeyDown(KeyCode key) => Control(key)?.wasPressedThisFrame == true;
-        public static bool GetKeyUp(KeyCode key) => Control(key)?.wasReleasedThisFrame == true;
 
         static ButtonControl Control(KeyCode key)
         {

@@ -117,14 +117,8 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Candidates(layerMask, queryTriggerInteraction).Where(c => c.WorldShape().DistanceToSegment(position, position) <= radius).ToArray();
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Candidates(layerMask, queryTriggerInteraction).Where(c => c.WorldShape().DistanceToSegment(point0, point1) <= radius).ToArray();
-
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
@@ -132,9 +126,6 @@ namespace UnityEngine
             box.SetBox(center, halfExtents, orientation.Equals(default(Quaternion)) ? Quaternion.identity : orientation);
             return Candidates(layerMask, queryTriggerInteraction).Where(c => c.WorldShape().OverlapsBox(box)).ToArray();
         }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction), results);
 
         internal static bool RayBox(Vector3 o, Vector3 d, Vector3 min, Vector3 max, out float distance, out Vector3 normal)
         {

@@ -32,13 +32,7 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public float linearDamping { get; set; }
-        public float drag { get => linearDamping; set => linearDamping = value; }
         public RigidbodyConstraints constraints { get; set; }
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
         public RigidbodyInterpolation interpolation { get; set; }
         public Vector3 worldCenterOfMass => transform.position;
         public Vector3 position { get => transform.position; set => transform.position = value; }
@@ -46,7 +40,6 @@ namespace UnityEngine
 
         public void MovePosition(Vector3 position) => transform.position = position;
         public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
-        public void Sleep() { m_Sleeping = true; m_Velocity = m_AngularVelocity = Vector3.zero; }
         public void WakeUp() { m_Sleeping = false; }
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
@@ -80,17 +73,6 @@ namespace UnityEngine
         {
             AddForce(force, mode);
             AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 center = worldCenterOfMass;
-            Vector3 from = explosionPosition - Vector3.up * upwardsModifier;
-            Vector3 d = center - from;
-            float dist = (center - explosionPosition).magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float falloff = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            AddForce((d.sqrMagnitude > 0f ? d.normalized : Vector3.up) * explosionForce * falloff, mode);
         }
 
         internal void Integrate(float dt)
