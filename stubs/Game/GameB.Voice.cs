@@ -105,8 +105,6 @@ namespace YAPYAP.Npc.UsEnemy
 
         public void TargetStartVoiceListening(NetworkConnection target) { UserCode_TargetStartVoiceListening__NetworkConnection(target); }
 
-        public void TargetStopVoiceListening(NetworkConnection target) { UserCode_TargetStopVoiceListening__NetworkConnection(target); }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void UserCode_TargetStartVoiceListening__NetworkConnection(NetworkConnection target) { listening = true; }
 
