@@ -39,7 +39,7 @@ public class EconomyTests : PluginTest
         save.SetString("GAME.SHOP_ACTIVE", "0:" + PropPersistence.FormatAssetId(NetworkWandRegistry.FrostAssetId) + ":0");
         var shop = NewShop(1);
         var staff = Listing(shop, 0);
-        var rink = staff.GetComponentsInChildren<Spell>(true).Select(CustomSpellSystem.Definition).First(d => d?.Id == SpellId.IceRink);
+        var rink = Rink(staff);
         GameManager.Instance.ModifyGold(200);
         shop.PurchaseItem(staff, Player.netIdentity);
         Assert.Equal(40, GameManager.Instance.Gold);
@@ -62,8 +62,10 @@ public class EconomyTests : PluginTest
         Frames(0.1f);
         Assert.Equal("upgrade.success", ReleaseNetwork.Status);
         Assert.Equal(0, GameManager.Instance.Gold);
-        Assert.Equal(trait == WandTrait.Wide ? 4.05f : 4.95f, restored.GetComponentsInChildren<Spell>(true).Select(CustomSpellSystem.Definition).First(d => d?.Id == SpellId.IceRink).Radius, 3);
+        Assert.Equal(trait == WandTrait.Wide ? 4.05f : 4.95f, Rink(restored).Radius, 3);
     }
+
+    static SpellDefinition Rink(Component staff) => staff.GetComponentsInChildren<Spell>(true).Select(CustomSpellSystem.Definition).First(d => d?.Id == SpellId.IceRink);
 
     [Fact]
     public void SpawnersAndFrogsReplaceAnExpensiveWandAndKeepACheapOne()
