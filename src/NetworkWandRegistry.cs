@@ -9,6 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using YAPYAP;
 
@@ -185,9 +186,13 @@ namespace YAPYAPExpanded {
                     throw new InvalidOperationException("Independent staff setup failed.");
                 }
                 ShopEconomy.ApplyPrice(wand.GetComponent<NetworkPuppetProp>());
-                // With a null parent the staff moves to the scene root; worldPositionStays is
-                // false, so the position set next is applied as given.
+                // With a null parent the staff moves to the root of the active scene, out of the
+                // construction parent's DontDestroyOnLoad scene; worldPositionStays is false, so
+                // the position set next is applied as given.
                 wand.transform.SetParent(parent, false);
+                if (parent == null) {
+                    SceneManager.MoveGameObjectToScene(wand, SceneManager.GetActiveScene());
+                }
                 wand.transform.SetPositionAndRotation(position, rotation);
                 if (scale.HasValue) {
                     wand.transform.localScale = scale.Value;

@@ -28,6 +28,7 @@ public class StaffTests : PluginTest
             {
                 var kind = wand.GetComponent<CustomWandIdentity>().Kind;
                 Assert.NotNull(wand.transform.Find(kind + "_CustomVisual"));
+                Assert.Equal(UnityEngine.SceneManagement.SceneManager.GetActiveScene(), wand.scene);
                 var spells = (Spell[])HarmonyLib.AccessTools.Field(typeof(VoiceSpell), "spells").GetValue(wand.GetComponentInChildren<VoiceSpell>());
                 Assert.All(spells, s => Assert.Equal(kind, ((ExpandedStaffSpell)s).StaffKind));
             }

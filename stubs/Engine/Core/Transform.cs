@@ -138,6 +138,8 @@ namespace UnityEngine
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
             m_Parent?.m_Children.Remove(this);
+            // A transform taken to the root stays in the scene of the hierarchy it leaves.
+            m_GameObject.m_Scene = m_GameObject.scene;
             m_Parent = p;
             p?.m_Children.Add(this);
             if (worldPositionStays)

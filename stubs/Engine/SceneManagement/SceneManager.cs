@@ -23,5 +23,7 @@ namespace UnityEngine.SceneManagement
         static Scene s_Active = new Scene { handle = 1, name = "SampleScene" };
 
         public static Scene GetActiveScene() => s_Active;
+
+        public static void MoveGameObjectToScene(GameObject go, Scene scene) => go.m_Scene = scene;
     }
 }
