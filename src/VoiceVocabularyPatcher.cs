@@ -17,7 +17,7 @@ namespace YAPYAPExpanded
     {
         internal static bool Russian { get; private set; } = true;
         private static readonly BindingFlags Fields = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-        private sealed class GrammarSource { internal string[] Words; internal string Signature; internal Dictionary<string, string[]> Phrases; internal bool Warned; }
+        private sealed class GrammarSource { internal string[] Words; internal string[] Written; internal string Signature; internal Dictionary<string, string[]> Phrases; internal bool Warned; }
         private static readonly Dictionary<string, string[]> ActivePhrases = new Dictionary<string, string[]>();
         private static readonly ConditionalWeakTable<object, GrammarSource> OriginalGrammar = new ConditionalWeakTable<object, GrammarSource>();
 
@@ -136,8 +136,9 @@ namespace YAPYAPExpanded
             // Snapshots the translator's grammar the first time it is seen, so later calls build
             // from the native words and not from grammar this class has already widened.
             var source = OriginalGrammar.GetValue(translator, _ => new GrammarSource { Words = (Get(_, "_grammar") as string[] ?? Array.Empty<string>()).ToArray() });
-            // An empty first snapshot is replaced by the first non-empty grammar seen later.
-            if (source.Words.Length == 0 && Get(translator, "_grammar") is string[] paths && paths.Length != 0)
+            // An empty first snapshot is replaced by the first non-empty grammar seen later that
+            // this class did not write itself.
+            if (source.Words.Length == 0 && Get(translator, "_grammar") is string[] paths && paths.Length != 0 && paths != source.Written)
                 source.Words = paths.ToArray();
             var words = source.Words;
             var signature = string.Join("\n", native.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + string.Join("\u001F", p.Value)));
@@ -146,8 +147,12 @@ namespace YAPYAPExpanded
             {
                 if (!VoicePhraseBuilder.TryBuild(native, words, existingRussian, out phrases))
                 {
-                    // Failing to build phrases clears the published phrases for the active
-                    // language and warns only once until a later build succeeds.
+                    // Failing to build phrases puts back the native grammar, drops every extension
+                    // command, clears the published phrases for the active language and warns only
+                    // once until a later build succeeds.
+                    translator.GetType().GetField("_grammar", Fields)?.SetValue(translator, words.ToArray());
+                    foreach (var key in commands.Keys.OfType<string>().Where(k => k.StartsWith("YAPYAPEXP_", StringComparison.Ordinal)).ToArray())
+                        commands.Remove(key);
                     if (active) { ActivePhrases.Clear(); if (!source.Warned) { source.Warned = true; Plugin.Log.LogWarning("Active voice language has no safe custom incantations; native commands preserved."); } }
                     return;
                 }
@@ -168,7 +173,7 @@ namespace YAPYAPExpanded
             // every separated segment of an exact configured phrase.
             var grammarField = translator.GetType().GetField("_grammar", Fields);
             // Rebuilt from the snapshot each time, so repeated calls never pile up extra tokens.
-            if (grammarField != null) grammarField.SetValue(translator, RecognitionGrammar(words, native.Values.Concat(phrases.Values)));
+            if (grammarField != null) grammarField.SetValue(translator, source.Written = RecognitionGrammar(words, native.Values.Concat(phrases.Values)));
             // Drop extension commands that have no phrase in this language.
             foreach (var key in commands.Keys.OfType<string>().Where(k => k.StartsWith("YAPYAPEXP_", StringComparison.Ordinal) && !phrases.ContainsKey(k)).ToArray())
                 commands.Remove(key);

@@ -91,6 +91,13 @@ public class InputVoiceTests : PluginTest
         var grammar = voice.GetComponentInChildren<VoskSpeechToText>().KeyPhrases;
         Assert.Contains("РЕА ПОРТА", grammar);
         Assert.Contains("ОГОНЬ", grammar);
+
+        // New native commands that take every vowel leave no safe incantation: the mod's commands and grammar go too.
+        var russian = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(typeof(Translator), "_commands").GetValue(HarmonyLib.AccessTools.Field(typeof(VoiceManager), "_currentVoskTranslator").GetValue(voice));
+        foreach (char vowel in "АЕИОУ") russian["VOWEL_" + vowel] = new[] { vowel.ToString() };
+        voice.ReloadLocalisation();
+        Assert.False(voice.TryGetVoiceCommand("YAPYAPEXP_PORTAL", out _));
+        Assert.DoesNotContain("РЕА ПОРТА", voice.GetComponentInChildren<VoskSpeechToText>().KeyPhrases);
     }
 
     [Fact]
