@@ -129,9 +129,9 @@ using System.Collections.Generic; using System.Linq; using UnityEngine; using Un
   if(ModMenuInput.Owner!=this||!Mirror.NetworkClient.active||YAPYAP.Pawn.LocalInstance==null||YAPYAP.Pawn.LocalInstance.IsDead||(!ballotOnly&&!CharacterUpgrades.MerchantValid(YAPYAP.Pawn.LocalInstance,merchant,out _))){Close();return;}
   if(ModMenuInput.Back||Input.GetKeyDown(KeyCode.F4)){Close();return;}
   if(ballotOnly&&PurchaseVotingSystem.Visible.Count==0){Close();return;}
-  // Pointer can run a Close action, so root is checked again before anything else runs.
+  // Pointer and Submit can run a Close action, so root is checked again after each of them.
   Pointer();if(root==null)return;Navigate();
-  if(ModMenuInput.Submit&&buttons.Count>0&&buttons[navigation.Selected].interactable)buttons[navigation.Selected].onClick.Invoke();
+  if(ModMenuInput.Submit&&buttons.Count>0&&buttons[navigation.Selected].interactable)buttons[navigation.Selected].onClick.Invoke();if(root==null)return;
   if(statusLabel!=null)statusLabel.text=StatusText();
   // The vote countdown text is refreshed every frame without a rebuild.
   if(voteLabel!=null&&activeVote.Target!=0){string owner=Mirror.NetworkClient.spawned.TryGetValue(activeVote.Owner,out var id)?id.GetComponent<YAPYAP.Pawn>()?.PlayerName:"?";

@@ -34,8 +34,8 @@ namespace YAPYAPExpanded
                 var go=new GameObject("Expanded_"+spell.Definition.Name);visual=go.AddComponent<ExtraVisual>();visual.Spell=spell;visual.transform.position=position;visual.Initialize();Active.Add(visual);}
             // Each refresh pushes expiry 1.25 s ahead, so a visual that stops being refreshed
             // fades out on its own. Vacuum activity maps pitch 0..60 degrees to 0..1; for example,
-            // 30 degrees gives 0.5.
-            visual.transform.position=position;visual.Activity=spell.Definition.Id==ExtraId.Vacuum?Mathf.Clamp01(rotation.eulerAngles.x/60f):0f;visual.Expires=NetworkTime.time+1.25;
+            // 30 degrees gives 0.5, and an upward (negative) pitch gives 0.
+            visual.transform.position=position;visual.Activity=spell.Definition.Id==ExtraId.Vacuum?Mathf.Clamp01(Mathf.DeltaAngle(0f,rotation.eulerAngles.x)/60f):0f;visual.Expires=NetworkTime.time+1.25;
         }
         private void Initialize()
         {

@@ -160,6 +160,10 @@ internal static class InventoryAppearance
         // Any of our asset ids other than the chaos and reality ones is treated as frost.
         string childName = identity.assetId == 1497711432u ? (WandKind.Chaos + "_CustomVisual") : (identity.assetId == 1497715276u ? (WandKind.Reality + "_CustomVisual") : (WandKind.Frost + "_CustomVisual"));
         Transform child = identity.transform.Find(childName);
+        // Like SetCustomVisualVisible, a visual deeper than a direct child is found too.
+        if (child == null)
+            foreach (Transform t in identity.transform.GetComponentsInChildren<Transform>(true))
+                if (t != null && t.name == childName) { child = t; break; }
         // Missing visuals count as visible, so callers never hide a wand just because its child is
         // absent.
         return child == null || child.gameObject.activeSelf;

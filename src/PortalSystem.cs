@@ -988,8 +988,8 @@ namespace YAPYAPExpanded
                 PortalMotion.Controller(pawn, turn);
             }
             PortalDiagnostics.Pass(body, pawn, npc, owner, side);
-            // Blocks an immediate return pass. RequestPass also reads this entry to confirm late
-            // predictions.
+            // Opens the acknowledgement window in which RequestPass confirms late predictions; real
+            // crossings, a reverse one included, stay possible meanwhile.
             Cooldowns[body] = now + Balance.F("Portal", "ReentryDelay");
             if (pawn != null && pawn.isLocalPlayer)
                 WarpCamera(pawn, p, newPosition, turn,

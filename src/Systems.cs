@@ -236,8 +236,9 @@ namespace YAPYAPExpanded
             // other fields resets the client to an ordinary night.
             if (m.A < 0 || m.A > 5 || double.IsNaN(m.Until) || double.IsInfinity(m.Until)) return;
             // A night.* status is a transient notice that gives way to the
-            // newly received night announcement.
-            if (Active != m.A) { RestoreFog(); Active = m.A; }
+            // newly received night announcement. A new night also puts back the prop masses that
+            // a heavy night raised here.
+            if (Active != m.A) { RestoreFog(); foreach (var pair in Masses) if (pair.Key != null) pair.Key.mass = pair.Value; Masses.Clear(); Active = m.A; }
             AnnouncementUntil = m.Until;
             if (ReleaseNetwork.Status != null && ReleaseNetwork.Status.StartsWith("night.", StringComparison.Ordinal)) ReleaseNetwork.Status = "";
         }

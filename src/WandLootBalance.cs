@@ -125,10 +125,11 @@ internal static class WandLootBalance
         // weight range of PickFallback.
         int selected = LootRules.PickFallback(pool.Select(p => p.Weight).ToArray(), pool.Select(p => p.Acceptance).ToArray(), System.Math.Min(0.999999999999, UnityEngine.Random.value));
         GameObject replacement = selected >= 0 ? pool[selected].Prefab : null;
-        // If no table candidate is picked, the fallback is the cheapest eligible registered wand,
-        // with name order breaking ties, so the result does not depend on list order.
+        // If no table candidate is picked, the fallback is the cheapest eligible registered wand
+        // that is not one of this plug-in's staffs, with name order breaking ties, so the result
+        // does not depend on list order.
         if (replacement == null)
-            replacement = NetworkManager.singleton?.spawnPrefabs.Where(p => p != null && p != original && !blocked.Contains(p) && ShopEconomy.IsPricedWand(p.GetComponent<NetworkPuppetProp>()) && LootRules.Chance(ShopEconomy.EffectiveWandPrice(p.GetComponent<NetworkPuppetProp>())) > 0).OrderBy(p => ShopEconomy.EffectiveWandPrice(p.GetComponent<NetworkPuppetProp>())).ThenBy(p => p.name, System.StringComparer.Ordinal).FirstOrDefault();
+            replacement = NetworkManager.singleton?.spawnPrefabs.Where(p => p != null && p != original && !blocked.Contains(p) && p.GetComponent<NetworkIdentity>() is NetworkIdentity identity && !NetworkWandRegistry.IsOurAssetIdPublic(identity.assetId) && ShopEconomy.IsPricedWand(p.GetComponent<NetworkPuppetProp>()) && LootRules.Chance(ShopEconomy.EffectiveWandPrice(p.GetComponent<NetworkPuppetProp>())) > 0).OrderBy(p => ShopEconomy.EffectiveWandPrice(p.GetComponent<NetworkPuppetProp>())).ThenBy(p => p.name, System.StringComparer.Ordinal).FirstOrDefault();
         if (replacement != null) Plugin.Log.LogInfo("[WandLoot] replaced " + original.name + " with " + replacement.name);
         else Plugin.Log.LogWarning("[WandLoot] No eligible replacement: all available wands are disabled or unavailable.");
         return replacement;
