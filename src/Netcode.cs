@@ -1,6 +1,0 @@
-using UnityEngine;
-using Mirror;
-
-namespace YAPYAPExpanded
-{
-}
