@@ -279,7 +279,7 @@ namespace YAPYAPExpanded
         {
             if(effect==YAPYAP.SpellEffectType.CancelCast){ClearVisuals();return;}
             if(effect==YAPYAP.SpellEffectType.Cast){ExtraVisual.Refresh(ref VisualA,this,point,rotation);return;}
-            if(effect==YAPYAP.SpellEffectType.Impact){Spec2Vfx.Burst(point,ExtraVisual.Tint(Definition.Id),0.6f);}
+            if(effect==YAPYAP.SpellEffectType.Impact){SpellVfx.Burst(point,ExtraVisual.Tint(Definition.Id),0.6f);}
         }
         internal void ClearVisuals(){if(VisualA!=null)VisualA.Finish();if(VisualB!=null)VisualB.Finish();VisualA=null;VisualB=null;}
         private void OnDestroy()

@@ -207,7 +207,7 @@ internal static class CustomSpellSystem
             // Cast strength starts before the cast effect runs; a false result from Cast ends here
             // without entering post-cast state.
             CastStrength.Begin(spell);
-            if (!Spec2Runtime.Cast(spell, definition))
+            if (!SpellRuntime.Cast(spell, definition))
             {
                 return;
             }

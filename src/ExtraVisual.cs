@@ -26,11 +26,11 @@ namespace YAPYAPExpanded
         internal static Material NewMaterial(Color color){var shader=Shader.Find("Sprites/Default")??Shader.Find("Universal Render Pipeline/Unlit")??Shader.Find("Unlit/Color");return shader==null?null:new Material(shader){color=color};}
         internal static void Refresh(ref ExtraVisual visual,ExtraSpell spell,Vector3 position,Quaternion rotation)
         {
-            if(!Spec2Vfx.Enabled)return;
+            if(!SpellVfx.Enabled)return;
             // Reuse the live visual; a new one is built only when none exists or the old one is
             // fading out. Before that, the oldest entries are evicted so the list never grows past
-            // Spec2Vfx.Maximum.
-            if(visual==null||visual.finish>=0f){while(Active.Count>=Spec2Vfx.Maximum){var old=Active[0];Active.RemoveAt(0);if(old!=null)Destroy(old.gameObject);}
+            // SpellVfx.Maximum.
+            if(visual==null||visual.finish>=0f){while(Active.Count>=SpellVfx.Maximum){var old=Active[0];Active.RemoveAt(0);if(old!=null)Destroy(old.gameObject);}
                 var go=new GameObject("Expanded_"+spell.Definition.Name);visual=go.AddComponent<ExtraVisual>();visual.Spell=spell;visual.transform.position=position;visual.Initialize();Active.Add(visual);}
             // Each refresh pushes expiry 1.25 s ahead, so a visual that stops being refreshed
             // fades out on its own. Vacuum activity maps pitch 0..60 degrees to 0..1; for example,
@@ -40,20 +40,20 @@ namespace YAPYAPExpanded
         private void Initialize()
         {
             started=Time.time;
-            var p=Spec2Vfx.Particles;
-            ps=Spec2Vfx.ParticlesAt(transform,true,p,Tint(Spell.Definition.Id),.045f);
+            var p=SpellVfx.Particles;
+            ps=SpellVfx.ParticlesAt(transform,true,p,Tint(Spell.Definition.Id),.045f);
             particles=new ParticleSystem.Particle[p];directions=new Vector3[p];for(var i=0;i<p;i++)directions[i]=Random.onUnitSphere;
             var r=Spell.Definition.Radius;
-            if(Spell.Definition.Id==ExtraId.Vacuum){shell=Spec2Vfx.MeshObject("GreenGravitySphere",transform,Spec2Vfx.Sphere,Spec2Vfx.SolidGlow,new Color(.06f,.65f,.18f,.09f));shell.transform.localScale=Vector3.one*r*.8f;
-                core=Spec2Vfx.MeshObject("PulsingEnergyCore",transform,Spec2Vfx.Sphere,Spec2Vfx.SolidGlow,Tint(ExtraId.Vacuum));core.transform.localScale=Vector3.one*.25f;BuildDistortion(r*.8f);}
-            else if(Spell.Definition.Id==ExtraId.Orbit){rings=new GameObject[3];for(var ring=0;ring<3;ring++)rings[ring]=Spec2Vfx.Ring(transform,r*(.94f+ring*.055f),Quaternion.Euler(90+ring*35,0,ring*60),Tint(ExtraId.Orbit),true);}
-            else{rings=new[]{Spec2Vfx.Ring(transform,r,Quaternion.Euler(90,0,0),Tint(ExtraId.FishRain),true)};rings[0].transform.localPosition=Vector3.up*Balance.F("FishRain","SpawnHeight");}
+            if(Spell.Definition.Id==ExtraId.Vacuum){shell=SpellVfx.MeshObject("GreenGravitySphere",transform,SpellVfx.Sphere,SpellVfx.SolidGlow,new Color(.06f,.65f,.18f,.09f));shell.transform.localScale=Vector3.one*r*.8f;
+                core=SpellVfx.MeshObject("PulsingEnergyCore",transform,SpellVfx.Sphere,SpellVfx.SolidGlow,Tint(ExtraId.Vacuum));core.transform.localScale=Vector3.one*.25f;BuildDistortion(r*.8f);}
+            else if(Spell.Definition.Id==ExtraId.Orbit){rings=new GameObject[3];for(var ring=0;ring<3;ring++)rings[ring]=SpellVfx.Ring(transform,r*(.94f+ring*.055f),Quaternion.Euler(90+ring*35,0,ring*60),Tint(ExtraId.Orbit),true);}
+            else{rings=new[]{SpellVfx.Ring(transform,r,Quaternion.Euler(90,0,0),Tint(ExtraId.FishRain),true)};rings[0].transform.localPosition=Vector3.up*Balance.F("FishRain","SpawnHeight");}
         }
         private void BuildDistortion(float radius)
         {
             var shader=Shader.Find("Universal Render Pipeline/Particles/Unlit");
             if(shader==null||!shader.isSupported)return;
-            distortMaterial=new Material(shader);Spec2Vfx.Transparent(distortMaterial,false);
+            distortMaterial=new Material(shader);SpellVfx.Transparent(distortMaterial,false);
             if(!distortMaterial.HasProperty("_DistortionStrength")){Destroy(distortMaterial);distortMaterial=null;Plugin.Log?.LogWarning("VACUUM: loaded particle shader has no distortion property; volumetric sphere remains visible.");return;}
             distortMaterial.EnableKeyword("_DISTORTION_ON");distortMaterial.EnableKeyword("_NORMALMAP");distortMaterial.SetFloat("_DistortionStrength",.055f);
             if(distortMaterial.HasProperty("_DistortionBlend"))distortMaterial.SetFloat("_DistortionBlend",.12f);if(distortMaterial.HasProperty("_DistortionEnabled"))distortMaterial.SetFloat("_DistortionEnabled",1);distortMaterial.color=new Color(.08f,.7f,.17f,.07f);
@@ -61,7 +61,7 @@ namespace YAPYAPExpanded
             // 0.5, 1) gives a mild, tiling distortion.
             noise=new Texture2D(32,32,TextureFormat.RGBA32,false,true);var normals=new Color[1024];for(var y=0;y<32;y++)for(var x=0;x<32;x++){var sx=Mathf.Sin(x*.5f+y*.31f)*.13f;var sy=Mathf.Cos(y*.43f-x*.23f)*.13f;normals[y*32+x]=new Color(.5f+sx,.5f+sy,1,1);}
             noise.SetPixels(normals);noise.Apply(false,true);if(distortMaterial.HasProperty("_BumpMap"))distortMaterial.SetTexture("_BumpMap",noise);
-            distortion=Spec2Vfx.ParticlesAt(transform,true,1,Tint(ExtraId.Vacuum),radius*2);var renderer=distortion.GetComponent<ParticleSystemRenderer>();renderer.renderMode=ParticleSystemRenderMode.Mesh;renderer.mesh=Spec2Vfx.Sphere;renderer.sharedMaterial=distortMaterial;
+            distortion=SpellVfx.ParticlesAt(transform,true,1,Tint(ExtraId.Vacuum),radius*2);var renderer=distortion.GetComponent<ParticleSystemRenderer>();renderer.renderMode=ParticleSystemRenderMode.Mesh;renderer.mesh=SpellVfx.Sphere;renderer.sharedMaterial=distortMaterial;
             // A single long-lived particle carries the sphere mesh. The distortion samples the
             // scene color, so the camera must be asked to produce it.
             distortion.SetParticles(new[]{new ParticleSystem.Particle{position=Vector3.zero,startSize=radius*2,startColor=Color.white,remainingLifetime=100,startLifetime=100}},1);AcquireCamera();
@@ -91,8 +91,8 @@ namespace YAPYAPExpanded
             // Grows in over 0.4 s with smoothstep, then shrinks with the fade.
             transform.localScale=Vector3.one*Mathf.SmoothStep(0,1,Mathf.Min(1,age/.4f))*fade;
             if(core!=null){var pulse=.8f+.2f*Mathf.Sin(age*(2f+Activity*5));core.transform.localScale=Vector3.one*(.23f+.15f*Activity)*pulse;
-                Spec2Vfx.Tint(core.GetComponent<Renderer>(),Tint(definition.Id)*(1+Activity*1.8f));
-                Spec2Vfx.Tint(shell.GetComponent<Renderer>(),new Color(.08f,.8f+Activity*.5f,.2f,.07f+Activity*.06f));
+                SpellVfx.Tint(core.GetComponent<Renderer>(),Tint(definition.Id)*(1+Activity*1.8f));
+                SpellVfx.Tint(shell.GetComponent<Renderer>(),new Color(.08f,.8f+Activity*.5f,.2f,.07f+Activity*.06f));
                 // Re-acquired every frame because the current camera can change; this returns
                 // early when it is unchanged.
                 if(distortion!=null)AcquireCamera();}
@@ -112,7 +112,7 @@ namespace YAPYAPExpanded
         /// <summary>
         /// Idempotent: only the first call sets the fade start. Vacuum ends without a burst.
         /// </summary>
-        internal void Finish(){if(finish>=0)return;finish=Time.time;if(Spell!=null&&Spell.Definition.Id!=ExtraId.Vacuum)Spec2Vfx.Burst(transform.position,Tint(Spell.Definition.Id),Spell.Definition.Radius);}
+        internal void Finish(){if(finish>=0)return;finish=Time.time;if(Spell!=null&&Spell.Definition.Id!=ExtraId.Vacuum)SpellVfx.Burst(transform.position,Tint(Spell.Definition.Id),Spell.Definition.Radius);}
         private void OnDestroy(){Active.Remove(this);ReleaseCamera();if(distortMaterial!=null)Destroy(distortMaterial);if(noise!=null)Destroy(noise);}
     }
 }

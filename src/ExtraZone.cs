@@ -125,7 +125,7 @@ namespace YAPYAPExpanded
             float angle=Random.Range(0f,2f*Mathf.PI),distance=definition.Radius*Mathf.Sqrt(Random.value);
             float fishScale=Balance.F("FishRain","FishScale"),giantScale=Balance.F("FishRain","GiantScale");
             Vector3 ground=center+normal*FishRadius+new Vector3(Mathf.Cos(angle),0f,Mathf.Sin(angle))*distance,position=default;
-            bool giant=Random.value<Balance.F("FishRain","GiantChance")&&Spec2Runtime.GiantCount<Balance.I("FishRain","MaximumGiants")&&Spawnable(ground,FishRadius*giantScale,out position);
+            bool giant=Random.value<Balance.F("FishRain","GiantChance")&&SpellRuntime.GiantCount<Balance.I("FishRain","MaximumGiants")&&Spawnable(ground,FishRadius*giantScale,out position);
             if(!giant&&!Spawnable(ground,FishRadius*fishScale,out position))return;
             var prefab=prefabs[Random.Range(0,prefabs.Length)];
             var spawned=GameManager.SpawnNetworkPrefab(prefab,position,Random.rotation,prefab.transform.localScale*fishScale,false);
@@ -137,7 +137,7 @@ namespace YAPYAPExpanded
             double expires=NetworkTime.time+Balance.F("FishRain","FishLifetime");
             fish.Add(new KeyValuePair<GameObject,double>(spawned,expires));
             var identity=spawned.GetComponent<NetworkIdentity>();
-            if(giant&&identity!=null)Spec2Runtime.Publish(new ReleaseEvent{Kind=8,A=(int)Spec2Effect.Giant,Owner=caster.netId,Target=identity.netId,Position=position,Rotation=Quaternion.identity,Velocity=new Vector3(giantScale,0f,0f),Until=expires});
+            if(giant&&identity!=null)SpellRuntime.Publish(new ReleaseEvent{Kind=8,A=(int)SpellEffect.Giant,Owner=caster.netId,Target=identity.netId,Position=position,Rotation=Quaternion.identity,Velocity=new Vector3(giantScale,0f,0f),Until=expires});
             spell.RpcPlayEffect(SpellEffectType.Impact,position,Quaternion.identity);
         }
         /// <summary>
@@ -169,7 +169,7 @@ namespace YAPYAPExpanded
                     int slot=System.Array.FindIndex(orbit,o=>o==null);if(slot<0)break;
                     orbit[slot]=target;
                     var identity=target.GetComponentInParent<NetworkIdentity>();
-                    if(identity!=null)Spec2Runtime.Publish(new ReleaseEvent{Kind=8,A=(int)Spec2Effect.OrbitItem,Owner=caster.netId,Target=identity.netId,Position=Body(target).worldCenterOfMass,Rotation=Quaternion.identity,Until=until});
+                    if(identity!=null)SpellRuntime.Publish(new ReleaseEvent{Kind=8,A=(int)SpellEffect.OrbitItem,Owner=caster.netId,Target=identity.netId,Position=Body(target).worldCenterOfMass,Rotation=Quaternion.identity,Until=until});
                 }
             }
             var casterBody=caster.GetComponent<Pawn>()?.Rigidbody;
@@ -191,7 +191,7 @@ namespace YAPYAPExpanded
         {
             var target=orbit[slot];orbit[slot]=null;
             var identity=target==null?null:target.GetComponentInParent<NetworkIdentity>();
-            if(identity!=null)Spec2Runtime.Publish(new ReleaseEvent{Kind=8,A=(int)Spec2Effect.OrbitItem,Target=identity.netId,Rotation=Quaternion.identity,Until=0});
+            if(identity!=null)SpellRuntime.Publish(new ReleaseEvent{Kind=8,A=(int)SpellEffect.OrbitItem,Target=identity.netId,Rotation=Quaternion.identity,Until=0});
         }
         private void OnDestroy(){End();All.Remove(this);}
     }

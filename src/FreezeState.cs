@@ -34,7 +34,7 @@ namespace YAPYAPExpanded
             if(!NetworkServer.active||seconds<=0)return;if(!_captured)Capture();
             // Frost and stun end times only ever extend, never shorten.
             if(frost){_frozenUntil=Math.Max(_frozenUntil,NetworkTime.time+seconds);appearance.Apply(gameObject);}else _stunnedUntil=Math.Max(_stunnedUntil,NetworkTime.time+seconds);
-            enabled=true;if(frost)Spec2Runtime.FreezeNotice(GetComponent<NetworkIdentity>(),_frozenUntil);
+            enabled=true;if(frost)SpellRuntime.FreezeNotice(GetComponent<NetworkIdentity>(),_frozenUntil);
         }
         internal void ApplyRemote(double until)
         {
@@ -42,7 +42,7 @@ namespace YAPYAPExpanded
         }
         internal void Thaw()
         {
-            var changed=_frozenUntil>0;_frozenUntil=0;appearance.Restore();if(changed&&NetworkServer.active)Spec2Runtime.FreezeNotice(GetComponent<NetworkIdentity>(),0);
+            var changed=_frozenUntil>0;_frozenUntil=0;appearance.Restore();if(changed&&NetworkServer.active)SpellRuntime.FreezeNotice(GetComponent<NetworkIdentity>(),0);
             // Thawing lifts the full capture only if no stun remains.
             if(NetworkTime.time>=_stunnedUntil)Restore();
         }
@@ -111,7 +111,7 @@ namespace YAPYAPExpanded
             // Clears _captured first, so repeated calls from Update, OnDisable and OnDestroy are
             // no-ops. A failing undo step is logged and does not stop the others.
             if(!_captured)return;_captured=false;_frozenUntil=_stunnedUntil=0;appearance.Restore();foreach(var restore in _restore)try{restore();}catch(Exception exception){Plugin.Log.LogWarning("Freeze restore: "+exception.Message);}_restore.Clear();_portalTurn=Quaternion.identity;NavigationStoppedBeforeFreeze=null;enabled=false;
-            if(NetworkServer.active)Spec2Runtime.FreezeNotice(GetComponent<NetworkIdentity>(),0);
+            if(NetworkServer.active)SpellRuntime.FreezeNotice(GetComponent<NetworkIdentity>(),0);
         }
     }
     internal sealed class FrozenAppearance

@@ -12,12 +12,12 @@ namespace YAPYAPExpanded
         private static readonly List<Restored> restored = new List<Restored>();
         private static GameObject templateRoot;
 
-        internal static Spec2Hook[] Resolve()
+        internal static SpellHook[] Resolve()
         {
             return new[] {
-                new Spec2Hook { Target = typeof(GameManager).GetMethod("TryGetNetworkPrefabFromAssetId", new[] { typeof(uint), typeof(NetworkIdentity).MakeByRefType() }), Prefix = "Lookup" },
-                new Spec2Hook { Target = typeof(YapNetworkManager).GetMethod("SpawnNetworkPrefab", new[] { typeof(NetworkIdentity), typeof(Vector3), typeof(Quaternion), typeof(Vector3), typeof(bool) }), Prefix = "Spawn" },
-                new Spec2Hook { Target = typeof(PawnInventory).GetMethod("TryRestoreProp", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(SaveManager), typeof(string), typeof(string), typeof(NetworkPuppetProp).MakeByRefType() }, null), Postfix = "InventoryRestored" } };
+                new SpellHook { Target = typeof(GameManager).GetMethod("TryGetNetworkPrefabFromAssetId", new[] { typeof(uint), typeof(NetworkIdentity).MakeByRefType() }), Prefix = "Lookup" },
+                new SpellHook { Target = typeof(YapNetworkManager).GetMethod("SpawnNetworkPrefab", new[] { typeof(NetworkIdentity), typeof(Vector3), typeof(Quaternion), typeof(Vector3), typeof(bool) }), Prefix = "Spawn" },
+                new SpellHook { Target = typeof(PawnInventory).GetMethod("TryRestoreProp", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(SaveManager), typeof(string), typeof(string), typeof(NetworkPuppetProp).MakeByRefType() }, null), Postfix = "InventoryRestored" } };
         }
         internal static void Install()
         {

@@ -102,7 +102,7 @@ namespace YAPYAPExpanded {
             panelRect.pivot = new Vector2(0.5f, 0.5f);
             panelRect.sizeDelta = new Vector2(80f, 68f);
             Image image = panelRoot.GetComponent<Image>();
-            image.sprite = Spec2UiSkin.Frame;
+            image.sprite = SpellUiSkin.Frame;
             image.type = Image.Type.Sliced;
             image.color = Color.white;
             image.raycastTarget = false;

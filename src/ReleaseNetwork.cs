@@ -170,7 +170,7 @@ internal sealed class ReleaseNetwork : MonoBehaviour
         }
         else if (message.Kind == 8)
         {
-            Spec2Runtime.Receive(message);
+            SpellRuntime.Receive(message);
         }
         else if (message.Kind == 9 && message.A > 0 && GameManager.Instance != null)
         {
@@ -245,7 +245,7 @@ internal sealed class ReleaseNetwork : MonoBehaviour
         LocalGravitySystem.Snapshot();
         NightModifierSystem.Snapshot();
         TransformationSystem.Snapshot();
-        Spec2Runtime.Snapshot();
+        SpellRuntime.Snapshot();
     }
     private double nextState;
 }

@@ -35,13 +35,13 @@ internal sealed class SlipperySurface : MonoBehaviour
     }
 
     private static IEnumerable<Vector3> Centers() =>
-        Spec2Runtime.States.Values.Where(m => m.A == 1 && m.Until > NetworkTime.time).Select(m => m.Position);
+        SpellRuntime.States.Values.Where(m => m.A == 1 && m.Until > NetworkTime.time).Select(m => m.Position);
 
     /// <summary>
     /// A zone's radius comes from the largest Velocity.x among live states at that same center,
     /// falling back to the configured radius.
     /// </summary>
-    private static float RadiusAt(Vector3 center) => Spec2Runtime.States.Values
+    private static float RadiusAt(Vector3 center) => SpellRuntime.States.Values
         .Where(m => m.A == 1 && m.Until > NetworkTime.time && (m.Position - center).sqrMagnitude < 0.001f)
         .Select(m => m.Velocity.x).DefaultIfEmpty(Balance.F("IceRink", "Radius")).Max();
 
@@ -88,7 +88,7 @@ internal sealed class SlipperySurface : MonoBehaviour
                         if (!snowTrails.TryGetValue(body, out float lastTrailTime) || Time.time - lastTrailTime > .30f)
                         {
                             snowTrails[body] = Time.time;
-                            Spec2Vfx.Burst(collider.ClosestPoint(body.position - Vector3.up), Spec2Vfx.Frost, 0.20f);
+                            SpellVfx.Burst(collider.ClosestPoint(body.position - Vector3.up), SpellVfx.Frost, 0.20f);
                         }
                     }
                 }

@@ -196,7 +196,7 @@ namespace YAPYAPExpanded
             if (effect != SpellEffectType.Release && effect != SpellEffectType.Hit && effect != SpellEffectType.StateEnd) return;
             // Only Reality uses a ring. The other kinds play a particle burst, larger on Hit and
             // StateEnd (0.6) than on Release (0.3).
-            if (definition.Kind != WandKind.Reality) { Spec2Vfx.Burst(point, definition.Kind == WandKind.Frost ? Spec2Vfx.Frost : Spec2Vfx.Luck, effect == SpellEffectType.Release ? 0.3f : 0.6f); return; }
+            if (definition.Kind != WandKind.Reality) { SpellVfx.Burst(point, definition.Kind == WandKind.Frost ? SpellVfx.Frost : SpellVfx.Luck, effect == SpellEffectType.Release ? 0.3f : 0.6f); return; }
             Color color = definition.Kind == WandKind.Frost ? new Color(0.35f, 0.85f, 1f) : new Color(0.85f, 0.3f, 1f);
             // beam is always false here, so Reality effects always draw a ring.
             bool beam = false; bool zone = effect == SpellEffectType.StateEnd;

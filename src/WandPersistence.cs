@@ -238,9 +238,9 @@ namespace YAPYAPExpanded
                         continue;
                     if (!NetworkWandRegistry.IsOurAssetIdPublic(identity.assetId))
                         continue;
-                    // Only spawned wands are saved, and those Spec2Runtime reports as generated
+                    // Only spawned wands are saved, and those SpellRuntime reports as generated
                     // are skipped.
-                    if (!NetworkServer.spawned.ContainsKey(identity.netId) || Spec2Runtime.IsGenerated(identity.netId))
+                    if (!NetworkServer.spawned.ContainsKey(identity.netId) || SpellRuntime.IsGenerated(identity.netId))
                         continue;
 
                     hadLiveWand = true;

@@ -163,7 +163,7 @@ namespace YAPYAPExpanded {
         /// Registration has to finish before the hash is computed, because the schema covers every
         /// entry present at that moment.
         /// </summary>
-        static Balance() { BalanceDefaults.Register(); Spec2Balance.Register();
+        static Balance() { BalanceDefaults.Register(); SpellBalance.Register();
             using (SHA256 hash = SHA256.Create()) {
                 // "R" with the invariant culture gives the same text for a bound on every machine,
                 // so the hash does not change with the system locale or with formatting that loses

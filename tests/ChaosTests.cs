@@ -78,7 +78,7 @@ public class ChaosTests : StaffTest
         var staff = Staff(WandKind.Chaos);
         Cast(staff, "LUCKYESCAPE", Vector3.zero);
         Assert.False(Player.Hurtbox.OnHit(30, 0f, Vector3.forward, null, false, false, false, 0));
-        Assert.Equal((int)LuckyOutcome.Cancel, Spec2Runtime.State(Spec2Effect.LuckyOutcome, Player.netId).B);
+        Assert.Equal((int)LuckyOutcome.Cancel, SpellRuntime.State(SpellEffect.LuckyOutcome, Player.netId).B);
         Assert.True(Player.Hurtbox.OnHit(30, 0f, Vector3.forward, null, false, false, false, 0));
         Assert.Equal(70, Player.Hurtbox.Health);
     }

@@ -74,9 +74,9 @@ public class EffectTests : StaffTest
         var client = LocalNetwork.AddClient();
         NetworkClient.Shutdown();
         Cast(staff, "MULTIPLY", source.transform.position);
-        Assert.Empty(Spec2Vfx.Auras);
+        Assert.Empty(SpellVfx.Auras);
         LocalNetwork.Flush();
-        var aura = Spec2Vfx.Auras[(ulong)Spec2Effect.MultiplyResult << 32 | source.netId];
+        var aura = SpellVfx.Auras[(ulong)SpellEffect.MultiplyResult << 32 | source.netId];
         using (client.Use())
         {
             var target = NetworkClient.spawned[source.netId].transform;
@@ -86,6 +86,6 @@ public class EffectTests : StaffTest
             Frames(3f);
         }
         Assert.True(aura == null);
-        Assert.Empty(Spec2Vfx.Auras);
+        Assert.Empty(SpellVfx.Auras);
     }
 }

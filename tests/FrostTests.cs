@@ -125,7 +125,7 @@ public class FrostTests : StaffTest
         Assert.True(npc.GetComponent<Rigidbody>().linearVelocity.y > 5f);
         Assert.True(crate.Rigidbody.linearVelocity.y > 5f);
         Frames(1f);
-        var crystal = Object.FindObjectsByType<Spec2WorldEffect>(FindObjectsSortMode.None).Single().GetComponentInChildren<MeshCollider>();
+        var crystal = Object.FindObjectsByType<SpellWorldEffect>(FindObjectsSortMode.None).Single().GetComponentInChildren<MeshCollider>();
         Assert.True(crystal.enabled);
         Assert.Equal(4.5f, crystal.bounds.size.y, 1);
     }

@@ -36,7 +36,7 @@ public class NetworkTests : PluginTest
             (new() { Kind = 5, Target = id, Until = until }, () => LocalGravitySystem.IsInverted(pawn)),
             (new() { Kind = 6, A = 3, Until = until }, () => NightModifierSystem.Active == 3),
             (new() { Kind = 7, Target = prop, Until = until }, () => !crate.GetComponent<BoxCollider>().enabled),
-            (new() { Kind = 8, A = (int)Spec2Effect.Speed, Target = id, Until = until, Rotation = Quaternion.identity }, () => Spec2Runtime.State(Spec2Effect.Speed, id).Until > 0),
+            (new() { Kind = 8, A = (int)SpellEffect.Speed, Target = id, Until = until, Rotation = Quaternion.identity }, () => SpellRuntime.State(SpellEffect.Speed, id).Until > 0),
             (new() { Kind = 9, A = 250, Position = Vector3.one }, () => (int)AccessTools.Field(typeof(UIPopUp), "shownPoints").GetValue(popUp) == 250),
         };
         foreach (var (message, received) in events)

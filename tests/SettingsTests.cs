@@ -64,7 +64,7 @@ public class SettingsTests : PluginTest
             ("Visuals.UniverseGalaxy", "Arms", "6"), ("Visuals.UniverseGalaxy", "InnerRadius", "0.1"), ("Visuals.Spells", "MaximumEffects", "8"));
         Restart(host: false);
         Assert.Equal((262144, 30, 3, 256), (PortalViewSettings.MaximumRenderPixelsPerFrame, PortalViewSettings.NearUpdatesPerSecond, PortalViewSettings.MaximumSlicedBodies, PortalViewSettings.Resolution));
-        Assert.Equal((6, 0.1f, 8), (UniverseTrailSettings.Arms, UniverseTrailSettings.InnerRadius, Spec2Vfx.Maximum));
+        Assert.Equal((6, 0.1f, 8), (UniverseTrailSettings.Arms, UniverseTrailSettings.InnerRadius, SpellVfx.Maximum));
         Assert.Equal(("1", "262144"), (CfgFile.Read(ConfigPath)[("Visuals.Portal", "LightweightDefaultsRevision")], CfgFile.Read(ConfigPath)[("Visuals.Portal", "MaximumRenderPixelsPerFrame")]));
 
         CfgFile.Edit(ConfigPath, ("Visuals.Portal", "MaximumRenderPixelsPerFrame", "524288"));

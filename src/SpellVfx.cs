@@ -8,15 +8,15 @@ using UnityEngine.Rendering;
 namespace YAPYAPExpanded
 {
     // Local visuals of the frost, chaos and extra spells: settings, the shared meshes and
-    // materials, bursts and one aura per replicated Spec2 state. The ice's colliders never depend
+    // materials, bursts and one aura per replicated Spell state. The ice's colliders never depend
     // on Enabled; only what is purely cosmetic does.
-    internal static class Spec2Vfx
+    internal static class SpellVfx
     {
         internal static bool Enabled = true;
         internal static int Maximum = 16, Particles = 64;
         internal static readonly Color Frost = new Color(.45f, .9f, 1.4f, .75f), Luck = new Color(1.5f, 1.15f, .3f, .8f);
-        internal static readonly Dictionary<ulong, Spec2Aura> Auras = new Dictionary<ulong, Spec2Aura>();
-        static readonly List<Spec2Burst> Bursts = new List<Spec2Burst>();
+        internal static readonly Dictionary<ulong, SpellAura> Auras = new Dictionary<ulong, SpellAura>();
+        static readonly List<SpellBurst> Bursts = new List<SpellBurst>();
         static readonly int BaseColor = Shader.PropertyToID("_BaseColor"), ColorId = Shader.PropertyToID("_Color");
         static MaterialPropertyBlock block;
         static Mesh sphere, crystal, dicePips;
@@ -40,9 +40,9 @@ namespace YAPYAPExpanded
         internal static Mesh Crystal => crystal != null ? crystal : crystal = BuildCrystal();
         // The pips of a unit cube die, opposite faces summing to seven.
         internal static Mesh DicePips => dicePips != null ? dicePips : dicePips = BuildPips();
-        internal static Material Ice => ice != null ? ice : ice = Polished(Make("Spec2Ice", false, "Universal Render Pipeline/Lit", "Sprites/Default", "Unlit/Color"));
-        internal static Material Glow => glow != null ? glow : glow = Make("Spec2Glow", true, "Universal Render Pipeline/Particles/Unlit", "Sprites/Default");
-        internal static Material SolidGlow => solidGlow != null ? solidGlow : solidGlow = Make("Spec2SolidGlow", false, "Universal Render Pipeline/Unlit", "Sprites/Default", "Unlit/Color");
+        internal static Material Ice => ice != null ? ice : ice = Polished(Make("SpellIce", false, "Universal Render Pipeline/Lit", "Sprites/Default", "Unlit/Color"));
+        internal static Material Glow => glow != null ? glow : glow = Make("SpellGlow", true, "Universal Render Pipeline/Particles/Unlit", "Sprites/Default");
+        internal static Material SolidGlow => solidGlow != null ? solidGlow : solidGlow = Make("SpellSolidGlow", false, "Universal Render Pipeline/Unlit", "Sprites/Default", "Unlit/Color");
 
         /// <summary>
         /// On a client, a state gets one aura per key; a repeat with the same value only refreshes
@@ -51,11 +51,11 @@ namespace YAPYAPExpanded
         internal static void State(ReleaseEvent m)
         {
             if (!Enabled || !NetworkClient.active) return;
-            var key = Spec2Runtime.Key(m);
+            var key = SpellRuntime.Key(m);
             if (Auras.TryGetValue(key, out var aura) && aura != null && aura.Data.B == m.B) { aura.Data = m; return; }
             End(key);
-            var go = new GameObject("Spec2Aura_" + (Spec2Effect)m.A); go.transform.position = m.Position;
-            aura = go.AddComponent<Spec2Aura>(); aura.Key = key; aura.Data = m; Auras[key] = aura;
+            var go = new GameObject("SpellAura_" + (SpellEffect)m.A); go.transform.position = m.Position;
+            aura = go.AddComponent<SpellAura>(); aura.Key = key; aura.Data = m; Auras[key] = aura;
         }
         internal static void End(ulong key) { if (Auras.TryGetValue(key, out var aura)) { Auras.Remove(key); if (aura != null) aura.Finish(); } }
         internal static void Clear() { foreach (var aura in Auras.Values.ToArray()) if (aura != null) aura.Finish(); Auras.Clear(); }
@@ -82,7 +82,7 @@ namespace YAPYAPExpanded
         // with runes it carries the twelve outward marks that show it turning.
         internal static GameObject Ring(Transform parent, float radius, Quaternion rotation, Color color, bool runes = true)
         {
-            var ring = MagicGeometry.Ring("Spec2Ring", Vector3.zero, rotation, color, radius, 64);
+            var ring = MagicGeometry.Ring("SpellRing", Vector3.zero, rotation, color, radius, 64);
             ring.transform.SetParent(parent, false);
             if (runes) MagicGeometry.PortalRunes(ring, radius);
             return ring;
@@ -93,7 +93,7 @@ namespace YAPYAPExpanded
             if (!Enabled || !NetworkClient.active) return;
             Bursts.RemoveAll(b => b == null);
             while (Bursts.Count >= Maximum) { var old = Bursts[0]; Bursts.RemoveAt(0); if (old != null) Object.Destroy(old.gameObject); }
-            var burst = new GameObject("Spec2Burst").AddComponent<Spec2Burst>(); burst.transform.position = position;
+            var burst = new GameObject("SpellBurst").AddComponent<SpellBurst>(); burst.transform.position = position;
             burst.Play(color, radius); Bursts.Add(burst);
         }
 
@@ -101,7 +101,7 @@ namespace YAPYAPExpanded
         // no motion, no expiry of its own.
         internal static ParticleSystem ParticlesAt(Transform parent, bool local, int count, Color color, float size)
         {
-            var go = new GameObject("Spec2Particles"); go.transform.SetParent(parent, false);
+            var go = new GameObject("SpellParticles"); go.transform.SetParent(parent, false);
             var ps = go.AddComponent<ParticleSystem>(); ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = ps.main; main.playOnAwake = false; main.loop = true; main.maxParticles = count;
             main.simulationSpace = local ? ParticleSystemSimulationSpace.Local : ParticleSystemSimulationSpace.World;
@@ -178,7 +178,7 @@ namespace YAPYAPExpanded
                     int a = s * (slices + 1) + i, b = a + slices + 1;
                     triangles.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b });
                 }
-            return Build("Spec2Sphere", vertices, normals, uv, triangles);
+            return Build("SpellSphere", vertices, normals, uv, triangles);
         }
 
         // Flat-shaded triangle, wound so that its face looks along outward.
@@ -205,7 +205,7 @@ namespace YAPYAPExpanded
                 Add(Upper(k), Base(k + 1), Upper(k + 1));
                 Add(Upper(k), Upper(k + 1), tip);
             }
-            return Build("Spec2Crystal", vertices, normals, uv, triangles);
+            return Build("SpellCrystal", vertices, normals, uv, triangles);
         }
 
         static Mesh BuildPips()
@@ -233,12 +233,12 @@ namespace YAPYAPExpanded
                     }
                 }
             }
-            return Build("Spec2DicePips", vertices, normals, uv, triangles);
+            return Build("SpellDicePips", vertices, normals, uv, triangles);
         }
     }
 
     // A one-shot spray of glowing points thrown out to the radius and faded over 0.6 s.
-    internal sealed class Spec2Burst : MonoBehaviour
+    internal sealed class SpellBurst : MonoBehaviour
     {
         ParticleSystem ps;
         ParticleSystem.Particle[] particles;
@@ -249,8 +249,8 @@ namespace YAPYAPExpanded
         internal void Play(Color tint, float size)
         {
             color = tint; radius = size; start = Time.time;
-            int count = Spec2Vfx.Particles;
-            ps = Spec2Vfx.ParticlesAt(transform, true, count, tint, .05f);
+            int count = SpellVfx.Particles;
+            ps = SpellVfx.ParticlesAt(transform, true, count, tint, .05f);
             particles = new ParticleSystem.Particle[count]; directions = new Vector3[count];
             for (int i = 0; i < count; i++) directions[i] = Random.onUnitSphere;
             Update();

@@ -9,7 +9,7 @@ using UnityEngine.AI;
 namespace YAPYAPExpanded
 {
     // One replicated ice rink/iceberg. Climbing is plain world geometry.
-    internal sealed class Spec2WorldEffect : MonoBehaviour
+    internal sealed class SpellWorldEffect : MonoBehaviour
     {
         internal ReleaseEvent Data;
         GameObject shape;
@@ -27,15 +27,15 @@ namespace YAPYAPExpanded
             transform.SetPositionAndRotation(data.Position, data.Rotation);
             if (data.A == 2)
             {
-                shape = Spec2Vfx.MeshObject("Iceberg", transform, Spec2Vfx.Crystal, Spec2Vfx.Ice, Spec2Vfx.Frost);
+                shape = SpellVfx.MeshObject("Iceberg", transform, SpellVfx.Crystal, SpellVfx.Ice, SpellVfx.Frost);
                 // The iceberg starts at 0.01 height instead of 0 so it is never a zero scale.
                 // Update grows it from there.
                 shape.transform.localScale = new Vector3(data.Velocity.x, 0.01f, data.Velocity.x);
-                var mesh = shape.AddComponent<MeshCollider>(); mesh.sharedMesh = Spec2Vfx.Crystal; mesh.convex = true; solid = mesh;
+                var mesh = shape.AddComponent<MeshCollider>(); mesh.sharedMesh = SpellVfx.Crystal; mesh.convex = true; solid = mesh;
                 solid.enabled = false; // enabled once the mesh has advanced; no wall pops in mid-growth
                 for (int i = 0; i < 4; i++)
                 {
-                    var ridge = Spec2Vfx.MeshObject("IceRidge", shape.transform, Spec2Vfx.Crystal, Spec2Vfx.Ice, Spec2Vfx.Frost);
+                    var ridge = SpellVfx.MeshObject("IceRidge", shape.transform, SpellVfx.Crystal, SpellVfx.Ice, SpellVfx.Frost);
                     float a = i * Mathf.PI / 2f;
                     ridge.transform.localPosition = new Vector3(Mathf.Cos(a) * .6f, .08f, Mathf.Sin(a) * .6f);
                     ridge.transform.localScale = new Vector3(.35f, .65f, .35f);
@@ -50,7 +50,7 @@ namespace YAPYAPExpanded
                     // 0.92.
                     ledge.transform.localPosition = new Vector3(i % 2 == 0 ? .8f - i * .06f : -(.8f - i * .06f), .12f + i * .16f, 0f);
                     ledge.transform.localScale = new Vector3(.46f, .08f, .62f);
-                    ledge.GetComponent<Renderer>().sharedMaterial = Spec2Vfx.Ice;
+                    ledge.GetComponent<Renderer>().sharedMaterial = SpellVfx.Ice;
                 }
                 obstacle = shape.AddComponent<NavMeshObstacle>(); obstacle.shape = NavMeshObstacleShape.Box;
                 obstacle.center = new Vector3(0f, .7f, 0f); obstacle.size = new Vector3(2f, 1.4f, 2f);
@@ -58,29 +58,29 @@ namespace YAPYAPExpanded
                 obstacle.enabled = false; // enabled once the mesh has reached full size
                 solids = shape.GetComponentsInChildren<Collider>();
                 foreach (var collider in solids) collider.enabled = false;
-                Spec2Vfx.Burst(Data.Position, Spec2Vfx.Frost, Data.Velocity.x);
+                SpellVfx.Burst(Data.Position, SpellVfx.Frost, Data.Velocity.x);
             }
             else
             {
                 var mesh = MagicGeometry.Disk(data.Velocity.x, 64);
-                shape = Spec2Vfx.MeshObject("IceSurface", transform, mesh, Spec2Vfx.Ice, new Color(.35f, .75f, 1f, .48f));
-                shape.AddComponent<Spec2MeshOwner>().Mesh = mesh;
+                shape = SpellVfx.MeshObject("IceSurface", transform, mesh, SpellVfx.Ice, new Color(.35f, .75f, 1f, .48f));
+                shape.AddComponent<SpellMeshOwner>().Mesh = mesh;
                 shape.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-                Spec2Vfx.Ring(transform, data.Velocity.x * .88f, Quaternion.Euler(90f, 0f, 0f), Spec2Vfx.Frost).transform.localPosition = Vector3.up * .04f;
+                SpellVfx.Ring(transform, data.Velocity.x * .88f, Quaternion.Euler(90f, 0f, 0f), SpellVfx.Frost).transform.localPosition = Vector3.up * .04f;
             }
             IceDetails();
         }
         // Cosmetic only.
         void IceDetails()
         {
-            if (!Spec2Vfx.Enabled || !NetworkClient.active) return; // a headless server draws nothing
-            var fry = Spec2Vfx.Ring(transform, Data.Velocity.x * .98f, Quaternion.Euler(90f, 0f, 0f), new Color(.42f, .85f, 1f, .35f), false);
+            if (!SpellVfx.Enabled || !NetworkClient.active) return; // a headless server draws nothing
+            var fry = SpellVfx.Ring(transform, Data.Velocity.x * .98f, Quaternion.Euler(90f, 0f, 0f), new Color(.42f, .85f, 1f, .35f), false);
             fry.name = "FrostBoundary"; fry.transform.localPosition = Vector3.up * .055f;
             if (Data.A != 2) return;
             for (int i = 0; i < 8; i++)
             {
                 float a = i * Mathf.PI / 4f;
-                var facet = Spec2Vfx.MeshObject("IceBaseFacet", shape.transform, Spec2Vfx.Crystal, Spec2Vfx.Ice, new Color(.42f, .82f, 1f, .6f));
+                var facet = SpellVfx.MeshObject("IceBaseFacet", shape.transform, SpellVfx.Crystal, SpellVfx.Ice, new Color(.42f, .82f, 1f, .6f));
                 facet.transform.localPosition = new Vector3(Mathf.Cos(a) * .92f, .005f, Mathf.Sin(a) * .92f);
                 facet.transform.localScale = new Vector3(.12f, .16f, .12f);
             }
@@ -88,7 +88,7 @@ namespace YAPYAPExpanded
             {
                 var go = new GameObject("IceVein"); go.transform.SetParent(shape.transform, false);
                 var line = go.AddComponent<LineRenderer>();
-                line.sharedMaterial = Spec2Vfx.SolidGlow; line.useWorldSpace = false;
+                line.sharedMaterial = SpellVfx.SolidGlow; line.useWorldSpace = false;
                 line.widthMultiplier = .014f; line.startColor = line.endColor = new Color(.48f, .91f, 1f, .4f);
                 line.positionCount = 5; line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 float a = arm * Mathf.PI / 2f; var points = new Vector3[5];
@@ -147,13 +147,13 @@ namespace YAPYAPExpanded
             // This disables every child collider, not just the cached ones, so nothing stays solid
             // during the shrink.
             foreach (var collider in GetComponentsInChildren<Collider>()) collider.enabled = false;
-            Spec2Vfx.Burst(transform.position, Spec2Vfx.Frost, Data.Velocity.x);
+            SpellVfx.Burst(transform.position, SpellVfx.Frost, Data.Velocity.x);
         }
     }
 
     // The aura follows its target (for orbit, a puppet prop's centre of mass),
     // otherwise it stays at the cast position.
-    internal sealed class Spec2Aura : MonoBehaviour
+    internal sealed class SpellAura : MonoBehaviour
     {
         internal ReleaseEvent Data;
         internal ulong Key;
@@ -168,10 +168,10 @@ namespace YAPYAPExpanded
         void Start()
         {
             start = Time.time;
-            // The count is capped by Spec2Vfx.Particles. The particle and direction arrays share
+            // The count is capped by SpellVfx.Particles. The particle and direction arrays share
             // this size, so Update's loop stays within both.
-            var color = Tint; int count = Math.Min(Data.A == 0 ? 16 : 64, Spec2Vfx.Particles);
-            ps = Spec2Vfx.ParticlesAt(transform, true, count, color, .04f);
+            var color = Tint; int count = Math.Min(Data.A == 0 ? 16 : 64, SpellVfx.Particles);
+            ps = SpellVfx.ParticlesAt(transform, true, count, color, .04f);
             particles = new ParticleSystem.Particle[count];
             directions = new Vector3[count];
             // Each particle gets a random direction once, here, and keeps it for the aura's whole
@@ -179,12 +179,12 @@ namespace YAPYAPExpanded
             for (int i = 0; i < count; i++) directions[i] = UnityEngine.Random.onUnitSphere;
             if (Data.A == 9)
             {
-                var trail = gameObject.AddComponent<TrailRenderer>(); trail.sharedMaterial = Spec2Vfx.Glow;
+                var trail = gameObject.AddComponent<TrailRenderer>(); trail.sharedMaterial = SpellVfx.Glow;
                 trail.time = .5f; trail.minVertexDistance = .08f; trail.startWidth = .13f; trail.endWidth = 0f;
                 trail.startColor = new Color(.7f, .3f, 1f, .6f); trail.endColor = Color.clear;
-                Spec2Vfx.Burst(Data.Position, new Color(.7f, .3f, 1f, .8f), .6f);
+                SpellVfx.Burst(Data.Position, new Color(.7f, .3f, 1f, .8f), .6f);
             }
-            if (Data.A == 7) Spec2Vfx.Ring(transform, .6f, Quaternion.Euler(Data.B == 2 ? 0 : 90, 0f, Data.B * 20), Tint);
+            if (Data.A == 7) SpellVfx.Ring(transform, .6f, Quaternion.Euler(Data.B == 2 ? 0 : 90, 0f, Data.B * 20), Tint);
             if (Data.A == 6 || Data.A == 7)
             {
                 // The label borrows the font of any loaded TMP text and falls back to the TMP
@@ -202,9 +202,9 @@ namespace YAPYAPExpanded
                     // The collider is disabled before Destroy because Destroy only takes effect at
                     // the end of the frame.
                     var collider = cube.GetComponent<Collider>(); collider.enabled = false; Destroy(collider);
-                    cube.GetComponent<Renderer>().sharedMaterial = Spec2Vfx.Ice;
-                    Spec2Vfx.Tint(cube.GetComponent<Renderer>(), new Color(.3f, .13f, .04f, .9f));
-                    Spec2Vfx.MeshObject("DicePips", cube.transform, Spec2Vfx.DicePips, Spec2Vfx.Glow, new Color(1.6f, 1.2f, .5f, 1f));
+                    cube.GetComponent<Renderer>().sharedMaterial = SpellVfx.Ice;
+                    SpellVfx.Tint(cube.GetComponent<Renderer>(), new Color(.3f, .13f, .04f, .9f));
+                    SpellVfx.MeshObject("DicePips", cube.transform, SpellVfx.DicePips, SpellVfx.Glow, new Color(1.6f, 1.2f, .5f, 1f));
                 }
             }
         }
@@ -213,7 +213,7 @@ namespace YAPYAPExpanded
             if (Data.Until <= NetworkTime.time || !NetworkClient.active) { Finish(); return; }
             // Types 1 and 2 are ground effects, so they never follow a target and stay at the cast
             // position.
-            var identity = Data.A == 1 || Data.A == 2 ? null : Spec2Runtime.Identity(Data.Target);
+            var identity = Data.A == 1 || Data.A == 2 ? null : SpellRuntime.Identity(Data.Target);
             var origin = identity != null ? identity.transform.position + Vector3.up * .8f : Data.Position;
             if (Data.A == 9 && identity != null)
             {
@@ -275,17 +275,17 @@ namespace YAPYAPExpanded
         /// Channels above 1 are HDR values intended to glow. Unknown types fall back to the luck
         /// colour.
         /// </summary>
-        Color Tint => Data.A == 0 || Data.A == 1 || Data.A == 2 ? Spec2Vfx.Frost : Data.A == 9 ? ExtraVisual.Tint(ExtraId.Orbit) : Data.A == 8 ? ExtraVisual.Tint(ExtraId.FishRain) : Data.A == 7 ? (Data.B == 1 ? new Color(.4f,1.5f,.7f,.8f) : Data.B == 2 ? new Color(1.7f,.45f,.15f,.8f) : Data.B == 3 ? new Color(.4f,1.2f,1.5f,.8f) : Data.B == 4 ? new Color(1.8f,1.5f,.5f,.8f) : new Color(.8f,.2f,.25f,.7f)) : Spec2Vfx.Luck;
-        internal void Finish() { if (finishing) return; finishing = true; Spec2Vfx.Burst(transform.position, Tint, 1f); Destroy(gameObject); }
+        Color Tint => Data.A == 0 || Data.A == 1 || Data.A == 2 ? SpellVfx.Frost : Data.A == 9 ? ExtraVisual.Tint(ExtraId.Orbit) : Data.A == 8 ? ExtraVisual.Tint(ExtraId.FishRain) : Data.A == 7 ? (Data.B == 1 ? new Color(.4f,1.5f,.7f,.8f) : Data.B == 2 ? new Color(1.7f,.45f,.15f,.8f) : Data.B == 3 ? new Color(.4f,1.2f,1.5f,.8f) : Data.B == 4 ? new Color(1.8f,1.5f,.5f,.8f) : new Color(.8f,.2f,.25f,.7f)) : SpellVfx.Luck;
+        internal void Finish() { if (finishing) return; finishing = true; SpellVfx.Burst(transform.position, Tint, 1f); Destroy(gameObject); }
         /// <summary>
         /// The entry is removed only if the dictionary still maps Key to this instance. A newer
         /// aura registered under the same key stays in place.
         /// </summary>
-        void OnDestroy() { if (Spec2Vfx.Auras.TryGetValue(Key, out var current) && current == this) Spec2Vfx.Auras.Remove(Key); }
+        void OnDestroy() { if (SpellVfx.Auras.TryGetValue(Key, out var current) && current == this) SpellVfx.Auras.Remove(Key); }
     }
 
     // Destroys the procedural mesh it holds together with its object.
-    internal sealed class Spec2MeshOwner : MonoBehaviour
+    internal sealed class SpellMeshOwner : MonoBehaviour
     {
         internal Mesh Mesh;
         void OnDestroy() { if (Mesh != null) Destroy(Mesh); }
@@ -345,8 +345,8 @@ namespace YAPYAPExpanded
         /// Both overloads roll the same face table under the "Multiply" balance section. This one
         /// is the unstable roll.
         /// </summary>
-        internal static int Roll(System.Random random) { return Spec2Rules.RollFace(random, "Multiply", false); }
-        internal static int Roll(System.Random random, bool stable) { return Spec2Rules.RollFace(random, "Multiply", stable); }
+        internal static int Roll(System.Random random) { return SpellRules.RollFace(random, "Multiply", false); }
+        internal static int Roll(System.Random random, bool stable) { return SpellRules.RollFace(random, "Multiply", stable); }
         /// <summary>
         /// Faces outside 1–6 produce an empty name rather than a lookup.
         /// </summary>

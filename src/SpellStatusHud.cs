@@ -8,13 +8,13 @@ using YAPYAP;
 
 namespace YAPYAPExpanded
 {
-    internal sealed class Spec2FireTag : MonoBehaviour
+    internal sealed class SpellFireTag : MonoBehaviour
     {
         internal bool Enabled;
         internal NetworkIdentity Source;
     }
 
-    internal static class Spec2UiSkin
+    internal static class SpellUiSkin
     {
         private static Texture2D texture;
         private static Sprite frame;
@@ -86,9 +86,9 @@ namespace YAPYAPExpanded
     }
 
     // Keeps every status-effect HUD visible for its complete network duration.
-    internal sealed class Spec2StatusHud : MonoBehaviour
+    internal sealed class SpellStatusHud : MonoBehaviour
     {
-        private static Spec2StatusHud owner;
+        private static SpellStatusHud owner;
         private readonly TMP_Text[] rows = new TMP_Text[4];
         private GameObject root;
         private RectTransform panelRect;
@@ -132,10 +132,10 @@ namespace YAPYAPExpanded
             next = Time.unscaledTime + 0.10f;
             var states = new[]
             {
-                Spec2Runtime.State(Spec2Effect.Score, pawn.netId),
-                Spec2Runtime.State(Spec2Effect.Lucky, pawn.netId),
-                Spec2Runtime.State(Spec2Effect.Speed, pawn.netId),
-                Spec2Runtime.State(Spec2Effect.Freeze, pawn.netId)
+                SpellRuntime.State(SpellEffect.Score, pawn.netId),
+                SpellRuntime.State(SpellEffect.Lucky, pawn.netId),
+                SpellRuntime.State(SpellEffect.Speed, pawn.netId),
+                SpellRuntime.State(SpellEffect.Freeze, pawn.netId)
             };
 
             // The panel is hidden rather than destroyed when no effect is active, so it is built
@@ -214,7 +214,7 @@ namespace YAPYAPExpanded
             panelRect.pivot = new Vector2(1f, 1f);
             panelRect.anchoredPosition = new Vector2(-24f, 0f);
             var image = panel.GetComponent<UnityEngine.UI.Image>();
-            image.sprite = Spec2UiSkin.Frame;
+            image.sprite = SpellUiSkin.Frame;
             image.type = UnityEngine.UI.Image.Type.Sliced;
             image.raycastTarget = false;
 

@@ -7,7 +7,7 @@ namespace YAPYAPExpanded
     /// <summary>
     /// New effects are appended to keep existing numeric values.
     /// </summary>
-    internal enum Spec2Effect
+    internal enum SpellEffect
     {
         Freeze,
         IceRink,

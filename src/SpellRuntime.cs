@@ -1,8 +1,8 @@
 using System; using System.Collections.Generic; using System.Linq; using System.Reflection; using BepInEx.Logging; using HarmonyLib; using Mirror; using UnityEngine; using YAPYAP;
 namespace YAPYAPExpanded;
-internal sealed class Spec2Runtime:MonoBehaviour
+internal sealed class SpellRuntime:MonoBehaviour
 {
- internal static readonly Dictionary<ulong,ReleaseEvent> States=new();static readonly Dictionary<ulong,Spec2WorldEffect> Worlds=new();
+ internal static readonly Dictionary<ulong,ReleaseEvent> States=new();static readonly Dictionary<ulong,SpellWorldEffect> Worlds=new();
  static readonly HashSet<uint> Spent=new(),Generated=new(),GiantConfigured=new();static readonly Dictionary<GameObject,double> Copies=new();static readonly System.Random Random=new();static uint scorer,nextZone=1;static int generatedDeathDepth,reflection;static bool quarterPropScore;
  static readonly System.Reflection.FieldInfo SelfFireDamage=typeof(FireSelfSpell).GetField("selfDamagePerTick",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Public);float next;internal static bool Ready;
  internal sealed class ScoreScope{internal uint Scorer;internal int Depth;internal bool Quarter;}
@@ -18,45 +18,45 @@ internal sealed class Spec2Runtime:MonoBehaviour
  /// Returns default (Until 0) when the state is missing or expired, so callers can compare Until
  /// against the clock without a separate existence check.
  /// </summary>
- internal static ReleaseEvent State(Spec2Effect kind,uint id){return States.TryGetValue((ulong)(int)kind<<32|id,out var m)&&m.Until>NetworkTime.time?m:default;}
- internal static bool Frozen(Pawn pawn){return pawn!=null&&State(Spec2Effect.Freeze,pawn.netId).Until>NetworkTime.time;}
+ internal static ReleaseEvent State(SpellEffect kind,uint id){return States.TryGetValue((ulong)(int)kind<<32|id,out var m)&&m.Until>NetworkTime.time?m:default;}
+ internal static bool Frozen(Pawn pawn){return pawn!=null&&State(SpellEffect.Freeze,pawn.netId).Until>NetworkTime.time;}
  internal static void Install(Harmony h)
  {
   // Ready stays false unless every hook patched; Cast refuses while it is false, so a partial
   // install can never run spells against missing hooks.
   Ready=false;
-  var hooks=Spec2HookPlan.Resolve();
+  var hooks=SpellHookPlan.Resolve();
   // Any single failing hook aborts the whole install, and the outer catch unpatches everything
   // this Harmony instance applied before rethrowing.
-  try{foreach(var hook in hooks){try{h.Patch(hook.Target,HookMethod(hook.Prefix,hook.First,hook.Last),HookMethod(hook.Postfix),finalizer:HookMethod(hook.Finalizer));}catch(Exception exception){throw new InvalidOperationException("Spec2 hook installation failed: "+hook.Target.DeclaringType.FullName+"."+hook.Target.Name,exception);}}
-   Ready=true;Plugin.Log.LogInfo("Spec2 native hooks ready: "+hooks.Length+" explicitly resolved targets.");}
+  try{foreach(var hook in hooks){try{h.Patch(hook.Target,HookMethod(hook.Prefix,hook.First,hook.Last),HookMethod(hook.Postfix),finalizer:HookMethod(hook.Finalizer));}catch(Exception exception){throw new InvalidOperationException("Spell hook installation failed: "+hook.Target.DeclaringType.FullName+"."+hook.Target.Name,exception);}}
+   Ready=true;Plugin.Log.LogInfo("Spell native hooks ready: "+hooks.Length+" explicitly resolved targets.");}
   catch{h.UnpatchSelf();throw;}
  }
  internal static bool Cast(Spell spell,SpellDefinition d)
  {
-  if(!Ready){Plugin.Log.LogError("Spec2 cast refused: startup hooks are unavailable.");return false;}
+  if(!Ready){Plugin.Log.LogError("Spell cast refused: startup hooks are unavailable.");return false;}
   var pawn=spell.CasterIdentity?.GetComponent<Pawn>();
   if(pawn==null||pawn.IsDead||pawn.IsExtracted)return false;
   // The rolled face picks a configured factor, stored as thousandths in B (a factor of 2.5 is
   // stored as 2500); ValidEvent accepts only 1000 to 10000, so factors outside 1.0 to 10.0 are
   // dropped on receipt.
-  if(d.Id==SpellId.ScoreLuck){int face=Spec2Rules.RollFace(Random,"ScoreLuck",false);Publish(Actor(Spec2Effect.Score,pawn,NetworkTime.time+d.Duration,(int)(Balance.D("ScoreLuck","Factor"+face)*1000)));return true;}
-  if(d.Id==SpellId.LuckyEscape){Publish(Actor(Spec2Effect.Lucky,pawn,NetworkTime.time+d.Duration));return true;}
+  if(d.Id==SpellId.ScoreLuck){int face=SpellRules.RollFace(Random,"ScoreLuck",false);Publish(Actor(SpellEffect.Score,pawn,NetworkTime.time+d.Duration,(int)(Balance.D("ScoreLuck","Factor"+face)*1000)));return true;}
+  if(d.Id==SpellId.LuckyEscape){Publish(Actor(SpellEffect.Lucky,pawn,NetworkTime.time+d.Duration));return true;}
   if(!SpellTargets.FirstHit(spell,d.Range,out var hit))return Refuse(d,"no visible target within range");
   if(d.Id==SpellId.FrostBind){var target=hit.collider.GetComponentInParent<Pawn>()?.gameObject??hit.collider.GetComponentInParent<NpcBehaviour>()?.gameObject;if(target==null||target.GetComponent<Pawn>()?.IsDead==true||target.GetComponent<NpcBehaviour>()?.IsKilled==true)return false;FreezeState.ApplyTo(target,10f,true);return true;}
   if(d.Id==SpellId.Multiply)return Multiply(spell,hit.collider);
   if(d.Id==SpellId.IceRink&&!SpellTargets.IceSurface(hit,true))return Refuse(d,"aim at a stable upward-facing surface");
   if(d.Id==SpellId.Iceberg&&!SpellTargets.IceSurface(hit,false))return Refuse(d,"aim at stable world geometry");
-  var kind=d.Id==SpellId.IceRink?Spec2Effect.IceRink:Spec2Effect.Iceberg;
+  var kind=d.Id==SpellId.IceRink?SpellEffect.IceRink:SpellEffect.Iceberg;
   // The surface offset of 0.03 along the normal lifts the effect off the hit geometry. Velocity
   // carries radius, iceberg height (0 for rinks) and damage, and ValidEvent limits radius to (0,
   // 30] and height to [0, 16].
-  var zone=new ReleaseEvent{Kind=8,A=(int)kind,Owner=pawn.netId,Target=nextZone++,Position=hit.point+hit.normal*0.03f,Rotation=Quaternion.FromToRotation(Vector3.up,hit.normal),Velocity=new(d.Radius,kind==Spec2Effect.Iceberg?Balance.F("Iceberg","Height"):0,d.Damage),Until=NetworkTime.time+d.Duration};
+  var zone=new ReleaseEvent{Kind=8,A=(int)kind,Owner=pawn.netId,Target=nextZone++,Position=hit.point+hit.normal*0.03f,Rotation=Quaternion.FromToRotation(Vector3.up,hit.normal),Velocity=new(d.Radius,kind==SpellEffect.Iceberg?Balance.F("Iceberg","Height"):0,d.Damage),Until=NetworkTime.time+d.Duration};
   // When the world-effect cap is reached, the effect that expires soonest is ended by republishing
   // it with Until 0, which removes it on server and clients before the new zone is added.
-  var existing=States.Values.Where(x=>x.A==(int)Spec2Effect.IceRink||x.A==(int)Spec2Effect.Iceberg).OrderBy(x=>x.Until).ToArray();if(existing.Length>=Balance.I("Physics","Spec2MaximumWorldEffects")){var old=existing[0];old.Until=0;Publish(old);}
+  var existing=States.Values.Where(x=>x.A==(int)SpellEffect.IceRink||x.A==(int)SpellEffect.Iceberg).OrderBy(x=>x.Until).ToArray();if(existing.Length>=Balance.I("Physics","Spec2MaximumWorldEffects")){var old=existing[0];old.Until=0;Publish(old);}
   Publish(zone);
-  if(kind==Spec2Effect.Iceberg)
+  if(kind==SpellEffect.Iceberg)
   {
    // One object can expose many colliders; deduplicating by NetworkIdentity damages and lifts each
    // object only once per iceberg.
@@ -72,37 +72,37 @@ internal sealed class Spec2Runtime:MonoBehaviour
   return true;
  }
  static bool Refuse(SpellDefinition definition,string reason){Plugin.Log.LogInfo("[CustomCast] "+definition.Key+" refused: "+reason);return false;}
- static ReleaseEvent Actor(Spec2Effect kind,Pawn pawn,double until,int value=0)=>new(){Kind=8,A=(int)kind,Target=pawn.netId,Owner=pawn.netId,B=value,Until=until,Position=pawn.transform.position,Rotation=Quaternion.identity};
+ static ReleaseEvent Actor(SpellEffect kind,Pawn pawn,double until,int value=0)=>new(){Kind=8,A=(int)kind,Target=pawn.netId,Owner=pawn.netId,B=value,Until=until,Position=pawn.transform.position,Rotation=Quaternion.identity};
  /// <summary>
  /// Publish is server-only and applies the event locally before sending, so the host's state
  /// matches what clients receive.
  /// </summary>
  internal static void Publish(ReleaseEvent m){if(!NetworkServer.active)return;Receive(m);ReleaseNetwork.Send(m);}
- internal static void FreezeNotice(NetworkIdentity id,double until){if(id!=null)Publish(new(){Kind=8,A=(int)Spec2Effect.Freeze,Target=id.netId,Until=until,Position=id.transform.position});}
+ internal static void FreezeNotice(NetworkIdentity id,double until){if(id!=null)Publish(new(){Kind=8,A=(int)SpellEffect.Freeze,Target=id.netId,Until=until,Position=id.transform.position});}
  internal static void Receive(ReleaseEvent m)
  {
   // An Until at or before now is treated as removal: the state, its visuals and any world object
   // are torn down, and a frozen target is thawed.
-  if(!ValidEvent(m))return;var key=Key(m);if(m.Until<=NetworkTime.time){States.Remove(key);Spec2Vfx.End(key);if(Worlds.TryGetValue(key,out var effect)){effect.Finish();Worlds.Remove(key);}if(m.A==(int)Spec2Effect.Freeze&&Identity(m.Target) is {} identity){if(identity.GetComponent<FreezeState>() is not {} freeze)return;freeze.Thaw();}return;}
+  if(!ValidEvent(m))return;var key=Key(m);if(m.Until<=NetworkTime.time){States.Remove(key);SpellVfx.End(key);if(Worlds.TryGetValue(key,out var effect)){effect.Finish();Worlds.Remove(key);}if(m.A==(int)SpellEffect.Freeze&&Identity(m.Target) is {} identity){if(identity.GetComponent<FreezeState>() is not {} freeze)return;freeze.Thaw();}return;}
   States[key]=m;
-  if(m.A==(int)Spec2Effect.Freeze&&Identity(m.Target) is {} frozen)(frozen.GetComponent<FreezeState>()??frozen.gameObject.AddComponent<FreezeState>()).ApplyRemote(m.Until);
+  if(m.A==(int)SpellEffect.Freeze&&Identity(m.Target) is {} frozen)(frozen.GetComponent<FreezeState>()??frozen.gameObject.AddComponent<FreezeState>()).ApplyRemote(m.Until);
   // Worlds is keyed like States, so a repeated event for an existing zone updates state without
   // creating a second world object.
-  if(m.A is(int)Spec2Effect.IceRink or (int)Spec2Effect.Iceberg&&!Worlds.ContainsKey(key)){var world=new GameObject("Expanded_"+(Spec2Effect)m.A).AddComponent<Spec2WorldEffect>();world.Setup(m);Worlds[key]=world;}
+  if(m.A is(int)SpellEffect.IceRink or (int)SpellEffect.Iceberg&&!Worlds.ContainsKey(key)){var world=new GameObject("Expanded_"+(SpellEffect)m.A).AddComponent<SpellWorldEffect>();world.Setup(m);Worlds[key]=world;}
   // GiantConfigured makes scaling happen once per net id even though the event and Update may both
   // see it.
-  if(m.A==(int)Spec2Effect.Giant&&Identity(m.Target) is {} giant&&GiantConfigured.Add(giant.netId))ConfigureGiant(giant.gameObject,m.Velocity.x);
-  if(NetworkClient.active)Spec2Vfx.State(m);
+  if(m.A==(int)SpellEffect.Giant&&Identity(m.Target) is {} giant&&GiantConfigured.Add(giant.netId))ConfigureGiant(giant.gameObject,m.Velocity.x);
+  if(NetworkClient.active)SpellVfx.State(m);
  }
  internal static bool ValidEvent(ReleaseEvent m)
  {
-  if(m.Kind!=8||m.A<(int)Spec2Effect.Freeze||m.A>(int)Spec2Effect.LuckyQuarter||m.Target==0||double.IsNaN(m.Until)||double.IsInfinity(m.Until))return false;
+  if(m.Kind!=8||m.A<(int)SpellEffect.Freeze||m.A>(int)SpellEffect.LuckyQuarter||m.Target==0||double.IsNaN(m.Until)||double.IsInfinity(m.Until))return false;
   foreach(var x in new[]{m.Position.x,m.Position.y,m.Position.z,m.Rotation.x,m.Rotation.y,m.Rotation.z,m.Rotation.w,m.Velocity.x,m.Velocity.y,m.Velocity.z})if(float.IsNaN(x)||float.IsInfinity(x))return false;
   // Removal events skip the range checks below, so an expiry can always be delivered whatever its
   // payload.
   if(m.Until<=0)return true;
-  if((m.A==(int)Spec2Effect.IceRink||m.A==(int)Spec2Effect.Iceberg)&&(m.Velocity.x<=0||m.Velocity.x>30||m.Velocity.y<0||m.Velocity.y>16||m.Rotation.x*m.Rotation.x+m.Rotation.y*m.Rotation.y+m.Rotation.z*m.Rotation.z+m.Rotation.w*m.Rotation.w<0.01f))return false;
-  if((m.A==(int)Spec2Effect.Score&&(m.B<1000||m.B>10000))||(m.A==(int)Spec2Effect.MultiplyResult&&(m.B<1||m.B>6))||(m.A==(int)Spec2Effect.LuckyOutcome&&(m.B<1||m.B>5))||(m.A==(int)Spec2Effect.Giant&&(m.Velocity.x<=0||m.Velocity.x>20)))return false;
+  if((m.A==(int)SpellEffect.IceRink||m.A==(int)SpellEffect.Iceberg)&&(m.Velocity.x<=0||m.Velocity.x>30||m.Velocity.y<0||m.Velocity.y>16||m.Rotation.x*m.Rotation.x+m.Rotation.y*m.Rotation.y+m.Rotation.z*m.Rotation.z+m.Rotation.w*m.Rotation.w<0.01f))return false;
+  if((m.A==(int)SpellEffect.Score&&(m.B<1000||m.B>10000))||(m.A==(int)SpellEffect.MultiplyResult&&(m.B<1||m.B>6))||(m.A==(int)SpellEffect.LuckyOutcome&&(m.B<1||m.B>5))||(m.A==(int)SpellEffect.Giant&&(m.Velocity.x<=0||m.Velocity.x>20)))return false;
   return true;
  }
  internal static NetworkIdentity Identity(uint id){return(NetworkServer.active?NetworkServer.spawned:NetworkClient.spawned).TryGetValue(id,out var value)?value:null;}
@@ -118,7 +118,7 @@ internal sealed class Spec2Runtime:MonoBehaviour
   // map is read by reflection to find the template; a holder object is preferred over the NPC
   // itself.
   if(!ownedWand&&!GameManager.Instance.TryGetNetworkPrefabFromAssetId(id.assetId,ref prefab)){var dict=AccessTools.Field(typeof(DungeonNpcSpawner),"instanceToPrefab")?.GetValue(DungeonNpcSpawner.Instance) as Dictionary<NpcBehaviour,NpcBehaviour>;if(npcSource==null||dict==null||!dict.TryGetValue(npcSource,out var npcPrefab))return Reject("native source prefab is unavailable");prefab=npcPrefab.npcHolderObjectToSpawn??npcPrefab.GetComponent<NetworkIdentity>();if(prefab==null)return Reject("NPC template has no network identity");}
-  int face=Spec2Rules.RollFace(Random,"Multiply",WandModifierSystem.For(spell)?.Trait==WandTrait.Stable);
+  int face=SpellRules.RollFace(Random,"Multiply",WandModifierSystem.For(spell)?.Trait==WandTrait.Stable);
   var center=c.bounds.center;var target=id.netId;var originalAsset=id.assetId;int copies;
   // Face 1 destroys the source instead of copying it; a plain valuable scores its value under the
   // caster before being destroyed.
@@ -166,7 +166,7 @@ internal sealed class Spec2Runtime:MonoBehaviour
   }
   // Only a source that was copied gets the persistent marker; a destroyed source only needs its id
   // in Spent.
-  if(face==1)Spent.Add(target);else MarkSpent(id);Publish(new(){Kind=8,A=(int)Spec2Effect.MultiplyResult,Target=target,Owner=spell.CasterIdentity.netId,B=face,Position=center,Until=NetworkTime.time+2.6});
+  if(face==1)Spent.Add(target);else MarkSpent(id);Publish(new(){Kind=8,A=(int)SpellEffect.MultiplyResult,Target=target,Owner=spell.CasterIdentity.netId,B=face,Position=center,Until=NetworkTime.time+2.6});
   Plugin.Log.LogInfo("[Multiply] target="+target+" asset="+originalAsset+" face="+face+" copies="+(face==1?0:face-1)+" destroyed="+(face==1));return true;
  }
  static System.Collections.Generic.IEnumerable<Vector3> CopyCandidates(NetworkIdentity id,NpcBehaviour npc,Bounds bounds,Vector3 centerOffset,float radius)
@@ -216,13 +216,13 @@ internal sealed class Spec2Runtime:MonoBehaviour
  internal static void PropScore(NetworkPhysicsPropDestroy __instance,NetworkIdentity __2,out ScoreScope __state){__state=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore};scorer=PropScorer(__instance,__2);quarterPropScore=Generated.Contains(__instance.netId);if(quarterPropScore)generatedDeathDepth++;}
  internal static void NpcScore(NpcBehaviour __instance,NetworkIdentity __1,out ScoreScope __state){__state=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore};scorer=__1?.netId??0;quarterPropScore=false;if(Generated.Contains(__instance.netId))generatedDeathDepth++;}
  internal static Exception EndScore(ScoreScope __state,Exception __exception){scorer=__state.Scorer;generatedDeathDepth=__state.Depth;quarterPropScore=__state.Quarter;return __exception;}
- static double ScoreFactor=>State(Spec2Effect.Score,scorer).B/1000.0;
+ static double ScoreFactor=>State(SpellEffect.Score,scorer).B/1000.0;
  /// <summary>
  /// Quest rewards are left unscaled. The luck factor applies only when a scorer with an active
  /// Score effect is known, then copy rewards adjust the result.
  /// </summary>
- internal static void Score(ref int addScore){if(NetworkServer.active&&addScore>0&&!QuestRewardScope.Active){if(scorer!=0&&ScoreFactor>0)addScore=Spec2Rules.ScaleScore(addScore,ScoreFactor);addScore=CopyRewards.Award(addScore,quarterPropScore,false);}}
- internal static void Popup(ref int __0){if(!NetworkServer.active)return;ref var add=ref __0;if(!QuestRewardScope.Active){if(scorer!=0&&ScoreFactor>0)add=Spec2Rules.ScaleScore(add,ScoreFactor);add=CopyRewards.Award(add,quarterPropScore,false);}}
+ internal static void Score(ref int addScore){if(NetworkServer.active&&addScore>0&&!QuestRewardScope.Active){if(scorer!=0&&ScoreFactor>0)addScore=SpellRules.ScaleScore(addScore,ScoreFactor);addScore=CopyRewards.Award(addScore,quarterPropScore,false);}}
+ internal static void Popup(ref int __0){if(!NetworkServer.active)return;ref var add=ref __0;if(!QuestRewardScope.Active){if(scorer!=0&&ScoreFactor>0)add=SpellRules.ScaleScore(add,ScoreFactor);add=CopyRewards.Award(add,quarterPropScore,false);}}
  internal static void TriggerScore(PropDestroyTriggerEvent __instance,out PropAwardScope __state){__state=new(){Parent=propAward,Previous=new(){Scorer=scorer,Depth=generatedDeathDepth,Quarter=quarterPropScore}};if(!NetworkServer.active)return;
   // The depth is raised only at the outermost generated trigger so nested triggers do not count it
   // twice.
@@ -237,18 +237,18 @@ internal sealed class Spec2Runtime:MonoBehaviour
   // points.
   if(__exception==null&&NetworkServer.active&&__state.HasScore&&__state.Points>0)ReleaseNetwork.Send(new(){Kind=9,A=__state.Points,Position=__instance.transform.position});return __exception;}
  internal static bool NativePropPopup()=>!Ready||!BalanceSync.GameplayReady;
- internal static void Speed(Pawn pawn,ref float __result){if(pawn!=null&&State(Spec2Effect.Speed,pawn.netId).Until>NetworkTime.time)__result*=1+Balance.F("LuckyEscape","SpeedBonus");}
+ internal static void Speed(Pawn pawn,ref float __result){if(pawn!=null&&State(SpellEffect.Speed,pawn.netId).Until>NetworkTime.time)__result*=1+Balance.F("LuckyEscape","SpeedBonus");}
  internal static bool FrozenForce(BaseControllerComponent __instance)=>!Frozen((AccessTools.Property(typeof(BaseControllerComponent),"State").GetValue(__instance) as ControllerState)?.Pawn);
  internal static bool LuckyHit(PawnHurtbox __instance,object[] __args,ref bool __result)
  {
   // reflection>0 stops reflected damage from rolling Lucky Escape on the attacker again.
   if(!NetworkServer.active||reflection>0||!(__args[0] is int amount)||amount<=0||__instance.IsInvulnerable||__instance.IsProtected||!(bool)AccessTools.Property(typeof(PawnHurtbox),"AllowDamage").GetValue(__instance))return true;
-  var pawn=__instance.GetComponent<Pawn>();if(pawn==null||pawn.IsDead||State(Spec2Effect.Lucky,pawn.netId).Until<=NetworkTime.time)return true;
+  var pawn=__instance.GetComponent<Pawn>();if(pawn==null||pawn.IsDead||State(SpellEffect.Lucky,pawn.netId).Until<=NetworkTime.time)return true;
   // Lucky is consumed before the roll, so one charge absorbs one hit. The weighted pick falls back
   // to outcome 5 if rounding leaves the roll at or above zero.
-  Publish(Actor(Spec2Effect.Lucky,pawn,0));double total=Enumerable.Range(1,5).Sum(i=>Balance.D("LuckyEscape","Outcome"+i+"Weight"));double roll=Random.NextDouble()*total;int outcome=5;for(int i=1;i<=5;i++){roll-=Balance.D("LuckyEscape","Outcome"+i+"Weight");if(roll<0){outcome=i;break;}}
-  Publish(new(){Kind=8,A=(int)Spec2Effect.LuckyOutcome,Target=pawn.netId,B=outcome,Position=pawn.transform.position,Until=NetworkTime.time+1.2});
-  if(outcome==(int)LuckyOutcome.Speed){Publish(Actor(Spec2Effect.Speed,pawn,NetworkTime.time+Balance.F("LuckyEscape","SpeedSeconds")));return true;}
+  Publish(Actor(SpellEffect.Lucky,pawn,0));double total=Enumerable.Range(1,5).Sum(i=>Balance.D("LuckyEscape","Outcome"+i+"Weight"));double roll=Random.NextDouble()*total;int outcome=5;for(int i=1;i<=5;i++){roll-=Balance.D("LuckyEscape","Outcome"+i+"Weight");if(roll<0){outcome=i;break;}}
+  Publish(new(){Kind=8,A=(int)SpellEffect.LuckyOutcome,Target=pawn.netId,B=outcome,Position=pawn.transform.position,Until=NetworkTime.time+1.2});
+  if(outcome==(int)LuckyOutcome.Speed){Publish(Actor(SpellEffect.Speed,pawn,NetworkTime.time+Balance.F("LuckyEscape","SpeedSeconds")));return true;}
   // Wealth returns true and lets the hit through; other outcomes fall through and cancel the hit.
   if(outcome==(int)LuckyOutcome.Wealth)return true;if(outcome==(int)LuckyOutcome.Reflect&&__args[7] is uint sourceId&&Identity(sourceId) is {} attacker&&attacker!=pawn.netIdentity){reflection++;try{Damage(attacker,pawn.netIdentity,amount,Vector3.up);}finally{reflection--;}}
   // If no safe spot is found, the teleport outcome still cancels the hit but leaves the pawn in
@@ -277,11 +277,11 @@ internal sealed class Spec2Runtime:MonoBehaviour
   if(target==null||amount<=0)return;var pawn=target.GetComponent<Pawn>();if(pawn!=null){pawn.Hurtbox?.OnHit(amount,0,direction,null,false,false,false,source?.netId??0);return;}
   target.GetComponent<NpcBehaviour>()?.OnHit(amount,direction,false,source);
  }
- internal static void FireOrigin(HitboxBase __instance,Spell __1){bool fire=IsFire(__1);var tag=__instance.GetComponent<Spec2FireTag>();if(fire&&tag==null)tag=__instance.gameObject.AddComponent<Spec2FireTag>();if(tag!=null){tag.Enabled=fire;tag.Source=fire?__1.CasterIdentity:null;}}
+ internal static void FireOrigin(HitboxBase __instance,Spell __1){bool fire=IsFire(__1);var tag=__instance.GetComponent<SpellFireTag>();if(fire&&tag==null)tag=__instance.gameObject.AddComponent<SpellFireTag>();if(tag!=null){tag.Enabled=fire;tag.Source=fire?__1.CasterIdentity:null;}}
  static Spell fireTickSource;
  internal static void FireTickBegin(Spell __instance,out Spell __state){__state=fireTickSource;fireTickSource=IsFire(__instance)?__instance:null;}
  internal static Exception FireTickEnd(Spell __state,Exception __exception){fireTickSource=__state;return __exception;}
- internal static void FirePayloadSpawn(GameObject __0){if(NetworkServer.active&&fireTickSource!=null&&__0!=null)foreach(var hitbox in __0.GetComponentsInChildren<HitboxBase>(true)){var tag=hitbox.GetComponent<Spec2FireTag>()??hitbox.gameObject.AddComponent<Spec2FireTag>();tag.Enabled=true;tag.Source=fireTickSource.CasterIdentity;}}
+ internal static void FirePayloadSpawn(GameObject __0){if(NetworkServer.active&&fireTickSource!=null&&__0!=null)foreach(var hitbox in __0.GetComponentsInChildren<HitboxBase>(true)){var tag=hitbox.GetComponent<SpellFireTag>()??hitbox.gameObject.AddComponent<SpellFireTag>();tag.Enabled=true;tag.Source=fireTickSource.CasterIdentity;}}
  /// <summary>
  /// Self-fire thaws the caster only when the spell actually deals self damage.
  /// </summary>
@@ -291,8 +291,8 @@ internal sealed class Spec2Runtime:MonoBehaviour
   if(spell?.GetComponentInParent<NetworkPuppetWandProp>() is {} prop)return ExtraCatalog.DetectSchool(prop.name,prop.GetComponentsInChildren<Spell>(true).Select(s=>s.GetType().Name))=="Fire";
   return false;
  }
- internal static void FirePawn(HitboxBase __instance,PawnHurtbox __0){var tag=__instance.GetComponent<Spec2FireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.GetComponent<Pawn>()?.netIdentity,tag.Source??__instance.owner);}
- internal static void FireNpc(HitboxBase __instance,NpcBehaviour __0){var tag=__instance.GetComponent<Spec2FireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.netIdentity,tag.Source??(__instance as HitboxBase)?.owner);}
+ internal static void FirePawn(HitboxBase __instance,PawnHurtbox __0){var tag=__instance.GetComponent<SpellFireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.GetComponent<Pawn>()?.netIdentity,tag.Source??__instance.owner);}
+ internal static void FireNpc(HitboxBase __instance,NpcBehaviour __0){var tag=__instance.GetComponent<SpellFireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.netIdentity,tag.Source??(__instance as HitboxBase)?.owner);}
  internal static void FireLava(LavaStream __instance,Collider __0)
  {
   if(!NetworkServer.active||__0==null)return;var id=__0.GetComponentInParent<NetworkIdentity>();if(id==null||id.GetComponent<FreezeState>()?.IsFrozen!=true)return;
@@ -309,7 +309,7 @@ internal sealed class Spec2Runtime:MonoBehaviour
   foreach(var body in obj.GetComponentsInChildren<Rigidbody>())
   {body.mass=Balance.F("FishRain","GiantMass");(body.GetComponent<RigidbodyConfig>()??body.gameObject.AddComponent<RigidbodyConfig>()).isPlatformRideable=true;}
  }
- internal static int GiantCount=>States.Values.Count(m=>m.A==(int)Spec2Effect.Giant&&m.Until>NetworkTime.time&&Identity(m.Target)!=null);
+ internal static int GiantCount=>States.Values.Count(m=>m.A==(int)SpellEffect.Giant&&m.Until>NetworkTime.time&&Identity(m.Target)!=null);
  void Update()
  {
   if(!NetworkClient.active&&!NetworkServer.active){Clear();return;} if(Time.unscaledTime<next)return;next=Time.unscaledTime+0.2f;
@@ -318,17 +318,17 @@ internal sealed class Spec2Runtime:MonoBehaviour
    var m=pair;
    // Expiry on the server is broadcast; a client only clears its own copy.
    if(m.Until<=NetworkTime.time){if(NetworkServer.active)Publish(m with{Until=0});else Receive(m with{Until=0});}
-   else if(m.A==(int)Spec2Effect.Freeze&&Identity(m.Target) is {} frozen&&frozen.GetComponent<FreezeState>()==null)frozen.gameObject.AddComponent<FreezeState>().ApplyRemote(m.Until);
-   else if(m.A==(int)Spec2Effect.Giant&&Identity(m.Target) is {} giant&&GiantConfigured.Add(m.Target))ConfigureGiant(giant.gameObject,m.Velocity.x);
+   else if(m.A==(int)SpellEffect.Freeze&&Identity(m.Target) is {} frozen&&frozen.GetComponent<FreezeState>()==null)frozen.gameObject.AddComponent<FreezeState>().ApplyRemote(m.Until);
+   else if(m.A==(int)SpellEffect.Giant&&Identity(m.Target) is {} giant&&GiantConfigured.Add(m.Target))ConfigureGiant(giant.gameObject,m.Velocity.x);
   }
   // Copies are destroyed at the end of their lifetime, and entries for objects already gone are
   // pruned.
   if(NetworkServer.active)foreach(var pair in Copies.ToArray())if(pair.Key==null||NetworkTime.time>=pair.Value){if(pair.Key!=null)NetworkServer.Destroy(pair.Key);Copies.Remove(pair.Key);}
  }
- internal static void Clear(){foreach(var effect in Worlds.Values)if(effect!=null)effect.Finish();Worlds.Clear();foreach(var m in States.Values.ToArray())if(m.A==(int)Spec2Effect.Freeze)Identity(m.Target)?.GetComponent<FreezeState>()?.Thaw();States.Clear();if(NetworkServer.active)foreach(var copy in Copies.Keys.ToArray())if(copy!=null)NetworkServer.Destroy(copy);Copies.Clear();Generated.Clear();Spent.Clear();GiantConfigured.Clear();Spec2Vfx.Clear();}
+ internal static void Clear(){foreach(var effect in Worlds.Values)if(effect!=null)effect.Finish();Worlds.Clear();foreach(var m in States.Values.ToArray())if(m.A==(int)SpellEffect.Freeze)Identity(m.Target)?.GetComponent<FreezeState>()?.Thaw();States.Clear();if(NetworkServer.active)foreach(var copy in Copies.Keys.ToArray())if(copy!=null)NetworkServer.Destroy(copy);Copies.Clear();Generated.Clear();Spent.Clear();GiantConfigured.Clear();SpellVfx.Clear();}
  void OnDisable()=>Clear();
  /// <summary>
  /// Priority 800 runs before most patches and 0 runs last among Harmony's priorities.
  /// </summary>
- internal static HarmonyMethod HookMethod(string name,bool first=false,bool last=false){if(name==null)return null;var method=new HarmonyMethod(typeof(Spec2Runtime),name);if(first)method.priority=800;if(last)method.priority=0;return method;}
+ internal static HarmonyMethod HookMethod(string name,bool first=false,bool last=false){if(name==null)return null;var method=new HarmonyMethod(typeof(SpellRuntime),name);if(first)method.priority=800;if(last)method.priority=0;return method;}
 }
