@@ -375,17 +375,17 @@ namespace YAPYAPExpanded {
             // For Reality, the grip is moved onto the wand root and the prop's tip fields are
             // pointed at the visual's own tip, so effects start from the new model.
             if (kind == WandKind.Reality) {
-                NetworkPuppetWandProp rewardProp = wandRoot.GetComponentInChildren<NetworkPuppetWandProp>(true);
-                Transform oldGrip = visual.transform.Find("Grip");
-                Transform oldTip = visual.transform.Find("WandTip");
-                if (oldGrip != null) {
-                    visual.transform.position += wandRoot.transform.position - oldGrip.position;
+                NetworkPuppetWandProp wandProp = wandRoot.GetComponentInChildren<NetworkPuppetWandProp>(true);
+                Transform grip = visual.transform.Find("Grip");
+                Transform tip = visual.transform.Find("WandTip");
+                if (grip != null) {
+                    visual.transform.position += wandRoot.transform.position - grip.position;
                 }
-                if (rewardProp != null && oldTip != null) {
+                if (wandProp != null && tip != null) {
                     FieldInfo wandTipField = AccessTools.Field(typeof(NetworkPuppetWandProp), "wandTip");
-                    wandTipField.SetValue(rewardProp, oldTip);
+                    wandTipField.SetValue(wandProp, tip);
                     FieldInfo vfxTipField = AccessTools.Field(typeof(NetworkPuppetWandProp), "vfxTip");
-                    vfxTipField.SetValue(rewardProp, oldTip);
+                    vfxTipField.SetValue(wandProp, tip);
                 }
             }
         }

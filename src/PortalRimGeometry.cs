@@ -30,9 +30,9 @@ namespace YAPYAPExpanded
             period = Setting(period, 3.5f, .5f, 12);
             if (!pulse || !Finite(time)) return opacity;
             // Sides differ by a quarter period in phase, so the two faces never peak together.
-            double w = time * 2 * Math.PI / period + side * Math.PI * .5;
+            double phase = time * 2 * Math.PI / period + side * Math.PI * .5;
             // Pulse swings opacity between 88% and 100% of the setting.
-            return opacity * (.94f + .06f * (float)Math.Sin(w));
+            return opacity * (.94f + .06f * (float)Math.Sin(phase));
         }
 
         /// <summary>
@@ -42,16 +42,16 @@ namespace YAPYAPExpanded
         /// </summary>
         internal static PortalRimMesh Build(float radius, float width, int side, int segments)
         {
-            var a = new ring { radius = radius, width = width, points = new List<Vector3>(), colors = new List<Color>(),
+            var rim = new RimBuffers { radius = radius, width = width, points = new List<Vector3>(), colors = new List<Color>(),
                 uv = new List<Vector2>(), triangles = new List<int>() };
             var tint = side == 0 ? new Color(.72f, .42f, 1f, 1f) : new Color(.55f, .28f, .95f, 1f);
             // Half a segment's length, in the local units Stadium scales, so that neighbouring quads
             // meet at the band's outer edge and overlap a little inside it.
             float half = (.97f + .27f * width) * (float)Math.Tan(Math.PI / segments) / width;
             for (int i = 0; i < segments; i++)
-                Stadium((float)(i * 2 * Math.PI / segments), -half, 0f, half, 0f, .27f, tint, ref a);
-            return new PortalRimMesh { Vertices = a.points.ToArray(), Colors = a.colors.ToArray(), Uv = a.uv.ToArray(),
-                Triangles = a.triangles.ToArray() };
+                Stadium((float)(i * 2 * Math.PI / segments), -half, 0f, half, 0f, .27f, tint, ref rim);
+            return new PortalRimMesh { Vertices = rim.points.ToArray(), Colors = rim.colors.ToArray(), Uv = rim.uv.ToArray(),
+                Triangles = rim.triangles.ToArray() };
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace YAPYAPExpanded
         /// around the ring.
         /// </summary>
         private static void Stadium(float angle, float ax, float ay, float bx, float by,
-            float thickness, Color tint, ref ring a)
+            float thickness, Color tint, ref RimBuffers rim)
         {
             float dx = bx - ax;
             float dy = by - ay;
@@ -72,16 +72,16 @@ namespace YAPYAPExpanded
             float sa = (float)Math.Sin(angle);
             // The segment's centre line sits at this distance from the centre, growing with width;
             // width 1 gives 1.105 × radius.
-            float orbit = a.radius * (.97f + .135f * a.width);
-            int v0 = a.points.Count;
-            P(ax + nx, ay + ny, ref a);
-            P(bx + nx, by + ny, ref a);
-            P(bx - nx, by - ny, ref a);
-            P(ax - nx, ay - ny, ref a);
-            a.triangles.Add(v0); a.triangles.Add(v0 + 1); a.triangles.Add(v0 + 2);
-            a.triangles.Add(v0); a.triangles.Add(v0 + 2); a.triangles.Add(v0 + 3);
+            float orbit = rim.radius * (.97f + .135f * rim.width);
+            int first = rim.points.Count;
+            AddPoint(ax + nx, ay + ny, ref rim);
+            AddPoint(bx + nx, by + ny, ref rim);
+            AddPoint(bx - nx, by - ny, ref rim);
+            AddPoint(ax - nx, ay - ny, ref rim);
+            rim.triangles.Add(first); rim.triangles.Add(first + 1); rim.triangles.Add(first + 2);
+            rim.triangles.Add(first); rim.triangles.Add(first + 2); rim.triangles.Add(first + 3);
 
-            void P(float x, float y, ref ring r)
+            void AddPoint(float x, float y, ref RimBuffers r)
             {
                 // Local coordinates scale with radius × width before the orbit offset is added.
                 x *= r.radius * r.width;
@@ -93,7 +93,7 @@ namespace YAPYAPExpanded
             }
         }
 
-        private struct ring
+        private struct RimBuffers
         {
             public float radius, width;
             public List<Vector3> points;

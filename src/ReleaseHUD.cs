@@ -75,8 +75,7 @@ internal sealed class ReleaseHUD : MonoBehaviour
         // a full bar.
         fill.fillAmount = state.ShieldLevel > 0 ? Mathf.Clamp01(state.Shield / ReleaseRules.ShieldMax(state.ShieldLevel)) : 0;
         value.text = state.ShieldLevel > 0 ? Mathf.FloorToInt(state.Shield) + " / " + ReleaseRules.ShieldMax(state.ShieldLevel) : "";
-        string effects = anchored ? Loc.Format("hud.anchor", Mathf.CeilToInt((float)AnchorSystem.Remaining(p.netId))) : "";
-        status.text = effects;
+        status.text = anchored ? Loc.Format("hud.anchor", Mathf.CeilToInt((float)AnchorSystem.Remaining(p.netId))) : "";
     }
     /// <summary>
     /// Runs after Update so the position follows the health bar's final layout this frame.
@@ -86,14 +85,14 @@ internal sealed class ReleaseHUD : MonoBehaviour
         if (root == null || hp == null || canvas == null || !root.activeSelf)
             return;
         RectTransform c = (RectTransform)canvas.transform;
-        ((Graphic)hp).rectTransform.GetWorldCorners(hpCorners);
+        hp.rectTransform.GetWorldCorners(hpCorners);
         Vector2 min = new(float.MaxValue, float.MaxValue),
             max = new(float.MinValue, float.MinValue);
         // Overlay canvases convert with a null camera; other render modes need the canvas camera.
         Camera cam = canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
-        foreach (Vector3 wc in hpCorners)
+        foreach (Vector3 corner in hpCorners)
         {
-            Vector2 screen = RectTransformUtility.WorldToScreenPoint(cam, wc),
+            Vector2 screen = RectTransformUtility.WorldToScreenPoint(cam, corner),
                 local;
             // If any corner cannot be mapped, the previous position is kept for this frame.
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(c, screen, cam, out local))

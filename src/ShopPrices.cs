@@ -22,7 +22,7 @@ internal static class ShopPrices
             Math.Round((double)original * Balance.F("Shop", "VanillaPriceMultiplier"), MidpointRounding.AwayFromZero)));
 
     internal static bool TryCustom(uint assetId, out WandKind kind)
-    { kind = WandKind.Chaos; if (assetId == 1497711432u) return true; kind = WandKind.Frost; if (assetId == 1497712210u) return true; kind = WandKind.Reality; return assetId == 1497715276u; }
+    { kind = WandKind.Chaos; if (assetId == NetworkWandRegistry.ChaosAssetId) return true; kind = WandKind.Frost; if (assetId == NetworkWandRegistry.FrostAssetId) return true; kind = WandKind.Reality; return assetId == NetworkWandRegistry.RealityAssetId; }
 
     /// <summary>
     /// A record must have exactly three colon-separated fields, an in-range index first and "0"

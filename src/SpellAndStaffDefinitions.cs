@@ -169,8 +169,8 @@ namespace YAPYAPExpanded
             // StartupGuard catches that.
             System.Reflection.MethodInfo original = typeof(Spell).GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly, null, parameters, null);
             if (original == null) throw new System.MissingMethodException(typeof(Spell).FullName, name);
-            System.Reflection.MethodInfo imitation = typeof(SpellVanilla).GetMethod(standin, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-            harmony.CreateReversePatcher(original, new HarmonyMethod(imitation)).Patch();
+            System.Reflection.MethodInfo stub = typeof(SpellVanilla).GetMethod(standin, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            harmony.CreateReversePatcher(original, new HarmonyMethod(stub)).Patch();
         }
         /// <summary>
         /// These bodies run only if the reverse patch was never applied. NoInlining keeps callers
@@ -231,7 +231,7 @@ namespace YAPYAPExpanded
             // Zone rings stay fully visible until the last half second and then fade out; for
             // example, with a duration of 3, alpha is 1 until an age of 2.5. Other rings fade
             // linearly across their whole life.
-            float a = _zone ? Mathf.Min(1f, (_duration - age) * 2f) : 1f - age / _duration; Color c = _color; c.a = a; _line.startColor = _line.endColor = c;
+            float alpha = _zone ? Mathf.Min(1f, (_duration - age) * 2f) : 1f - age / _duration; Color c = _color; c.a = alpha; _line.startColor = _line.endColor = c;
             if (_beam) { _line.SetPosition(0, _origin); _line.SetPosition(1, transform.position); return; }
             // Non-zone rings grow from 15% to the full radius over their lifetime.
             float current = _radius * (_zone ? 1f : Mathf.Lerp(.15f, 1f, age / _duration));
@@ -282,17 +282,17 @@ namespace YAPYAPExpanded
     }
     internal sealed class LuckStaffDefinition : StaffDefinition
     {
-        internal LuckStaffDefinition() : base(WandKind.Chaos, 1497711432u, "wand.chaos.name") {}
+        internal LuckStaffDefinition() : base(WandKind.Chaos, NetworkWandRegistry.ChaosAssetId, "wand.chaos.name") {}
         internal override ExpandedStaffSpell AddSpell(GameObject child) { return child.AddComponent<LuckStaffSpell>(); }
     }
     internal sealed class FrostStaffDefinition : StaffDefinition
     {
-        internal FrostStaffDefinition() : base(WandKind.Frost, 1497712210u, "wand.frost.name") {}
+        internal FrostStaffDefinition() : base(WandKind.Frost, NetworkWandRegistry.FrostAssetId, "wand.frost.name") {}
         internal override ExpandedStaffSpell AddSpell(GameObject child) { return child.AddComponent<FrostStaffSpell>(); }
     }
     internal sealed class RealityStaffDefinition : StaffDefinition
     {
-        internal RealityStaffDefinition() : base(WandKind.Reality, 1497715276u, "wand.reality.name") {}
+        internal RealityStaffDefinition() : base(WandKind.Reality, NetworkWandRegistry.RealityAssetId, "wand.reality.name") {}
         internal override ExpandedStaffSpell AddSpell(GameObject child) { return child.AddComponent<RealityStaffSpell>(); }
     }
     internal sealed class StaffMeshData

@@ -36,16 +36,16 @@ namespace YAPYAPExpanded {
                 float radius = inner + (outer - inner) * (float)Math.Sqrt(fraction);
                 // Stars are assigned to arms in turn. Each arm then winds by up to 6.5 radians
                 // from the centre outward, with a small random jitter.
-                float arm = (i % arms) * Mathf.PI * 2f / arms + fraction * 6.5f + (float)(random.NextDouble() - 0.5) * .28f;
+                float angle = (i % arms) * Mathf.PI * 2f / arms + fraction * 6.5f + (float)(random.NextDouble() - 0.5) * .28f;
                 float height = (float)(random.NextDouble() - 0.5) * thickness;
                 float colour = (float)random.NextDouble();
                 float bright = .45f + .70f * (float)random.NextDouble();
                 // Every third star is a large, faint glow at 4.3 times the base size and alpha
                 // 0.30, which fills the spaces between the sharp points.
-                bool pixel32 = i % 3 == 0;
+                bool glow = i % 3 == 0;
                 // Every nineteenth star takes a fixed warm colour; the rest shift from blue toward
                 // violet as the random colour value rises.
-                output[i] = new GalaxyStar { X = (float)Math.Cos(arm) * radius, Y = height, Z = (float)Math.Sin(arm) * radius, R = i % 19 == 0 ? 1f : .32f + .44f * colour, G = i % 19 == 0 ? .82f : .55f - .28f * colour, B = i % 19 == 0 ? .45f : 1f, Size = size * (pixel32 ? 4.3f : bright), Alpha = pixel32 ? .30f : 1f };
+                output[i] = new GalaxyStar { X = (float)Math.Cos(angle) * radius, Y = height, Z = (float)Math.Sin(angle) * radius, R = i % 19 == 0 ? 1f : .32f + .44f * colour, G = i % 19 == 0 ? .82f : .55f - .28f * colour, B = i % 19 == 0 ? .45f : 1f, Size = size * (glow ? 4.3f : bright), Alpha = glow ? .30f : 1f };
             }
             return output;
         }
@@ -253,10 +253,10 @@ namespace YAPYAPExpanded {
                     // The replacement is copied from the original instruction so that labels and
                     // exception blocks attached to the constant move with it and branches into
                     // this spot still land on the new code.
-                    CodeInstruction dynamic = new CodeInstruction(instruction);
-                    dynamic.opcode = OpCodes.Ldarg_0;
-                    dynamic.operand = null;
-                    yield return dynamic;
+                    CodeInstruction loadThis = new CodeInstruction(instruction);
+                    loadThis.opcode = OpCodes.Ldarg_0;
+                    loadThis.operand = null;
+                    yield return loadThis;
                     yield return new CodeInstruction(OpCodes.Call, typeof(UpgradeInventory).GetMethod(instruction.LoadsConstant(3) ? nameof(Capacity) : nameof(LastSlot), BindingFlags.Static | BindingFlags.NonPublic));
                     replacements++;
                 } else yield return instruction;

@@ -132,14 +132,14 @@ namespace YAPYAPExpanded
             bool existingRussian = false;
             foreach (DictionaryEntry entry in commands)
                 if (entry.Key is string key && entry.Value is string[] values && !key.StartsWith("YAPYAPEXP_", StringComparison.Ordinal))
-                { native[key] = values; foreach (var word in values) foreach (var sign in word ?? "") if (sign >= '\u0400' && sign <= '\u04FF') existingRussian = true; }
+                { native[key] = values; foreach (var word in values) foreach (var letter in word ?? "") if (letter >= '\u0400' && letter <= '\u04FF') existingRussian = true; }
             // Snapshots the translator's grammar the first time it is seen, so later calls build
             // from the native words and not from grammar this class has already widened.
-            var source = OriginalGrammar.GetValue(translator, _ => new GrammarSource { Words = (Get(_, "_grammar") as string[] ?? Array.Empty<string>()).ToArray() });
+            var source = OriginalGrammar.GetValue(translator, t => new GrammarSource { Words = (Get(t, "_grammar") as string[] ?? Array.Empty<string>()).ToArray() });
             // An empty first snapshot is replaced by the first non-empty grammar seen later that
             // this class did not write itself.
-            if (source.Words.Length == 0 && Get(translator, "_grammar") is string[] paths && paths.Length != 0 && paths != source.Written)
-                source.Words = paths.ToArray();
+            if (source.Words.Length == 0 && Get(translator, "_grammar") is string[] grammar && grammar.Length != 0 && grammar != source.Written)
+                source.Words = grammar.ToArray();
             var words = source.Words;
             var signature = string.Join("\n", native.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => p.Key + "=" + string.Join("\u001F", p.Value)));
             var phrases = source.Phrases;
