@@ -68,7 +68,7 @@ internal sealed class BalanceSync : MonoBehaviour
             m.Values = new double[count];
             for (int i = 0; i < count; i++) m.Values[i] = r.ReadDouble();
             count = r.ReadInt();
-            if (count < 0 || count > 4096) throw new FormatException("Expanded item price table exceeds the protocol limit.");
+            if (count < 0 || count > ItemPriceRules.MaximumEntries) throw new FormatException("Expanded item price table exceeds the protocol limit.");
             m.Items = new ItemPriceRecord[count];
             for (int i = 0; i < count; i++) m.Items[i] = new() { Asset = r.ReadUInt(), Purchase = r.ReadInt(), Sell = r.ReadInt() };
             // Price tables are checked during deserialization, so Receive never sees a table that
@@ -155,19 +155,19 @@ internal sealed class BalanceSync : MonoBehaviour
     {
         // Doubles are hashed in little-endian byte order on every platform, so hosts and clients
         // of either endianness produce the same digest for the same values.
-        byte[] values8 = new byte[values.Length * sizeof(double)];
+        byte[] valueBytes = new byte[values.Length * sizeof(double)];
         for (int i = 0; i < values.Length; i++)
         {
             byte[] value = BitConverter.GetBytes(values[i]);
             if (!BitConverter.IsLittleEndian) Array.Reverse(value);
-            Buffer.BlockCopy(value, 0, values8, i * sizeof(double), sizeof(double));
+            Buffer.BlockCopy(value, 0, valueBytes, i * sizeof(double), sizeof(double));
         }
         using MemoryStream stream = new();
         using BinaryWriter writer = new(stream);
         // Counts are written before each section so that values and items cannot shift between
         // sections and still hash the same.
         writer.Write(values.Length);
-        writer.Write(values8);
+        writer.Write(valueBytes);
         writer.Write(items.Length);
         foreach (ItemPriceRecord item in items)
         {

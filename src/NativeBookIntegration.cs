@@ -141,17 +141,17 @@ namespace YAPYAPExpanded
             UnityEngine.Object.DontDestroyOnLoad(page);
             Templates[spec.Key] = page;
             var rt = page.GetComponent<RectTransform>() ?? page.GetComponentInChildren<RectTransform>(true);
-            var oldTmp = page.GetComponentsInChildren<TMP_Text>(true);
-            TMP_FontAsset font = oldTmp.FirstOrDefault(t => t.font != null)?.font ?? TMP_Settings.defaultFontAsset;
-            Color ink = oldTmp.FirstOrDefault()?.color ?? new Color(.22f, .12f, .07f);
-            foreach (var t in oldTmp) t.enabled = false;
+            var labels = page.GetComponentsInChildren<TMP_Text>(true);
+            TMP_FontAsset font = labels.FirstOrDefault(t => t.font != null)?.font ?? TMP_Settings.defaultFontAsset;
+            Color ink = labels.FirstOrDefault()?.color ?? new Color(.22f, .12f, .07f);
+            foreach (var t in labels) t.enabled = false;
             foreach (var img in page.GetComponentsInChildren<Image>(true))
                 if (img.transform != page.transform && img.rectTransform.rect.width < rt.rect.width * .7f) img.enabled = false;
             var textGo = new GameObject("ExpandedPageText", typeof(RectTransform));
             textGo.transform.SetParent(rt, false);
-            var text = (RectTransform)textGo.transform;
+            var textRect = (RectTransform)textGo.transform;
             // The text fills the page minus a 28-unit margin on every side.
-            text.anchorMin = Vector2.zero; text.anchorMax = Vector2.one; text.offsetMin = new Vector2(28, 28); text.offsetMax = new Vector2(-28, -28);
+            textRect.anchorMin = Vector2.zero; textRect.anchorMax = Vector2.one; textRect.offsetMin = new Vector2(28, 28); textRect.offsetMax = new Vector2(-28, -28);
             var tmp = textGo.AddComponent<TextMeshProUGUI>();
             tmp.font = font; tmp.fontSize = 22; tmp.textWrappingMode = TextWrappingModes.Normal;
             // Auto-sizing shrinks long descriptions from 22 down to 13 instead of letting them
@@ -188,20 +188,20 @@ namespace YAPYAPExpanded
                 // still present but disabled.
                 if (text == null) text = GetComponentsInChildren<TMP_Text>(true).FirstOrDefault(t => t.name == "ExpandedPageText");
                 if (text == null || string.IsNullOrEmpty(Key)) return;
-                SpellDefinition book = SpellCatalog.Find(Key);
+                SpellDefinition definition = SpellCatalog.Find(Key);
                 ExtraDefinition extra = ExtraCatalog.All.FirstOrDefault(x => x.Key == Key);
                 var controller = GetComponentInParent<BookController>();
                 var wand = controller == null ? null : ReaderWand(controller);
                 Spell owned = wand == null ? null : wand.GetComponentsInChildren<Spell>(true).FirstOrDefault(s => s.VoiceCommandKey == Key);
                 // Values are recomputed for the held wand's own spell so the page shows that
                 // wand's charges; without a matching spell, catalog defaults are used.
-                if (book != null && owned != null) book = book.ForOwner(owned);
+                if (definition != null && owned != null) definition = definition.ForOwner(owned);
                 if (extra != null && owned != null) extra = extra.ForOwner(owned);
                 // An unknown key leaves the page text unchanged.
-                if (book == null && extra == null) return;
-                string title = book != null ? book.LocalName : Loc.Text(extra.Ru);
-                string desc = book != null ? book.LocalDescription : BalanceDescriptions.Extra(extra);
-                string state = book != null ? Loc.Format("book.charges", book.Charges, book.Regen) : Loc.Format("book.duration", extra.Charges, extra.Regen, extra.Duration);
+                if (definition == null && extra == null) return;
+                string title = definition != null ? definition.LocalName : Loc.Text(extra.Ru);
+                string desc = definition != null ? definition.LocalDescription : BalanceDescriptions.Extra(extra);
+                string state = definition != null ? Loc.Format("book.charges", definition.Charges, definition.Regen) : Loc.Format("book.duration", extra.Charges, extra.Regen, extra.Duration);
                 text.text = "<b>" + title + "</b>\n\n" + VoiceVocabularyPatcher.Phrase(Key) + "\n\n" + desc + "\n\n" + state;
             }
         }

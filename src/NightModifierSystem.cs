@@ -92,7 +92,7 @@ namespace YAPYAPExpanded
             data.renderPostProcessing = true;
             // An empty volume mask would ignore the added volume, so the mask is set to only the
             // highest layer bit. Restore reverts it only if it still holds exactly that value.
-            if (layerMask.value == 0) data.volumeLayerMask = unchecked((LayerMask)int.MinValue);
+            if (layerMask.value == 0) data.volumeLayerMask = NightFogRules.EmptyVolumeMask;
             camera.SetVolumeFrameworkUpdateMode(VolumeFrameworkUpdateMode.EveryFrame);
 
             root = new GameObject("YAPYAPExpanded_NightFog"); root.hideFlags = HideFlags.HideAndDontSave; UnityEngine.Object.DontDestroyOnLoad(root);
@@ -123,7 +123,7 @@ namespace YAPYAPExpanded
                     // Each camera setting is put back only if it still holds the value set here,
                     // so a change made by the game in the meantime is not overwritten.
                     Restore(delegate { if (data.renderPostProcessing) data.renderPostProcessing = postProcessing; });
-                    Restore(delegate { if (layerMask.value == 0 && data.volumeLayerMask.value == unchecked((int)int.MinValue)) data.volumeLayerMask = layerMask; });
+                    Restore(delegate { if (layerMask.value == 0 && data.volumeLayerMask.value == NightFogRules.EmptyVolumeMask) data.volumeLayerMask = layerMask; });
                     Restore(delegate { if (camera != null && camera.GetVolumeFrameworkUpdateMode() == VolumeFrameworkUpdateMode.EveryFrame) camera.SetVolumeFrameworkUpdateMode(updateMode); });
                     // When the camera does not update its volumes every frame, the stack is
                     // refreshed once so the removed fog stops showing.
@@ -254,7 +254,7 @@ namespace YAPYAPExpanded
         static readonly List<GameObject> Fish = new List<GameObject>();
         static readonly Dictionary<Rigidbody, float> Masses = new Dictionary<Rigidbody, float>();
         static readonly Dictionary<NpcBehaviour, Vector2> Speeds = new Dictionary<NpcBehaviour, Vector2>();
-        float next; static double fishNext;
+        float nextScan; static double fishNext;
 
         void Update()
         {
@@ -264,8 +264,8 @@ namespace YAPYAPExpanded
             Playing();
             // The scans below run at most every 0.5 seconds. The fish timer runs on NetworkTime
             // instead, so FishInterval does not depend on this throttle.
-            if (Time.time < next) return;
-            next = Time.time + 0.5f;
+            if (Time.time < nextScan) return;
+            nextScan = Time.time + 0.5f;
             if (Active == 3) ApplyMass();
             if (!NetworkServer.active) return;
 

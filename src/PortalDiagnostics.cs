@@ -36,7 +36,7 @@ internal static class PortalDiagnostics
     internal static void Attempt(Rigidbody body, Pawn pawn, NpcBehaviour npc, PortalSystem.EndPoint end, uint owner,
         int side, bool allowed, bool fits, float depth, Collider[] walls, Collider[] shapes, int leases)
     {
-        var bodies = body.GetComponentInParent<NetworkPuppetProp>();
+        var prop = body.GetComponentInParent<NetworkPuppetProp>();
         // Player bodies are measured from the eye unless the rule for this portal's facing height
         // selects the body's centre of mass.
         var reference = pawn != null && !PortalRules.BodyReference((end.Frame * Vector3.forward).y)
@@ -45,8 +45,8 @@ internal static class PortalDiagnostics
             " scene=" + body.gameObject.scene.name + " body=" + body.name +
             " player=" + (pawn != null) + " npc=" + (npc != null) + " allowed=" + allowed +
             " fits=" + fits + " kinematic=" + body.isKinematic + " propState=" +
-            (bodies == null ? "none" : bodies.CurrentState.state.ToString()) +
-            " shop=" + (bodies != null && bodies.IsShopItem) + " comDepth=" + depth +
+            (prop == null ? "none" : prop.CurrentState.state.ToString()) +
+            " shop=" + (prop != null && prop.IsShopItem) + " comDepth=" + depth +
             " referenceDepth=" + Vector3.Dot(reference - end.Point, end.Frame * Vector3.forward) +
             " referenceMode=" + (pawn == null || PortalRules.BodyReference((end.Frame * Vector3.forward).y) ? "body" : "eye") +
             " radius=" + end.Radius + " backing=" + Balance.F("Portal", "OpeningBackingDepth") +

@@ -117,18 +117,18 @@ namespace YAPYAPExpanded
         internal static void ApplyPose(NpcBehaviour npc, Rigidbody body, Vector3 position, Quaternion rotation, Quaternion turn)
         {
             var tr = npc.transform;
-            var cOld = body.position;
+            var oldBodyPosition = body.position;
             // The transform keeps its offset from the main body, turned by the portal rotation, so
             // the hierarchy lands around the new body position.
-            var cNew = position + turn * (tr.position - cOld);
-            var bodyQ = turn * tr.rotation;
+            var rootPosition = position + turn * (tr.position - oldBodyPosition);
+            var rootRotation = turn * tr.rotation;
             // Child poses and velocities are captured before the root moves, since moving the root
             // drags the children with it.
             var bodies = npc.GetComponentsInChildren<Rigidbody>().Select(b => (b, b.position, b.rotation, b.linearVelocity, b.angularVelocity)).ToArray();
-            tr.SetPositionAndRotation(cNew, bodyQ);
+            tr.SetPositionAndRotation(rootPosition, rootRotation);
             foreach (var (b, p, q, v, av) in bodies)
             {
-                PawnPoseWarp.SetPose(b, position + turn * (p - cOld), turn * q);
+                PawnPoseWarp.SetPose(b, position + turn * (p - oldBodyPosition), turn * q);
                 // Kinematic bodies do not take velocity writes, so only dynamic ones are turned.
                 if (!b.isKinematic)
                 {
@@ -165,12 +165,12 @@ namespace YAPYAPExpanded
             {
                 // An NPC whose agent is already off may still own a flight; that flight decides
                 // whether navigation resumes here.
-                if (flights.TryGetValue(npc, out var released))
+                if (flights.TryGetValue(npc, out var ownedFlight))
                 {
-                    released.ExitPoint = exit.Point;
-                    released.ExitNormal = exit.Frame * Vector3.forward;
-                    released.ExitRadius = exit.Radius;
-                    TryResume(released);
+                    ownedFlight.ExitPoint = exit.Point;
+                    ownedFlight.ExitNormal = exit.Frame * Vector3.forward;
+                    ownedFlight.ExitRadius = exit.Radius;
+                    TryResume(ownedFlight);
                 }
                 else if (npc.AIAgent != null)
                 {

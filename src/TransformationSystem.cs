@@ -395,7 +395,7 @@ internal sealed class TransformationSystem : MonoBehaviour
     /// Strips rewards from a replacement: no task progress, zero value, no shop reward, and for
     /// NPCs no kill score and no task credit.
     /// </summary>
-    static void Sanitize(GameObject replacement, NetworkPuppetProp old)
+    static void Sanitize(GameObject replacement, NetworkPuppetProp originalProp)
     {
         foreach (var destroy in replacement.GetComponentsInChildren<NetworkPhysicsPropDestroy>(true))
             destroy.CountTowardsTasks = false;
@@ -599,8 +599,8 @@ internal sealed class TransformationSystem : MonoBehaviour
             var npc = identity.GetComponent<NpcBehaviour>();
             // Only the scout path hides the pawn and follows a monster. The mimic path is undone
             // by deactivating its spell.
-            var originalPawn = pawn != null && c.MonsterControl;
-            if (originalPawn)
+            var followedMonster = pawn != null && c.MonsterControl;
+            if (followedMonster)
             {
                 pawn.PolymorphFollower = null;
                 pawn.IsPolymorphed = false;
@@ -731,8 +731,8 @@ internal sealed class TransformationSystem : MonoBehaviour
             {
                 // A change is ended, not kept, once its original is gone. Snapshot over ToArray
                 // lets End modify the dictionary during the loop.
-                var original = NetworkServer.spawned.TryGetValue(c.Original, out var identity);
-                if (c.Until <= NetworkTime.time || !original || c.Replacement == null ||
+                var originalFound = NetworkServer.spawned.TryGetValue(c.Original, out var identity);
+                if (c.Until <= NetworkTime.time || !originalFound || c.Replacement == null ||
                     identity.GetComponent<Pawn>() is { IsDead: true } ||
                     (identity.GetComponent<Pawn>() is { } livePawn && livePawn.IsExtracted))
                 {
@@ -822,19 +822,19 @@ internal sealed class TransformationSystem : MonoBehaviour
                 return;
             }
 
-        NetworkClient.RegisterSpawnHandler(MimicHelper, _ =>
+        NetworkClient.RegisterSpawnHandler(MimicHelper, message =>
         {
             var o = Helper(false);
             if (o != null)
-                o.transform.SetPositionAndRotation(_.position, _.rotation);
+                o.transform.SetPositionAndRotation(message.position, message.rotation);
 
             return o;
         }, Destroy);
-        NetworkClient.RegisterSpawnHandler(ScoutHelper, _ =>
+        NetworkClient.RegisterSpawnHandler(ScoutHelper, message =>
         {
             var o = Helper(true);
             if (o != null)
-                o.transform.SetPositionAndRotation(_.position, _.rotation);
+                o.transform.SetPositionAndRotation(message.position, message.rotation);
 
             return o;
         }, Destroy);
