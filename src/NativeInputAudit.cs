@@ -170,19 +170,19 @@ namespace YAPYAPExpanded
                 {
                     // The false argument makes a missing action return null instead of throwing,
                     // which would otherwise stop the audit.
-                    InputAction owner = asset.FindAction(name, false);
+                    InputAction action = asset.FindAction(name, false);
 
-                    if (owner != null)
+                    if (action != null)
                     {
-                        StringBuilder owned = new StringBuilder();
-                        foreach (InputBinding binding in owner.bindings)
-                            owned.Append(binding.effectivePath).Append('[').Append(binding.groups).Append("];");
+                        StringBuilder paths = new StringBuilder();
+                        foreach (InputBinding binding in action.bindings)
+                            paths.Append(binding.effectivePath).Append('[').Append(binding.groups).Append("];");
 
                         Plugin.Log?.LogInfo(
                             "[NativeInputAuditBinding] " + name +
-                            " enabled=" + owner.enabled +
-                            " active=" + owner.activeControl?.path +
-                            " bindings=" + owned);
+                            " enabled=" + action.enabled +
+                            " active=" + action.activeControl?.path +
+                            " bindings=" + paths);
                     }
                 }
         }

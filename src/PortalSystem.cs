@@ -189,10 +189,10 @@ namespace YAPYAPExpanded
             // on the eyes.
             if (Mathf.Abs(hit.normal.y) < 0.7f && pawn.Rigidbody != null)
             {
-                CapsuleCollider actorSurface = pawn.GetComponentsInChildren<CapsuleCollider>().FirstOrDefault(c =>
+                CapsuleCollider capsule = pawn.GetComponentsInChildren<CapsuleCollider>().FirstOrDefault(c =>
                     c.enabled && !c.isTrigger && c.attachedRigidbody == pawn.Rigidbody);
-                if (actorSurface != null)
-                    point += Vector3.ProjectOnPlane(actorSurface.bounds.center - pawn.LookOrigin, hit.normal);
+                if (capsule != null)
+                    point += Vector3.ProjectOnPlane(capsule.bounds.center - pawn.LookOrigin, hit.normal);
             }
             // The opening floats 6 cm off the surface. FindPlacementSurface looks for a face at
             // that same offset when it rediscovers the wall.
@@ -465,9 +465,9 @@ namespace YAPYAPExpanded
             if (!__result) return;
             YAPYAP.ControllerState state = AccessTools.Property(typeof(YAPYAP.BaseControllerComponent), "State")
                 ?.GetValue(__instance) as YAPYAP.ControllerState;
-            YAPYAP.Pawn body = state?.Pawn;
-            Rigidbody actor = body?.Rigidbody;
-            if (actor == null || body.IsDead || body.IsExtracted || body.IsPolymorphed) return;
+            YAPYAP.Pawn pawn = state?.Pawn;
+            Rigidbody body = pawn?.Rigidbody;
+            if (body == null || pawn.IsDead || pawn.IsExtracted || pawn.IsPolymorphed) return;
             RaycastHit candidate = __instance.GroundHit;
             double now = NetworkTime.time;
             // Links where either end has expired are skipped, so a dying portal never removes
@@ -488,11 +488,11 @@ namespace YAPYAPExpanded
                         // Support is only dropped when the body would actually fit and the hit
                         // collider belongs to the opening's backing. Walls are ignored first so
                         // the body falls through instead of landing again.
-                        if (Fits(actor, opening, out _) &&
+                        if (Fits(body, opening, out _) &&
                             OpeningSurfaces(opening, now).Contains(candidate.collider))
                         {
-                            IgnoreWall(actor, opening, now);
-                            actor.WakeUp();
+                            IgnoreWall(body, opening, now);
+                            body.WakeUp();
                             __result = false;
                             return;
                         }
@@ -824,10 +824,10 @@ namespace YAPYAPExpanded
                     // side of the centre.
                     float length = Mathf.Abs(cap.direction == 0 ? lossy.x :
                         cap.direction == 1 ? lossy.y : lossy.z);
-                    float thicknessA = cap.direction == 0 ? Mathf.Max(Mathf.Abs(lossy.y), Mathf.Abs(lossy.z)) :
+                    float crossScale = cap.direction == 0 ? Mathf.Max(Mathf.Abs(lossy.y), Mathf.Abs(lossy.z)) :
                         cap.direction == 1 ? Mathf.Max(Mathf.Abs(lossy.x), Mathf.Abs(lossy.z)) :
                         Mathf.Max(Mathf.Abs(lossy.x), Mathf.Abs(lossy.y));
-                    float radius = cap.radius * thicknessA;
+                    float radius = cap.radius * crossScale;
                     float segment = Mathf.Max(0, cap.height * length * .5f - radius);
                     p = inverse * (cap.transform.TransformPoint(cap.center) + offset - e.Point);
                     float depthExtent = radius + Mathf.Abs(Vector3.Dot(normal, capAxis)) * segment;
@@ -916,9 +916,9 @@ namespace YAPYAPExpanded
                     position - body.linearVelocity * Time.fixedDeltaTime;
                 Vector3 localPrevious = inverse * (previous - from.Point);
                 history[body] = position;
-                Vector3 afterRelationship = position - from.Point;
+                Vector3 offset = position - from.Point;
                 // History is kept only while the body is within radius plus 2 m of the opening.
-                if (afterRelationship.sqrMagnitude <
+                if (offset.sqrMagnitude <
                     (from.Radius + 2) * (from.Radius + 2))
                     retained.Add(body);
                 // Prepare physical occlusion on every continuing participant, not merely a
@@ -931,9 +931,9 @@ namespace YAPYAPExpanded
                         localPosition.x, localPosition.y, localPosition.z, from.Radius * .97f)) continue;
                 // Fit is checked at the point where the path met the plane, not at the end of the
                 // step.
-                Vector3 correctionPoint = Vector3.Lerp(previous, position,
+                Vector3 crossingPoint = Vector3.Lerp(previous, position,
                     PortalRules.CrossingFraction(localPrevious.z, localPosition.z));
-                if (Fits(body, from, out _, correctionPoint - position))
+                if (Fits(body, from, out _, crossingPoint - position))
                 {
                     Transfer(body, pawn, npc, from, to, now, owner, side);
                     history.Remove(body);
@@ -953,34 +953,34 @@ namespace YAPYAPExpanded
             // Mirrors the entry frame onto the exit by turning 180° about its up axis. Example:
             // identical frames map a point 0.1 m behind the entry to 0.1 m in front of the exit.
             Quaternion turn = to.Frame * Quaternion.Euler(0, 180, 0) * Quaternion.Inverse(from.Frame);
-            Vector3 p = body.position;
-            Vector3 newPosition = to.Point + turn * (p - from.Point);
-            Quaternion q = turn * body.rotation;
-            Vector3 newVelocity = npc != null && npc.Agent != null && npc.Agent.enabled && npc.Agent.isOnNavMesh &&
+            Vector3 oldPosition = body.position;
+            Vector3 newPosition = to.Point + turn * (oldPosition - from.Point);
+            Quaternion newRotation = turn * body.rotation;
+            Vector3 velocity = npc != null && npc.Agent != null && npc.Agent.enabled && npc.Agent.isOnNavMesh &&
                 (body.isKinematic || !body.useGravity) ? npc.Agent.velocity : body.linearVelocity;
-            Vector3 v = turn * newVelocity;
+            Vector3 newVelocity = turn * velocity;
             Vector3 angular = turn * body.angularVelocity;
             if (pawn != null)
             {
                 // A point transform cannot represent a roll. Derive the pass-through yaw
                 // from look forward, then seat the actor's pivot at the same look origin.
                 Vector3 localUp = LocalGravitySystem.IsInverted(pawn) ? Vector3.down : Vector3.up;
-                Vector3 localForward = Vector3.ProjectOnPlane(q * Vector3.forward, localUp);
+                Vector3 localForward = Vector3.ProjectOnPlane(newRotation * Vector3.forward, localUp);
                 if (localForward.sqrMagnitude > .001f)
-                    q = Quaternion.LookRotation(localForward, localUp);
+                    newRotation = Quaternion.LookRotation(localForward, localUp);
                 Vector3 oldPivot = ReferencePoint(body, pawn, from);
-                Vector3 localOldPivot = Quaternion.Inverse(body.rotation) * (oldPivot - p);
-                newPosition = to.Point + turn * (oldPivot - from.Point) - q * localOldPivot;
+                Vector3 localOldPivot = Quaternion.Inverse(body.rotation) * (oldPivot - oldPosition);
+                newPosition = to.Point + turn * (oldPivot - from.Point) - newRotation * localOldPivot;
             }
             // Both walls are opened before moving, so the body neither sticks in the entry nor
             // collides on arrival.
             IgnoreWall(body, from, now);
             IgnoreWall(body, to, now);
             body.GetComponentInParent<FreezeState>()?.ApplyPortalTurn(turn);
-            if (pawn != null) PawnPoseWarp.Apply(pawn, newPosition, q, turn, true);
-            else if (npc != null) PortalNpcTransit.Warp(npc, body, newPosition, q, turn, to);
-            else PawnPoseWarp.SetPose(body, newPosition, q);
-            if (!body.isKinematic) { body.linearVelocity = v; body.angularVelocity = angular; }
+            if (pawn != null) PawnPoseWarp.Apply(pawn, newPosition, newRotation, turn, true);
+            else if (npc != null) PortalNpcTransit.Warp(npc, body, newPosition, newRotation, turn, to);
+            else PawnPoseWarp.SetPose(body, newPosition, newRotation);
+            if (!body.isKinematic) { body.linearVelocity = newVelocity; body.angularVelocity = angular; }
             body.WakeUp();
             if (pawn != null)
             {
@@ -992,7 +992,7 @@ namespace YAPYAPExpanded
             // crossings, a reverse one included, stay possible meanwhile.
             Cooldowns[body] = now + Balance.F("Portal", "ReentryDelay");
             if (pawn != null && pawn.isLocalPlayer)
-                WarpCamera(pawn, p, newPosition, turn,
+                WarpCamera(pawn, oldPosition, newPosition, turn,
                     from.Point, to.Point, cameraBeforeWarp);
             // Resets every history to the new pose. Otherwise the jump itself would look like a
             // crossing at another opening.
@@ -1011,7 +1011,7 @@ namespace YAPYAPExpanded
                 {
                     Kind = ReleaseKind.PortalPair, B = 2, Owner = owner, A = side,
                     Other = 0, Target = identity.netId,
-                    Position = newPosition, Rotation = q, Velocity = v,
+                    Position = newPosition, Rotation = newRotation, Velocity = newVelocity,
                     Text = PortalMotion.Encode(angular)
                 });
             }
@@ -1129,7 +1129,7 @@ namespace YAPYAPExpanded
         {
             YAPYAP.Pawn pawn = YAPYAP.Pawn.LocalInstance;
             if (pawn == null || pawn.Rigidbody == null) return;
-            bool allowed = CanTraverse(pawn.Rigidbody, out YAPYAP.Pawn stateNonNull, out YAPYAP.NpcBehaviour _);
+            bool allowed = CanTraverse(pawn.Rigidbody, out YAPYAP.Pawn _, out YAPYAP.NpcBehaviour _);
             foreach (PortalView view in Views.Values.ToArray())
             {
                 if (view == null || !Views.TryGetValue(view.Owner + ":" + (1 - view.Side), out PortalView other)
@@ -1597,8 +1597,8 @@ namespace YAPYAPExpanded
                     SetCulling(false);
                     return;
                 }
-                float distance = (viewer.transform.position - transform.position).sqrMagnitude;
-                if (!PortalViewSettings.ShouldRefresh(Time.unscaledTime, lastRenderTime, distance)) return;
+                float squaredDistance = (viewer.transform.position - transform.position).sqrMagnitude;
+                if (!PortalViewSettings.ShouldRefresh(Time.unscaledTime, lastRenderTime, squaredDistance)) return;
                 Quaternion turn = partner.transform.rotation * Quaternion.Euler(0, 180, 0) *
                     Quaternion.Inverse(transform.rotation);
                 camera.CopyFrom(viewer);

@@ -165,20 +165,20 @@ namespace YAPYAPExpanded
             // Rows line up by index with states: score, lucky, speed, freeze.
             for (int i = 0; i < rows.Length; i++)
             {
-                ReleaseEvent m = states[i];
-                rows[i].gameObject.SetActive(m.Until > NetworkTime.time);
+                ReleaseEvent state = states[i];
+                rows[i].gameObject.SetActive(state.Until > NetworkTime.time);
                 if (!rows[i].gameObject.activeSelf)
                 {
                     continue;
                 }
 
                 // Rounded up, so an effect with 0.2 seconds left shows 1 rather than 0.
-                int seconds = Mathf.CeilToInt((float)(m.Until - NetworkTime.time));
+                int seconds = Mathf.CeilToInt((float)(state.Until - NetworkTime.time));
                 // For score, B is shown divided by 1000; for example, B equal to 1500 is passed as
                 // 1.5.
-                string text = m.A == 3
-                    ? Loc.Format("status.score", m.B / 1000f, seconds)
-                    : Loc.Format(m.A == 4 ? "status.lucky" : m.A == 5 ? "status.speed" : "status.frozen", seconds);
+                string text = state.A == (int)SpellEffect.Score
+                    ? Loc.Format("status.score", state.B / 1000f, seconds)
+                    : Loc.Format(state.A == (int)SpellEffect.Lucky ? "status.lucky" : state.A == (int)SpellEffect.Speed ? "status.speed" : "status.frozen", seconds);
                 rows[i].text = "<line-height=32>" + text + "</line-height>";
             }
 

@@ -82,8 +82,8 @@ namespace YAPYAPExpanded
                     try
                     {
                         // Static getters are invoked with a null target.
-                        object ctx = p.GetGetMethod(true) != null && p.GetGetMethod(true).IsStatic ? null : obj;
-                        int slot = ToNonNegativeInt(p.GetValue(ctx, null));
+                        object target = p.GetGetMethod(true) != null && p.GetGetMethod(true).IsStatic ? null : obj;
+                        int slot = ToNonNegativeInt(p.GetValue(target, null));
                         if (slot >= 0)
                             return slot;
                     }
@@ -306,13 +306,13 @@ namespace YAPYAPExpanded
                 ParameterInfo[] parameters = method.GetParameters();
                 for (int i = 0; i < parameters.Length; i++)
                 {
-                    Type pt = parameters[i].ParameterType;
-                    if (pt == typeof(int) || pt == typeof(uint) || pt == typeof(short) ||
-                        pt == typeof(byte) || pt == typeof(long))
+                    Type type = parameters[i].ParameterType;
+                    if (type == typeof(int) || type == typeof(uint) || type == typeof(short) ||
+                        type == typeof(byte) || type == typeof(long))
                         return true;
 
-                    string pn = parameters[i].Name ?? string.Empty;
-                    if (pn.IndexOf("slot", StringComparison.OrdinalIgnoreCase) >= 0)
+                    string name = parameters[i].Name ?? string.Empty;
+                    if (name.IndexOf("slot", StringComparison.OrdinalIgnoreCase) >= 0)
                         return true;
                 }
             }
