@@ -136,17 +136,17 @@ internal static class CustomSpellSystem
         {
             return false;
         }
-        if (identity.assetId == 1497712210u)
+        if (identity.assetId == NetworkWandRegistry.FrostAssetId)
         {
             kind = WandKind.Frost;
             return true;
         }
-        if (identity.assetId == 1497715276u)
+        if (identity.assetId == NetworkWandRegistry.RealityAssetId)
         {
             kind = WandKind.Reality;
             return true;
         }
-        if (identity.assetId == 1497711432u)
+        if (identity.assetId == NetworkWandRegistry.ChaosAssetId)
         {
             return true;
         }
@@ -167,10 +167,10 @@ internal static class CustomSpellSystem
         {
             return null;
         }
-        SpellDefinition inventory = SpellCatalog.Find(spell.VoiceCommandKey);
+        SpellDefinition entry = SpellCatalog.Find(spell.VoiceCommandKey);
         // The catalog entry must belong to the same kind as the staff holding the spell.
-        return TryGetKind(spell, out WandKind kind) && inventory != null && kind == inventory.Kind ?
-            inventory.ForOwner(spell) : null;
+        return TryGetKind(spell, out WandKind kind) && entry != null && kind == entry.Kind ?
+            entry.ForOwner(spell) : null;
     }
 
     // The active wand owns its casting state independently of donor hand-slot style flags.

@@ -17,11 +17,11 @@ namespace YAPYAPExpanded
                 var root=russian?extra.RootRu:extra.RootEn;var ending=russian?extra.EndingRu:extra.EndingEn;
                 // The preferred root sorts first, then the rest follow in ordinal order, so the
                 // choice is deterministic.
-                var first=pool.OrderBy(x=>!string.Equals(x,root,StringComparison.OrdinalIgnoreCase)?1:0).ThenBy(x=>x,StringComparer.Ordinal);
-                var second=pool.OrderBy(x=>!string.Equals(x,ending,StringComparison.OrdinalIgnoreCase)?1:0).ThenBy(x=>x,StringComparer.Ordinal).ToArray();string[] selected=null;
+                var roots=pool.OrderBy(x=>!string.Equals(x,root,StringComparison.OrdinalIgnoreCase)?1:0).ThenBy(x=>x,StringComparer.Ordinal);
+                var endings=pool.OrderBy(x=>!string.Equals(x,ending,StringComparison.OrdinalIgnoreCase)?1:0).ThenBy(x=>x,StringComparer.Ordinal).ToArray();string[] selected=null;
                 // Takes the first pair of two different tokens that conflicts with no accepted
                 // phrase.
-                foreach(var a in first){foreach(var b in second){if(string.Equals(a,b,StringComparison.OrdinalIgnoreCase))continue;var candidate=new[]{a,b};if(!accepted.Any(x=>VoicePhraseBuilder.Conflicts(candidate,x))){selected=candidate;break;}}if(selected!=null)break;}
+                foreach(var a in roots){foreach(var b in endings){if(string.Equals(a,b,StringComparison.OrdinalIgnoreCase))continue;var candidate=new[]{a,b};if(!accepted.Any(x=>VoicePhraseBuilder.Conflicts(candidate,x))){selected=candidate;break;}}if(selected!=null)break;}
                 // A chosen pair is added to the accepted set so later extras avoid it. Extras with
                 // no free pair get no entry.
                 if(selected!=null){result.Add(extra.Key,selected);accepted.Add(selected);}

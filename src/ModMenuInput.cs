@@ -210,15 +210,15 @@ internal sealed class ModMenuInput : MonoBehaviour
         openerHeld = chord.BlockSubmit;
         if (opener)
         {
-            bool go = CanOpen && NetworkClient.ready;
-            bool lore = go && ExpandedUI.FindMerchant() != null;
+            bool ready = CanOpen && NetworkClient.ready;
+            bool nearMerchant = ready && ExpandedUI.FindMerchant() != null;
             // Diagnostic only, limited to the first reports.
             if (shortcutReports < 12)
             {
                 shortcutReports++;
-                Plugin.Log?.LogInfo($"[MerchantShortcut] device={pad?.deviceId}:{pad?.layout} focus={InputManager.Instance?.HasFocus} ready={go} merchant={lore}");
+                Plugin.Log?.LogInfo($"[MerchantShortcut] device={pad?.deviceId}:{pad?.layout} focus={InputManager.Instance?.HasFocus} ready={ready} merchant={nearMerchant}");
             }
-            if (lore) ExpandedUI.TryOpenNearMerchant();
+            if (nearMerchant) ExpandedUI.TryOpenNearMerchant();
         }
         if (focusOwner == null) return;
 

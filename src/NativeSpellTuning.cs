@@ -33,7 +33,7 @@ namespace YAPYAPExpanded
 
         internal static void Install(Harmony h)
         {
-            foreach (MethodInfo m in ActivationTargets()) h.Patch((MethodBase)m, new HarmonyMethod(typeof(NativeSpellTuning), "Cast"), null, null, new HarmonyMethod(typeof(NativeSpellTuning), "AfterCast"));
+            foreach (MethodInfo m in ActivationTargets()) h.Patch(m, new HarmonyMethod(typeof(NativeSpellTuning), "Cast"), null, null, new HarmonyMethod(typeof(NativeSpellTuning), "AfterCast"));
             h.Patch(AccessTools.Method(typeof(NetworkPhysicsPropDestroy), "SvDoDestroy"), new HarmonyMethod(typeof(NativeSpellTuning), "BeginScore"), null, null, new HarmonyMethod(typeof(NativeSpellTuning), "EndScore"));
             h.Patch(AccessTools.Method(typeof(GameManager), "ModifyRoundScore"), new HarmonyMethod(typeof(NativeSpellTuning), "Score"));
             h.Patch(AccessTools.Method(typeof(FireSelfSpell), "StartSpell"), new HarmonyMethod(typeof(NativeSpellTuning), "Cast"), null, null, new HarmonyMethod(typeof(NativeSpellTuning), "AfterCast"));

@@ -3,7 +3,7 @@ namespace YAPYAPExpanded;
 internal sealed class SpellRuntime:MonoBehaviour
 {
  internal static readonly Dictionary<ulong,ReleaseEvent> States=new();static readonly Dictionary<ulong,SpellWorldEffect> Worlds=new();
- static readonly HashSet<uint> Spent=new(),Generated=new(),GiantConfigured=new();static readonly Dictionary<GameObject,double> Copies=new();static readonly System.Random Random=new();static uint scorer,nextZone=1;static int generatedDeathDepth,reflection;static bool quarterPropScore;
+ static readonly HashSet<uint> Spent=new(),Generated=new(),GiantConfigured=new();static readonly Dictionary<GameObject,double> Copies=new();static readonly System.Random Random=new();static uint scorer,nextZone=1;static int generatedDeathDepth,reflectDepth;static bool quarterPropScore;
  static readonly System.Reflection.FieldInfo SelfFireDamage=typeof(FireSelfSpell).GetField("selfDamagePerTick",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Public);float next;internal static bool Ready;
  internal sealed class ScoreScope{internal uint Scorer;internal int Depth;internal bool Quarter;}
  internal sealed class PropAwardScope{internal ScoreScope Previous;internal PropAwardScope Parent;internal int Points;internal bool HasScore;}
@@ -117,7 +117,7 @@ internal sealed class SpellRuntime:MonoBehaviour
   // When the game has no registered network prefab, the NPC spawner's private instance-to-prefab
   // map is read by reflection to find the template; a holder object is preferred over the NPC
   // itself.
-  if(!ownedWand&&!GameManager.Instance.TryGetNetworkPrefabFromAssetId(id.assetId,ref prefab)){var dict=AccessTools.Field(typeof(DungeonNpcSpawner),"instanceToPrefab")?.GetValue(DungeonNpcSpawner.Instance) as Dictionary<NpcBehaviour,NpcBehaviour>;if(npcSource==null||dict==null||!dict.TryGetValue(npcSource,out var npcPrefab))return Reject("native source prefab is unavailable");prefab=npcPrefab.npcHolderObjectToSpawn??npcPrefab.GetComponent<NetworkIdentity>();if(prefab==null)return Reject("NPC template has no network identity");}
+  if(!ownedWand&&!GameManager.Instance.TryGetNetworkPrefabFromAssetId(id.assetId,ref prefab)){var npcPrefabs=AccessTools.Field(typeof(DungeonNpcSpawner),"instanceToPrefab")?.GetValue(DungeonNpcSpawner.Instance) as Dictionary<NpcBehaviour,NpcBehaviour>;if(npcSource==null||npcPrefabs==null||!npcPrefabs.TryGetValue(npcSource,out var npcPrefab))return Reject("native source prefab is unavailable");prefab=npcPrefab.npcHolderObjectToSpawn??npcPrefab.GetComponent<NetworkIdentity>();if(prefab==null)return Reject("NPC template has no network identity");}
   int face=SpellRules.RollFace(Random,"Multiply",WandModifierSystem.For(spell)?.Trait==WandTrait.Stable);
   var center=c.bounds.center;var target=id.netId;var originalAsset=id.assetId;int copies;
   // Face 1 destroys the source instead of copying it; a plain valuable scores its value under the
@@ -146,7 +146,7 @@ internal sealed class SpellRuntime:MonoBehaviour
     foreach(var p in points)
     {
      // Route our surviving items/wands through their registry; all other objects keep the original native prefab path.
-     var kind=id.assetId==1497712210u?WandKind.Frost:id.assetId==1497715276u?WandKind.Reality:WandKind.Chaos;
+     var kind=id.assetId==NetworkWandRegistry.FrostAssetId?WandKind.Frost:id.assetId==NetworkWandRegistry.RealityAssetId?WandKind.Reality:WandKind.Chaos;
      var obj=ownedWand?NetworkWandRegistry.SpawnServerAt(kind,p,id.transform.rotation,false):GameManager.SpawnNetworkPrefab(prefab,p,id.transform.rotation,id.transform.localScale,npcSource!=null);if(obj==null)throw new InvalidOperationException("Native copy spawn returned null.");spawned.Add(obj);if(ownedWand)obj.transform.localScale=id.transform.localScale;
      // A native NPC holder creates its own child; the wrapper and child are one generated outcome for completion/reward/series.
      if(obj.GetComponent<UsEnemySpawner>() is {} holder){var nested=holder.SpawnUsEnemies(1);if(nested!=null)foreach(var extra in nested)if(extra!=null)spawned.Add(extra);if(nested==null||nested.Count!=1||nested[0]==null)throw new InvalidOperationException("Native NPC holder did not create one NPC.");MarkGenerated(obj);obj=nested[0];}
@@ -241,8 +241,8 @@ internal sealed class SpellRuntime:MonoBehaviour
  internal static bool FrozenForce(BaseControllerComponent __instance)=>!Frozen((AccessTools.Property(typeof(BaseControllerComponent),"State").GetValue(__instance) as ControllerState)?.Pawn);
  internal static bool LuckyHit(PawnHurtbox __instance,object[] __args,ref bool __result)
  {
-  // reflection>0 stops reflected damage from rolling Lucky Escape on the attacker again.
-  if(!NetworkServer.active||reflection>0||!(__args[0] is int amount)||amount<=0||__instance.IsInvulnerable||__instance.IsProtected||!(bool)AccessTools.Property(typeof(PawnHurtbox),"AllowDamage").GetValue(__instance))return true;
+  // reflectDepth>0 stops reflected damage from rolling Lucky Escape on the attacker again.
+  if(!NetworkServer.active||reflectDepth>0||!(__args[0] is int amount)||amount<=0||__instance.IsInvulnerable||__instance.IsProtected||!(bool)AccessTools.Property(typeof(PawnHurtbox),"AllowDamage").GetValue(__instance))return true;
   var pawn=__instance.GetComponent<Pawn>();if(pawn==null||pawn.IsDead||State(SpellEffect.Lucky,pawn.netId).Until<=NetworkTime.time)return true;
   // Lucky is consumed before the roll, so one charge absorbs one hit. The weighted pick falls back
   // to outcome 5 if rounding leaves the roll at or above zero.
@@ -250,7 +250,7 @@ internal sealed class SpellRuntime:MonoBehaviour
   Publish(new(){Kind=8,A=(int)SpellEffect.LuckyOutcome,Target=pawn.netId,B=outcome,Position=pawn.transform.position,Until=NetworkTime.time+1.2});
   if(outcome==(int)LuckyOutcome.Speed){Publish(Actor(SpellEffect.Speed,pawn,NetworkTime.time+Balance.F("LuckyEscape","SpeedSeconds")));return true;}
   // Wealth returns true and lets the hit through; other outcomes fall through and cancel the hit.
-  if(outcome==(int)LuckyOutcome.Wealth)return true;if(outcome==(int)LuckyOutcome.Reflect&&__args[7] is uint sourceId&&Identity(sourceId) is {} attacker&&attacker!=pawn.netIdentity){reflection++;try{Damage(attacker,pawn.netIdentity,amount,Vector3.up);}finally{reflection--;}}
+  if(outcome==(int)LuckyOutcome.Wealth)return true;if(outcome==(int)LuckyOutcome.Reflect&&__args[7] is uint sourceId&&Identity(sourceId) is {} attacker&&attacker!=pawn.netIdentity){reflectDepth++;try{Damage(attacker,pawn.netIdentity,amount,Vector3.up);}finally{reflectDepth--;}}
   // If no safe spot is found, the teleport outcome still cancels the hit but leaves the pawn in
   // place.
   if(outcome==(int)LuckyOutcome.Teleport&&TrySafeEscape(pawn,out var safe))pawn.SvTeleport(safe,false,false);
@@ -292,7 +292,7 @@ internal sealed class SpellRuntime:MonoBehaviour
   return false;
  }
  internal static void FirePawn(HitboxBase __instance,PawnHurtbox __0){var tag=__instance.GetComponent<SpellFireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.GetComponent<Pawn>()?.netIdentity,tag.Source??__instance.owner);}
- internal static void FireNpc(HitboxBase __instance,NpcBehaviour __0){var tag=__instance.GetComponent<SpellFireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.netIdentity,tag.Source??(__instance as HitboxBase)?.owner);}
+ internal static void FireNpc(HitboxBase __instance,NpcBehaviour __0){var tag=__instance.GetComponent<SpellFireTag>();if(tag!=null&&tag.Enabled)ThawByFire(__0.netIdentity,tag.Source??__instance.owner);}
  internal static void FireLava(LavaStream __instance,Collider __0)
  {
   if(!NetworkServer.active||__0==null)return;var id=__0.GetComponentInParent<NetworkIdentity>();if(id==null||id.GetComponent<FreezeState>()?.IsFrozen!=true)return;
@@ -313,9 +313,8 @@ internal sealed class SpellRuntime:MonoBehaviour
  void Update()
  {
   if(!NetworkClient.active&&!NetworkServer.active){Clear();return;} if(Time.unscaledTime<next)return;next=Time.unscaledTime+0.2f;
-  foreach(var pair in States.Values.ToArray())
+  foreach(var m in States.Values.ToArray())
   {
-   var m=pair;
    // Expiry on the server is broadcast; a client only clears its own copy.
    if(m.Until<=NetworkTime.time){if(NetworkServer.active)Publish(m with{Until=0});else Receive(m with{Until=0});}
    else if(m.A==(int)SpellEffect.Freeze&&Identity(m.Target) is {} frozen&&frozen.GetComponent<FreezeState>()==null)frozen.gameObject.AddComponent<FreezeState>().ApplyRemote(m.Until);

@@ -132,18 +132,18 @@ internal sealed class WandModifierSystem : MonoBehaviour
         // The counter array is indexed by trait value, so it needs 15 slots to cover values 0 to
         // 14; a separate array is kept for each distinct pool and weight set.
         if (!DrawCounts.TryGetValue(key, out var counts)) DrawCounts[key] = counts = new long[15];
-        var score = double.PositiveInfinity;
+        var lowest = double.PositiveInfinity;
         var candidates = new List<WandTrait>();
         foreach (var t in pool)
         {
             if (t == old) continue;
-            var value = (counts[(int)t] + 1d) / Balance.D("Traits", t + "Weight");
-            if (value < score)
+            var score = (counts[(int)t] + 1d) / Balance.D("Traits", t + "Weight");
+            if (score < lowest)
             {
-                score = value;
+                lowest = score;
                 candidates.Clear();
             }
-            if (value == score) candidates.Add(t);
+            if (score == lowest) candidates.Add(t);
         }
         var result = candidates[random.Next(candidates.Count)];
         counts[(int)result]++;
