@@ -323,17 +323,17 @@ namespace YAPYAPExpanded
             var tokens=new System.Collections.Generic.List<string>(pool);tokens.Sort(StringComparer.Ordinal);
             // This is a backtracking search. Each school gets a different root, and the later
             // schools must avoid the commands already chosen for the earlier ones.
-            foreach(string root in Rank(tokens,russian?"НИВА":"NIVA"))
-            if(BuildSchool(SpellCatalog.Frost,root,tokens,occupied,russian,out var frost))
+            foreach(string frostRoot in Rank(tokens,russian?"НИВА":"NIVA"))
+            if(BuildSchool(SpellCatalog.Frost,frostRoot,tokens,occupied,russian,out var frost))
             {
-                var combined=new System.Collections.Generic.List<string[]>(occupied);combined.AddRange(frost.Values);
-                foreach(string root2 in Rank(tokens,russian?"АЛЕА":"ALEA"))
-                if(!Equal(root,root2)&&BuildSchool(SpellCatalog.Chaos,root2,tokens,combined,russian,out var chaos))
+                var withFrost=new System.Collections.Generic.List<string[]>(occupied);withFrost.AddRange(frost.Values);
+                foreach(string chaosRoot in Rank(tokens,russian?"АЛЕА":"ALEA"))
+                if(!Equal(frostRoot,chaosRoot)&&BuildSchool(SpellCatalog.Chaos,chaosRoot,tokens,withFrost,russian,out var chaos))
                 {
                     foreach(var p in frost)phrases.Add(p.Key,p.Value);foreach(var p in chaos)phrases.Add(p.Key,p.Value);
-                    var combined2=new System.Collections.Generic.List<string[]>(combined);combined2.AddRange(chaos.Values);
-                    foreach(string root3 in Rank(tokens,russian?"РЕА":"REA"))
-                    if(!Equal(root3,root)&&!Equal(root3,root2)&&BuildSchool(SpellCatalog.Reality,root3,tokens,combined2,russian,out var reality))
+                    var withChaos=new System.Collections.Generic.List<string[]>(withFrost);withChaos.AddRange(chaos.Values);
+                    foreach(string realityRoot in Rank(tokens,russian?"РЕА":"REA"))
+                    if(!Equal(realityRoot,frostRoot)&&!Equal(realityRoot,chaosRoot)&&BuildSchool(SpellCatalog.Reality,realityRoot,tokens,withChaos,russian,out var reality))
                     {
                         foreach(var p in reality)phrases.Add(p.Key,p.Value);return true;
                     }

@@ -156,10 +156,10 @@ namespace YAPYAPExpanded
                 Mathf.Abs(axis.x) * extent.x + Mathf.Abs(axis.y) * extent.y +
                 Mathf.Abs(axis.z) * extent.z;
             var local = Quaternion.Inverse(frame) * (bounds.center - point);
-            var xy = Mathf.Max(0f, Mathf.Abs(local.x) -
+            var gapX = Mathf.Max(0f, Mathf.Abs(local.x) -
                 Projection(frame * Vector3.right));
-            var yz = Mathf.Max(0f, Mathf.Abs(local.y) - Projection(frame * Vector3.up));
-            return xy * xy + yz * yz <= radius * radius &&
+            var gapY = Mathf.Max(0f, Mathf.Abs(local.y) - Projection(frame * Vector3.up));
+            return gapX * gapX + gapY * gapY <= radius * radius &&
                 Mathf.Abs(local.z) <= Projection(frame * Vector3.forward) + .03f;
         }
 
@@ -227,8 +227,8 @@ namespace YAPYAPExpanded
                         // 180° about Y. Relation maps world space at this portal onto world space
                         // at the peer. Back's position is chosen so that the point contact.center
                         // lands exactly on contact.peer.
-                        var xy = contact.peerRotation * Quaternion.Euler(0f, 180f, 0f);
-                        var relation = xy * Quaternion.Inverse(contact.frame);
+                        var peerFacing = contact.peerRotation * Quaternion.Euler(0f, 180f, 0f);
+                        var relation = peerFacing * Quaternion.Inverse(contact.frame);
                         // Unity's world matrix already carries the body and
                         // local root. Keep duplicate transforms at identity.
                         slice.Front.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);

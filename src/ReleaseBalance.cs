@@ -48,10 +48,10 @@ internal static class ReleaseBalance
         Number("UpgradeShield", "RegenAmount", 1, .1, 20, "Shield restored per regeneration interval; does not heal HP.");
         Number("UpgradeShield", "RegenInterval", 2.5, .1, 30, "Seconds between shield regeneration ticks.");
         // Traits
-        string[] positive = ["Quick", "Powerful", "LongRange", "Lasting", "Wide", "Stable", "Unstable", "Light", "Slow", "Weak", "ShortRange", "Brief", "Narrow", "Heavy"];
-        // The list also holds the negative traits despite the variable name; every one gets a
+        string[] traits = ["Quick", "Powerful", "LongRange", "Lasting", "Wide", "Stable", "Unstable", "Light", "Slow", "Weak", "ShortRange", "Brief", "Narrow", "Heavy"];
+        // The list holds the positive and the negative traits; every one gets a
         // "<Name>Weight" key defaulting to 1.
-        foreach (string t in positive) Number("Traits", t + "Weight", 1, 0, 10, "Relative frequency in host-balanced property assignment, not per spell. Equal positive weights produce equal counts for a compatible pool; random ties vary order. Zero disables a property. Reforging excludes the current property without resetting its pool history.");
+        foreach (string t in traits) Number("Traits", t + "Weight", 1, 0, 10, "Relative frequency in host-balanced property assignment, not per spell. Equal positive weights produce equal counts for a compatible pool; random ties vary order. Zero disables a property. Reforging excludes the current property without resetting its pool history.");
         Number("Traits", "QuickCooldownReduction", .08, 0, .5, "Cooldown reduction on the specific purchased Quick wand.");
         Number("Traits", "PowerfulDamageBonus", .12, 0, 1, "Spell damage bonus on the specific Powerful wand.");
         Number("Traits", "RangeBonus", .15, 0, 1, "Range bonus on a compatible Long-range wand.");
@@ -127,9 +127,9 @@ internal static class ReleaseBalance
     /// <summary>
     /// Prices are whole numbers from 0 to 100000.
     /// </summary>
-    private static void Price(string s, string k, int v, string d) => Balance.Add(s, k, v, 0, 100000, true, d);
+    private static void Price(string section, string key, int value, string description) => Balance.Add(section, key, value, 0, 100000, true, description);
     /// <summary>
     /// Fractional values; the caller supplies the range.
     /// </summary>
-    private static void Number(string s, string k, double v, double min, double max, string d) => Balance.Add(s, k, v, min, max, false, d);
+    private static void Number(string section, string key, double value, double min, double max, string description) => Balance.Add(section, key, value, min, max, false, description);
 }

@@ -228,8 +228,8 @@ namespace YAPYAPExpanded
         }
         internal static void Refresh(Pawn pawn)
         {
-            var movement = pawn == null ? null : pawn.GetComponentInChildren<PawnView>(true);
-            var puppet = movement == null ? null : movement.NetworkPuppet;
+            var view = pawn == null ? null : pawn.GetComponentInChildren<PawnView>(true);
+            var puppet = view == null ? null : view.NetworkPuppet;
             if (puppet == null) return;
             var bodies = SyncBodies.GetValue(puppet) as Rigidbody[];
             if (bodies == null) return;

@@ -35,14 +35,14 @@ internal sealed class SlipperySurface : MonoBehaviour
     }
 
     private static IEnumerable<Vector3> Centers() =>
-        SpellRuntime.States.Values.Where(m => m.A == 1 && m.Until > NetworkTime.time).Select(m => m.Position);
+        SpellRuntime.States.Values.Where(m => m.A == (int)SpellEffect.IceRink && m.Until > NetworkTime.time).Select(m => m.Position);
 
     /// <summary>
     /// A zone's radius comes from the largest Velocity.x among live states at that same center,
     /// falling back to the configured radius.
     /// </summary>
     private static float RadiusAt(Vector3 center) => SpellRuntime.States.Values
-        .Where(m => m.A == 1 && m.Until > NetworkTime.time && (m.Position - center).sqrMagnitude < 0.001f)
+        .Where(m => m.A == (int)SpellEffect.IceRink && m.Until > NetworkTime.time && (m.Position - center).sqrMagnitude < 0.001f)
         .Select(m => m.Velocity.x).DefaultIfEmpty(Balance.F("IceRink", "Radius")).Max();
 
     internal static bool Contains(Vector3 point)

@@ -25,13 +25,13 @@ namespace YAPYAPExpanded
             Data = data;
             start = Time.time;
             transform.SetPositionAndRotation(data.Position, data.Rotation);
-            if (data.A == 2)
+            if (data.A == (int)SpellEffect.Iceberg)
             {
                 shape = SpellVfx.MeshObject("Iceberg", transform, SpellVfx.Crystal, SpellVfx.Ice, SpellVfx.Frost);
                 // The iceberg starts at 0.01 height instead of 0 so it is never a zero scale.
                 // Update grows it from there.
                 shape.transform.localScale = new Vector3(data.Velocity.x, 0.01f, data.Velocity.x);
-                var mesh = shape.AddComponent<MeshCollider>(); mesh.sharedMesh = SpellVfx.Crystal; mesh.convex = true; solid = mesh;
+                var meshCollider = shape.AddComponent<MeshCollider>(); meshCollider.sharedMesh = SpellVfx.Crystal; meshCollider.convex = true; solid = meshCollider;
                 solid.enabled = false; // enabled once the mesh has advanced; no wall pops in mid-growth
                 for (int i = 0; i < 4; i++)
                 {
@@ -74,9 +74,9 @@ namespace YAPYAPExpanded
         void IceDetails()
         {
             if (!SpellVfx.Enabled || !NetworkClient.active) return; // a headless server draws nothing
-            var fry = SpellVfx.Ring(transform, Data.Velocity.x * .98f, Quaternion.Euler(90f, 0f, 0f), new Color(.42f, .85f, 1f, .35f), false);
-            fry.name = "FrostBoundary"; fry.transform.localPosition = Vector3.up * .055f;
-            if (Data.A != 2) return;
+            var boundary = SpellVfx.Ring(transform, Data.Velocity.x * .98f, Quaternion.Euler(90f, 0f, 0f), new Color(.42f, .85f, 1f, .35f), false);
+            boundary.name = "FrostBoundary"; boundary.transform.localPosition = Vector3.up * .055f;
+            if (Data.A != (int)SpellEffect.Iceberg) return;
             for (int i = 0; i < 8; i++)
             {
                 float a = i * Mathf.PI / 4f;
@@ -120,7 +120,7 @@ namespace YAPYAPExpanded
             // same moment. The effect also ends if this process is neither client nor server, for
             // example after leaving the session.
             if (Data.Until <= NetworkTime.time || (!NetworkClient.active && !NetworkServer.active)) { Finish(); return; }
-            if (Data.A == 2)
+            if (Data.A == (int)SpellEffect.Iceberg)
             {
                 float u = Time.time - start;
                 float growth = Mathf.SmoothStep(0f, 1f, u / Balance.F("Iceberg", "GrowthSeconds"));
@@ -170,31 +170,31 @@ namespace YAPYAPExpanded
             start = Time.time;
             // The count is capped by SpellVfx.Particles. The particle and direction arrays share
             // this size, so Update's loop stays within both.
-            var color = Tint; int count = Math.Min(Data.A == 0 ? 16 : 64, SpellVfx.Particles);
+            var color = Tint; int count = Math.Min(Data.A == (int)SpellEffect.Freeze ? 16 : 64, SpellVfx.Particles);
             ps = SpellVfx.ParticlesAt(transform, true, count, color, .04f);
             particles = new ParticleSystem.Particle[count];
             directions = new Vector3[count];
             // Each particle gets a random direction once, here, and keeps it for the aura's whole
             // life.
             for (int i = 0; i < count; i++) directions[i] = UnityEngine.Random.onUnitSphere;
-            if (Data.A == 9)
+            if (Data.A == (int)SpellEffect.OrbitItem)
             {
                 var trail = gameObject.AddComponent<TrailRenderer>(); trail.sharedMaterial = SpellVfx.Glow;
                 trail.time = .5f; trail.minVertexDistance = .08f; trail.startWidth = .13f; trail.endWidth = 0f;
                 trail.startColor = new Color(.7f, .3f, 1f, .6f); trail.endColor = Color.clear;
                 SpellVfx.Burst(Data.Position, new Color(.7f, .3f, 1f, .8f), .6f);
             }
-            if (Data.A == 7) SpellVfx.Ring(transform, .6f, Quaternion.Euler(Data.B == 2 ? 0 : 90, 0f, Data.B * 20), Tint);
-            if (Data.A == 6 || Data.A == 7)
+            if (Data.A == (int)SpellEffect.LuckyOutcome) SpellVfx.Ring(transform, .6f, Quaternion.Euler(Data.B == 2 ? 0 : 90, 0f, Data.B * 20), Tint);
+            if (Data.A == (int)SpellEffect.MultiplyResult || Data.A == (int)SpellEffect.LuckyOutcome)
             {
                 // The label borrows the font of any loaded TMP text and falls back to the TMP
                 // default when none has one.
                 var font = Resources.FindObjectsOfTypeAll<TMPro.TMP_Text>().FirstOrDefault(t => t.font != null)?.font ?? TMPro.TMP_Settings.defaultFontAsset;
                 var labelObject = new GameObject("Outcome"); labelObject.transform.SetParent(transform, false);
-                label = labelObject.AddComponent<TMPro.TextMeshPro>(); label.font = font; label.fontSize = Data.A == 6 ? 9 : 3;
+                label = labelObject.AddComponent<TMPro.TextMeshPro>(); label.font = font; label.fontSize = Data.A == (int)SpellEffect.MultiplyResult ? 9 : 3;
                 label.alignment = TMPro.TextAlignmentOptions.Center; label.color = Tint; label.rectTransform.sizeDelta = new Vector2(4, 2);
-                label.text = Data.A == 6 ? "?" : Loc.Text("lucky.outcome." + Data.B);
-                if (Data.A == 6)
+                label.text = Data.A == (int)SpellEffect.MultiplyResult ? "?" : Loc.Text("lucky.outcome." + Data.B);
+                if (Data.A == (int)SpellEffect.MultiplyResult)
                 {
                     cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
                     cube.transform.SetParent(transform, false);
@@ -213,9 +213,9 @@ namespace YAPYAPExpanded
             if (Data.Until <= NetworkTime.time || !NetworkClient.active) { Finish(); return; }
             // Types 1 and 2 are ground effects, so they never follow a target and stay at the cast
             // position.
-            var identity = Data.A == 1 || Data.A == 2 ? null : SpellRuntime.Identity(Data.Target);
+            var identity = Data.A == (int)SpellEffect.IceRink || Data.A == (int)SpellEffect.Iceberg ? null : SpellRuntime.Identity(Data.Target);
             var origin = identity != null ? identity.transform.position + Vector3.up * .8f : Data.Position;
-            if (Data.A == 9 && identity != null)
+            if (Data.A == (int)SpellEffect.OrbitItem && identity != null)
             {
                 var body = identity.GetComponent<YAPYAP.NetworkPuppetProp>()?.Rigidbody ?? identity.GetComponentInChildren<Rigidbody>();
                 // Without a rigidbody, the orbit centres on the target's transform without the 0.8
@@ -226,28 +226,28 @@ namespace YAPYAPExpanded
             float u = Time.time - start; var color = Tint;
             for (int i = 0; i < particles.Length; i++)
             {
-                float a = u * (Data.A == 0 ? .12f : .5f) + i * .27f;
+                float a = u * (Data.A == (int)SpellEffect.Freeze ? .12f : .5f) + i * .27f;
                 // For type 9 each particle drifts outward along its own direction and wraps back
                 // to the centre every 0.45 units.
-                particles[i].position = Data.A == 9
+                particles[i].position = Data.A == (int)SpellEffect.OrbitItem
                     ? directions[i] * Mathf.Repeat(u * .3f + i * .1f, .45f)
                     : new Vector3(Mathf.Cos(a) * .7f, directions[i].y * .8f, Mathf.Sin(a) * .7f);
                 particles[i].startSize = .03f + .025f * Mathf.Sin(a) * Mathf.Sin(a);
                 particles[i].startColor = color;
-                if (Data.A == 1 || Data.A == 2)
+                if (Data.A == (int)SpellEffect.IceRink || Data.A == (int)SpellEffect.Iceberg)
                 {
                     // Offsetting each particle by the golden ratio spreads their phases evenly.
                     // Line 204 applies the golden angle in radians, spreading the spokes evenly
                     // around the circle.
                     float phase = Mathf.Repeat(u * .22f + i * .618034f, 1f);
                     float spoke = i * 2.39996f + u * .045f;
-                    float radius = Data.Velocity.x * (Data.A == 1 ? .96f + .025f * Mathf.Sin(i + u) : .76f + phase * .38f);
-                    float height = Data.A == 1 ? .055f + phase * .24f : i % 3 == 0 ? .06f + phase * .35f : phase * Data.Velocity.y;
+                    float radius = Data.Velocity.x * (Data.A == (int)SpellEffect.IceRink ? .96f + .025f * Mathf.Sin(i + u) : .76f + phase * .38f);
+                    float height = Data.A == (int)SpellEffect.IceRink ? .055f + phase * .24f : i % 3 == 0 ? .06f + phase * .35f : phase * Data.Velocity.y;
                     particles[i].position = new Vector3(Mathf.Cos(spoke) * radius, height, Mathf.Sin(spoke) * radius);
                     // The particles fade over the last 1.2 s before Until. With 0.6 s left, the
                     // multiplier is 0.5.
                     float fade = Mathf.Sin(phase * Mathf.PI) * Mathf.Clamp01((float)(Data.Until - NetworkTime.time) / 1.2f);
-                    particles[i].startSize = i % 3 == 0 ? (Data.A == 1 ? .11f : .24f) : .025f + .04f * (1f - phase);
+                    particles[i].startSize = i % 3 == 0 ? (Data.A == (int)SpellEffect.IceRink ? .11f : .24f) : .025f + .04f * (1f - phase);
                     particles[i].startColor = new Color(.55f, .86f, 1f, fade * (i % 3 == 0 ? .15f : .55f));
                 }
                 // The lifetime is reset every frame because positions are fully driven here. The
@@ -262,7 +262,7 @@ namespace YAPYAPExpanded
                 transform.position = origin + Vector3.up * 1.4f;
                 // The label faces away from the camera so the text reads the right way round.
                 var cam = YAPYAP.CameraManager.Instance?.currentCamera ?? Camera.main; if (cam != null) label.transform.rotation = Quaternion.LookRotation(label.transform.position - cam.transform.position);
-                if (Data.A == 6)
+                if (Data.A == (int)SpellEffect.MultiplyResult)
                 {
                     // For 0.85 s the label cycles through faces at 24 per second, then shows the
                     // real result Data.B. The spinning cube hides at the same moment.
@@ -275,7 +275,7 @@ namespace YAPYAPExpanded
         /// Channels above 1 are HDR values intended to glow. Unknown types fall back to the luck
         /// colour.
         /// </summary>
-        Color Tint => Data.A == 0 || Data.A == 1 || Data.A == 2 ? SpellVfx.Frost : Data.A == 9 ? ExtraVisual.Tint(ExtraId.Orbit) : Data.A == 8 ? ExtraVisual.Tint(ExtraId.FishRain) : Data.A == 7 ? (Data.B == 1 ? new Color(.4f,1.5f,.7f,.8f) : Data.B == 2 ? new Color(1.7f,.45f,.15f,.8f) : Data.B == 3 ? new Color(.4f,1.2f,1.5f,.8f) : Data.B == 4 ? new Color(1.8f,1.5f,.5f,.8f) : new Color(.8f,.2f,.25f,.7f)) : SpellVfx.Luck;
+        Color Tint => Data.A == (int)SpellEffect.Freeze || Data.A == (int)SpellEffect.IceRink || Data.A == (int)SpellEffect.Iceberg ? SpellVfx.Frost : Data.A == (int)SpellEffect.OrbitItem ? ExtraVisual.Tint(ExtraId.Orbit) : Data.A == (int)SpellEffect.Giant ? ExtraVisual.Tint(ExtraId.FishRain) : Data.A == (int)SpellEffect.LuckyOutcome ? (Data.B == 1 ? new Color(.4f,1.5f,.7f,.8f) : Data.B == 2 ? new Color(1.7f,.45f,.15f,.8f) : Data.B == 3 ? new Color(.4f,1.2f,1.5f,.8f) : Data.B == 4 ? new Color(1.8f,1.5f,.5f,.8f) : new Color(.8f,.2f,.25f,.7f)) : SpellVfx.Luck;
         internal void Finish() { if (finishing) return; finishing = true; SpellVfx.Burst(transform.position, Tint, 1f); Destroy(gameObject); }
         /// <summary>
         /// The entry is removed only if the dictionary still maps Key to this instance. A newer
@@ -317,7 +317,7 @@ namespace YAPYAPExpanded
             get
             {
                 // Anchor durations ignore the wand's lasting trait.
-                return Balance.Optional(Id.ToString(), "Duration") * (Id == SpellId.Anchor || (int)Id == 0 ? 1f : WandModifierSystem.Factor(Owner, WandTrait.Lasting));
+                return Balance.Optional(Id.ToString(), "Duration") * (Id == SpellId.Anchor || Id == SpellId.FrostBind ? 1f : WandModifierSystem.Factor(Owner, WandTrait.Lasting));
             }
         }
         /// <summary>
