@@ -54,10 +54,10 @@ internal sealed class CustomWandIdentity : MonoBehaviour
             {
                 continue;
             }
-            SpellDefinition inventory = CustomSpellSystem.Definition(spell);
-            if (inventory != null)
+            SpellDefinition spellDefinition = CustomSpellSystem.Definition(spell);
+            if (spellDefinition != null)
             {
-                spell.SpellData.spellName = inventory.LocalName;
+                spell.SpellData.spellName = spellDefinition.LocalName;
             }
         }
         // Pushes the new name and icon to hotbar and inventory views.

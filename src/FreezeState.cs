@@ -62,7 +62,7 @@ namespace YAPYAPExpanded
                 if(!body.isKinematic){body.linearVelocity=Vector3.zero;body.angularVelocity=Vector3.zero;}
                 body.constraints=RigidbodyConstraints.FreezeAll;
             }
-            var owner=_npc!=null;
+            var hasNpc=_npc!=null;
             foreach(var behaviour in GetComponentsInChildren<Behaviour>(true))
             {
                 if(behaviour==null||behaviour==this)continue;
@@ -92,7 +92,7 @@ namespace YAPYAPExpanded
                     fullName.StartsWith("YAPYAP.Npc",StringComparison.Ordinal) &&
                     (simpleName.IndexOf("Movement",StringComparison.OrdinalIgnoreCase)>=0 || simpleName.IndexOf("Targeting",StringComparison.OrdinalIgnoreCase)>=0);
                 // A dead NPC's drivers stay off on restore, except the NpcBehaviour itself.
-                if(owner&&motionDriver){var wasEnabled=behaviour.enabled;_restore.Add(()=>{if(behaviour!=null && (behaviour is NpcBehaviour || _npc==null || !_npc.IsKilled))behaviour.enabled=wasEnabled;});behaviour.enabled=false;}
+                if(hasNpc&&motionDriver){var wasEnabled=behaviour.enabled;_restore.Add(()=>{if(behaviour!=null && (behaviour is NpcBehaviour || _npc==null || !_npc.IsKilled))behaviour.enabled=wasEnabled;});behaviour.enabled=false;}
             }
         }
         private void Update()

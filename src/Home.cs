@@ -127,12 +127,12 @@ internal static class ControllerDeviceFilter {
    // handling.
    if (incoming == null || incoming.layout != "DualSenseGamepadHID") return true;
    var native = GameplayControllerInput.NativePlayer(InputManager.Instance);
-   bool owner = native != null && __instance == native;
+   bool localOwner = native != null && __instance == native;
    bool singlePlayer = PlayerInput.all.Count == 1;
-   bool active = owner && native.isActiveAndEnabled && native.inputIsActive;
-   if (!owner || !singlePlayer || !active) return true;
+   bool active = localOwner && native.isActiveAndEnabled && native.inputIsActive;
+   if (!localOwner || !singlePlayer || !active) return true;
    Gamepad pad = PreferredPad();
-   if (DuplicateControllerPolicy.Block(owner, singlePlayer, active, pad != null, pad != null, pad?.added ?? false, true)) {
+   if (DuplicateControllerPolicy.Block(localOwner, singlePlayer, active, pad != null, pad != null, pad?.added ?? false, true)) {
     // Logging is capped at 8 reports to keep a repeating handover from flooding the log.
     if (reports < 8) { reports++; Plugin.Log?.LogInfo("[DuplicateControllerFilter] preferred=" + pad.deviceId + ":" + pad.layout + " ignoredHandover=" + incoming.deviceId + ":" + incoming.layout); }
     return false;
@@ -188,7 +188,7 @@ internal sealed class CharacterUpgrades : MonoBehaviour {
   if (pawn == null) return default(UpgradeLevels);
   // On the server levels come from the save and are clamped per kind, so a hand-edited save cannot
   // exceed the rules; without a PlayerId or SaveManager all levels are zero.
-  if (NetworkServer.active) { var t = default(UpgradeLevels); if (!string.IsNullOrEmpty(pawn.PlayerId) && Service.Get<SaveManager>(out SaveManager s)) { s.TryGetInt(Key(pawn, 0), out t.Hp); s.TryGetInt(Key(pawn, 1), out t.Speed); s.TryGetInt(Key(pawn, 2), out t.Inventory); t.Hp = UpgradeRules.Clamp(0, t.Hp); t.Speed = UpgradeRules.Clamp(1, t.Speed); t.Inventory = UpgradeRules.Clamp(2, t.Inventory); } return t; }
+  if (NetworkServer.active) { var levels = default(UpgradeLevels); if (!string.IsNullOrEmpty(pawn.PlayerId) && Service.Get<SaveManager>(out SaveManager save)) { save.TryGetInt(Key(pawn, 0), out levels.Hp); save.TryGetInt(Key(pawn, 1), out levels.Speed); save.TryGetInt(Key(pawn, 2), out levels.Inventory); levels.Hp = UpgradeRules.Clamp(0, levels.Hp); levels.Speed = UpgradeRules.Clamp(1, levels.Speed); levels.Inventory = UpgradeRules.Clamp(2, levels.Inventory); } return levels; }
   // Clients only know levels received from the server, keyed by the pawn's net id.
   return Clients.TryGetValue(pawn.netId, out UpgradeLevels value) ? value : default(UpgradeLevels);
  }
@@ -236,7 +236,7 @@ internal sealed class CharacterUpgrades : MonoBehaviour {
   int capacity = UpgradeRules.Capacity(Levels(pawn).Inventory);
   // Saved capacity is clamped to 3..7 and never lowered below it, so slots granted earlier survive
   // even if the level-derived capacity is smaller; it is written back only when it changes.
-  if (!string.IsNullOrEmpty(pawn.PlayerId) && Service.Get<SaveManager>(out SaveManager save)) { string ck = Key(pawn, 2) + ".CAPACITY"; save.TryGetInt(ck, out int saved); capacity = Math.Max(capacity, Math.Max(3, Math.Min(7, saved))); if (capacity != saved) save.SetInt(ck, capacity); }
+  if (!string.IsNullOrEmpty(pawn.PlayerId) && Service.Get<SaveManager>(out SaveManager save)) { string capacityKey = Key(pawn, 2) + ".CAPACITY"; save.TryGetInt(capacityKey, out int saved); capacity = Math.Max(capacity, Math.Max(3, Math.Min(7, saved))); if (capacity != saved) save.SetInt(capacityKey, capacity); }
   // Slots are only ever added here, never removed, so calling this repeatedly is harmless.
   int needed = capacity + PlayerProgression.ExtraSlots(pawn);
   while (pawn.Inventory.Items.Count < needed) pawn.Inventory.Items.Add(InventoryItem.Empty);

@@ -39,9 +39,9 @@ internal static class InventoryAppearance
 
         NetworkIdentity ni = prop.GetComponentInParent<NetworkIdentity>();
         if (ni == null) return false;
-        if (ni.assetId == 1497711432u) { kind = WandKind.Chaos; return true; }
-        if (ni.assetId == 1497712210u) { kind = WandKind.Frost; return true; }
-        if (ni.assetId == 1497715276u) { kind = WandKind.Reality; return true; }
+        if (ni.assetId == NetworkWandRegistry.ChaosAssetId) { kind = WandKind.Chaos; return true; }
+        if (ni.assetId == NetworkWandRegistry.FrostAssetId) { kind = WandKind.Frost; return true; }
+        if (ni.assetId == NetworkWandRegistry.RealityAssetId) { kind = WandKind.Reality; return true; }
         return false;
     }
     internal static string GetDisplayName(WandKind kind) => kind == WandKind.Reality ? Loc.Text("wand.reality.name") : kind == WandKind.Chaos ? ChaosDisplayName : FrostDisplayName;
@@ -158,7 +158,7 @@ internal static class InventoryAppearance
             return true;
 
         // Any of our asset ids other than the chaos and reality ones is treated as frost.
-        string childName = identity.assetId == 1497711432u ? (WandKind.Chaos + "_CustomVisual") : (identity.assetId == 1497715276u ? (WandKind.Reality + "_CustomVisual") : (WandKind.Frost + "_CustomVisual"));
+        string childName = identity.assetId == NetworkWandRegistry.ChaosAssetId ? (WandKind.Chaos + "_CustomVisual") : (identity.assetId == NetworkWandRegistry.RealityAssetId ? (WandKind.Reality + "_CustomVisual") : (WandKind.Frost + "_CustomVisual"));
         Transform child = identity.transform.Find(childName);
         // Like SetCustomVisualVisible, a visual deeper than a direct child is found too.
         if (child == null)

@@ -8,7 +8,7 @@ internal static class ItemPriceSettings {
  /// count. A header such as [ItemPrices.0000ABCD] yields that hex id; id 0 and unparsable headers
  /// are skipped. Auto-save is paused while binding.
  /// </summary>
- internal static void Install(ConfigFile file){config=file;Local.Clear();remote=null;dirty=false;bool old=file.SaveOnConfigSet;file.SaveOnConfigSet=false;try{if(System.IO.File.Exists(file.ConfigFilePath))foreach(string raw in System.IO.File.ReadAllLines(file.ConfigFilePath)){string s=raw.Trim();uint id;if(s.StartsWith("[ItemPrices.",System.StringComparison.Ordinal)&&s.EndsWith("]",System.StringComparison.Ordinal)&&uint.TryParse(s.Substring(Prefix.Length+1,s.Length-Prefix.Length-2),System.Globalization.NumberStyles.HexNumber,System.Globalization.CultureInfo.InvariantCulture,out id)&&id!=0)Bind(id,null,0,0);}}finally{file.SaveOnConfigSet=old;}}
+ internal static void Install(ConfigFile file){config=file;Local.Clear();remote=null;dirty=false;bool autoSave=file.SaveOnConfigSet;file.SaveOnConfigSet=false;try{if(System.IO.File.Exists(file.ConfigFilePath))foreach(string raw in System.IO.File.ReadAllLines(file.ConfigFilePath)){string line=raw.Trim();uint id;if(line.StartsWith("[ItemPrices.",System.StringComparison.Ordinal)&&line.EndsWith("]",System.StringComparison.Ordinal)&&uint.TryParse(line.Substring(Prefix.Length+1,line.Length-Prefix.Length-2),System.Globalization.NumberStyles.HexNumber,System.Globalization.CultureInfo.InvariantCulture,out id)&&id!=0)Bind(id,null,0,0);}}finally{file.SaveOnConfigSet=autoSave;}}
  /// <summary>
  /// Existing entries are returned unchanged, so values already in the file beat the game defaults
  /// passed in here. Sections use eight hex digits so they match what Install parses.
@@ -26,7 +26,7 @@ internal static class ItemPriceSettings {
  /// Collects every bind and rename from discovery into at most one save, then restores the previous
  /// auto-save setting.
  /// </summary>
- internal static void Batch(System.Action discover){if(config==null)return;bool old=config.SaveOnConfigSet;config.SaveOnConfigSet=false;try{discover();if(dirty){config.Save();dirty=false;}}finally{config.SaveOnConfigSet=old;}}
+ internal static void Batch(System.Action discover){if(config==null)return;bool autoSave=config.SaveOnConfigSet;config.SaveOnConfigSet=false;try{discover();if(dirty){config.Save();dirty=false;}}finally{config.SaveOnConfigSet=autoSave;}}
  /// <summary>
  /// Sorted by id so the snapshot passes the ascending-id check in ItemPriceRules.Valid on the
  /// receiving side.

@@ -97,7 +97,7 @@ internal sealed partial class LocalGravitySystem
             if (!perform && !(jump && __originalMethod.Name == nameof(ControllerJumpComponent.Initialize)) && c.operand is MethodInfo gravity && gravity.DeclaringType == typeof(Physics) && gravity.Name == "get_gravity") helper = "Gravity";
             // The labels and exception blocks move to the inserted Ldarg_0 so branches that
             // targeted the replaced call still land on the start of the new sequence.
-            if (helper != null) { CodeInstruction state = new(OpCodes.Ldarg_0); CopyLabels(c, state); state.blocks.AddRange(c.blocks); yield return state; yield return new CodeInstruction(OpCodes.Call, typeof(LocalGravitySystem).GetMethod(helper, BindingFlags.Static|BindingFlags.NonPublic)); continue; }
+            if (helper != null) { CodeInstruction loadInstance = new(OpCodes.Ldarg_0); CopyLabels(c, loadInstance); loadInstance.blocks.AddRange(c.blocks); yield return loadInstance; yield return new CodeInstruction(OpCodes.Call, typeof(LocalGravitySystem).GetMethod(helper, BindingFlags.Static|BindingFlags.NonPublic)); continue; }
             yield return c;
             // After Quaternion.Euler in the jump state the resulting rotation is passed through
             // UprightFrame, so the frame is built around the flipped up axis.
@@ -157,7 +157,7 @@ internal sealed partial class LocalGravitySystem
     /// the right way; LeanEnd writes the saved value back even when the method throws.
     /// </summary>
     private static void LeanBegin(ControllerMovementComponent __instance, out float __state) { object settings = AccessTools.Field(typeof(ControllerMovementComponent), "_settings").GetValue(__instance); FieldInfo f = AccessTools.Field(settings.GetType(), "leanFactor"); __state = (float)f.GetValue(settings); if (IsInverted(PawnOf(__instance))) f.SetValue(settings, -Mathf.Abs(__state)); }
-    private static Exception LeanEnd(ControllerMovementComponent __instance, float __state, Exception __exception) { object s = AccessTools.Field(typeof(ControllerMovementComponent), "_settings").GetValue(__instance); if (s != null) AccessTools.Field(s.GetType(), "leanFactor").SetValue(s, __state); return __exception; }
+    private static Exception LeanEnd(ControllerMovementComponent __instance, float __state, Exception __exception) { object settings = AccessTools.Field(typeof(ControllerMovementComponent), "_settings").GetValue(__instance); if (settings != null) AccessTools.Field(settings.GetType(), "leanFactor").SetValue(settings, __state); return __exception; }
     /// <summary>
     /// Only the main Cinemachine camera gets the flipped reference frame, and only while the
     /// gravity up transform exists.
@@ -328,8 +328,8 @@ internal sealed partial class LocalGravitySystem
         {
             // Zones end when their time passes or their owner is no longer spawned.
             if (item.Value.Until <= NetworkTime.time || !NetworkServer.spawned.TryGetValue(item.Key, out NetworkIdentity inducer)) { Zones.Remove(item.Key); continue; }
-            Pawn ip = inducer.GetComponent<Pawn>();
-            if (ip != null && (ip.IsDead || ip.IsExtracted)) { Zones.Remove(item.Key); continue; }
+            Pawn inducerPawn = inducer.GetComponent<Pawn>();
+            if (inducerPawn != null && (inducerPawn.IsDead || inducerPawn.IsExtracted)) { Zones.Remove(item.Key); continue; }
             foreach (Collider collider in Physics.OverlapSphere(inducer.transform.position, item.Value.Radius, ~0, QueryTriggerInteraction.Ignore))
             {
                 Pawn pawn = collider.GetComponentInParent<Pawn>();
@@ -376,7 +376,7 @@ internal sealed partial class LocalGravitySystem
     }
     internal static void Receive(ReleaseEvent m)
     {
-        bool was = Inverted.Contains(m.Target);
+        bool wasInverted = Inverted.Contains(m.Target);
         Pawn local = Pawn.LocalInstance;
         if (m.B == 1)
         {
@@ -386,14 +386,14 @@ internal sealed partial class LocalGravitySystem
             RemoteUntil.Remove(m.Target);
             // Clients re-orient their own pawn only on an actual change, since the server already
             // rotated its copy.
-            if (was && !NetworkServer.active && local != null && local.netId == m.Target && local.Rigidbody != null)
+            if (wasInverted && !NetworkServer.active && local != null && local.netId == m.Target && local.Rigidbody != null)
                 Upright(local.Rigidbody, Quaternion.identity);
         }
         else
         {
             if (local != null && local.netId == m.Target) SetInverted(local, true); else Inverted.Add(m.Target);
             RemoteUntil[m.Target] = m.Until;
-            if (!was && !NetworkServer.active && local != null && local.netId == m.Target && local.Rigidbody != null)
+            if (!wasInverted && !NetworkServer.active && local != null && local.netId == m.Target && local.Rigidbody != null)
             {
                 Rigidbody body = local.Rigidbody;
                 OrientPawn(local, Quaternion.AngleAxis(180f, body.rotation * Vector3.forward) * body.rotation);

@@ -31,7 +31,7 @@ internal sealed class PlayerProgression:MonoBehaviour
         if(pawn==null)return default;
         // Clients do not own the save, so they use the last state the server broadcast. A pawn
         // with no broadcast yet reads as an empty state (class 0, no upgrades).
-        if(!NetworkServer.active)return ReleaseNetwork.Players.TryGetValue(pawn.netId,out var v)?v:new ReleasePlayerState{Pawn=pawn.netId};
+        if(!NetworkServer.active)return ReleaseNetwork.Players.TryGetValue(pawn.netId,out var received)?received:new ReleasePlayerState{Pawn=pawn.netId};
         if(!RuntimeStates.TryGetValue(pawn.netId,out var runtime)){runtime=new Runtime();RuntimeStates[pawn.netId]=runtime;}
         var shieldLevel=Read(pawn,"ShieldLevel",3);
         // The shield starts full only once the save slot is valid and the player id is known.
@@ -81,24 +81,24 @@ internal sealed class PlayerProgression:MonoBehaviour
         var settings=AccessTools.Field(typeof(ControllerStaminaComponent),"_settings").GetValue(component) as ControllerStaminaComponent.Settings;
         if(settings==null)return;
         // Worked example: base 100, level 2 with 25 per level, Heavy penalty 0.2 gives
-        // (100+50)*0.8 = 120. Class 3 is compared as a raw int here.
-        var v=State(pawn);var maxima=(settings.maxStamina+v.Stamina*Balance.I("UpgradeStamina","BonusPerLevel"))*(v.Class==3?1-Balance.F("Classes","HeavyStaminaPenalty"):1);
+        // (100+50)*0.8 = 120.
+        var state=State(pawn);var maxStamina=(settings.maxStamina+state.Stamina*Balance.I("UpgradeStamina","BonusPerLevel"))*(state.Class==(int)PlayerClass.Heavy?1-Balance.F("Classes","HeavyStaminaPenalty"):1);
         // Writes only on a real change, so the per-tick prefix does not churn the blackboard.
         // Current stamina is cut down to the new cap but never raised.
-        if(Mathf.Abs(pawn.Blackboard.MaxStamina-maxima)>.01f){pawn.Blackboard.MaxStamina=maxima;pawn.Blackboard.Stamina=Mathf.Min(maxima,pawn.Blackboard.Stamina);}
+        if(Mathf.Abs(pawn.Blackboard.MaxStamina-maxStamina)>.01f){pawn.Blackboard.MaxStamina=maxStamina;pawn.Blackboard.Stamina=Mathf.Min(maxStamina,pawn.Blackboard.Stamina);}
     }
     internal static void Apply(Pawn pawn)
     {
         if(pawn==null)return;
         ApplyStamina(pawn,pawn.ControllerStateMachine?.MoveJumpState?.StaminaComponent);
         if(!NetworkServer.active)return;
-        var v=State(pawn);
+        var state=State(pawn);
         if(pawn.Hurtbox!=null&&!string.IsNullOrEmpty(pawn.PlayerId)&&Service.Get<SaveManager>(out var save))
         {
             // The applied health bonus is saved, so Apply can run repeatedly and only adds or
             // removes the difference. Worked example: Heavy bonus 20 applied, then class reset,
             // gives delta -20.
-            int targetBonus=v.Class==3?Balance.I("Classes","HeavyHealthBonus"):0,appliedBonus;
+            int targetBonus=state.Class==(int)PlayerClass.Heavy?Balance.I("Classes","HeavyHealthBonus"):0,appliedBonus;
             save.TryGetInt(Key(pawn,"AppliedClassHp"),out appliedBonus);
             int delta=targetBonus-appliedBonus;
             if(delta!=0)
@@ -145,16 +145,16 @@ internal sealed class PlayerProgression:MonoBehaviour
     internal static void Purchase(NetworkConnectionToClient c,ReleaseRequest r)
     {
         // State is read before the null check. State returns a default value for a null pawn.
-        var pawn=c.identity.GetComponent<Pawn>();var v=State(pawn);if(pawn==null||GameManager.Instance==null||!Service.Get<SaveManager>(out var save)||string.IsNullOrEmpty(pawn.PlayerId))return;
+        var pawn=c.identity.GetComponent<Pawn>();var state=State(pawn);if(pawn==null||GameManager.Instance==null||!Service.Get<SaveManager>(out var save)||string.IsNullOrEmpty(pawn.PlayerId))return;
         if(!(bool)AccessTools.Method(typeof(SaveManager),"IsSlotValid").Invoke(save,null)){ReleaseNetwork.Reply(c,"error.save");return;}
         if(r.Action==5){WandModifierSystem.Reforge(c,r);return;}
         int price=0,value=0;string key=null,item=null;
         // Stamina and shield purchases must echo the current level in Expected. A stale or
         // duplicate click then fails with error.stale instead of buying two levels.
-        if(r.Action==1&&r.Value>=1&&r.Value<=4&&v.Class==0){price=ReleaseRules.ClassPrice((PlayerClass)r.Value);value=r.Value;key="Class";item="class."+((PlayerClass)r.Value).ToString().ToLowerInvariant();}
-        else if(r.Action==2&&v.Stamina<4&&r.Expected==v.Stamina){price=Balance.I("UpgradeStamina","Level"+(v.Stamina+1)+"Price");value=v.Stamina+1;key="StaminaLevel";item="upgrade.stamina";}
-        else if(r.Action==3&&v.ShieldLevel<3&&r.Expected==v.ShieldLevel){price=Balance.I("UpgradeShield","Level"+(v.ShieldLevel+1)+"Price");value=v.ShieldLevel+1;key="ShieldLevel";item="upgrade.shield";}
-        else if(r.Action==4&&v.Class!=0)
+        if(r.Action==1&&r.Value>=1&&r.Value<=4&&state.Class==0){price=ReleaseRules.ClassPrice((PlayerClass)r.Value);value=r.Value;key="Class";item="class."+((PlayerClass)r.Value).ToString().ToLowerInvariant();}
+        else if(r.Action==2&&state.Stamina<4&&r.Expected==state.Stamina){price=Balance.I("UpgradeStamina","Level"+(state.Stamina+1)+"Price");value=state.Stamina+1;key="StaminaLevel";item="upgrade.stamina";}
+        else if(r.Action==3&&state.ShieldLevel<3&&r.Expected==state.ShieldLevel){price=Balance.I("UpgradeShield","Level"+(state.ShieldLevel+1)+"Price");value=state.ShieldLevel+1;key="ShieldLevel";item="upgrade.shield";}
+        else if(r.Action==4&&state.Class!=0)
         {
             int capacity=UpgradeRules.Capacity(CharacterUpgrades.Levels(pawn).Inventory);
             // A class reset is refused while items sit in slots beyond the base capacity, so
@@ -164,14 +164,14 @@ internal sealed class PlayerProgression:MonoBehaviour
             try
             {
                 save.SetInt(Key(pawn,"Class"),0);save.SetInt(Key(pawn,"ClassPaid"),0);
-                GameManager.Instance.ModifyGold(ReleaseRules.Refund(v.Paid));
+                GameManager.Instance.ModifyGold(ReleaseRules.Refund(state.Paid));
                 Apply(pawn);
                 if(pawn.Inventory!=null)while(pawn.Inventory.Items.Count>capacity)pawn.Inventory.Items.RemoveAt(pawn.Inventory.Items.Count-1);
                 Persist(save);NetworkServer.SendToAll(State(pawn));ReleaseNetwork.Reply(c,"upgrade.success");
             }
             catch(Exception ex)
             {
-                save.SetInt(Key(pawn,"Class"),v.Class);save.SetInt(Key(pawn,"ClassPaid"),v.Paid);
+                save.SetInt(Key(pawn,"Class"),state.Class);save.SetInt(Key(pawn,"ClassPaid"),state.Paid);
                 // Rollback restores gold to the snapshot by applying the difference, whatever
                 // partial change happened in the try block.
                 GameManager.Instance.ModifyGold(startingGold-GameManager.Instance.Gold);
@@ -185,12 +185,12 @@ internal sealed class PlayerProgression:MonoBehaviour
         // When a vote is required, the purchase re-runs after approval, and only if the merchant
         // is still valid. All checks are then evaluated again on the current state.
         if(PurchaseVotingSystem.Defer(c,price,item,"progression:"+pawn.netId+":"+key,()=>{if(CharacterUpgrades.MerchantValid(pawn,r.Merchant,out _))Purchase(c,r);}))return;
-        int oldValue=key=="Class"?v.Class:key=="StaminaLevel"?v.Stamina:v.ShieldLevel,startingGoldD=GameManager.Instance.Gold;
+        int oldValue=key=="Class"?state.Class:key=="StaminaLevel"?state.Stamina:state.ShieldLevel,goldBefore=GameManager.Instance.Gold;
         try
-        {GameManager.Instance.ModifyGold(-price);save.SetInt(Key(pawn,key),value);if(key=="Class")save.SetInt(Key(pawn,"ClassPaid"),price);if(key=="ShieldLevel")RuntimeStates[pawn.netId].Shield=Math.Min(ReleaseRules.ShieldMax(value),v.Shield+ReleaseRules.ShieldMax(value)-ReleaseRules.ShieldMax(v.ShieldLevel));
+        {GameManager.Instance.ModifyGold(-price);save.SetInt(Key(pawn,key),value);if(key=="Class")save.SetInt(Key(pawn,"ClassPaid"),price);if(key=="ShieldLevel")RuntimeStates[pawn.netId].Shield=Math.Min(ReleaseRules.ShieldMax(value),state.Shield+ReleaseRules.ShieldMax(value)-ReleaseRules.ShieldMax(state.ShieldLevel));
         Apply(pawn);Persist(save);NetworkServer.SendToAll(State(pawn));ReleaseNetwork.Reply(c,"upgrade.success");}
         catch(Exception ex)
-        {save.SetInt(Key(pawn,key),oldValue);save.SetInt(Key(pawn,"ClassPaid"),v.Paid);GameManager.Instance.ModifyGold(startingGoldD-GameManager.Instance.Gold);RuntimeStates[pawn.netId].Shield=v.Shield;Apply(pawn);save.SetInt("GAME.GOLD",startingGoldD);NetworkServer.SendToAll(State(pawn));ReleaseNetwork.Reply(c,"error.purchase");Plugin.Log.LogError("Progression purchase rolled back: "+ex);}
+        {save.SetInt(Key(pawn,key),oldValue);save.SetInt(Key(pawn,"ClassPaid"),state.Paid);GameManager.Instance.ModifyGold(goldBefore-GameManager.Instance.Gold);RuntimeStates[pawn.netId].Shield=state.Shield;Apply(pawn);save.SetInt("GAME.GOLD",goldBefore);NetworkServer.SendToAll(State(pawn));ReleaseNetwork.Reply(c,"error.purchase");Plugin.Log.LogError("Progression purchase rolled back: "+ex);}
     }
     private static void Persist(SaveManager save){save.SetInt("GAME.GOLD",GameManager.Instance.Gold);save.WriteCurrent();}
 }

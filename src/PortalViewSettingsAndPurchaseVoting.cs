@@ -114,19 +114,19 @@ namespace YAPYAPExpanded
             NearDistance = config.Bind("Visuals.Portal", "NearDistance", 4,
                 new BepInEx.Configuration.ConfigDescription("Local distance in metres at which visible portal views switch to the close refresh rate. Does not affect placement, physics or host gameplay settings. Restart after editing.",
                 new BepInEx.Configuration.AcceptableValueRange<int>(1, 12))).Value;
-            var cadence = config.Bind("Visuals.Portal", "LightweightDefaultsRevision", 0,
+            var defaultsRevision = config.Bind("Visuals.Portal", "LightweightDefaultsRevision", 0,
                 new BepInEx.Configuration.ConfigDescription("One-time Beta 15 rollback of earlier automatic quality defaults: 524288 pixels/4 sliced bodies/120 close camera Hz/60 close slice Hz to 262144/2/30/30. Other values are preserved. No recursion, GPU mesh readback or physical proxy capture runs in the lightweight branch.",
                 new BepInEx.Configuration.AcceptableValueRange<int>(0, 1)));
             // This runs once per config file: only values still equal to the earlier defaults are
             // lowered, user-chosen values are kept, and the marker is set to 1 so it never
             // repeats.
-            if (cadence.Value < 1)
+            if (defaultsRevision.Value < 1)
             {
                 if (pixelBudget.Value == 524288) pixelBudget.Value = 262144;
                 if (slicedBodies.Value == 4) slicedBodies.Value = 2;
                 if (nearRate.Value == 120) nearRate.Value = 30;
                 if (nearSliceRate.Value == 60) nearSliceRate.Value = 30;
-                cadence.Value = 1;
+                defaultsRevision.Value = 1;
             }
             // Copied only after the one-time rewrite so the statics see the adjusted values.
             MaximumRenderPixelsPerFrame = pixelBudget.Value;
@@ -262,11 +262,11 @@ namespace YAPYAPExpanded
             // Gold is checked again at close; a passed vote without enough gold reports a gold
             // error instead of a failed vote.
             if (!pass || GameManager.Instance == null || GameManager.Instance.Gold < ballot.Price)
-            { if (NetworkServer.spawned.TryGetValue(ballot.Buyer, out var pawn)) ReleaseNetwork.Reply(pawn.connectionToClient, pass ? "error.gold" : "vote.failed"); return; }
+            { if (NetworkServer.spawned.TryGetValue(ballot.Buyer, out var buyer)) ReleaseNetwork.Reply(buyer.connectionToClient, pass ? "error.gold" : "vote.failed"); return; }
             // The finally block always resets the flag, even when the commit throws.
             approved = true;
             try { ballot.Commit(); }
-            catch (Exception x) { Plugin.Log.LogError("Approved purchase failed: " + x); }
+            catch (Exception ex) { Plugin.Log.LogError("Approved purchase failed: " + ex); }
             finally { approved = false; }
         }
         internal static void Clear()

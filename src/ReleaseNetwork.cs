@@ -15,7 +15,7 @@ internal sealed class ReleaseNetwork : MonoBehaviour
 {
     internal static readonly Dictionary<uint, ReleasePlayerState> Players = new();
     internal static string Status = "";
-    private static readonly Dictionary<int, double> Requests = new();
+    private static readonly Dictionary<int, double> LastRequestTimes = new();
     internal static void Install(Harmony h)
     {
         InstallCodecs();
@@ -88,7 +88,7 @@ internal sealed class ReleaseNetwork : MonoBehaviour
     {
         // Throttle timestamps are keyed by connection id, which can be reused by a later server
         // session. Clearing them here stops stale times from blocking new clients.
-        Requests.Clear();
+        LastRequestTimes.Clear();
         NetworkServer.RegisterHandler<ReleaseRequest>(Receive);
     }
 
@@ -192,9 +192,9 @@ internal sealed class ReleaseNetwork : MonoBehaviour
         }
         // Requests closer together than 0.12 s on the same connection are dropped without a reply.
         // Votes and purchases share this limit.
-        if (Requests.TryGetValue(c.connectionId, out double last) && NetworkTime.time - last < 0.12)
+        if (LastRequestTimes.TryGetValue(c.connectionId, out double last) && NetworkTime.time - last < 0.12)
             return;
-        Requests[c.connectionId] = NetworkTime.time;
+        LastRequestTimes[c.connectionId] = NetworkTime.time;
         if (r.Action == 20)
         {
             PurchaseVotingSystem.Vote(c, r.Target, r.Value == 1);

@@ -473,8 +473,8 @@ namespace YAPYAPExpanded
                 if (now < pending.NextAttemptAt)
                     continue;
 
-                int realSlot = InventoryRestoreBridge.ResolveUsableSlot(pending.PreferredSlot);
-                if (realSlot < 0)
+                int usableSlot = InventoryRestoreBridge.ResolveUsableSlot(pending.PreferredSlot);
+                if (usableSlot < 0)
                 {
                     pending.Attempts++;
                     pending.NextAttemptAt = now + (pending.Attempts > 10 ? 2.0f : InventoryRetryInterval);
@@ -504,7 +504,7 @@ namespace YAPYAPExpanded
                 _insideInventoryRestore = true;
                 try
                 {
-                    inventoryPlaced = InventoryRestoreBridge.TryPlaceInInventory(inventoryInstance, realSlot, out actualSlot);
+                    inventoryPlaced = InventoryRestoreBridge.TryPlaceInInventory(inventoryInstance, usableSlot, out actualSlot);
                 }
                 finally
                 {
