@@ -149,7 +149,7 @@ namespace YAPYAPExpanded
             // NetworkBehaviours, which keeps component indices the same on every peer. It skips
             // donors built under InstantiateDonor, identities that already have a netId, and this
             // add-on's own registered assets.
-            if(suppress!=0 || __instance==null || __instance.netId!=0 || NetworkWandRegistry.IsOurAssetIdPublic(__instance.assetId))return;
+            if(suppress!=0 || __instance==null || __instance.netId!=0 || NetworkWandRegistry.IsOurAssetId(__instance.assetId))return;
             var voice = __instance.GetComponentInChildren<YAPYAP.VoiceSpell>(true);
             if(voice==null || voice.GetComponentInParent<Mirror.NetworkIdentity>()!=__instance || Children==null)return;
             var current = Children.GetValue(voice) as YAPYAP.Spell[];

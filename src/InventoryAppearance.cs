@@ -154,7 +154,7 @@ internal static class InventoryAppearance
 
     internal static bool IsCustomVisualVisible(NetworkIdentity identity)
     {
-        if (identity == null || !NetworkWandRegistry.IsOurAssetIdPublic(identity.assetId))
+        if (identity == null || !NetworkWandRegistry.IsOurAssetId(identity.assetId))
             return true;
 
         // Any of our asset ids other than the chaos and reality ones is treated as frost.

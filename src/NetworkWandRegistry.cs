@@ -309,14 +309,10 @@ namespace YAPYAPExpanded {
             }
         }
 
-        private static bool IsOurAssetId(uint assetId) {
+        internal static bool IsOurAssetId(uint assetId) {
             return assetId == ChaosAssetId
                 || assetId == FrostAssetId
                 || assetId == RealityAssetId;
-        }
-
-        internal static bool IsOurAssetIdPublic(uint assetId) {
-            return IsOurAssetId(assetId);
         }
 
         private static GameObject GetVisual(WandKind kind) {

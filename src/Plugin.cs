@@ -27,7 +27,7 @@ public sealed class Plugin:BaseUnityPlugin{internal static ManualLogSource Log;
         StartupGuard.Run("ModMenuInput",()=>ModMenuInput.Install(Config));
         StartupGuard.Run("Duplicate controller filter",()=>ControllerDeviceFilter.Install(Config));StartupGuard.Run("Native input audit",()=>NativeInputAudit.Configure(Config));
         StartupGuard.Run("PortalDiagnostics",()=>PortalDiagnostics.Install(Config));
-        gameObject.AddComponent<ModMenuInput>();gameObject.AddComponent<NativeControllerHintRefresh>();gameObject.AddComponent<NativeInputAudit>();StartupGuard.Run("VanillaSpellExpansion",()=>VanillaSpellExpansion.Install(harmony));gameObject.AddComponent<SlipperySurface>();StartupGuard.Run("Voice vocabulary",()=>VoiceVocabularyPatcher.PrepareFilesAndInstall(harmony));
+        gameObject.AddComponent<ModMenuInput>();gameObject.AddComponent<NativeControllerHintRefresh>();gameObject.AddComponent<NativeInputAudit>();StartupGuard.Run("VanillaSpellExpansion",()=>VanillaSpellExpansion.Install(harmony));gameObject.AddComponent<SlipperySurface>();StartupGuard.Run("Voice vocabulary",()=>VoiceVocabularyPatcher.Install(harmony));
         StartupGuard.Run("WorldContextPatcher",()=>WorldContextPatcher.Install(harmony));StartupGuard.Run("InventoryPersistencePatcher",()=>InventoryPersistencePatcher.Install(harmony));
         // Order matters: ReleaseNetwork is installed before PlayerProgression and
         // PurchaseVotingSystem, which send messages through it.

@@ -113,7 +113,7 @@ internal sealed class ReleaseNetwork : MonoBehaviour
     {
         // This runs before Mirror resolves the spawn, so custom prefabs are registered before the
         // spawn message needs them.
-        if (NetworkWandRegistry.IsOurAssetIdPublic(__0.assetId))
+        if (NetworkWandRegistry.IsOurAssetId(__0.assetId))
             NetworkWandRegistry.UpdateRegistrationState();
         if (TransformationSystem.IsHelperAsset(__0.assetId))
             TransformationSystem.RegisterClientAssets();
@@ -152,7 +152,7 @@ internal sealed class ReleaseNetwork : MonoBehaviour
         {
             AnchorSystem.Receive(message);
         }
-        else if (message.Kind == 4)
+        else if (message.Kind == ReleaseKind.PortalPair)
         {
             PortalSystem.Receive(message);
         }
@@ -185,7 +185,7 @@ internal sealed class ReleaseNetwork : MonoBehaviour
         if (c?.identity == null || !BalanceSync.ClientReady(c))
             return;
         // Portal passes are handled before the throttle, so they are never rate-limited.
-        if (r.Action == 21)
+        if (r.Action == ReleaseAction.PortalPass)
         {
             PortalSystem.RequestPass(c, r);
             return;

@@ -113,7 +113,7 @@ internal sealed class SpellRuntime:MonoBehaviour
   if(!MultiplyTargets.TryResolve(c,out var id,out var npcSource,out var sourceReason))return Reject(sourceReason);
   if(Generated.Contains(id.netId))return Reject("generated copies cannot be multiplied");
   if(SourceUsed(id))return Reject("this source has already been multiplied once");
-  bool ownedWand=NetworkWandRegistry.IsOurAssetIdPublic(id.assetId);NetworkIdentity prefab=null;
+  bool ownedWand=NetworkWandRegistry.IsOurAssetId(id.assetId);NetworkIdentity prefab=null;
   // When the game has no registered network prefab, the NPC spawner's private instance-to-prefab
   // map is read by reflection to find the template; a holder object is preferred over the NPC
   // itself.

@@ -21,7 +21,7 @@ namespace YAPYAPExpanded
         private static readonly Dictionary<string, string[]> ActivePhrases = new Dictionary<string, string[]>();
         private static readonly ConditionalWeakTable<object, GrammarSource> OriginalGrammar = new ConditionalWeakTable<object, GrammarSource>();
 
-        internal static void PrepareFilesAndInstall(Harmony harmony)
+        internal static void Install(Harmony harmony)
         {
             var manager = typeof(YAPYAP.Spell).Assembly.GetType("YAPYAP.VoiceManager");
             if (manager == null) { Plugin.Log.LogError("VoiceManager was not found"); return; }

@@ -113,7 +113,7 @@ internal static class WandLootBalance
         if (!ShopEconomy.IsPricedWand(prefab.GetComponent<NetworkPuppetProp>())) return;
         NetworkIdentity identity = prefab.GetComponent<NetworkIdentity>();
         // Wands whose assetId NetworkWandRegistry reports as its own are not candidates.
-        if (identity == null || NetworkWandRegistry.IsOurAssetIdPublic(identity.assetId)) return;
+        if (identity == null || NetworkWandRegistry.IsOurAssetId(identity.assetId)) return;
         double acceptance = LootRules.Chance(ShopEconomy.EffectiveWandPrice(prefab.GetComponent<NetworkPuppetProp>()));
         // Zero-acceptance wands are left out of the pool.
         if (acceptance > 0) pool.Add(new Candidate { Prefab = prefab, Weight = weight, Acceptance = acceptance });
@@ -129,7 +129,7 @@ internal static class WandLootBalance
         // that is not one of this plug-in's staffs, with name order breaking ties, so the result
         // does not depend on list order.
         if (replacement == null)
-            replacement = NetworkManager.singleton?.spawnPrefabs.Where(p => p != null && p != original && !blocked.Contains(p) && p.GetComponent<NetworkIdentity>() is NetworkIdentity identity && !NetworkWandRegistry.IsOurAssetIdPublic(identity.assetId) && ShopEconomy.IsPricedWand(p.GetComponent<NetworkPuppetProp>()) && LootRules.Chance(ShopEconomy.EffectiveWandPrice(p.GetComponent<NetworkPuppetProp>())) > 0).OrderBy(p => ShopEconomy.EffectiveWandPrice(p.GetComponent<NetworkPuppetProp>())).ThenBy(p => p.name, System.StringComparer.Ordinal).FirstOrDefault();
+            replacement = NetworkManager.singleton?.spawnPrefabs.Where(p => p != null && p != original && !blocked.Contains(p) && p.GetComponent<NetworkIdentity>() is NetworkIdentity identity && !NetworkWandRegistry.IsOurAssetId(identity.assetId) && ShopEconomy.IsPricedWand(p.GetComponent<NetworkPuppetProp>()) && LootRules.Chance(ShopEconomy.EffectiveWandPrice(p.GetComponent<NetworkPuppetProp>())) > 0).OrderBy(p => ShopEconomy.EffectiveWandPrice(p.GetComponent<NetworkPuppetProp>())).ThenBy(p => p.name, System.StringComparer.Ordinal).FirstOrDefault();
         if (replacement != null) Plugin.Log.LogInfo("[WandLoot] replaced " + original.name + " with " + replacement.name);
         else Plugin.Log.LogWarning("[WandLoot] No eligible replacement: all available wands are disabled or unavailable.");
         return replacement;

@@ -236,7 +236,7 @@ namespace YAPYAPExpanded
                     NetworkIdentity identity = all[i];
                     if (identity == null || !identity.isServer)
                         continue;
-                    if (!NetworkWandRegistry.IsOurAssetIdPublic(identity.assetId))
+                    if (!NetworkWandRegistry.IsOurAssetId(identity.assetId))
                         continue;
                     // Only spawned wands are saved, and those SpellRuntime reports as generated
                     // are skipped.
