@@ -49,7 +49,7 @@ namespace YAPYAPExpanded
     internal sealed class ExtraDefinition
     {
         internal ExtraId Id;
-        internal string School,Name,Ru,Description,RootEn,RootRu,EndingEn,EndingRu;
+        internal string School,Name,NameKey,Description,RootEn,RootRu,EndingEn,EndingRu;
         internal int Charges => Balance.I(Id.ToString(),"Charges");
         internal float Regen => Balance.F(Id.ToString(),"ChargeRegenSeconds");
         internal float Cooldown => Balance.F(Id.ToString(),"CastCooldownSeconds");
@@ -63,9 +63,9 @@ namespace YAPYAPExpanded
         /// its own wand's trait factors to Duration, Radius and Range.
         /// </summary>
         internal ExtraDefinition ForOwner(YAPYAP.Spell owner){ExtraDefinition d=(ExtraDefinition)MemberwiseClone();d.Owner=owner;return d;}
-        internal ExtraDefinition(ExtraId id,string school,string name,string ru,string description,string root,string rootRu,string ending,string endingRu)
+        internal ExtraDefinition(ExtraId id,string school,string name,string nameKey,string description,string root,string rootRu,string ending,string endingRu)
         {
-            Id=id;School=school;Name=name;Ru=ru;Description=description;RootEn=root;RootRu=rootRu;EndingEn=ending;EndingRu=endingRu;
+            Id=id;School=school;Name=name;NameKey=nameKey;Description=description;RootEn=root;RootRu=rootRu;EndingEn=ending;EndingRu=endingRu;
         }
     }
     internal static class ExtraCatalog
@@ -218,7 +218,7 @@ namespace YAPYAPExpanded
             spellData=ScriptableObject.CreateInstance<YAPYAP.SpellData>();
             spellData.name=d.Key;
             spellData.voiceCommandKey=d.Key;
-            spellData.spellName=Loc.Text(d.Ru);
+            spellData.spellName=Loc.Text(d.NameKey);
             spellData.charges=d.Charges;
             spellData.chargePerCast=1;
             spellData.cooldown=d.Cooldown;

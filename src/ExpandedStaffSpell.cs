@@ -98,7 +98,7 @@ public sealed class FrostStaffSpell : ExpandedStaffSpell
     internal override WandKind StaffKind => WandKind.Frost;
 }
 
-public sealed class LuckStaffSpell : ExpandedStaffSpell
+public sealed class ChaosStaffSpell : ExpandedStaffSpell
 {
     internal override WandKind StaffKind => WandKind.Chaos;
 }

@@ -109,9 +109,9 @@ internal sealed class ModLocalization:MonoBehaviour
     }
     private static void SpellName(Spell __instance,ref string __result)
     {
-        // Added spells show their localized name from the Ru key; other spells keep the game's
+        // Added spells show their localized name from their name key; other spells keep the game's
         // name unless a custom definition exists.
-        if(__instance is ExtraSpell extra) __result=Loc.Text(extra.Definition.Ru);
+        if(__instance is ExtraSpell extra) __result=Loc.Text(extra.Definition.NameKey);
         else if(CustomSpellSystem.Definition(__instance) is {} custom) __result=custom.LocalName;
     }
 }

@@ -199,7 +199,7 @@ namespace YAPYAPExpanded
                 if (extra != null && owned != null) extra = extra.ForOwner(owned);
                 // An unknown key leaves the page text unchanged.
                 if (definition == null && extra == null) return;
-                string title = definition != null ? definition.LocalName : Loc.Text(extra.Ru);
+                string title = definition != null ? definition.LocalName : Loc.Text(extra.NameKey);
                 string desc = definition != null ? definition.LocalDescription : BalanceDescriptions.Extra(extra);
                 string state = definition != null ? Loc.Format("book.charges", definition.Charges, definition.Regen) : Loc.Format("book.duration", extra.Charges, extra.Regen, extra.Duration);
                 text.text = "<b>" + title + "</b>\n\n" + VoiceVocabularyPatcher.Phrase(Key) + "\n\n" + desc + "\n\n" + state;

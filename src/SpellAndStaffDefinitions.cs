@@ -251,7 +251,7 @@ namespace YAPYAPExpanded
         internal readonly string NameKey;
         static readonly StaffDefinition[] All =
         {
-            new LuckStaffDefinition(),
+            new ChaosStaffDefinition(),
             new FrostStaffDefinition(),
             new RealityStaffDefinition()
         };
@@ -280,10 +280,10 @@ namespace YAPYAPExpanded
             return null;
         }
     }
-    internal sealed class LuckStaffDefinition : StaffDefinition
+    internal sealed class ChaosStaffDefinition : StaffDefinition
     {
-        internal LuckStaffDefinition() : base(WandKind.Chaos, NetworkWandRegistry.ChaosAssetId, "wand.chaos.name") {}
-        internal override ExpandedStaffSpell AddSpell(GameObject child) { return child.AddComponent<LuckStaffSpell>(); }
+        internal ChaosStaffDefinition() : base(WandKind.Chaos, NetworkWandRegistry.ChaosAssetId, "wand.chaos.name") {}
+        internal override ExpandedStaffSpell AddSpell(GameObject child) { return child.AddComponent<ChaosStaffSpell>(); }
     }
     internal sealed class FrostStaffDefinition : StaffDefinition
     {

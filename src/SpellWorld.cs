@@ -237,7 +237,7 @@ namespace YAPYAPExpanded
                 if (Data.A == (int)SpellEffect.IceRink || Data.A == (int)SpellEffect.Iceberg)
                 {
                     // Offsetting each particle by the golden ratio spreads their phases evenly.
-                    // Line 204 applies the golden angle in radians, spreading the spokes evenly
+                    // The spoke angle steps by the golden angle in radians, spreading the spokes evenly
                     // around the circle.
                     float phase = Mathf.Repeat(u * .22f + i * .618034f, 1f);
                     float spoke = i * 2.39996f + u * .045f;
@@ -316,7 +316,7 @@ namespace YAPYAPExpanded
         {
             get
             {
-                // Anchor durations ignore the wand's lasting trait.
+                // Anchor and FrostBind durations ignore the wand's lasting trait.
                 return Balance.Optional(Id.ToString(), "Duration") * (Id == SpellId.Anchor || Id == SpellId.FrostBind ? 1f : WandModifierSystem.Factor(Owner, WandTrait.Lasting));
             }
         }
